@@ -1,0 +1,5 @@
+namespace DorlaLix.App;
+
+public partial class MainWindow
+{
+}
