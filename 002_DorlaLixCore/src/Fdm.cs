@@ -85,9 +85,9 @@ public sealed record FdmJob(
     FdmLayer[] Layers,
     PrintSettings Settings,
     string[] Warnings,
-    double FilamentMm,
-    double MotionSeconds,
-    bool Complete)
+    double FilamentMm = 0,
+    double MotionSeconds = 0,
+    bool Complete = false)
 {
     /// <summary>
     /// True requested slicing speed for motion-target workflows.

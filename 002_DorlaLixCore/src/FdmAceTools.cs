@@ -16,7 +16,7 @@ public static class FdmAceTools
     /// <summary>
     /// Path kinds that carry the model itself. Towers, supports and adhesion are not model paths.
     /// </summary>
-    public static bool ModelPath(FdmPathKind kind) => kind is FdmPathKind.Wall or FdmPathKind.InnerWall or FdmPathKind.OuterWall or FdmPathKind.OverhangWall or FdmPathKind.Infill or FdmPathKind.TopSurface or FdmPathKind.Bridge;
+    public static bool ModelPath(FdmPathKind kind) => kind is not (FdmPathKind.Support or FdmPathKind.Tower or FdmPathKind.TowerPurge or FdmPathKind.Adhesion);
     public static int[] ModelSlots(FdmJob job) => [.. job.Layers.SelectMany(l => l.Paths).Where(p => ModelPath(p.Kind)).Select(p => p.Slot).Distinct()];
     /// <summary>
     /// Lists project colors that no model path prints, in ascending order; e.g. colors {0,3,5} with
@@ -38,7 +38,7 @@ public static class FdmAceTools
         if (slots.Length == 0 || slots.Any(s => s is < 0 or >= 8)) throw new InvalidOperationException("ACE: mindestens eine Druckbahn hat kein gültiges Fach. Bitte neu slicen.");
         // A path counts as unassigned when its slot is not a project color, unless it is a support
         // path on the configured support slot.
-        int[] unassigned = [.. job.Layers.SelectMany(l => l.Paths).Where(p => !model.Contains(p.Slot) && (!(p.Kind is FdmPathKind.SupportBody or FdmPathKind.SupportInterface or FdmPathKind.SupportSeam or FdmPathKind.SupportSketch) || p.Slot != job.Settings.SupportSlot)).Select(p => p.Slot).Distinct()];
+        int[] unassigned = [.. job.Layers.SelectMany(l => l.Paths).Where(p => !model.Contains(p.Slot) && (p.Kind != FdmPathKind.Support || p.Slot != job.Settings.SupportSlot)).Select(p => p.Slot).Distinct()];
         if (unassigned.Length != 0) throw new InvalidOperationException("ACE: Druckbahnen verwenden nicht zugeordnete Projektfächer: " + string.Join(", ", unassigned.Select(s => DescribeSlot(project, s))) + ". Bitte neu slicen.");
         int[] printed = ModelSlots(job);
         if (printed.Length == 0) throw new InvalidOperationException("ACE: keine Modellbahnen vorhanden.");

@@ -36,7 +36,7 @@ public static class FdmBackedSkinTurns
 
         // Support comes from the previous layer with its top, bottom and internal paths removed.
         var cover = new FdmBridgePlanner.Coverage(
-            previous with { Paths = previous.Paths.Where(p => p.Kind is not (FdmPathKind.Top or FdmPathKind.PartialTop or FdmPathKind.Bottom or FdmPathKind.Internal)).ToArray() },
+            previous with { Paths = previous.Paths.Where(p => p.Kind is not (FdmPathKind.Top or FdmPathKind.Bottom or FdmPathKind.Skin)).ToArray() },
             nozzle, ct, 0.45);
         var walls = new FdmBridgePlanner.Coverage(
             new FdmLayer(0, previous.Height, currentWalls), nozzle, ct, 0.55);
@@ -75,7 +75,7 @@ public static class FdmBackedSkinTurns
         // At least four eligible endpoints means at least two distinct rows could be joined.
         if (!cover.Complete || eligible.Count < 4) return finished;
         FdmRowSerpentine.Result added = FdmRowSerpentine.Build(
-            rotated, false, pitch, BackedTurn, ct, requireComplete: false);
+            rotated, false, pitch, BackedTurn, ct);
         if (added.Turns == 0 || !cover.Complete || !walls.Complete || !edgeFill.Complete) return finished;
         FdmPath[] paths = added.Paths.Select(Unrotate).Concat(tail).ToArray();
         double delta = paths.Sum(FdmSkinMinimum.Length) - finished.Paths.Sum(FdmSkinMinimum.Length);

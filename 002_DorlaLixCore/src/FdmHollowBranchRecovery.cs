@@ -68,7 +68,7 @@ internal static class FdmHollowBranchRecovery
         {
             if(!knownFree[k].TryGetValue(c,out bool free)){
                 long q=queries+1;queries=q;if(q>1600000)return false;
-                var seg=Segment(c);blocked[k]??=new(combined,s.Nozzle,ct,checkPrinterCollision:false);
+                var seg=Segment(c);blocked[k]??=new(combined,s.Nozzle,ct,solidContours:false);
                 // The segment must keep one nozzle width from every bed edge and must pass the
                 // clearance check against model and tree on that layer.
                 free=seg.A.X>=nozzle&&seg.A.Y>=nozzle&&seg.B.X+nozzle<=bedWidth&&seg.B.Y+nozzle<=bedDepth&&blocked[k]!.IsSegmentFree(k,seg,nozzle);

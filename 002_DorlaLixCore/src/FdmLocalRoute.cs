@@ -25,8 +25,8 @@ internal static class FdmLocalRoute
     /// first.
     /// </summary>
     internal static bool Closed(FdmPath p) => p.Points.Length >= 4 && p.Points[0] == p.Points[^1];
-    internal static bool Wall(FdmPath p) => p.Kind is FdmPathKind.External or FdmPathKind.Inner;
-    internal static bool Model(FdmPath p) => p.Kind is FdmPathKind.External or FdmPathKind.Inner or FdmPathKind.Ironing or FdmPathKind.TopSurface or FdmPathKind.Bridge;
+    internal static bool Wall(FdmPath p) => p.Kind is FdmPathKind.Outer or FdmPathKind.Inner;
+    internal static bool Model(FdmPath p) => p.Kind is FdmPathKind.Outer or FdmPathKind.Inner or FdmPathKind.Top or FdmPathKind.Bridge;
     /// <summary>
     /// Only paths without per-point Z, segment speeds, segment timings or bridge data are grouped.
     /// </summary>

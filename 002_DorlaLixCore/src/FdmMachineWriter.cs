@@ -23,7 +23,7 @@ public static class FdmMachineWriter
     /// Requires the exact model string and exactly 420 × 420 × 500 mm, so any other profile fails
     /// Validate at its first check.
     /// </summary>
-    public static bool Supports(PrinterProfile p) => p.Technology == PrinterTechnology.Fdm &&
+    public static bool Supports(PrinterProfile p) => p.Technology == PrintTechnology.Fdm &&
         p.Model == "Anycubic Kobra 3 Max" && p.Width == 420 && p.Depth == 420 && p.Height == 500;
 
     /// <summary>
@@ -145,7 +145,7 @@ public static class FdmMachineWriter
                 // height. With a 0.4 nozzle that is 0.26–0.4 mm. It is barred in vase mode and
                 // calibration.
                 if (!double.IsFinite(p.Width) || p.Width < 0 ||
-                    (p.Width > 0 && (p.Kind != FdmPathKind.External || p.Points[0] == p.Points[^1] ||
+                    (p.Width > 0 && (p.Kind != FdmPathKind.Outer || p.Points[0] == p.Points[^1] ||
                       p.Width < s.Nozzle * .65 - 0.000001 || p.Width > s.Nozzle || p.Width < l.Height || s.VaseMode || job.Calibration is not null)))
                     return $"Schicht {a + 1}: unzulässige schmale Extrusionsbreite.";
                 float[]? pz = p.PointZ;
@@ -154,7 +154,7 @@ public static class FdmMachineWriter
                     // Per-point Z is only allowed on vase mode's single external path per layer,
                     // rising from the previous layer top to this layer's Z. It must continue from
                     // the last spiral's end in both XY and Z.
-                    bool firstOutsideVase = s.VaseMode && p.Kind == FdmPathKind.External && l.Paths.Length == 1 && pz.Length == p.Points.Length
+                    bool firstOutsideVase = s.VaseMode && p.Kind == FdmPathKind.Outer && l.Paths.Length == 1 && pz.Length == p.Points.Length
                         && Math.Abs(pz[0] - prevZ) <= .0001 && Math.Abs(pz[^1] - l.Z) <= .0001;
                     if (!firstOutsideVase || (start is { } previousSpiral && (Vector2.Distance(previousSpiral, p.Points[0]) > .0001
                         || Math.Abs(startZ - pz[0]) > .0001))) return $"Schicht {a + 1}: unterbrochene Spirale.";
@@ -285,7 +285,7 @@ public static class FdmMachineWriter
         W("; estimated motion s: " + F(estimatedMotionPrefix[^1]));
         var timeCalibration = FdmKobraTimeCalibration.Totals(job);
         double timeCalibrationScale = FdmKobraTimeCalibration.Scale(job);
-        W($"; DorlaLix 0.25g ETA calibration only: weight {F(timeCalibrationScale)}; kinematic extra s: {F(timeCalibration.Kinematic)}; complexity extra s: {F(timeCalibration.Complexity)}; skin extra s: {F(timeCalibration.Skin)}; regular retract extra s: {F(timeCalibration.RegularRetract)}");
+        W($"; DorlaLix 0.25g ETA calibration only: weight {F(timeCalibrationScale)}; kinematic extra s: {F(timeCalibration.Extra)}; complexity extra s: {F(timeCalibration.Command)}; skin extra s: {F(timeCalibration.Skin)}; regular retract extra s: {F(timeCalibration.Retract)}");
         int[] changePrefix = FdmPrintTimeEstimate.CumulativeChanges(job);
         double changeAllowance = FdmPrintTimeEstimate.AllowancePerChange(job, profile);
         // For example, 3600 s of motion plus 10 changes × 30 s gives 3900 s.
@@ -325,7 +325,7 @@ public static class FdmMachineWriter
             {
                 var layerAllowance = FdmKobraTimeCalibration.LayerExtras(
                     job, motionReport.Layers[i], i, timeCalibrationScale);
-                W($"; DorlaLix ETA layer allowance s: kinematic {F(layerAllowance.Kinematic)}; complexity {F(layerAllowance.Complexity)}; skin {F(layerAllowance.Skin)}; regular retract {F(layerAllowance.RegularRetract)}");
+                W($"; DorlaLix ETA layer allowance s: kinematic {F(layerAllowance.Extra)}; complexity {F(layerAllowance.Command)}; skin {F(layerAllowance.Skin)}; regular retract {F(layerAllowance.Retract)}");
             }
             // Layer 0's progress was already written before the start code.
             if (i > 0) W(FdmPrintTimeEstimate.ProgressCommand(estimatedMotionPrefix[i] + changePrefix[i] * changeAllowance, finalEstimate));

@@ -27,8 +27,8 @@ public static class FdmPathContinuity
     /// original position.
     /// </summary>
     private static bool Joinable(FdmPathKind kind) =>
-        kind is FdmPathKind.Infill or FdmPathKind.TopSolid
-            or FdmPathKind.BottomSolid or FdmPathKind.Support or FdmPathKind.Ironing;
+        kind is FdmPathKind.Infill or FdmPathKind.Top
+            or FdmPathKind.Bottom or FdmPathKind.Support;
 
     /// <summary>Verbindet je Schicht aufeinanderfolgende Bahnen gleicher Art und
     /// gleichen Slots und hängt eine Zusammenfassung an die Warnungen an.</summary>

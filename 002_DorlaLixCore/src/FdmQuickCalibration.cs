@@ -28,7 +28,7 @@ public static class FdmQuickCalibration
         string? bad = settings.Validate();
         if (bad != null)
             throw new InvalidOperationException(bad);
-        if (profile.Technology != PrinterTechnology.Fdm
+        if (profile.Technology != PrintTechnology.Fdm
             || settings.Layer != recipe.Layer
             || settings.WallLoops != 1
             || settings.InfillEnabled
@@ -77,6 +77,6 @@ public static class FdmQuickCalibration
             "keine Rastersegmente und keine Vollflächen. Boden/Deckel bewusst offen. " +
             "Z-Stufentabelle statt Beschriftung."
         ], count * FdmSliceJob.Extrusion(perimeter, recipe.Layer, settings, 0),
-        Length: 0, IsCalibration: true);
+        MotionSeconds: 0, Complete: true);
     }
 }

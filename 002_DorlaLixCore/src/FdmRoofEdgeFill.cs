@@ -59,7 +59,7 @@ public static class FdmRoofEdgeFill
         var raster = new FdmBridgePlanner.Coverage(
             new FdmLayer(0, settings.Layer, skin), nozzle, ct, 0.68);
         var corridorSupported = FdmRowSerpentine.MaskValidator(allowedSegments,
-            [], above, ct, strictManifold: false, allowPlanChecked: true, maxChecks: 8_000_000);
+            [], above, ct, false, true, 8_000_000);
         var emitted = new List<FdmPath>();
         long checks = 0;
         foreach (var path in structural)

@@ -104,7 +104,7 @@ public static class FdmSliceJob
         // block message.
         if (problem != null) { Block(problem); return new FdmJob(Array.Empty<FdmLayer>(), settings, warnings.ToArray()); }
         // A non-FDM printer or an empty mesh list gives a plain notice, not a block warning.
-        if (profile.Technology != PrinterTechnology.Fdm || meshes.Length == 0)
+        if (profile.Technology != PrintTechnology.Fdm || meshes.Length == 0)
             return new FdmJob(Array.Empty<FdmLayer>(), settings, new[] { "Keine FDM-Geometrie." });
 
         double top = 0;
@@ -515,7 +515,7 @@ public static class FdmSliceJob
                 zigzagExtraMm += skinResult.AddedMm;
             }
             else foreach (var line in skin.Paths)
-                paths.Add(new FdmPath(new[] { line.A, line.B }, line.Top && line.Bottom ? FdmPathKind.Solid : line.Top ? FdmPathKind.Top : FdmPathKind.Bottom, -1));
+                paths.Add(new FdmPath(new[] { line.A, line.B }, line.Top && line.Bottom ? FdmPathKind.Skin : line.Top ? FdmPathKind.Top : FdmPathKind.Bottom, -1));
             phaseStarted = Ticks();
             // Infill alone uses infillSettings, so pattern substitutions never reach the skin
             // stage.

@@ -74,11 +74,12 @@ internal sealed class FirmwareSpeedTelemetry
     public PrinterStatus Apply(PrinterStatus s, DateTimeOffset now)
     {
         bool current = stamp is { } v && now - v >= TimeSpan.Zero && now - v < TimeSpan.FromSeconds(35);
-        var next = s with { };
-        next.FirmwareSpeedMode = current ? mode : null;
-        next.FirmwareSpeedPercent = current ? percent : null;
-        next.LastFirmwareSpeed = current ? stamp : null;
-        next.LastFirmwareSpeedReadback = current ? readback : null;
-        return next;
+        return s with
+        {
+            FirmwareSpeedMode = current ? mode : null,
+            FirmwareSpeedPercent = current ? percent : null,
+            LastFirmwareSpeed = current ? stamp : null,
+            LastFirmwareSpeedReadback = current ? readback : null,
+        };
     }
 }

@@ -293,7 +293,7 @@ public FdmJob BuildFdmSlice(Mesh[] meshes,PrinterProfile profile,PrintSettings s
                         foreach(var f in mesh.Faces){faces[3*written]=bias+f.A;faces[3*written+1]=bias+f.B;faces[3*written+2]=bias+f.C;written++;}
                     }
                     faceCount=written;
-                    maxZ=meshes.Max(m=>m.Bounds().max.Z);
+                    maxZ=meshes.Max(m=>m.Bounds().Max.Z);
                     // Rounds maxZ/layerHeight up, with 1e-6 absorbing float error: maxZ 10 at a
                     // 0.2 layer height gives 50 layers, not 51.
                     int layers=(int)Math.Ceiling(maxZ/layerHeight-1e-6);if(layers<=0||layers>100000)throw new InvalidOperationException("Ungültige Schichtzahl");

@@ -288,7 +288,7 @@ static class JobSupportPreview
             SupportContourClearance? retryClearance = null;
             if (interior != null && actual != null && internalContacts > 0)
             {
-                retryClearance = new SupportContourClearance(actual, s.Nozzle, ct, segmentBudget: false);
+                retryClearance = new SupportContourClearance(actual, s.Nozzle, ct, solidContours: false);
                 var retryTree = TreeSupportPreview.BuildWithClearance(solid, contacts, w, h, x0, y0,
                     step, s, ct, out int retryUnresolved, bedWidth, bedDepth,
                     (k, p, r) => retryClearance.IsFree(k, p, r + (float)s.Nozzle * 0.5f),
@@ -319,7 +319,7 @@ static class JobSupportPreview
             SupportContourClearance? fineClearance = null;
             if (interior != null && actual != null && internalContacts > 0)
             {
-                fineClearance = new SupportContourClearance(actual, s.Nozzle, ct, segmentBudget: false);
+                fineClearance = new SupportContourClearance(actual, s.Nozzle, ct, solidContours: false);
                 var fineTree = TreeSupportPreview.BuildWithClearance(solid, contacts, w, h, x0, y0,
                     step, s, ct, out int fineUnresolved, bedWidth, bedDepth,
                     (k, p, r) => fineClearance.IsFree(k, p, r + (float)s.Nozzle * 0.5f),
@@ -359,7 +359,7 @@ static class JobSupportPreview
                 FdmHollowSupports.Uncovered(interior, repaired, w, h, x0, y0, step, s, ct,
                     modelLayers, remaining);
                 var branchRepaired = FdmHollowBranchRecovery.Build(actual, repaired, remaining, w, h,
-                    x0, y0, step, s, ct, bedWidth, bedDepth, out int localAdded, minimumBranches: 1);
+                    x0, y0, step, s, ct, bedWidth, bedDepth, out int localAdded, contactGap: 1);
                 remaining = interior.Select(row => new bool[row.Length]).ToArray();
                 FdmHollowSupports.Uncovered(interior, branchRepaired, w, h, x0, y0, step, s, ct,
                     modelLayers, remaining);
@@ -374,7 +374,7 @@ static class JobSupportPreview
                 {
                     var deepBranchRepaired = FdmHollowBranchRecovery.Build(actual, floaterRepaired,
                         remaining, w, h, x0, y0, step, s, ct, bedWidth, bedDepth,
-                        out int deepLocalAdded, minimumBranches: 2);
+                        out int deepLocalAdded, contactGap: 2);
                     int deepUncovered = FdmHollowSupports.Uncovered(interior, deepBranchRepaired,
                         w, h, x0, y0, step, s, ct, modelLayers);
                     if (deepUncovered < repairedUncovered)

@@ -414,11 +414,11 @@ public static class LayerSkin
         var paths = new System.Collections.Generic.List<FdmPath>();
         foreach (var p in source)
         {
-            var kind = p.Top && p.Bottom ? FdmPathKind.Gap : p.Top ? FdmPathKind.Top : FdmPathKind.Bottom;
+            var kind = p.Top && p.Bottom ? FdmPathKind.Skin : p.Top ? FdmPathKind.Top : FdmPathKind.Bottom;
             if (paths.Count > 0 && paths[^1].Points is { } points && points[^1] == p.A) paths[^1] = paths[^1] with
             {
                 Points = new[] { paths[^1].Points[0], p.B },
-                Kind = paths[^1].Kind == kind ? kind : FdmPathKind.Gap
+                Kind = paths[^1].Kind == kind ? kind : FdmPathKind.Skin
             };
             else paths.Add(new FdmPath(new[] { p.A, p.B }, kind));
         }

@@ -18,7 +18,7 @@ internal static class MeshEdgePreparation
     /// <summary>
     /// colors is indexed by face, so it needs at least one entry per face.
     /// </summary>
-    internal static (Mesh,byte[],string?) Prepare(Mesh mesh,byte[]colors,bool allowOpen=false){
+    internal static (Mesh Mesh,byte[] Colors,string? Error) Prepare(Mesh mesh,byte[]colors,bool allowOpen=false){
         if(mesh.Faces.Length==0)return(mesh,colors,"Modell enthält keine Dreiecke.");
         var map=new Dictionary<Vector3,int>();var vertices=new List<Vector3>();var pos=new int[mesh.Vertices.Length];
         for(int i=0;i<pos.Length;i++){var p=mesh.Vertices[i];if(!map.TryGetValue(p,out int id)){id=vertices.Count;map[p]=id;vertices.Add(p);}pos[i]=id;}

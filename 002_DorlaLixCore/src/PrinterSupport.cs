@@ -306,7 +306,7 @@ public static class PrinterProcessSettingsStore
     /// Writes to a unique temporary file first and then moves it over the target, so the target is
     /// replaced only after the full JSON has been written.
     /// </summary>
-    static void Write<T>(string path, T value)
+    internal static void Write<T>(string path, T value)
     {
         Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(path))!);
         string temp = path + "." + Guid.NewGuid().ToString("N") + ".tmp";
@@ -505,11 +505,11 @@ public static class PrinterProfileCatalog
                                       width, depth, height)
         { MaxSpeed = speed,
           ResinScreen = template.ResinScreen,
-          ResinNetwork = template.ResinNetwork };
+          ResinNetwork = template.ResinNetwork,
         // Templates whose model starts with "Generisch" leave HardwareModel unset; all others
         // record the template's model.
-        copy.HardwareModel = template.Model.StartsWith("Generisch", StringComparison.Ordinal)
-            ? null : template.Model;
+          HardwareModel = template.Model.StartsWith("Generisch", StringComparison.Ordinal)
+            ? null : template.Model };
         string? error = copy.Validate();
         // An invalid result throws instead of returning a profile the catalog would later skip.
         if (error != null) throw new ArgumentException(error);

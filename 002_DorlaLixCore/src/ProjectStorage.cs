@@ -368,7 +368,7 @@ public static class ProjectStorage
     // A .msresin path that is not a native project is never imported.
     if (IsResinProjectPath(path)) throw new InvalidDataException("Keine gültige DorlaLix-Resin-Projektdatei.");
     palette ??= new uint[] { 0x7DB546, 0x202020, 0xF2F2F2, 0xD84135, 0x347BC9, 0xEBC443, 0x985B38, 0xA765C8 };
-    var imported = ModelLoader.LoadObjectsWithColors(path, palette: palette);
+    var imported = ModelLoader.LoadObjectsWithColors(path, fallbackPalette: palette);
     if (imported.Count > MaxObjects) throw new InvalidDataException("Zu viele Projektobjekte.");
     // Face colours of all objects are mapped in one pass, so every object shares one palette;
     // mapping.Slots is flattened in object order.

@@ -1,0 +1,58 @@
+using System.Numerics;
+using DorlaLix.Core;
+using Xunit;
+
+namespace DorlaLix.Core.Tests;
+
+public class ModelLoaderTests
+{
+    [Fact]
+    public void BinaryAndAsciiStlLoadAllFaces()
+    {
+        var cube = TestMeshes.Cube(20);
+        foreach (bool binary in new[] { true, false })
+        {
+            string path = TestMeshes.TempFile(".stl");
+            try
+            {
+                if (binary) TestMeshes.WriteBinaryStl(path, cube); else TestMeshes.WriteAsciiStl(path, cube);
+                var mesh = ModelLoader.Load(path);
+                Assert.Equal(12, mesh.Faces.Length);
+                Assert.Equal(8, mesh.Vertices.Length);
+                Assert.Equal((Vector3.Zero, new Vector3(20)), mesh.Bounds());
+            }
+            finally { File.Delete(path); }
+        }
+    }
+
+    [Fact]
+    public void ThreeMfKeepsFaceColours()
+    {
+        string path = TestMeshes.TempFile(".3mf");
+        try
+        {
+            var cube = TestMeshes.Cube(10);
+            int[] faceColor = Enumerable.Range(0, 12).Select(i => i < 2 ? 1 : 0).ToArray();
+            TestMeshes.WriteColored3mf(path, cube, [0xFF0000, 0x0000FF], faceColor);
+            var model = ModelLoader.LoadWithColors(path);
+            Assert.Equal(12, model.Mesh.Faces.Length);
+            Assert.Equal(2, model.FaceColors.Count(c => c == 0x0000FF));
+            Assert.Equal(10, model.FaceColors.Count(c => c == 0xFF0000));
+        }
+        finally { File.Delete(path); }
+    }
+
+    [Fact]
+    public void TruncatedStlIsRefused()
+    {
+        string path = TestMeshes.TempFile(".stl");
+        try
+        {
+            TestMeshes.WriteBinaryStl(path, TestMeshes.Cube(20));
+            var bytes = File.ReadAllBytes(path);
+            File.WriteAllBytes(path, bytes[..(bytes.Length - 30)]);
+            Assert.Throws<InvalidDataException>(() => ModelLoader.Load(path));
+        }
+        finally { File.Delete(path); }
+    }
+}
