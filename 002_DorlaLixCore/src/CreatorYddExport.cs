@@ -40,7 +40,7 @@ namespace DorlaLix.Core
             // bytes each).
             var dds = new byte[4 + 124 + 64];
             void U(int o, uint v) => BinaryPrimitives.WriteUInt32LittleEndian(dds.AsSpan(o, 4), v);
-            U(0,0x20535444); U(4,124); U(8,0x100F); U(12,4); U(16,4); U(20,16);
+            U(0,0x20534444); U(4,124); U(8,0x100F); U(12,4); U(16,4); U(20,16);
             U(76,32); U(80,0x41); U(88,32); U(92,0xFF0000); U(96,0xFF00); U(100,0xFF); U(104,0xFF000000);
             U(108,0x1000); // DDSCAPS_TEXTURE
             // Sets every pixel byte after the 128-byte header to 0xFF, so each pixel is opaque
@@ -113,7 +113,7 @@ namespace DorlaLix.Core
                         data.SetVector3(vi, 0, D(p)); data.SetVector3(vi, 3, D(normal));
                         // Splits 0xRRGGBB into bytes, so 0x336699 gives R=0x33, G=0x66, B=0x99,
                         // always with alpha 255.
-                        data.SetColour(vi, 4, new SharpDX.Color((byte)(fallbackCol>>16), (byte)(fallbackCol>>8), (byte)fallbackCol, 255));
+                        data.SetColour(vi, 4, new SharpDX.Color((byte)(fallbackCol>>16), (byte)(fallbackCol>>8), (byte)fallbackCol, (byte)255));
                         // UV0 is taken from the X and Y of the scaled position.
                         data.SetVector2(vi, 6, new SharpDX.Vector2(p.X, p.Y));
                     }
