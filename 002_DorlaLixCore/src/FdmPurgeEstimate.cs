@@ -2,7 +2,7 @@
  * Purge volume per slot for a colour plan: each counted transition from*8+to is charged with the
  * matrix cell's volume to the new slot. Volumes follow the planned transitions, OriginalVolumes
  * the transitions before the colour order was optimized. DefaultChanges counts the planned
- * changes whose cell still holds an uncalibrated suggestion.
+ * changes whose cell still holds an uncalibrated suggestion, Changes the planned changes to each slot.
  */
 namespace DorlaLix.Core;
 
@@ -11,6 +11,8 @@ public sealed record FdmPurgeEstimate(double[] Volumes, double[] OriginalVolumes
 {
     public bool OrderNeedsReplan { get; init; }
 
+    public int[] Changes { get; init; } = new int[8];
+
     public double Volume(int slot) => slot is >= 0 and < 8 ? Volumes[slot] : 0;
 
     public double OriginalVolume(int slot) => slot is >= 0 and < 8 ? OriginalVolumes[slot] : 0;
@@ -18,14 +20,16 @@ public sealed record FdmPurgeEstimate(double[] Volumes, double[] OriginalVolumes
     public static FdmPurgeEstimate Calculate(FdmColorPlan plan, FdmPurgeMatrix matrix)
     {
         double[] volumes = new double[8], original = new double[8];
+        int[] changes = new int[8];
         int defaults = 0;
         for (int i = 0; i < 64; i++)
         {
             if (i / 8 == i % 8) continue;
             volumes[i % 8] += plan.Transitions[i] * matrix.VolumeMm3[i];
             original[i % 8] += plan.OriginalTransitions[i] * matrix.VolumeMm3[i];
+            changes[i % 8] += plan.Transitions[i];
             if (!matrix.IsCustom[i]) defaults += plan.Transitions[i];
         }
-        return new(volumes, original, plan.OriginalChanges, plan.PlannedChanges, defaults, plan.UnknownPaths);
+        return new(volumes, original, plan.OriginalChanges, plan.PlannedChanges, defaults, plan.UnknownPaths) { Changes = changes };
     }
 }

@@ -2,6 +2,8 @@
  * Holds an immutable spool inventory together with its printer-slot assignments. Every change
  * returns a new inventory that is validated before it is returned. Loading from disk and saving to
  * disk run the same checks, so invalid data is rejected on the way in and on the way out.
+ * The filament manager changes the file through the path forms and lists each slot's planned use
+ * from ComputeUsage.
  */
 namespace DorlaLix.Core;
 using System.Text.Json;
@@ -36,4 +38,24 @@ public sealed record FilamentInventory(FilamentSpool[] Spools, FilamentMount[] M
  /// finally block deletes the temp only when the move did not happen.
  /// </summary>
  public void Save(string path){Validate();path=Path.GetFullPath(path);Directory.CreateDirectory(Path.GetDirectoryName(path)!);var tmp=path+"."+Guid.NewGuid().ToString("N")+".tmp";try{File.WriteAllText(tmp,JsonSerializer.Serialize(this,new JsonSerializerOptions{WriteIndented=true}));File.Move(tmp,path,true);}finally{if(File.Exists(tmp))File.Delete(tmp);}}
+ /// <summary>
+ /// The filament manager's steps: each loads the file, makes one change and saves it, so a
+ /// rejected change leaves the file as it was. The saved inventory is returned.
+ /// </summary>
+ static FilamentInventory Change(string path,Func<FilamentInventory,FilamentInventory> change){var next=change(Load(path));next.Save(path);return next;}
+ public static FilamentInventory InsertSpool(string path,string printer,uint slot,FilamentSpool spool)=>Change(path,i=>i.Upsert(spool).Mount(printer,(int)slot,spool.Id));
+ public static FilamentInventory AssignSpool(string path,string printer,uint slot,Guid id)=>Change(path,i=>i.Mount(printer,(int)slot,id));
+ public static FilamentInventory UpsertSpool(string path,FilamentSpool spool)=>Change(path,i=>i.Upsert(spool));
+ public static FilamentInventory RemoveAssignment(string path,string printer,uint slot)=>Change(path,i=>i.Unmount(printer,(int)slot));
+ public static FilamentInventory RecordConsumption(string path,Guid id,double grams)=>Change(path,i=>i.Consume(id,grams));
+ /// <summary>
+ /// One row per palette slot plus the direct spool. Volumes come from the slice estimate, the
+ /// purge is charged to the slot changed to, and grams use the density of the spool mounted in
+ /// that slot of this printer, or PLA (1.24 g/cm³) without one; without an estimate every row is 0 g.
+ /// </summary>
+ public FilamentUsage[] ComputeUsage(string printer,uint[] colors,FdmMaterialEstimate? estimate)=>Enumerable.Range(0,Math.Min(colors.Length,DirectSlot)).Append(DirectSlot).Select(slot=>{var d=Mounted(printer,slot)?.Density??1.24;var v=estimate is not null&&slot<estimate.Slots.Length?estimate.Slots[slot]:default;
+   return new FilamentUsage((uint)slot,FilamentVolume.Grams(v.ModelMm3,d),FilamentVolume.Grams(v.InfillMm3,d),FilamentVolume.Grams(v.SupportMm3,d),FilamentVolume.Grams(v.TowerMm3,d),FilamentVolume.Grams(estimate?.Purge?.Volume(slot)??0,d),slot<8?estimate?.Purge?.Changes[slot]??0:0);}).ToArray();
 }
+
+/// <summary>Planned use of one slot (Spool is the slot number) in grams; ColorChangeLayers counts the changes to it.</summary>
+public sealed record FilamentUsage(uint Spool,double ModelGrams,double InfillGrams,double SupportGrams,double TowerGrams,double PurgeGrams,int ColorChangeLayers){public double TotalGrams=>ModelGrams+InfillGrams+SupportGrams+TowerGrams+PurgeGrams;}
