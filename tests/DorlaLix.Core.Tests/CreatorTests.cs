@@ -150,3 +150,21 @@ public class CreatorTests
         }
     }
 }
+
+public class CreatorYddTests
+{
+    [Fact]
+    public void YddExportReadsBackAndKeepsAnEditedVertex()
+    {
+        var cube = TestMeshes.Cube(20);
+        var document = new CreatorYddDocument(CreatorYddExport.Create(cube, "wuerfel"));
+        // Every face is written with its own three vertices.
+        Assert.Equal(cube.Faces.Length, document.Preview.Faces.Length);
+        Assert.Equal(3 * cube.Faces.Length, document.Preview.Vertices.Length);
+        Assert.Equal(cube.Bounds(), document.Preview.Bounds());
+        var moved = (System.Numerics.Vector3[])document.Preview.Vertices.Clone();
+        moved[0] += new System.Numerics.Vector3(0, 0, 5);
+        var edited = new CreatorYddDocument(document.Export(moved));
+        Assert.Equal(moved[0], edited.Preview.Vertices[0]);
+    }
+}
