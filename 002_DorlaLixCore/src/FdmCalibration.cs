@@ -2,7 +2,8 @@
  * Turns a calibration recipe into a tower mesh, test print settings and stage-tagged layers.
  * BuildMesh uses prebuilt models or extrudes an outline into a closed solid by ear clipping, and
  * Matches rebuilds that mesh to recognise a moved copy. Apply maps each sliced layer to a stage,
- * records its speed or nozzle target and appends a summary warning.
+ * records its speed or nozzle target and appends a summary warning. Slice slices a tower on its own
+ * and runs the FDM passes with the recipe.
  */
 using System.Numerics;
 
@@ -73,5 +74,17 @@ public static class FdmCalibration {
         if(r.Template=="Long") layers=FdmCalibrationPaths.CombineStraightWalls(layers);
         var result=job with{Layers=layers,Calibration=r};
         return result with{Warnings=[.. job.Warnings,$"Kalibrierung {r.Kind}: {string.Join(" / ",values)} {r.Unit}, {r.StageHeight:F2} mm je Stufe. {(r.IsFlow?"Nur für diesen Test: stufenweise Volumenstromgrenze (Normalprofil unverändert)." : "Volumenstromlimit bleibt wirksam.")} Erste Schicht und Beschleunigung bleiben wirksam. Sollwerte, Messung am Druckstück erforderlich; Maschinenexport separat geprüft."]};
+    }
+
+    /// <summary>
+    /// Slices a tower by itself with its test settings (from the given or the default profile
+    /// settings) on the built-in machine profile unless another is given; a quick test builds its
+    /// loops directly. The passes then run with the recipe; an ACE feed prints the tower in slot 0.
+    /// </summary>
+    public static FdmJob Slice(Mesh mesh,FdmCalibrationRecipe r,PrintSettings? settings=null,PrinterProfile? profile=null,CancellationToken ct=default){
+        var s=Settings(settings??new PrintSettings(),r).Effective(); profile??=Profiles.Defaults[0];
+        var job=r.IsQuick?FdmQuickCalibration.Build(mesh,profile,s,r,null,ct):FdmSliceJob.Build([mesh],profile,s,null,ct);
+        ct.ThrowIfCancellationRequested();
+        return HybridComputeBackend.Passes(job,new FdmModel([mesh],[new byte[mesh.Faces.Length]]),null,profile,null,null,r,null,null,ct) ?? throw new InvalidOperationException("Kalibrierturm: keine Schichten berechnet.");
     }
 }

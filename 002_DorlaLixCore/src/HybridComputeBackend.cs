@@ -256,6 +256,93 @@ public static void BrushKernel(Index1D index,ArrayView<float> centers,ArrayView<
 }
 
 /// <summary>
+/// Slices the prepared model on the thread pool through BuildFdmSlice and runs the FDM passes on
+/// the result. Cancellation ends in an OperationCanceledException.
+/// </summary>
+public Task<FdmJob?> SliceAsync(FdmModel model,PrintSettings requested,PrintSettings settings,uint[] palette,CancellationToken ct,FdmPurgeMatrix? planningMatrix,FdmTowerPlacement? towerGeometry,IProgress<string>? progress,IProgress<int>? nativeProgress,PrinterProfile profile)
+=>Task.Run(()=>
+{
+    var computed=BuildFdmSlice(model.Meshes,profile,settings,nativeProgress,ct);
+    ct.ThrowIfCancellationRequested();
+    return Passes(computed,model,requested,profile,planningMatrix,towerGeometry,null,palette,progress,ct);
+},ct);
+/// <summary>
+/// The passes after slicing, in their fixed order; each one returns a new job. A single ACE slot
+/// takes every path, several slots are mapped from the faces and put in order; wall compaction
+/// needs one colour and no calibration. Vase mode spirals instead of routing and skips tower and
+/// bridge checks, a calibration skips compaction and tower and gets its stages. A failed colour plan
+/// blocks the job, a failed material estimate only adds a note.
+/// </summary>
+internal static FdmJob? Passes(FdmJob? computed,FdmModel model,PrintSettings? requested,PrinterProfile profile,FdmPurgeMatrix? matrix,FdmTowerPlacement? tower,FdmCalibrationRecipe? calibration,uint[]? palette,IProgress<string>? progress,CancellationToken ct)
+{
+    if(computed is null)return null;
+    var settings=computed.Settings;
+    progress?.Report("Verbinde zusammenhängende Druckbahnen …");
+    computed=FdmPathContinuity.Apply(computed,ct);
+    computed=FdmSkinMinimum.Apply(computed,ct);
+    if(FdmTowerPlanner.SingleAceSlot(settings,model.Colors.SelectMany(c=>c).Select(c=>(int)c)) is int slot)
+    {
+        progress?.Report("Ordne alle Bahnen dem gewählten ACE-Fach zu …");
+        // Slot 6 is ACE 6/4+1 = 2, Fach 6%4+1 = 3.
+        string colour=palette is not null&&slot<palette.Length?$" (#{palette[slot]&0xFFFFFF:X6})":"";
+        computed=computed with{Layers=[..computed.Layers.Select(l=>l with{Paths=[..l.Paths.Select(p=>p with{Slot=slot})]})],
+            Warnings=[..computed.Warnings,$"Einfarbiger ACE-Druck: ACE {slot/4+1}, Fach {slot%4+1}{colour}; keine Farbwechsel."]};
+    }
+    else if(settings.Feed=="ACE")
+    {
+        progress?.Report("Ordne Filamentfarben den Druckbahnen zu …");
+        computed=FdmFilamentPreview.Apply(computed,model.Inputs,ct);
+        progress?.Report("Optimiere Farbreihenfolge und ACE-Wechsel …");
+        try{computed=FdmColorOrder.Optimize(computed,matrix,ct).Job;}
+        catch(OperationCanceledException){throw;}
+        catch(Exception e){computed=computed with{Complete=false,Warnings=[..computed.Warnings,"DRUCKSPERRE: ACE-Farbplanung fehlgeschlagen: "+e.Message]};}
+    }
+    if(calibration is null&&model.Colors.SelectMany(c=>c).Distinct().Take(2).Count()==1)
+    {
+        progress?.Report("Verdichte Maschinen-Wandpfade …");
+        computed=FdmWallCompaction.Apply(computed,ct);
+    }
+    if(calibration is null)computed=FdmInfillCompaction.Apply(computed,ct);
+    progress?.Report("Optimiere Fahrwege und Wandnähte …");
+    if(settings.VaseMode)
+    {
+        progress?.Report("Berechne kontinuierliche Z-Spirale …");
+        computed=FdmVasePlanner.Apply(computed,ct);
+    }
+    else computed=FdmRoutePlanner.Apply(computed,ct);
+    if(tower is not null&&!settings.VaseMode&&calibration is null)
+    {
+        progress?.Report("Plane Reinigungsturm und Spülbahnen …");
+        computed=FdmTowerPlanner.Apply(computed,tower,profile,matrix,ct);
+    }
+    if(calibration is not null&&computed.Layers.Length>0)computed=FdmCalibration.Apply(computed,calibration);
+    if(!settings.VaseMode&&(calibration is null||calibration.Template!=""))
+    {
+        progress?.Report("Prüfe Brücken und Auflager …");
+        computed=FdmBridgePlanner.Apply(computed,ct);
+    }
+    progress?.Report("Plane Bodenhaftung …");
+    computed=FdmBedAdhesion.Apply(computed,profile,ct);
+    computed=FdmCoolingPlanner.Apply(computed,ct);
+    progress?.Report("Plane Drucktempo, Kurven und Beschleunigung …");
+    computed=FdmSpeedPlanner.Apply(computed,ct);
+    progress?.Report("Berechne Bewegungszeit und Rückzüge …");
+    computed=FdmMotionStatistics.Apply(computed,ct);
+    // RequestedSpeed keeps the user's wish; the note also names the effective limit.
+    if(calibration is null&&requested is not null)
+        computed=computed with{RequestedSpeed=requested.Speed,Warnings=[..computed.Warnings,$"Leistungsprofil: {settings.SpeedMode}; Wunsch {requested.Speed} mm/s, wirksames Tempolimit {settings.Speed} mm/s, Volumenstrom {settings.MaxVolumetricFlow} mm³/s, Beschleunigung {FdmSpeedPlanner.Acceleration(settings)} mm/s²."]};
+    progress?.Report("Berechne Filamentbedarf …");
+    try
+    {
+        var estimate=FdmMaterialEstimate.Calculate(computed,ct);
+        var used=estimate.Slots.Select((v,i)=>(v,i)).Where(x=>x.v.TotalMm3>0).Select(x=>$"{(x.i==8?"Direkte Spule":$"ACE {x.i/4+1} / Fach {x.i%4+1}")} {x.v.TotalMm3:F0} mm³");
+        computed=computed with{Warnings=[..computed.Warnings,$"Filamentbedarf: {string.Join(" · ",used)}{(estimate.HasUnknown?$" · ohne Fach {estimate.Unknown.TotalMm3:F0} mm³":"")}."]};
+    }
+    catch(OperationCanceledException){throw;}
+    catch(Exception e){computed=computed with{Warnings=[..computed.Warnings,"Filamentbedarf nicht berechenbar: "+e.Message]};}
+    return computed;
+}
+/// <summary>
 /// Builds the FDM job through FdmSliceJob.Build, passing Intersect and Distances callbacks that use
 /// the GPU while it works and fall back to the CPU per call. The lock is held for the whole build,
 /// so other GPU operations wait until slicing finishes.
