@@ -36,7 +36,7 @@ public static class FdmAceRemap
             .Select(p => p with { Slot = mapping.TryGetValue(p.Slot, out int v) ? v : p.Slot, SegmentSpeeds = null, SegmentSeconds = null, BridgeSegments = null }).ToArray() }).ToArray();
         // Warnings starting with these prefixes (ordinal match) are dropped together with the
         // reports nulled below, since those stages run again.
-        string[] obsolete = ["Reinigungsturm", "Bodenhaftung:", "Brim-Route:", "Brückenprüfung", "Bahnroute", "Bewegungsmodell", "Kurze Einzelbahnen", "Lüfter-Sollwerte", "Druckmodus", "ACE-Bahnplanung", "Stützfilament:"];
+        string[] obsolete = ["Reinigungsturm", "Bodenhaftung:", "Brim-Route:", "Brückenprüfung", "Überhänge:", "Bahnroute", "Bewegungsmodell", "Kurze Einzelbahnen", "Lüfter-Sollwerte", "Druckmodus", "ACE-Bahnplanung", "Stützfilament:"];
         FdmJob routed = source with { Layers = layers, Settings = s, TowerReport = null, RouteReport = null, BridgeReport = null, MotionReport = null,
             Warnings = [.. source.Warnings.Where(w => !obsolete.Any(p => w.StartsWith(p, StringComparison.Ordinal))), $"ACE-Umlenkung: {old.Length} Projektfächer → {used.Length} physische Fächer."] };
         routed = FdmColorOrder.Optimize(routed, matrix, ct).Job; routed = FdmRoutePlanner.Apply(routed, ct);

@@ -5,7 +5,8 @@
  * accelerator, its kernels and the status strings are never touched by two calls at once.
  * Initialize runs once and keeps the first device that can compile the normals kernel; the other
  * kernels are compiled on first use and cached in fields. Name, BrushBackend, SliceBackend and
- * Diagnostic record which path produced the last result and the last error message.
+ * Diagnostic record which path produced the last result and the last error message. SliceAsync
+ * slices on the thread pool and then runs the FDM passes in their fixed order through Passes.
  */
 using ILGPU;
 using ILGPU.Runtime;
@@ -332,12 +333,8 @@ internal static FdmJob? Passes(FdmJob? computed,FdmModel model,PrintSettings? re
     if(calibration is null&&requested is not null)
         computed=computed with{RequestedSpeed=requested.Speed,Warnings=[..computed.Warnings,$"Leistungsprofil: {settings.SpeedMode}; Wunsch {requested.Speed} mm/s, wirksames Tempolimit {settings.Speed} mm/s, Volumenstrom {settings.MaxVolumetricFlow} mm³/s, Beschleunigung {FdmSpeedPlanner.Acceleration(settings)} mm/s²."]};
     progress?.Report("Berechne Filamentbedarf …");
-    try
-    {
-        var estimate=FdmMaterialEstimate.Calculate(computed,ct);
-        var used=estimate.Slots.Select((v,i)=>(v,i)).Where(x=>x.v.TotalMm3>0).Select(x=>$"{(x.i==8?"Direkte Spule":$"ACE {x.i/4+1} / Fach {x.i%4+1}")} {x.v.TotalMm3:F0} mm³");
-        computed=computed with{Warnings=[..computed.Warnings,$"Filamentbedarf: {string.Join(" · ",used)}{(estimate.HasUnknown?$" · ohne Fach {estimate.Unknown.TotalMm3:F0} mm³":"")}."]};
-    }
+    // The estimate itself is the window's to keep; a path it cannot measure only adds a note.
+    try{FdmMaterialEstimate.Calculate(computed,ct);}
     catch(OperationCanceledException){throw;}
     catch(Exception e){computed=computed with{Warnings=[..computed.Warnings,"Filamentbedarf nicht berechenbar: "+e.Message]};}
     return computed;
