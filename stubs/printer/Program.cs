@@ -10,7 +10,7 @@
  *   answered on ".../printer/public/{mode}/{device}/{kind}/report": info, status, tempature,
  *   multiColorBox (ACE units), print start/update/stop, video, lastWill.
  * - Printer state idle -> printing (progress rising over --print-seconds, default 6) -> finished;
- *   stop goes back to idle. While printing, a status report is pushed every second.
+ *   stop goes back to idle. While printing or finished, a status report is pushed every second.
  * - For tests: GET /stub/log (state, uploads with size and MD5, every MQTT request), POST
  *   /stub/reset (idle, empty log). Uploaded files are kept in --data (default ./stand-in-data).
  */
@@ -244,19 +244,17 @@ app.MapGet("/stub/log", () =>
 });
 app.MapPost("/stub/reset", () => { lock (gate) { state = "free"; filename = taskId = ""; requests.Clear(); uploaded.Clear(); } return Results.Ok(); });
 
-// While printing, a status report goes out every second, and once more when the print finishes.
+// While printing or finished, a status report goes out every second.
 _ = Task.Run(async () =>
 {
-    bool wasPrinting = false;
     while (true)
     {
         await Task.Delay(1000);
         try
         {
             var report = Report();
-            bool printing; lock (gate) printing = state == "printing";
-            if (printing || wasPrinting) await Push("status", "report", report);
-            wasPrinting = printing;
+            bool busy; lock (gate) busy = state != "free";
+            if (busy) await Push("status", "report", report);
         }
         catch (Exception error) { Console.Error.WriteLine(error.Message); }
     }

@@ -96,7 +96,7 @@ public class LanPrinterTests
         var gate = new object();
         PrinterStatus? last = null;
         var progress = new List<double>();
-        int completions = 0;
+        int completions = 0, finished = 0;
         using var stop = new CancellationTokenSource(TimeSpan.FromSeconds(60));
         Task run = monitor.Run(Printer, new Sink<PrinterStatus>(s =>
         {
@@ -104,6 +104,7 @@ public class LanPrinterTests
             {
                 last = s;
                 if (s.Progress is double p) progress.Add(p);
+                if (s.State == "finished") finished++;
                 if (watcher.Accept(s, DateTimeOffset.UtcNow)) completions++;
             }
         }), new Sink<bool>(_ => { }), stop.Token);
@@ -123,8 +124,7 @@ public class LanPrinterTests
         Assert.Equal((3, 215, 65), (log.GetProperty("speedMode").GetInt32(), log.GetProperty("nozzleTarget").GetInt32(), log.GetProperty("bedTarget").GetInt32()));
         monitor.SetCamera(true);
 
-        await Until(s => s.State == "finished");
-        await Task.Delay(1500);
+        await Until(_ => finished >= 3);
         lock (gate)
         {
             Assert.Equal(1, completions);
