@@ -15,7 +15,6 @@
  *   /stub/reset (idle, empty log). Uploaded files are kept in --data (default ./stand-in-data).
  */
 using System.Buffers;
-using System.Net;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using System.Text;
