@@ -10,8 +10,6 @@ using System.IO.Compression;
 using System.Security.Cryptography;
 using System.Text;
 
-[assembly: System.Runtime.CompilerServices.InternalsVisibleTo("DorlaLix.Core.Tests")]
-
 namespace DorlaLix.Core;
 
 public static class NativeLanPrintPackage
@@ -40,7 +38,7 @@ public static class NativeLanPrintPackage
         Pack(package, gcode, packed);
     }
 
-    internal static void Pack(string package, string gcode, WorkspaceProject packed)
+    private static void Pack(string package, string gcode, WorkspaceProject packed)
     {
         ProjectStorage.Save(package, packed);
         using var zip = ZipFile.Open(package, ZipArchiveMode.Update);

@@ -11,23 +11,22 @@ namespace DorlaLix.Core.Tests;
 
 public class LanPrintJobTests
 {
-    const string NeedsFdm = "Wartet auf FdmPrintTimeEstimate, FdmRoutePlanner und FdmBridgePlanner (FDM-Slice-Kette).";
     static readonly uint[] Palette = [0xFF0000, 0xFFFFFF, 0x0000FF, 0x000000, 0x008000, 0x808080, 0xFFFF00, 0xFF8000];
 
     /// <summary>Two 20 mm square walls on one slot, ready for the machine writer.</summary>
-    static FdmJob Job(string feed, int slot) => new(
+    internal static FdmJob Job(string feed, int slot) => new(
         [.. new[] { 0.2, 0.4 }.Select((z, i) => new FdmLayer(z, 0.2,
             [new FdmPath([new(100, 100), new(120, 100), new(120, 120), new(100, 120), new(100, 100)], FdmPathKind.Outer, slot) { SegmentSpeeds = [40, 40, 40, 40] }])
             { PlannedNozzleTemp = 210, PlannedFanPercent = i * 100 })],
         new PrintSettings(Feed: feed), [], 80, 10, true);
 
-    static WorkspaceProject Project(byte color)
+    internal static WorkspaceProject Project(byte color)
     {
         var cube = TestMeshes.Cube(20, 100, 100);
         return new WorkspaceProject("Anycubic Kobra 3 Max", Palette, [new ProjectObject("A", cube, [.. Enumerable.Repeat(color, cube.Faces.Length)])]);
     }
 
-    [Fact(Skip = NeedsFdm)]
+    [Fact]
     public void RemapMovesPathsAndColoursToConfirmedSlot()
     {
         var result = FdmAceRemap.Apply(Job("ACE", 0), Project(0), Profiles.Defaults[0], new Dictionary<int, int> { [0] = 5 }, null, new FdmPurgeMatrix(new double[64]));
@@ -44,7 +43,7 @@ public class LanPrintJobTests
         Assert.Contains("nicht alle Projektfächer", error.Message);
     }
 
-    [Fact(Skip = NeedsFdm)]
+    [Fact]
     public void PackageHoldsMachineCodeAndProjectInSlotOrder()
     {
         string gcode = TestMeshes.TempFile(".gcode"), package = NativeLanPrintPackage.PackagePath(gcode);

@@ -12,6 +12,9 @@ using Xunit;
 
 namespace DorlaLix.Core.Tests;
 
+/// <summary>Runs alone: discovery gives each probe 850 ms, which a CPU-heavy slice beside it can exceed.</summary>
+[CollectionDefinition(nameof(LanPrinterTests), DisableParallelization = true)]
+[Collection(nameof(LanPrinterTests))]
 public class LanPrinterTests
 {
     static readonly string? Printer = Environment.GetEnvironmentVariable("DORLALIX_TEST_PRINTER");
@@ -27,14 +30,13 @@ public class LanPrinterTests
     static bool Asked(JsonElement log, string kind, string action) =>
         log.GetProperty("requests").EnumerateArray().Any(r => r.GetProperty("kind").GetString() == kind && r.GetProperty("action").GetString() == action);
 
-    /// <summary>A print package as NativeLanPrintPackage writes it, around a small machine code text.</summary>
+    /// <summary>A print package as NativeLanPrintPackage writes it for a small direct-spool job.</summary>
     static string Package()
     {
         string gcode = Path.Combine(Directory.CreateTempSubdirectory("dorlalix-lan-").FullName, "DorlaLix_Test_" + Guid.NewGuid().ToString("N")[..6] + ".gcode");
-        File.WriteAllText(gcode, "; DorlaLix 2.0 Native - Kobra 3 Max - DIRECT SPOOL\nG1 X120 Y120 E0.5 F1800\n");
-        var cube = TestMeshes.Cube(10, 100, 100);
         string package = NativeLanPrintPackage.PackagePath(gcode);
-        NativeLanPrintPackage.Pack(package, gcode, new WorkspaceProject("Anycubic Kobra 3 Max", Palette, [new ProjectObject("A", cube, new byte[cube.Faces.Length])]));
+        var profile = Profiles.Defaults[0];
+        NativeLanPrintPackage.Write(package, gcode, LanPrintJobTests.Job("Direkte Spule", -1), profile, LanPrintJobTests.Project(0), FdmMachineCode.Default(profile), false);
         return package;
     }
 

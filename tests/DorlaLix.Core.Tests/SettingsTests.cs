@@ -1,4 +1,3 @@
-using System.Reflection;
 using DorlaLix.Core;
 using Xunit;
 
@@ -59,17 +58,15 @@ public class SettingsTests
     public void StartTemplatePlaceholdersTakeTheJobsValues()
     {
         var settings = new PrintSettings(BedTemp: 65);
-        var job = new FdmJob([new FdmLayer(0.2, 0.2, []) { PlannedNozzleTemp = 215 }, new FdmLayer(12.2, 0.2, [])], settings, []);
+        var job = LanPrintJobTests.Job("Direkte Spule", -1) with { Settings = settings };
         var code = new FdmMachineCode("M140 S{bed_temperature}\nM104 S{nozzle_temperature}\nG1 Z{prime_z} E{prime_e}\n{ace_select}", "G1 Z{last_z}\n{end_lift}");
         Assert.Null(code.Validate(Kobra));
-        // FdmMachineWriter.Write reaches the expansion only behind the time estimate, so it is called directly.
-        var expand = typeof(FdmMachineCode).GetMethod("Expand", BindingFlags.NonPublic | BindingFlags.Instance)!;
-        var (start, end, customStart, customEnd, primeE, primeZ) = ((string, string, bool, bool, double, double))expand.Invoke(code, [job, Kobra])!;
-        Assert.Equal(0.24, primeZ);
-        Assert.Equal(FdmSliceJob.Extrusion(105, 0.24, settings), primeE);
-        Assert.Equal($"M140 S65\nM104 S215\nG1 Z0.24 E{primeE.ToString("0.######", System.Globalization.CultureInfo.InvariantCulture)}\n; direkte Spule – keine ACE-Auswahl", start);
-        Assert.Equal("G1 Z12.2\nG1 Z14.2 F900", end);
-        Assert.True(customStart && customEnd);
+        var writer = new StringWriter();
+        FdmMachineWriter.Write(writer, job, Kobra, machineCode: code);
+        string gcode = writer.ToString();
+        double primeE = FdmSliceJob.Extrusion(105, 0.24, settings);
+        Assert.Contains($"M140 S65\nM104 S210\nG1 Z0.24 E{primeE.ToString("0.######", System.Globalization.CultureInfo.InvariantCulture)}\n; direkte Spule – keine ACE-Auswahl", gcode);
+        Assert.Contains("G1 Z0.4\nG1 Z2.4 F900", gcode);
 
         // The editor's save check refuses unknown and misplaced placeholders.
         Assert.Equal("Unbekannter Platzhalter: {bed}", new FdmMachineCode("M140 S{bed}", "M84").Validate(Kobra));
