@@ -16,8 +16,6 @@ public partial class MainWindow : Window
 {
     private readonly record struct CutContourSegment(Vector3 A, Vector3 B, int Face);
 
-    private sealed record CutContourRequest(Mesh Mesh, Vector3 Normal, float Position, float Radius, int Revision, Mesh[] SceneMeshes);
-
     /// <summary>
     /// Splits one preview part into three Model3DGroup groups, for opaque, infill and support
     /// geometry.

@@ -1,5 +1,5 @@
 /*
- * Holds the window's nested data types: filament table rows, scene objects, printer slot views,
+ * Holds the window's nested data types: scene objects, printer slot views,
  * saved printer settings, a tower position and rotation handle segments. SceneObject is the only
  * one with behaviour: it builds its warning look lazily.
  */
@@ -15,20 +15,6 @@ namespace DorlaLix.App;
 
 public partial class MainWindow
 {
-    private sealed record FilamentRow(
-        int Slot,
-        string Fach,
-        string Rolle,
-        string Rest,
-        string Modell,
-        string Infill,
-        string Stuetzen,
-        string Turm,
-        string Spuelen,
-        string Wechsel,
-        string Bedarf,
-        string Prognose);
-
     private sealed record FrameHandle(Vector3 Position, int Axes, Vector3 Anchor);
 
     /// <summary>

@@ -106,6 +106,12 @@ namespace DorlaLix.App
             }
         }
 
+        /// <summary>
+        /// As a positional record it gets value equality and init-only properties, and its constructor
+        /// binds arguments by position, so inserting a parameter mid-list shifts every later argument.
+        /// The members marked with ? can hold null as a state of its own, apart from false or zero,
+        /// while the plain bool and double members always carry a value.
+        /// </summary>
         private sealed partial record ViewSettings(
             double Left,
             double Top,

@@ -16,8 +16,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
 using System.Windows.Media.Media3D;
-using OpenTK.Graphics.OpenGL4;
-using DorlaLix.App.Views;
 using DorlaLix.Core;
 namespace DorlaLix.App;
 

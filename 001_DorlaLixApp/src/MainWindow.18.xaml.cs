@@ -14,7 +14,6 @@ using DorlaLix.Core;
 using System.Numerics;
 using System.Linq;
 using Microsoft.Win32;
-using OpenTK.Graphics.OpenGL4;
 using Point = System.Windows.Point;
 
 namespace DorlaLix.App;

@@ -22,9 +22,6 @@ using System.Windows.Media.Media3D;
 using System.Windows.Threading;
 using WpfMediaColor = System.Windows.Media.Color;
 using DorlaLix.Core;
-using OpenTK.Graphics.OpenGL4;
-using OpenTK.Mathematics;
-using static OpenTK.Graphics.OpenGL4.GL;
 
 namespace DorlaLix.App;
 

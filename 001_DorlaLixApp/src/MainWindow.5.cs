@@ -452,6 +452,4 @@ public partial class MainWindow : Window
         int? FlowPercent = null,
         string? Feed = null,
         int? AcceptedLimit = null);
-
-    private readonly partial record struct CutContourSegment(Vector3 A, Vector3 B, int Face);
 }

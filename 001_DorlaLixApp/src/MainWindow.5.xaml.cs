@@ -20,8 +20,6 @@ using System.Windows.Media;
 using System.Windows.Media.Media3D;
 using System.Windows.Shapes;
 using System.Windows.Interop;
-using OpenTK.Wpf;
-using OpenTK.Graphics.OpenGL4;
 using DorlaLix.Core;
 
 namespace DorlaLix.App;

@@ -9,7 +9,6 @@
  */
 using DorlaLix.Core;
 using Microsoft.Win32;
-using OpenTK.Graphics.OpenGL;
 using System.Diagnostics;
 using System.IO;
 using System.Runtime.InteropServices;
@@ -21,7 +20,6 @@ using System.Windows.Interop;
 using System.Windows.Media;
 using System.Windows.Media.Media3D;
 using System.Windows.Threading;
-using Orientation = DorlaLix.Core.PrintOrientation;
 using WinApp = System.Windows.Application;
 namespace DorlaLix.App;
 public partial class MainWindow

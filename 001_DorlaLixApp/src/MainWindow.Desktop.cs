@@ -106,7 +106,6 @@ private async Task<bool> SaveWorkspaceProjectAsync(bool choosePath = false, bool
     if (reopen && resinLayout != null && (reopenView || !success)) await OpenResinPreparation(false);
     return success;
 }
-private enum UnsavedChoice { Save, Discard, Cancel }
 
 /// <summary>
 /// Builds a modal dialog with three buttons. Enter triggers Save (IsDefault) and Escape triggers

@@ -25,7 +25,6 @@ using System.Windows.Media.TextFormatting;
 using System.Windows.Threading;
 using Microsoft.Win32;
 using DorlaLix.Core;
-using OpenTK.Graphics.OpenGL4;
 using Brush = System.Windows.Media.Brush;
 using Brushes = System.Windows.Media.Brushes;
 using Button = System.Windows.Controls.Button;

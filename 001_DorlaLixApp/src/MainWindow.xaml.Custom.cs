@@ -21,7 +21,6 @@ using System.Windows.Input;
 using System.Windows.Media;
 using System.Numerics;
 using System.Windows.Media.Media3D;
-using Plane = DorlaLix.Core.Plane;
 
 namespace DorlaLix.App;
 

@@ -8,8 +8,6 @@ using System.Text.Json;
 using System.Windows;
 using System.Windows.Controls;
 using Microsoft.Win32;
-using OpenTK.Graphics.OpenGL;
-using OpenTK.Mathematics;
 using DorlaLix.Core;
 using System.Text.Json.Serialization;
 
