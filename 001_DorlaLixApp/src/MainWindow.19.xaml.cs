@@ -124,10 +124,10 @@ public partial class MainWindow
     }
 
     /// <summary>
-    /// Returns the segment colour plus a category: 1 for infill, 2 for travel, 0 for anything else,
-    /// in every colouring mode. In bridge mode, bridge segments are pink and other segments are
-    /// grey with alpha 90 for travel, 185 for infill and 255 otherwise; a segment index beyond
-    /// BridgeSegments counts as no bridge.
+    /// Returns the segment colour plus a category: 1 for infill, 0 for anything else, in every
+    /// colouring mode. In bridge mode, bridge segments are pink and other segments are grey with
+    /// alpha 185 for infill and 255 otherwise; a segment index beyond BridgeSegments counts as no
+    /// bridge.
     /// </summary>
     private static (Color Color, int Category) FdmSegmentColor(FdmPath path, int segment, int[]? speedBands,
         bool bridgeColors, double speedMax, Func<double, Color> speedColor, Func<FdmPathKind, int, Color, Color> kindColor)
@@ -143,20 +143,20 @@ public partial class MainWindow
         {
             color = path.BridgeSegments is { } bridges && segment < bridges.Length && bridges[segment]
                 ? Colors.DeepPink
-                : Color.FromArgb(path.Kind == FdmPathKind.Travel ? (byte)90 : path.Kind == FdmPathKind.Infill ? (byte)185 : (byte)255, 155, 155, 155);
+                : Color.FromArgb(path.Kind == FdmPathKind.Infill ? (byte)185 : (byte)255, 155, 155, 155);
         }
-        var category = path.Kind == FdmPathKind.Infill ? 1 : path.Kind == FdmPathKind.Travel ? 2 : 0;
+        var category = path.Kind == FdmPathKind.Infill ? 1 : 0;
         return (color, category);
     }
 
     /// <summary>
-    /// Combines the incoming and outgoing directions at point j through qs. At an open end, the
-    /// missing neighbour contributes Vector2.Zero.
+    /// Combines the incoming and outgoing directions at point j through MiterOffset. At an open end,
+    /// the missing neighbour contributes Vector2.Zero.
     /// </summary>
     private static Vector2 FdmJoinDirection(FdmJob job, int layer, FdmPath path, int j, in FdmTubeState a)
     {
-        var incoming = j > 0 ? qq(a.points[j] - a.points[j - 1]) : Vector2.Zero;
-        var outgoing = j + 1 < a.points.Length ? qq(a.points[j + 1] - a.points[j]) : Vector2.Zero;
+        var incoming = j > 0 ? SafeNormalize(a.points[j] - a.points[j - 1]) : Vector2.Zero;
+        var outgoing = j + 1 < a.points.Length ? SafeNormalize(a.points[j + 1] - a.points[j]) : Vector2.Zero;
         if (path.PointZ is not null)
         {
             // For paths with PointZ, the first point borrows its incoming direction from the last
@@ -164,17 +164,17 @@ public partial class MainWindow
             // the first such path of the next layer.
             if (j == 0 && layer > 0
                 && job.Layers[layer - 1].Paths.LastOrDefault(p => p.PointZ is not null) is { } previous)
-                incoming = qq(previous.Points[^1] - previous.Points[^2]);
+                incoming = SafeNormalize(previous.Points[^1] - previous.Points[^2]);
             if (j == a.points.Length - 1 && layer + 1 < job.Layers.Length
                 && job.Layers[layer + 1].Paths.FirstOrDefault(p => p.PointZ is not null) is { } next)
-                outgoing = qq(next.Points[1] - next.Points[0]);
+                outgoing = SafeNormalize(next.Points[1] - next.Points[0]);
         }
         // These checks run after the PointZ ones and override them. Closed paths wrap to the
         // opposite end, and stored start and end joins replace both directions.
         if (j == 0)
         {
             if (a.closed)
-                incoming = qq(a.points[^1] - a.points[^2]);
+                incoming = SafeNormalize(a.points[^1] - a.points[^2]);
             else if (a.startJoin)
             {
                 incoming = a.startIn;
@@ -184,14 +184,14 @@ public partial class MainWindow
         if (j == a.points.Length - 1)
         {
             if (a.closed)
-                outgoing = qq(a.points[1] - a.points[0]);
+                outgoing = SafeNormalize(a.points[1] - a.points[0]);
             else if (a.endJoin)
             {
                 incoming = a.endIn;
                 outgoing = a.endOut;
             }
         }
-        return qs(incoming, outgoing);
+        return MiterOffset(incoming, outgoing);
     }
 
     /// <summary>
@@ -202,7 +202,7 @@ public partial class MainWindow
     {
         var point = a.points[j];
         var side = FdmJoinDirection(job, layer, path, j, a);
-        var normal = qq(side);
+        var normal = SafeNormalize(side);
         int start = a.g.Positions.Count;
         foreach (var (h, v) in a.ring)
         {

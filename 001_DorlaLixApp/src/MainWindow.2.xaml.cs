@@ -723,17 +723,10 @@ namespace DorlaLix.App
                     CutOcclusionIndex[]? index = null;
                     try
                     {
-                        (result, index) = await Task.Run(() =>
-                        {
-                            // The obsolete callback compares the captured request with the current
-                            // field, so both the segment pass and CutOcclusion.Build can stop
-                            // early on the thread pool.
-                            var segments = BuildCutContourSegments(request, () => request != cutContourRequest);
-                            return (segments, segments is null ? null
-                                : MainWindow.CutOcclusion.Build(
-                                    request.SceneMeshes, request.Normal, request.Position, request.Radius,
-                                    () => request != cutContourRequest));
-                        });
+                        // CutContourWork compares the request's revision with the shared counter, so
+                        // both the segment pass and the occlusion indexes stop early on the thread
+                        // pool once a newer request exists.
+                        (result, index) = await Task.Run(() => new CutContourWork { awt = this, request = request }.Build());
                     }
                     catch (Exception error)
                     {
@@ -845,10 +838,10 @@ namespace DorlaLix.App
         }
 
         /// <summary>
-        /// Maps each contour segment to camera space through local, cuts it at the near value,
-        /// projects it and clips it to the view. Each part is split into pieces of about 1.25 px,
-        /// and the occlusion index is tested at the midpoint of every piece. The collected geometry
-        /// is drawn in two colours as layered paths on cutScreen.
+        /// Maps each contour segment to view pixels through local, which keeps the depth in Z,
+        /// cuts it at the near value and clips it to the view. Each part is split into pieces of
+        /// about 1.25 px, and the occlusion indexes are tested at the midpoint of every piece. The
+        /// visible geometry is drawn in two colours as rounded strokes on cutScreen.
         /// </summary>
         private void DrawCutContourScreen(
             Func<System.Numerics.Vector3, Point3D> local,
@@ -857,9 +850,13 @@ namespace DorlaLix.App
             // Nothing is drawn until a build has stored both segments and an occlusion index.
             if (cutScreen is null || cutContourSegments.Length == 0 || cutOcclusion.Length == 0) return;
             var visible = new StreamGeometry();
+            var view = new ej
+            {
+                width = width, height = height, focal = focal, near = near, visible = visible,
+                origin3 = new System.Numerics.Vector3((float)eye.X, (float)eye.Y, (float)eye.Z)
+            };
             using (var c = visible.Open())
             {
-                var origin3 = new System.Numerics.Vector3((float)eye.X, (float)eye.Y, (float)eye.Z);
                 foreach (var sourceSegment in cutContourSegments)
                 {
                     var first = sourceSegment.A;
@@ -872,91 +869,21 @@ namespace DorlaLix.App
                     // depth sampling stays consistent.
                     if (a.Z < near) { double f = (near - a.Z) / (b.Z - a.Z); first = Vector3.Lerp(first, second, (float)f); a += (b - a) * f; }
                     else if (b.Z < near) { double f = (near - a.Z) / (b.Z - a.Z); second = Vector3.Lerp(first, second, (float)f); b = a + (b - a) * f; }
-                    // Perspective projection with the focal length, centred in the view, with
-                    // screen Y pointing down.
-                    Point ScreenPoint(Point3D p) => new(
-                        focal * p.X / (-p.Z) + width * .5,
-                        height * .5 - focal * p.Y / (-p.Z));
-                    Point A = ScreenPoint(a), B = ScreenPoint(b);
+                    // local has already projected to view pixels, so only X and Y are taken.
+                    Point A = new(a.X, a.Y), B = new(b.X, b.Y);
                     if (!double.IsFinite(A.X) || !double.IsFinite(A.Y)
                         || !double.IsFinite(B.X) || !double.IsFinite(B.Y))
                         continue;
-                    // Narrows a parametric range that starts at [0, 1] against the four view
-                    // edges. An edge parallel to the segment rejects it when the start point lies
-                    // outside, and any step whose parameter exceeds leave, or that leaves enter >
-                    // leave, rejects the whole segment.
-                    static bool Clip(Point a, Point b, out double enter, out double leave, double width, double height)
-                    {
-                        enter = 0; leave = 1; var v = b - a;
-                        static bool Side(double p, double q, ref double enter, ref double leave)
-                        {
-                            if (Math.Abs(p) < 1e-9) return q >= 0;
-                            double t = q / p; return p < 0 ? Move(t, ref enter, ref leave) : Move(-t, ref enter, ref leave);
-                            static bool Move(double t, ref double enter, ref double leave)
-                            { if (t > leave) return false; enter = Math.Max(enter, t); return enter <= leave; }
-                        }
-                        return Side(-v.X, a.X, ref enter, ref leave) && Side(v.X, width - a.X, ref enter, ref leave)
-                            && Side(-v.Y, a.Y, ref enter, ref leave) && Side(v.Y, height - a.Y, ref enter, ref leave);
-                    }
                     var clipVector = B - A;
-                    if (!Clip(A, B, out var min, out var max, width, height)) continue;
+                    if (!ClipSegmentToScreen(A, B, out var min, out var max, ref view)) continue;
                     // About one piece per 1.25 px of clipped screen length; a fully visible 100 px
                     // segment gives ceil(80) = 80 pieces.
                     int pieces = Math.Max(1, (int)Math.Ceiling(clipVector.Length * (max - min) / 1.25));
                     double previous = min;
                     double? open = null;
-                    // Casts the ray from the eye to the sample point. Entries belonging to the
-                    // sample's own face are skipped, as are entries whose MaximumRayDistance does
-                    // not exceed the ray length or the plane hit distance. It returns true when a
-                    // solved hit point before the plane lies inside an entry's triangle and on
-                    // screen.
-                    static bool HiddenPoint(
-                        Vector3 sourcePoint, double depth, int face, Vector3 origin,
-                        Vector3 normal, float position, float radius,
-                        CutOcclusionIndex[] index, Func<Vector3, Point3D> local,
-                        double near, double width, double height)
-                    {
-                        var p = local(sourcePoint);
-                        var ray = sourcePoint - origin;
-                        var d = ray.Length();
-                        if (!(d > 1e-9)) return false;
-                        var dir = ray / d;
-                        // Offsets the sample along the normal by the eye's distance to the plane,
-                        // at least 1e-5; delta is that offset in camera space and is used to solve
-                        // the hit depth.
-                        var shift = normal * Math.Max(1e-5f, Math.Abs(Vector3.Dot(origin, normal) - position));
-                        var p0 = p + new Vector3D(shift.X, shift.Y, shift.Z);
-                        var delta = local(sourcePoint + shift) - p0;
-                        double Project(double m) => Math.Abs(Vector3.Dot(normal, -dir)) > 1e-6f
-                            ? (position - Vector3.Dot(origin, normal)) / Vector3.Dot(normal, -dir)
-                            : double.MaxValue;
-                        double target = Math.Min(Project(0), Project(d));
-                        foreach (var o in index)
-                        {
-                            if ((face >= 0 && (face & (CutOcclusionIndex.TestedFace - 1)) == o.Triangle)
-                                || d >= o.MaximumRayDistance || target >= o.MaximumRayDistance) continue;
-                            var s = dir * (float)o.MaximumRayDistance;
-                            double denom = delta.X * s.Y - delta.Y * s.X;
-                            if (Math.Abs(denom) <= 1e-12) continue;
-                            double aDepth = (p0.X * s.Y - p0.Y * s.X) / denom;
-                            double bDepth = (p0.X * delta.Y - p0.Y * delta.X) / denom;
-                            if (depth < near || aDepth > near || depth > bDepth + 5e-5) continue;
-                            double t = aDepth * o.MaximumRayDistance / (bDepth - depth);
-                            if (t <= 1e-5 || t >= target) continue;
-                            var v = sourcePoint + dir * (float)t;
-                            var q = local(v);
-                            if (q.Z < near && CutOcclusionIndex.Inside(q, width, height)
-                                && CutOcclusionIndex.Inside(o.A, o.B, o.C, v)) return true;
-                        }
-                        return false;
-                    }
-                    // Without a stored cut plane, the normal falls back to +Y and the position to
-                    // the drag position or 0.
-                    var normal = System.Numerics.Vector3.Normalize(cutPlane?.Normal ?? System.Numerics.Vector3.UnitY);
-                    var position = (float)(cutPlane?.Position ?? dragCutPosition ?? 0);
                     // Each piece is sampled at its screen midpoint. Equal screen steps are not
                     // equal steps along the 3D segment, so x corrects the parameter for depth:
-                    // with a.Z = −1, b.Z = −3 and t = 0.5, x = −0.5 / (−1.5 − 0.5) = 0.25.
+                    // with a.Z = 1, b.Z = 3 and t = 0.5, x = 0.5 / (1.5 + 0.5) = 0.25.
                     for (int p = 0; p < pieces; p++)
                     {
                         double next = min + (max - min) * (p + 1) / pieces;
@@ -964,11 +891,10 @@ namespace DorlaLix.App
                         double x = t * a.Z / ((1 - t) * b.Z + t * a.Z);
                         var sourcePoint = Vector3.Lerp(first, second, (float)x);
                         double depth = a.Z + (b.Z - a.Z) * x;
-                        // Only runs of consecutive pieces for which HiddenPoint returns true go
-                        // into the geometry. A run opens at its first such piece and is written
-                        // when a piece that is not hidden follows, or at the segment end.
-                        if (HiddenPoint(sourcePoint, depth, sourceSegment.Face, origin3, normal, position,
-                            (float)cutRadius, cutOcclusion, local, near, width, height))
+                        // Only runs of consecutive pieces that no model surface hides go into the
+                        // geometry. A run opens at its first visible piece and is written when a
+                        // hidden piece follows, or at the segment end.
+                        if (IsCutPointVisible(sourcePoint, depth, sourceSegment.Face, ref view))
                         { if (open is null) open = previous; }
                         else if (open is double start)
                         {
@@ -981,58 +907,12 @@ namespace DorlaLix.App
                     if (open is double last) { c.BeginFigure(A + clipVector * last, false, false); c.LineTo(A + clipVector * max, true, false); }
                 }
             }
-            // Frozen so the same geometry can be shared by all the Paths created below.
+            // Frozen so the same geometry can be shared by both strokes below.
             visible.Freeze();
             if (visible.IsEmpty()) return;
-            // Builds 41 frozen brushes with alpha k·255/40 using integer division, so k = 20 gives
-            // 127 and k = 40 gives 255. For each factor it then adds one Path per alpha step from
-            // CutContourVisualTuning, each with a radial opacity mask of radius factor.
-            void Draw(Color color, double thickness)
-            {
-                var frozen = new Brush[41];
-                for (int alpha = 0; alpha <= 40; alpha++)
-                {
-                    var brush = new SolidColorBrush(Color.FromArgb((byte)(alpha * 255 / 40), color.R, color.G, color.B));
-                    brush.Freeze();
-                    frozen[alpha] = brush;
-                }
-                IEnumerable<Path> Paths(double factor, double cutoff) =>
-                    CutContourVisualTuning.ContourCoverageAlphaSteps(
-                        factor, CutContourVisualTuning.DefaultOccludedContourAlphaCap, alpha => alpha / 40)
-                    .Select(scale => new Path
-                    {
-                        IsHitTestVisible = false,
-                        Stroke = frozen[Math.Min(40, (int)Math.Ceiling(scale * 40))],
-                        StrokeThickness = thickness,
-                        Data = visible,
-                        Clip = factor >= .999 ? null : new RectangleGeometry(new Rect(0, 0, width, height)
-                            { X = width * (.5 - cutoff), Width = width * cutoff * 2 }),
-                        OpacityMask = new RadialGradientBrush
-                        {
-                            Center = default, GradientOrigin = default, RadiusX = factor, RadiusY = factor,
-                            GradientStops = new([
-                                new(color, 0), new(color, Math.Max(.01, factor)),
-                                new(Color.FromArgb(0, color.R, color.G, color.B), 1)
-                            ])
-                        }
-                    });
-                var knocked = Paths(1,1)
-                    .Concat(Paths(1.065,1));
-                foreach (var p in knocked) cutScreen.Children.Add(p);
-                foreach (var p in Paths(2.3, 1)) cutScreen.Children.Add(p);
-                foreach (var p in Paths(2.41, 1)) cutScreen.Children.Add(p);
-                foreach (var p in Paths(2.46, 1)) cutScreen.Children.Add(p);
-                foreach (var p in Paths(2.49, 1)) cutScreen.Children.Add(p);
-                foreach (var p in Paths(2.5, 1)) cutScreen.Children.Add(p);
-                foreach (var p in Paths(2.53, 1)) cutScreen.Children.Add(p);
-                foreach (var p in Paths(2.59, 1)) cutScreen.Children.Add(p);
-                foreach (var p in Paths(2.66, 1)) cutScreen.Children.Add(p);
-                foreach (var p in Paths(2.75, 1)) cutScreen.Children.Add(p);
-                foreach (var p in Paths(2.85, 1)) cutScreen.Children.Add(p);
-            }
             // The darker, wider pass is added to the canvas first, so the narrower yellow pass is
             // drawn on top of it.
-            Draw(Color.FromRgb(67, 52, 0), 2.5); Draw(Color.FromRgb(255, 228, 0), 1.55);
+            AddCutStroke(Color.FromRgb(67, 52, 0), 2.5, ref view); AddCutStroke(Color.FromRgb(255, 228, 0), 1.55, ref view);
         }
         /// <summary>
         /// Creates the overlay canvas once and inserts it directly after the view in the parent

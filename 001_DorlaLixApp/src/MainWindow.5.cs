@@ -213,16 +213,13 @@ public partial class MainWindow : Window
         // Any kind not listed falls back to LightGray.
         return (kind) switch
         {
-            FdmPathKind.Perimeter => Colors.Orange,
-            FdmPathKind.ExternalPerimeter => Colors.DeepSkyBlue,
-            FdmPathKind.OverhangPerimeter => Colors.Turquoise,
-            FdmPathKind.InternalInfill => Colors.MediumPurple,
-            FdmPathKind.SolidInfill => Colors.Gold,
-            FdmPathKind.IroningPath => Colors.Gray,
-            FdmPathKind.BridgeInfill => Colors.SteelBlue,
-            FdmPathKind.GapFill => Colors.DarkOrange,
+            FdmPathKind.Inner => Colors.Orange,
+            FdmPathKind.Outer => Colors.DeepSkyBlue,
+            FdmPathKind.Infill => Colors.MediumPurple,
+            FdmPathKind.Skin => Colors.Gold,
+            FdmPathKind.Bridge => Colors.SteelBlue,
             FdmPathKind.Support => Colors.MediumSeaGreen,
-            FdmPathKind.TopSolidInfill => Colors.DeepPink,
+            FdmPathKind.Top => Colors.DeepPink,
             _ => Colors.LightGray,
         };
     }
@@ -452,4 +449,40 @@ public partial class MainWindow : Window
         int? FlowPercent = null,
         string? Feed = null,
         int? AcceptedLimit = null);
+
+    /// <summary>
+    /// The view the cut-contour helpers take by ref: pixel size, focal length, near distance, the
+    /// eye in world space and the geometry the visible strokes are drawn from.
+    /// </summary>
+    private struct ej { public double width, height, focal, near; public Vector3 origin3; public Geometry visible; }
+
+    /// <summary>
+    /// The parameter range [low, high] that ClipEdge narrows.
+    /// </summary>
+    private struct ek { public double low, high; }
+
+    /// <summary>
+    /// The blend factor t (0 to 1) that LerpByte uses.
+    /// </summary>
+    private struct gy { public double t; }
+
+    /// <summary>
+    /// The tube mesh g a cap goes into and the number of vertices per ring.
+    /// </summary>
+    private struct hc { public MeshGeometry3D g; public int sides; }
+
+    /// <summary>
+    /// The context menu AddMenuItem adds to.
+    /// </summary>
+    private struct fk { public ContextMenu menu; }
+
+    /// <summary>
+    /// Viewport size in pixels.
+    /// </summary>
+    private struct fv { public double w, h; }
+
+    /// <summary>
+    /// Camera basis, focal length in pixels and the Z height a 2D point is lifted to.
+    /// </summary>
+    private struct fw { public Vector3D right, up, forward; public double focal, z; }
 }

@@ -24,6 +24,8 @@ public partial class MainWindow : Window
 {
     private sealed partial class CutContourWork
     {
+        public MainWindow awt = null!;
+        public CutContourRequest request = null!;
         /// <summary>
         /// Returns (null, null) as soon as cancellation is seen at any stage, so callers must treat
         /// a null segments array as "discard this run". On success, the occlusion array starts with

@@ -28,7 +28,7 @@ public partial class MainWindow : Window
     /// when the rotation is non-zero, so a pure translation or scale keeps its Z position. The
     /// rotation is also appended to the object's stored orientation.
     /// </summary>
-    private async Task ApplyTransform(SceneObject item, TransformDialog.Result d)
+    private async Task ApplyTransform(SceneObject item, TransformDialog d)
     {
         Mesh resulting = await Task.Run(() =>
         {

@@ -312,7 +312,7 @@ public partial class MainWindow : Window
             "M12,4 L13.8,7.7 18,6.8 16.1,10.4 20,12 16.1,13.6 18,17.2 13.8,16.3 12,20 10.2,16.3 6,17.2 7.9,13.6 4,12 7.9,10.4 6,6.8 10.2,7.7 Z");
     }
     async System.Threading.Tasks.Task CommitMouseTransform(SceneObject original,System.Windows.Media.Media3D.Model3DGroup preview,Vector3 translation,Vector3 rotation,Vector3 scale) =>
-        await RunEdit(()=>ApplyMouseTransform(original,preview,translation,rotation,scale));
+        await RunEdit(()=>ApplyTransform(original,preview,translation,rotation,scale));
     /// <summary>
     /// Setting the cached job to null and the layer to -1 makes the next SetTravelScreen call
     /// redraw. All three move-type paths are emptied and the canvas is hidden.

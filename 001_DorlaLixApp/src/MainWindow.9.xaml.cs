@@ -322,7 +322,7 @@ public partial class MainWindow
     {
         var project = Snapshot();
         double[]? tower = null;
-        if (Profile.Technology == PrintTechnology.Filament)
+        if (Profile.Technology == PrintTechnology.Fdm)
         {
             // Tower positions are keyed by the filament printer key plus the profile name. The
             // live tower wins when the tower is enabled and placed for this same key; otherwise

@@ -25,7 +25,7 @@ public partial class MainWindow
     {
         // Clicks are ignored while busy and for printer profiles that are not FDM, since only FDM
         // slots carry spools.
-        if (busy || Profile.Technology != PrinterTechnology.Fdm) return;
+        if (busy || Profile.Technology != PrintTechnology.Fdm) return;
         FilamentInventoryState state;
         // If loading fails, the dialog never opens, so none of the buttons below can write over an
         // inventory file that could not be read.
@@ -311,7 +311,7 @@ public partial class MainWindow
                     // min+max-corner is the diagonally opposite corner. Example: bounds (0,0,0) to
                     // (10,4,2) and corner (10,0,2) give anchor (0,4,0). Bits 1|2|4 let a corner
                     // scale all three axes.
-                    Add(corner, 1 | 2 | 4, min + max - corner);
+                    AddFrameHandle(corner, 1 | 2 | 4, min + max - corner);
                 }
         for (int axis = 0; axis < 3; axis++)
         {
@@ -321,8 +321,8 @@ public partial class MainWindow
             if (offset.LengthSquared() < 1e-8) continue;
             // The mask 1 << axis gives 1 for X, 2 for Y and 4 for Z. Each face handle anchors on
             // the opposite face centre.
-            Add(center + offset, 1 << axis, center - offset);
-            Add(center - offset, 1 << axis, center + offset);
+            AddFrameHandle(center + offset, 1 << axis, center - offset);
+            AddFrameHandle(center - offset, 1 << axis, center + offset);
         }
     }
 

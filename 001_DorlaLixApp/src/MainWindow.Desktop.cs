@@ -67,7 +67,7 @@ private void MarkWorkspaceLoaded(string path)
 private async Task<bool> SaveWorkspaceProjectAsync(bool choosePath = false, bool reopenView = true)
 {
     if (busy) return false;
-    bool resin = Profile.Technology == PrintTechnology.SlaResin;
+    bool resin = Profile.Technology == PrintTechnology.Resin;
     string extension = resin ? ".msresin" : ".3mf";
     string path = projectPath;
     // The dialog also appears when the stored path does not match the current technology. For
@@ -344,7 +344,7 @@ private bool WantsTower(PrintSettings settings)
 {
     if(settings.VaseMode || items.Any(o=>o.Name=="DorlaLix Vasentest" || o.Name.StartsWith("Kalibrierturm ",StringComparison.Ordinal)))return false;
     settings=settings.Effective();
-    if(Profile.Technology!=PrintTechnology.FdmFilament || settings.Tower=="Aus")return false;
+    if(Profile.Technology!=PrintTechnology.Fdm || settings.Tower=="Aus")return false;
     var colours=items.SelectMany(o=>o.Colors).Select(slot=>(int)slot);
     if(settings.Supports!="Aus" && settings.SupportSlot>=0)colours=colours.Append(settings.SupportSlot);
     var requiredAceSlot=FdmTowerPlanner.SingleAceSlot(settings with { Supports="Aus" },colours);

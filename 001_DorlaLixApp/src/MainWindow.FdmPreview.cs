@@ -57,7 +57,7 @@ public partial class MainWindow
         bool machine = problem is null;
         // The test-only fallback needs a complete job that is not vase mode and not calibration,
         // without "ACE" feed and without any support, tower or purge paths.
-        bool printablePreview = !machine && job.Complete && !job.Settings.VaseMode && job.Calibration is null && job.Settings.Feed != "ACE" && !job.Layers.SelectMany(l => l.Paths).Any(p => p.Kind is FdmPathKind.Support or FdmPathKind.Tower or FdmPathKind.Purge);
+        bool printablePreview = !machine && job.Complete && !job.Settings.VaseMode && job.Calibration is null && job.Settings.Feed != "ACE" && !job.Layers.SelectMany(l => l.Paths).Any(p => p.Kind is FdmPathKind.Support or FdmPathKind.Tower or FdmPathKind.TowerPurge);
         if (!machine && !printablePreview)
         {
             // At most ten warnings with the block prefix are listed as reasons.
@@ -85,7 +85,7 @@ public partial class MainWindow
         // Repeats the printablePreview conditions. A valid job with supports, calibration or tower
         // paths whose user picked No is stopped here, because the offline writer cannot represent
         // it.
-        if (!machine && (!job.Complete || job.Settings.VaseMode || job.Calibration is not null || job.Layers.SelectMany(l => l.Paths).Any(p => p.Kind is FdmPathKind.Support or FdmPathKind.Tower or FdmPathKind.Purge) || job.Settings.Feed == "ACE"))
+        if (!machine && (!job.Complete || job.Settings.VaseMode || job.Calibration is not null || job.Layers.SelectMany(l => l.Paths).Any(p => p.Kind is FdmPathKind.Support or FdmPathKind.Tower or FdmPathKind.TowerPurge) || job.Settings.Feed == "ACE"))
         { MessageBox.Show(this, "Dieser Bahnplan ist auch für die bisherige Offline-Ausgabe nicht geeignet. Die 3D-Schichtvorschau und Slicing-Diagnose bleiben verfügbar.", "Export gesperrt", MessageBoxButton.OK, MessageBoxImage.None); return; }
         var save = new SaveFileDialog { Filter = "G-Code (*.gcode)|*.gcode", FileName = machine ? "DorlaLix_Einfarbig_Test.gcode" : "DorlaLix_NICHT_DRUCKEN.gcode" };
         if (save.ShowDialog(this) != true) return;
@@ -251,9 +251,9 @@ public partial class MainWindow
     /// </summary>
     private static string FeatureName(FdmPathKind kind) => kind switch
     {
-        FdmPathKind.OuterWall => "Außenwand", FdmPathKind.InnerWall => "Innenwand", FdmPathKind.Bottom => "Boden", FdmPathKind.Top => "Deckel",
-        FdmPathKind.BottomTop => "Boden/Deckel", FdmPathKind.Infill => "Infill", FdmPathKind.Support => "Stützen", FdmPathKind.Tower => "Turmstruktur",
-        FdmPathKind.Purge => "Turmspülung", FdmPathKind.Brush => "Bodenhaftung", FdmPathKind.Bridge => "Brücken", _ => kind.ToString() };
+        FdmPathKind.Outer => "Außenwand", FdmPathKind.Inner => "Innenwand", FdmPathKind.Bottom => "Boden", FdmPathKind.Top => "Deckel",
+        FdmPathKind.Skin => "Boden/Deckel", FdmPathKind.Infill => "Infill", FdmPathKind.Support => "Stützen", FdmPathKind.Tower => "Turmstruktur",
+        FdmPathKind.TowerPurge => "Turmspülung", FdmPathKind.Adhesion => "Bodenhaftung", FdmPathKind.Bridge => "Brücken", _ => kind.ToString() };
     /// <summary>
     /// The estimate covers the whole job. The trailing separator lets the result be used directly
     /// as a prefix in the motion line.

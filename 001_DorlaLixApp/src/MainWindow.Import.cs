@@ -25,7 +25,7 @@ namespace DorlaLix.App
         {
             // Only FDM profiles can print, and busy blocks a second start while an import or a
             // print is running.
-            if (busy || Profile.Technology != PrinterTechnology.Fdm) return;
+            if (busy || Profile.Technology != PrintTechnology.Fdm) return;
             // A missing job, or one that no longer matches the current models or settings, is
             // never printed. Accepting the prompt re-slices without printing, and declining only
             // refreshes the button.

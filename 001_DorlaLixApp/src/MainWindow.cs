@@ -79,8 +79,9 @@ public partial class MainWindow
             // because screen y grows downward, and depth is kept in Z for the contour drawer.
             return new Point3D(width/2+Vector3D.DotProduct(d,right)*focal/depth,height/2-Vector3D.DotProduct(d,up)*focal/depth,depth);
         }
-        // The local projector P is handed on, so contour drawing uses the same camera snapshot as
-        // this call.
+        // The plane is drawn first, so the contour lies on top of it. The local projector P is
+        // handed on, so contour drawing uses the same camera snapshot as this call.
+        new CutScreenOutline{eye=eye,right=right,up=up,f=f,corners=corners,near=near,width=width,focal=focal,height=height,owner=this}.Draw();
         DrawCutContourScreen(P,eye,focal,near,width,height);
         cutScreen.Visibility=Visibility.Visible;
     }
@@ -210,7 +211,7 @@ public partial class MainWindow
     private void UpdateJobButtons()
     {
         if(JobSaveButton is null)return;
-        bool resin=Profile.Technology==PrintTechnology.ResinMsla;
+        bool resin=Profile.Technology==PrintTechnology.Resin;
         if(JobPrinterMonitorButton is not null){
             JobPrinterMonitorButton.Visibility=Visibility.Visible;
             JobPrinterMonitorButton.Content=resin?"Resin-Netzwerk":"Druckerüberwachung";
@@ -239,8 +240,8 @@ public partial class MainWindow
         // The build-volume check runs only when idle; a failed check stops both resin and FDM
         // slicing.
         if(!busy&&!CheckBuildVolumeForSlicing())return;
-        if(Profile.Technology==PrintTechnology.ResinMsla){SliceResin();return;}
-        if(busy||items.Count==0||Profile.Technology!=PrintTechnology.FdmFilament){Status.Text="Bitte FDM-Modell laden.";return;}
+        if(Profile.Technology==PrintTechnology.Resin){SliceResin();return;}
+        if(busy||items.Count==0||Profile.Technology!=PrintTechnology.Fdm){Status.Text="Bitte FDM-Modell laden.";return;}
         PrintSettings requested;
         string recipeSource;
         FdmCalibrationRecipe? calibration;

@@ -47,7 +47,6 @@ public partial class MainWindow
             (1, 0), (0.70710678, 0.70710678), (0, 1), (-0.70710678, 0.70710678), (-1, 0), (-0.70710678, -0.70710678), (0, -1), (0.70710678, -0.70710678)
         };
         (double, double)[] square = { (1, 1), (-1, 1), (-1, -1), (1, -1) };
-        (double, double)[] hexagon = { (1, 0), (0.5, 1), (-0.5, 1), (-1, 0), (-0.5, -1), (0.5, -1) };
         // Meshes are keyed by colour and integer band, so segments of one path whose Key differs
         // go into separate meshes.
         var geometries = new Dictionary<(System.Windows.Media.Color color, int band), MeshGeometry3D>();
@@ -91,7 +90,7 @@ public partial class MainWindow
             for (var n = 1; n < pts.Length; n++)
             {
                 var other = start ? pts[n] : pts[pts.Length - 1 - n];
-                if (other != anchor) return Normalized(start ? other - anchor : anchor - other);
+                if (other != anchor) return SafeNormalize(start ? other - anchor : anchor - other);
             }
             return Vector2.Zero;
         }
@@ -111,15 +110,15 @@ public partial class MainWindow
                 // Paths with per-point Z and paths with fewer than two points never take part in
                 // joins.
                 if (currentPath.PointZ != null || currentPath.Points.Length < 2) continue;
-                if (currentPath.Kind is not (FdmPathKind.OuterWall or FdmPathKind.InnerWall)) continue;
+                if (currentPath.Kind is not (FdmPathKind.Outer or FdmPathKind.Inner)) continue;
                 var points = currentPath.Points;
                 var start = EndDirection(points, true);
                 var end = EndDirection(points, false);
                 // Paths whose points all coincide have no direction and are left out of the join
                 // tables.
                 if (start == Vector2.Zero || end == Vector2.Zero) continue;
-                Accumulate(outgoingDirections, (currentPath.Kind, points[0]), start);
-                Accumulate(incomingDirections, (currentPath.Kind, points[^1]), end);
+                AccumulateDirection(outgoingDirections, (currentPath.Kind, points[0]), start);
+                AccumulateDirection(incomingDirections, (currentPath.Kind, points[^1]), end);
             }
 
             foreach (var path in layer.Paths)
@@ -127,7 +126,7 @@ public partial class MainWindow
                 if (ct.IsCancellationRequested) return (null, "");
                 var points = path.Points;
                 if (points.Length < 2) continue;
-                var outer = path.Kind == FdmPathKind.OuterWall;
+                var outer = path.Kind == FdmPathKind.Outer;
                 // Outer walls are simplified with half the tolerance of other paths.
                 var tolerance = outer ? 0.02f : 0.04f;
                 var speedBands = (int[]?)null;
@@ -168,9 +167,9 @@ public partial class MainWindow
                 // Simplification can reduce a path below two points.
                 if (points.Length < 2) continue;
                 var key = Key(0); if (!geometries.TryGetValue(key, out var g)) geometries[key] = g = new MeshGeometry3D();
-                // Cross-section is an octagon for outer walls, a hexagon for gap fill and a square
-                // for all other kinds. Its length is the number of vertices per ring.
-                var ring = outer ? round : path.Kind == FdmPathKind.GapFill ? hexagon : square;
+                // Cross-section is an octagon for outer walls and a square for all other kinds. Its
+                // length is the number of vertices per ring.
+                var ring = outer ? round : square;
                 int sides = ring.Length;
                 // rx is half the extrusion width and rz is half the layer height. zCenter is the
                 // middle of the layer below its top Z, so Z 0.6 with height 0.2 gives 0.5. A zero
@@ -188,7 +187,7 @@ public partial class MainWindow
                 // The start cap is dropped when the path is closed or joins another wall. For
                 // per-point-Z paths it is also dropped when the layer below has such paths, which
                 // the path continues.
-                if (!closed && !startJoin && (path.PointZ == null || k == 0 || !job.Layers[k - 1].Paths.Any(p => p.PointZ != null))) Cap(previous, true);
+                if (!closed && !startJoin && (path.PointZ == null || k == 0 || !job.Layers[k - 1].Paths.Any(p => p.PointZ != null))) { var cap = new hc { g = g, sides = sides }; AddCapTriangles(previous, true, ref cap); }
                 for (var i = 1; i < points.Length; i++)
                 {
                     if (ct.IsCancellationRequested) return (null, "");
@@ -226,7 +225,7 @@ public partial class MainWindow
                 }
                 // The end cap mirrors the start-cap rule, using the layer above and treating the
                 // last layer as having nothing above it.
-                if (!closed && !endJoin && (path.PointZ == null || k + 1 >= job.Layers.Length || !job.Layers[k + 1].Paths.Any(p => p.PointZ != null))) Cap(previous, false);
+                if (!closed && !endJoin && (path.PointZ == null || k + 1 >= job.Layers.Length || !job.Layers[k + 1].Paths.Any(p => p.PointZ != null))) { var cap = new hc { g = g, sides = sides }; AddCapTriangles(previous, false, ref cap); }
             }
         }
 
