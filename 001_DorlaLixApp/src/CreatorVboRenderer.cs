@@ -196,7 +196,7 @@ void main(){
         if (c.Wire)
         {
             GL.Uniform1(locWire, 1);
-            GL.Enable(EnableCap.Blend); GL.BlendFunc(BlendingFactor.SrcAlpha, BlendingFactor.OneMinusSrcAlpha);
+            GL.Enable(EnableCap.Blend); GL.BlendFunc(BlendingFactorSrc.SrcAlpha, BlendingFactorDest.OneMinusSrcAlpha);
             // Lines test depth but do not write it, so overlapping translucent lines all blend.
             GL.DepthMask(false);
             GL.BindBuffer(BufferTarget.ElementArrayBuffer, lineEbo);

@@ -160,7 +160,7 @@ namespace DorlaLix.App
                 else if (type.SelectedIndex == 4)
                     hint.Text = "Orientierter Förtebenchy mit 11,5 mm Ausgangsbreite und 3 % Offset, mit abschließendem Sprocket-Logo und Logo-Rückseite 3. Der reproduzierbare Träger-/Umriss-Druck dient als geometrischer Voxelschritthaltungstest.";
                 else if (type.SelectedIndex == 5)
-                    hint.Text = $"Geschwindigkeitssprünge auf nicht durch Kurven gebremsten geraden Bahnen. Die geplante Beschleunigungsgrenze steigt je Stufe. Core XY verwendet mit der Basis {settings.PrintAcceleration} mm/s² 1.500, 2.000, … 5.000 mm/s². Ohne erkennbare Versätze ist die Maschine mechanisch verlässlich bis mindestens {settings.DefectiveTravelSpeed:0.#} mm/s; melden Sie hier die letzte 100-Schritt-Stufe ohne Positionsverlust.";
+                    hint.Text = $"Geschwindigkeitssprünge auf nicht durch Kurven gebremsten geraden Bahnen. Die geplante Beschleunigungsgrenze steigt je Stufe. Core XY verwendet mit der Basis {settings.FastAcceleration} mm/s² 1.500, 2.000, … 5.000 mm/s². Ohne erkennbare Versätze ist die Maschine mechanisch verlässlich bis mindestens {settings.DefectiveTravelSpeed:0.#} mm/s; melden Sie hier die letzte 100-Schritt-Stufe ohne Positionsverlust.";
                 else
                     hint.Text = "Kleine beschriftete Türme: zuerst dasselbe TempTower/Geschwindigkeit mit 100–200, danach asymmetrisch 50/100/Testwert/350/400. Temperatur ist innerhalb jeder Stufe konstant; Schichten-Slider sichtbar ableiten.";
                 updating = false;
@@ -312,7 +312,7 @@ namespace DorlaLix.App
                         float.Parse(step.Text, CultureInfo.InvariantCulture),
                         int.Parse(layers.Text, CultureInfo.InvariantCulture),
                         type.SelectedIndex >= 4 || detailed.IsChecked == true,
-                        settings.MaxAcceleration);
+                        settings.FastAcceleration);
                     dialog.DialogResult = true;
                 }
                 catch (Exception error)
@@ -361,7 +361,7 @@ namespace DorlaLix.App
                 // snapshot.
                 if (chosen?.Kind == "Geschwindigkeit")
                 {
-                    var temperature = settings.Temperature + $"/{settings.HeatedBed}";
+                    var temperature = settings.NozzleTemp + $"/{settings.BedTemp}";
                     MessageBox.Show(this,
                         "Schachbrett und Druchalle haben jede erreichte Geschwindigkeit als einzelne gerade Bahn. Kurven halten die Beschleunigung absichtlich in der G-Code-Vorausschau. Am hinteren Ende nur die erste ohne Schichtversatz druckbare Stufe notieren. Beurteilen Sie unten: Feinkrone, Boden-/Seitenumriss, fehlende oder übersprungene Lagen. Wiederholen Sie den Test nur, wenn eine vermutete Grenze mindestens 100 mm/s unter der geplanten Zahl liegt. Spezifische Werte bitte nur mit Filament, Nozzle "
                             + $"{temperature}, Ironing und Scarf notieren.",
@@ -458,9 +458,9 @@ namespace DorlaLix.App
                     if (list.SelectedIndex >= 0)
                         recommendation.Text =
                             $"Diese Stufe als Ziellimit für {Profile.FilamentDiameter} mm Filament, "
-                            + $"{Profile.NozzleDiameter} mm Düse und {job.Settings.Temperature} °C übernehmen: "
+                            + $"{job.Settings.Nozzle} mm Düse und {job.Settings.NozzleTemp} °C übernehmen: "
                             + $"{plannedFlows[list.SelectedIndex]:F1} mm³/s · ~20 % Überlastreserve · Drucker-Maximum "
-                            + $"{Math.Min(Profile.MaxFilamentVolumetricSpeed, Math.Max(40, 0.987f * Profile.NozzleDiameter * Profile.NozzleDiameter * 1000f - 49f)):F1} mm³/s";
+                            + $"{Math.Min(Profile.MaxFilamentVolumetricSpeed, Math.Max(40, 0.987f * job.Settings.Nozzle * job.Settings.Nozzle * 1000f - 49f)):F1} mm³/s";
                 }
                 list.SelectionChanged += (_, _) => Recommend();
                 Recommend();
@@ -517,14 +517,14 @@ namespace DorlaLix.App
                     var allowedFlow = recipe.IsFlow
                         ? Math.Min(Profile.MaxFilamentVolumetricSpeed,
                             Math.Max(40,
-                                0.987f * Profile.NozzleDiameter * Profile.NozzleDiameter * 1000f - 49f))
+                                0.987f * job.Settings.Nozzle * job.Settings.Nozzle * 1000f - 49f))
                         : 0f;
                     // An empty measured field stores null; otherwise the text must be a number in
                     // 0–100000. reachedDomain records whether the stage's planned flow stayed at
                     // least 0.001 below the printer maximum.
                     FdmCalibrationResultStore.Save(
                         CalibrationResultsPath, list.SelectedIndex, recipe, Profile,
-                        job.Settings.Temperature, job.Settings.HeatedBed,
+                        job.Settings.NozzleTemp, job.Settings.BedTemp,
                         string.IsNullOrWhiteSpace(measured.Text)
                             ? null
                             : MachineProfileCodec.Number(Parsing.Required(measured.Text, "Messwert"), 0, 100_000),
@@ -564,10 +564,10 @@ namespace DorlaLix.App
                             {
                                 FdmMaxPlannedFilamentVolumetricSpeed = plannedFlows[list.SelectedIndex],
                                 LimiterFilamentDiameter = Profile.FilamentDiameter,
-                                LimiterNozzleDiameter = Profile.NozzleDiameter,
+                                LimiterNozzleDiameter = job.Settings.Nozzle,
                                 LimiterFilamentName = "Kalibrierung",
-                                LimiterTemperature = job.Settings.Temperature,
-                                LimiterBedTemperature = job.Settings.HeatedBed,
+                                LimiterTemperature = job.Settings.NozzleTemp,
+                                LimiterBedTemperature = job.Settings.BedTemp,
                                 LimiterPrinterModel = "Kalibrierung"
                             }
                         };

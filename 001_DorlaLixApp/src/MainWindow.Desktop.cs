@@ -123,7 +123,7 @@ private UnsavedChoice AskUnsavedProject(string operation)
     // Starts as Cancel, so closing the window without pressing a button counts as cancelling.
     var choice=UnsavedChoice.Cancel;
     void Add(string text,UnsavedChoice value,bool preferred,bool cancel)
-    { var b=new Button{Content=U(text),IsDefault=preferred,IsCancel=cancel,MinWidth=120,Height=32,Margin=new Thickness(0,0,8,0)};
+    { var b=new Button{Content=UiLanguage.Text(text),IsDefault=preferred,IsCancel=cancel,MinWidth=120,Height=32,Margin=new Thickness(0,0,8,0)};
       b.Click += (_,_) => { choice=value; dialog.Close(); }; row.Children.Add(b); }
     Add("Speichern", UnsavedChoice.Save, true, false);
     Add("Nicht speichern", UnsavedChoice.Discard, false, false);
