@@ -9,7 +9,6 @@
  */
 using DorlaLix.Core;
 using Microsoft.Win32;
-using OpenTK.Graphics.OpenGL;
 using System.Diagnostics;
 using System.IO;
 using System.Runtime.InteropServices;
@@ -21,7 +20,6 @@ using System.Windows.Interop;
 using System.Windows.Media;
 using System.Windows.Media.Media3D;
 using System.Windows.Threading;
-using Orientation = DorlaLix.Core.PrintOrientation;
 using WinApp = System.Windows.Application;
 namespace DorlaLix.App;
 public partial class MainWindow
@@ -324,7 +322,7 @@ public partial class MainWindow
     {
         var project = Snapshot();
         double[]? tower = null;
-        if (Profile.Technology == PrintTechnology.Filament)
+        if (Profile.Technology == PrintTechnology.Fdm)
         {
             // Tower positions are keyed by the filament printer key plus the profile name. The
             // live tower wins when the tower is enabled and placed for this same key; otherwise

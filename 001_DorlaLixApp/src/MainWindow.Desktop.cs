@@ -67,7 +67,7 @@ private void MarkWorkspaceLoaded(string path)
 private async Task<bool> SaveWorkspaceProjectAsync(bool choosePath = false, bool reopenView = true)
 {
     if (busy) return false;
-    bool resin = Profile.Technology == PrintTechnology.SlaResin;
+    bool resin = Profile.Technology == PrintTechnology.Resin;
     string extension = resin ? ".msresin" : ".3mf";
     string path = projectPath;
     // The dialog also appears when the stored path does not match the current technology. For
@@ -106,7 +106,6 @@ private async Task<bool> SaveWorkspaceProjectAsync(bool choosePath = false, bool
     if (reopen && resinLayout != null && (reopenView || !success)) await OpenResinPreparation(false);
     return success;
 }
-private enum UnsavedChoice { Save, Discard, Cancel }
 
 /// <summary>
 /// Builds a modal dialog with three buttons. Enter triggers Save (IsDefault) and Escape triggers
@@ -124,7 +123,7 @@ private UnsavedChoice AskUnsavedProject(string operation)
     // Starts as Cancel, so closing the window without pressing a button counts as cancelling.
     var choice=UnsavedChoice.Cancel;
     void Add(string text,UnsavedChoice value,bool preferred,bool cancel)
-    { var b=new Button{Content=U(text),IsDefault=preferred,IsCancel=cancel,MinWidth=120,Height=32,Margin=new Thickness(0,0,8,0)};
+    { var b=new Button{Content=UiLanguage.Text(text),IsDefault=preferred,IsCancel=cancel,MinWidth=120,Height=32,Margin=new Thickness(0,0,8,0)};
       b.Click += (_,_) => { choice=value; dialog.Close(); }; row.Children.Add(b); }
     Add("Speichern", UnsavedChoice.Save, true, false);
     Add("Nicht speichern", UnsavedChoice.Discard, false, false);
@@ -345,7 +344,7 @@ private bool WantsTower(PrintSettings settings)
 {
     if(settings.VaseMode || items.Any(o=>o.Name=="DorlaLix Vasentest" || o.Name.StartsWith("Kalibrierturm ",StringComparison.Ordinal)))return false;
     settings=settings.Effective();
-    if(Profile.Technology!=PrintTechnology.FdmFilament || settings.Tower=="Aus")return false;
+    if(Profile.Technology!=PrintTechnology.Fdm || settings.Tower=="Aus")return false;
     var colours=items.SelectMany(o=>o.Colors).Select(slot=>(int)slot);
     if(settings.Supports!="Aus" && settings.SupportSlot>=0)colours=colours.Append(settings.SupportSlot);
     var requiredAceSlot=FdmTowerPlanner.SingleAceSlot(settings with { Supports="Aus" },colours);
