@@ -460,7 +460,7 @@ internal sealed class CreatorVertexDialog : Window
         var ray = Vector3.Normalize(forward + right * (float)((p.X - viewportHost.ActualWidth / 2) * tan) + up * (float)((viewportHost.ActualHeight / 2 - p.Y) * tan));
         var cp = camera.Position; var eye = new Vector3((float)cp.X, (float)cp.Y, (float)cp.Z);
         float best = float.PositiveInfinity, d = 0; Face? hit = null;
-        foreach (var face in source.Faces) if (CreatorVertexPick.Hit(eye, ray, positions[face.A], positions[face.B], positions[face.C], ref d) && d < best) { best = d; hit = face; }
+        foreach (var face in source.Faces) if (CreatorVertexPick.Hit(eye, ray, positions[face.A], positions[face.B], positions[face.C], out d) && d < best) { best = d; hit = face; }
         if (hit is not { } f) return -1;
         int bestVertex = -1; double bestPixels = double.PositiveInfinity;
         foreach (int i in new[] { f.A, f.B, f.C }) if (Project(positions[i], out Point vp) && (p - vp).LengthSquared is { } ds && ds < bestPixels) { bestPixels = ds; bestVertex = i; }
@@ -607,7 +607,7 @@ internal sealed class CreatorVertexDialog : Window
     /// Writes to a uniquely named sibling file, then moves it over the target; the finally block
     /// deletes the temporary file when any step fails before the move.
     /// </summary>
-    static void WriteAtomic(string path, byte[] bytes)
+    internal static void WriteAtomic(string path, byte[] bytes)
     {
         string temporary = path + "." + Guid.NewGuid().ToString("N") + ".tmp";
         try { File.WriteAllBytes(temporary, bytes); File.Move(temporary, path, overwrite: true); }

@@ -255,7 +255,7 @@ public partial class MainWindow : Window
                 var palette=ChooseImportPalette(data.Colors.Select(c=>(uint?)c).ToArray(),true,owner);
                 if (palette==null) return;
                 var name=data.Raw?data.Name+" (ungeprüft)":"STL-Creator";
-                var result=await CreateObject(new DorlaLix.Core.ProjectObject(name,placed,palette.Slots,default(Quaternion)));
+                var result=await CreateObject(new DorlaLix.Core.ProjectObject(name,placed,palette.Slots,default(System.Numerics.Quaternion)));
                 if (closing) return;
                 // The FDM preview is left first. Then the object is added to the item list, the
                 // scene and the object list. The undo snapshot and `done` come only after that

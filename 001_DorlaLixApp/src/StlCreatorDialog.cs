@@ -166,10 +166,9 @@ sealed class StlCreatorDialog : Window
         CreatorSession? saved = null;
         try
         {
-            bool recovered = false;
             // The store reports through recovered when it had to fall back to its backup copy,
             // which only produces a warning and still loads.
-            saved = sessionStore.Load(ref recovered);
+            saved = sessionStore.Load(out bool recovered);
             if (recovered)
                 sessionLoadWarning = "Der letzte Speicherstand war nicht lesbar. Die vorherige Sicherung wurde wiederhergestellt.";
         }
