@@ -20,7 +20,7 @@ namespace DorlaLix.App;
 
 public partial class MainWindow : Window
 {
-    private sealed partial class PrintSettingsDialog
+    private sealed partial class PrinterDialogContext
     {
         /// <summary>
         /// Each dependent control is enabled only while its master checkbox is checked. `== true`
@@ -52,13 +52,13 @@ public partial class MainWindow : Window
 
         /// <summary>
         /// A `with` expression returns a new instance with only these properties taken from the
-        /// controls, and `v` stays unchanged. SupportSlot is the combo index minus one, so index 0
+        /// controls, and `settings` stays unchanged. SupportSlot is the combo index minus one, so index 0
         /// gives -1 and index 4 gives 3. This is the inverse of the clamped +1 in ApplyFdmDefaults.
         /// Unboxing a null SelectedItem into double throws, so callers must expect exceptions.
         /// </summary>
         internal PrintSettings Collect()
         {
-            return v with
+            return settings with
             {
                 SpeedMode = (string)speedMode.SelectedItem,
                 Layer = (double)layer.SelectedItem,
@@ -142,16 +142,16 @@ public partial class MainWindow : Window
 
         /// <summary>
         /// Selections that are not a PrinterProfile, such as a null while the list is being
-        /// rebuilt, are ignored. The reload runs first so that the summary and the resin estimate
+        /// rebuilt, are ignored. The reload runs first so that the summary and the resin range
         /// read the controls of the new printer.
         /// </summary>
-        internal void PrinterSelectionChanged(object sender, SelectionChangedEventArgs args)
+        internal void PrinterChanged(object sender, SelectionChangedEventArgs args)
         {
             if (owner.Printer.SelectedItem is not PrinterProfile)
                 return;
             ReloadIfPrinterChanged();
             UpdatePerformance();
-            UpdateResinEstimate();
+            UpdateResinRange();
         }
 
         /// <summary>
@@ -223,9 +223,9 @@ public partial class MainWindow : Window
                 initialSpeed.Value = defaults.InitialLayerSpeed;
                 // The enabled states are refreshed after all values are set, so dependent controls
                 // match the newly loaded modes.
-                RefreshSupportControls();
-                RefreshAdhesionControls();
-                RefreshInfillControls();
+                UpdateVaseState();
+                UpdateAdhesionState();
+                UpdateBridgeState();
             }
             finally
             {
@@ -235,46 +235,45 @@ public partial class MainWindow : Window
         }
 
         /// <summary>
-        /// Model-preparation values only. Numbers go into text boxes through Invariant, which
-        /// SaveClick reads back with Parse. The closing RefreshResinOptions makes the enabled
-        /// states match the checkboxes, whatever events the assignments raised.
+        /// Model-preparation values only. Numbers go into text boxes through rd, which SaveClick
+        /// reads back with Parse, both in the current culture. The closing RefreshResinOptions
+        /// makes the enabled states match the checkboxes, whatever events the assignments raised.
         /// </summary>
         internal void ApplyResinDefaults(ResinPrintSettings defaults)
         {
             resinRaft.IsChecked = defaults.RaftEnabled;
             resinRaftContour.IsChecked = defaults.RaftContour;
             resinRaftEdge.IsChecked = defaults.RaftEdgeLift;
-            resinRaftThickness.Text = Invariant(defaults.RaftThickness);
-            resinRaftMargin.Text = Invariant(defaults.RaftMargin);
+            resinRaftThickness.Text = rd(defaults.RaftThickness);
+            resinRaftMargin.Text = rd(defaults.RaftMargin);
             resinSupports.IsChecked = defaults.SupportsEnabled;
             resinOptimize.IsChecked = defaults.OptimizeSupports;
-            resinTipLength.Text = Invariant(defaults.SupportTipLength);
+            resinTipLength.Text = rd(defaults.SupportTipLength);
             resinFoot.Value = defaults.SupportFootPercent;
-            resinFootHeight.Text = Invariant(defaults.SupportFootHeight);
-            resinModelLift.Text = Invariant(defaults.ModelLift);
-            resinSupportSpacing.Text = Invariant(defaults.SupportSpacing);
-            resinSupportDiameter.Text = Invariant(defaults.SupportDiameter);
+            resinFootHeight.Text = rd(defaults.SupportFootHeight);
+            resinModelLift.Text = rd(defaults.ModelLift);
+            resinSupportSpacing.Text = rd(defaults.SupportSpacing);
+            resinSupportDiameter.Text = rd(defaults.SupportDiameter);
             resinDense.IsChecked = defaults.DenseSupports;
             resinBracing.IsChecked = defaults.SupportBracing;
-            resinBraceDiameter.Text = Invariant(defaults.BraceDiameter);
-            resinSupportTip.Text = Invariant(defaults.SupportTipDiameter);
+            resinBraceDiameter.Text = rd(defaults.BraceDiameter);
+            resinSupportTip.Text = rd(defaults.SupportTipDiameter);
             resinHollow.IsChecked = defaults.HollowEnabled;
-            resinWall.Text = Invariant(defaults.WallThickness);
+            resinWall.Text = rd(defaults.WallThickness);
             RefreshResinOptions();
         }
 
         /// <summary>
-        /// Exposure is applied first, then the price, then model preparation. The estimate and
-        /// summary are updated last because they read the controls that were just filled. The price
-        /// uses the current culture, unlike the Invariant-formatted fields.
+        /// Exposure is applied first, then the price, then model preparation. The profile range and
+        /// preset hints are updated last, because the exposure hint reads the controls just filled.
         /// </summary>
         internal void ApplyResinSettings(ResinPrintSettings defaults)
         {
             ApplyResinExposure(defaults, true);
             resinPrice.Text = defaults.ResinPricePerLiter.ToString(CultureInfo.CurrentCulture);
             ApplyResinDefaults(defaults);
-            UpdateResinEstimate();
-            UpdateResinSummary();
+            UpdateResinRange();
+            UpdateResinPresetInfo();
         }
 
         internal void UpdateSettingsSource()
@@ -498,6 +497,12 @@ public partial class MainWindow : Window
                 System.Windows.MessageBox.Show(d, ex.Message, "Speichern fehlgeschlagen");
             }
         }
+
+        /// <summary>
+        /// The resin text boxes are written and read back in the current culture, as Text fills them.
+        /// </summary>
+        internal static string rd(double value) => value.ToString(CultureInfo.CurrentCulture);
+        internal static double Parse(TextBox box) => double.Parse(box.Text, NumberStyles.Float, CultureInfo.CurrentCulture);
     }
 
     /// <summary>

@@ -32,25 +32,31 @@ namespace DorlaLix.App;
 public partial class MainWindow:System.Windows.Window
 {
   /// <summary>
+  /// The dialog's controls, flags and handlers live in one PrinterDialogContext per opening.
+  /// </summary>
+  private Task OpenPrintSettings(bool showPreparation=false)=>new PrinterDialogContext{owner=this}.Open(showPreparation);
+  private sealed partial class PrinterDialogContext
+  {
+  /// <summary>
   /// Leaves a running resin preparation, builds the dialog, blocks in ShowDialog and then tidies
   /// up. The caller may reopen preparation at the end, so the task only completes after that
   /// reopened step finishes. showPreparation preselects the preparation tab, but only for resin
   /// profiles.
   /// </summary>
-  private async Task OpenPrintSettings(bool showPreparation)
+  internal async Task Open(bool showPreparation)
   {
     // While another operation runs nothing is touched and no dialog appears.
-    if(busy) return;
+    if(owner.busy) return;
     // The preparation state and the profile are captured before ExitResinPreparation clears the
     // state, so the last line can decide whether to reopen preparation.
-    bool reopenResin=resinPreparing;
-    var profileBeforeSettings=Profile;
-    ExitResinPreparation();
+    bool reopenResin=owner.resinPreparing;
+    var profileBeforeSettings=owner.Profile;
+    owner.ExitResinPreparation();
     // Snapshot of the stored FDM values. Every FDM control below takes its starting value from it.
-    var current=ReadProcessSettings();
-    Window d=new()
+    var current=settings=owner.ReadProcessSettings();
+    d=new()
     {
-      Title="Druckeinstellungen · DorlaLix",Owner=this,WindowStartupLocation=WindowStartupLocation.CenterOwner,
+      Title="Druckeinstellungen · DorlaLix",Owner=owner,WindowStartupLocation=WindowStartupLocation.CenterOwner,
       Width=560,Height=740
     };
     // The dialog asks for 740 px of height, but on a smaller work area MaxHeight caps it so that
@@ -59,7 +65,7 @@ public partial class MainWindow:System.Windows.Window
     d.MaxHeight=workArea.Height;
     d.ResizeMode=ResizeMode.CanResizeWithGrip;
     // Enthält Drucker-, Druck- und Modellvorbereitungsseiten.
-    d.Background=(WinBrush)FindResource("PanelBrush");d.Foreground=(WinBrush)FindResource("TextBrush");
+    d.Background=(WinBrush)owner.FindResource("PanelBrush");d.Foreground=(WinBrush)owner.FindResource("TextBrush");
     // The root DockPanel keeps its default LastChildFill, so the tab control added last fills the
     // space above the bottom-docked button row.
     var root=new DockPanel{Margin=new Thickness(14)};
@@ -82,7 +88,7 @@ public partial class MainWindow:System.Windows.Window
     actions.Children.Add(ok);actions.Children.Add(cancel);
     // The dialog is a separate window and does not see this window's resources. Copying every
     // entry lets styles and brushes used by the generated controls resolve inside it.
-    foreach(System.Collections.DictionaryEntry r in Resources)d.Resources[r.Key]=r.Value;
+    foreach(System.Collections.DictionaryEntry r in owner.Resources)d.Resources[r.Key]=r.Value;
     tabs=new TabControl();root.Children.Add(tabs);
     // Drucker-Auswahl gehört inhaltlich vor die Profilpflege statt in die Werkzeugleiste.
     var printerPage=new StackPanel{Margin=new Thickness(10)};
@@ -93,7 +99,7 @@ public partial class MainWindow:System.Windows.Window
     technology=new ComboBox
     {
       ItemsSource=new[]{"FDM / Filament","Resin / Harz"},
-      SelectedIndex=Profile.Technology==PrintTechnology.Resin?1:0
+      SelectedIndex=owner.Profile.Technology==PrintTechnology.Resin?1:0
     };
     printerPage.Children.Add(technology);
     printerPage.Children.Add(new TextBlock{Text="Druckerprofil",Margin=new Thickness(0,8,0,0)});
@@ -109,8 +115,8 @@ public partial class MainWindow:System.Windows.Window
     };
     // A WPF element can have only one parent, so the panel is detached from the main window before
     // it is added here. The finally block reverses both steps.
-    PrinterSetupHost.Children.Remove(PrinterSetupPanel);
-    printerPage.Children.Add(PrinterSetupPanel);
+    owner.PrinterSetupHost.Children.Remove(owner.PrinterSetupPanel);
+    printerPage.Children.Add(owner.PrinterSetupPanel);
     printerPage.Children.Add(resinNote);
     printerPage.Children.Add(deviceCaption);
     var manageProfiles=new WrapPanel{Margin=new Thickness(0,8,0,4)};
@@ -135,7 +141,7 @@ public partial class MainWindow:System.Windows.Window
     manageProfiles.Children.Add(removeProfile);
     // The profile buttons go in at position 1, right after the panel's first child. They are
     // removed again in the finally block before the panel goes back.
-    PrinterSetupPanel.Children.Insert(1,manageProfiles);
+    owner.PrinterSetupPanel.Children.Insert(1,manageProfiles);
 
     machineCodeButton=new Button
     {
@@ -145,7 +151,7 @@ public partial class MainWindow:System.Windows.Window
       ToolTip="Maschinen-G-Code pro FDM-Druckerprofil bearbeiten und speichern"
     };
     printerPage.Children.Add(machineCodeButton);
-    machineCodeButton.Click+=EditMachineCode;
+    machineCodeButton.Click+=MachineCodeButtonClick;
 
     var printPage=new StackPanel{Margin=new Thickness(10)};
     tabs.Items.Add(new TabItem{Header="Druckparameter",Content=new ScrollViewer{Content=printPage,VerticalScrollBarVisibility=ScrollBarVisibility.Auto}});
@@ -160,28 +166,28 @@ public partial class MainWindow:System.Windows.Window
     resinPrepTab=new TabItem{Header="Modellvorbereitung",Content=new ScrollViewer{Content=prepPage,VerticalScrollBarVisibility=ScrollBarVisibility.Auto}};
     tabs.Items.Add(resinPrepTab);
     // The resin snapshot feeds both the exposure controls and the preparation page.
-    var resin=ReadResinSettings();
+    var resin=owner.ReadResinSettings();
     changing=false;
     // These hold the profile to return to when the technology combo switches. First throws
     // InvalidOperationException if configuredProfiles has no profile of that technology.
-    lastFdm=Profile.Technology==PrintTechnology.Fdm?Profile.Name:configuredProfiles.First(p=>p.Technology==PrintTechnology.Fdm).Name;
-    lastResin=Profile.Technology==PrintTechnology.Resin?Profile.Name:configuredProfiles.First(p=>p.Technology==PrintTechnology.Resin).Name;
+    lastFdm=owner.Profile.Technology==PrintTechnology.Fdm?owner.Profile.Name:owner.configuredProfiles.First(p=>p.Technology==PrintTechnology.Fdm).Name;
+    lastResin=owner.Profile.Technology==PrintTechnology.Resin?owner.Profile.Name:owner.configuredProfiles.First(p=>p.Technology==PrintTechnology.Resin).Name;
     // These handlers are attached only after lastFdm and lastResin are set, because switching
     // technology depends on them. ApplyPrinter is detached again in the finally block.
-    technology.SelectionChanged+=SwitchTechnology;
-    Printer.SelectionChanged+=ApplyPrinter;
-    // The new-printer button always starts an FDM profile, whatever technology is currently shown.
-    addProfile.Click+=(_,_)=>{AddPrinterProfile(PrintTechnology.Fdm);};
-    editProfile.Click+=(_,_)=>EditPrinterProfile();
-    removeProfile.Click+=(_,_)=>RemovePrinterProfile();
-    // Both layouts are saved on every close, including cancel, because Closing fires for either
-    // path.
-    d.Closing+=(_,_)=>{printerLayout.SaveLayout();d.SaveDialogLayout();};
-    // The 100 ms timer runs only while the dialog is shown. It is started just before ShowDialog
-    // and stopped in the finally block.
-    var towerMaterialPoll=new System.Windows.Threading.DispatcherTimer{Interval=TimeSpan.FromMilliseconds(100)};
-    towerMaterialPoll.Tick+=(_,_)=>RefreshTowerMaterialIfNeeded();
-    SyncToolbarProfileSelection();
+    technology.SelectionChanged+=TechnologySelectionChanged;
+    owner.Printer.SelectionChanged+=ApplyPrinter;
+    // A new printer starts with the technology of the current profile; every change reloads the list.
+    addProfile.Click+=AddProfileClick;
+    editProfile.Click+=EditProfileClick;
+    removeProfile.Click+=RemoveProfileClick;
+    // Closing is refused while the window is busy; DialogLayoutStore keeps the dialog layout on
+    // every close.
+    d.Closing+=DialogClosing;
+    // The 100 ms timer keeps the dialog's buttons in step with the window's busy state. It runs
+    // only while the dialog is shown: started just before ShowDialog, stopped in the finally block.
+    var busyPoll=new System.Windows.Threading.DispatcherTimer{Interval=TimeSpan.FromMilliseconds(100)};
+    busyPoll.Tick+=RefreshBusyState;
+    SyncWithProfile();
     Header("Material und Schichthöhe");Note("Druckparameter · Material- und Maschinenlimits beachten.");
     feed=Combo("Zuführung",new[]{"Direkte Spule","ACE"},current.Feed);
     nozzle=Combo("Düse (mm)",new[]{.2,.3,.4,.5,.6,.7,.8,1.0},current.Nozzle);
@@ -232,15 +238,15 @@ public partial class MainWindow:System.Windows.Window
     strengthLabel=panel.Children[suppPanelIndex];
     strengthNote=new TextBlock{Text="100 % = stabilere, höhenabhängige Baumstämme. 50–150 % verändert die Stamm- und Aststärke; Kontaktspitzen bleiben fein. Engstellen begrenzen die Stärke. Im Hohlraum bleibt die kompakte Innenstütz-Geometrie erhalten.",TextWrapping=TextWrapping.Wrap,Margin=new Thickness(0,2,0,3)};
     panel.Children.Add(strengthNote);
-    shape.SelectionChanged+=(_,_)=>UpdateSupportStrengthVisibility();
-    supports.SelectionChanged+=(_,_)=>UpdateSupportStrengthVisibility();
-    UpdateSupportStrengthVisibility();
+    shape.SelectionChanged+=ShapeSelectionChanged;
+    supports.SelectionChanged+=SupportsSelectionChanged;
+    UpdateTreeStrengthVisibility();
     supportState=new TextBlock{TextWrapping=TextWrapping.Wrap,FontWeight=FontWeights.SemiBold,Margin=new Thickness(0,6,0,4)};
     panel.Children.Add(supportState);
     // Several handlers hang on supports.SelectionChanged, and each refreshes a different dependent
     // part: strength visibility, support state and support colour.
-    supports.SelectionChanged+=(_,_)=>UpdateSupportModeState();
-    UpdateSupportModeState();
+    supports.SelectionChanged+=SupportStateSelectionChanged;
+    UpdateSupportState();
     Note("Stützen bei flacheren Überhängen. Nur Druckbett: keine Verankerung auf dem Modell.");
     Note("Stützfilament (ACE)");
     slot=new ComboBox();
@@ -250,7 +256,7 @@ public partial class MainWindow:System.Windows.Window
     // palette colour.
     for(int i=0;i<8;i++)
     {
-      uint color=palette[i];
+      uint color=owner.palette[i];
       StackPanel item=new StackPanel{Orientation=Orientation.Horizontal};
       item.Children.Add(new Border
       {
@@ -271,9 +277,9 @@ public partial class MainWindow:System.Windows.Window
     // 0..8.
     slot.SelectedIndex=Math.Clamp(current.SupportSlot+1,0,8);
     panel.Children.Add(slot);
-    feed.SelectionChanged+=(_,_)=>UpdateSupportColorState();
-    supports.SelectionChanged+=(_,_)=>UpdateSupportColorState();
-    UpdateSupportColorState();
+    feed.SelectionChanged+=FeedSelectionChanged;
+    supports.SelectionChanged+=SupportsSlotSelectionChanged;
+    UpdateSlotState();
 
     Header("Reinigungsturm und Farbwechsel");
     tower=Combo("Reinigungsturm",new[]{"Automatisch","Ein","Aus"},current.Tower);
@@ -283,9 +289,9 @@ public partial class MainWindow:System.Windows.Window
     // As with the supports, the saved vase flag stands in for the vase box that does not exist yet
     // when UpdateTowerHollowState first runs.
     vaseForTower=current.VaseMode;
-    tower.SelectionChanged+=(_,_)=>UpdateTowerHollowState();
-    feed.SelectionChanged+=(_,_)=>UpdateTowerHollowState();
-    UpdateTowerHollowState();
+    tower.SelectionChanged+=TowerSelectionChanged;
+    feed.SelectionChanged+=FeedTowerSelectionChanged;
+    UpdateTowerSizeMode();
 
     Header("Wände, Füllung und Außenhaut");
     hollow=Check("Hohlraum-Modus",current.HollowMode);
@@ -299,9 +305,9 @@ public partial class MainWindow:System.Windows.Window
     panel.Children.Add(bridgePitchInfo);
     // The bridge pitch hint depends on both density and nozzle diameter, so either change
     // recomputes it.
-    bridgeDensity.ValueChanged+=(_,_)=>UpdateBridgeDensityState();
-    nozzle.SelectionChanged+=(_,_)=>UpdateBridgeDensityState();
-    UpdateBridgeDensityState();
+    bridgeDensity.ValueChanged+=BridgeDensityChanged;
+    nozzle.SelectionChanged+=NozzleSelectionChanged;
+    UpdateBridgePitch();
     infill=Range("Fülldichte (%)",0,100,current.Infill);
     // The combo holds labels rather than the pattern values. The current shape is converted with
     // the same InfillLabel function so that its entry is selected.
@@ -312,30 +318,30 @@ public partial class MainWindow:System.Windows.Window
     // hollow change, decides whether it shows.
     wallWarning=new TextBlock{Text="Empfehlung: 4 Wandlinien für mehr Stabilität. Weniger Wandlinien werden unverändert verwendet; bei kleinen Figuren individuell testen.",TextWrapping=TextWrapping.Wrap,Foreground=Brushes.DarkOrange,Margin=new Thickness(0,4,0,4),Visibility=Visibility.Collapsed};
     panel.Children.Add(wallWarning);
-    walls.ValueChanged+=(_,_)=>UpdateWallWarning();
-    hollow.Checked+=(_,_)=>UpdateWallWarning();
-    hollow.Unchecked+=(_,_)=>UpdateWallWarning();
-    UpdateWallWarning();
+    walls.ValueChanged+=WallsChanged;
+    hollow.Checked+=HollowChecked;
+    hollow.Unchecked+=HollowUnchecked;
+    UpdateHollowState();
     bottomSolid=Range("Bodenverstärkung (Schichten)",0,20,current.BottomSolidLayers);
     topSolid=Range("Deckverstärkung (Schichten)",0,20,current.TopSolidLayers);
     bridgeHint=new TextBlock{Text="Brückendruck ohne Infill: 4 Deckschichten empfohlen, keine Pflicht. Die gewählte Deckverstärkung bleibt unverändert.",TextWrapping=TextWrapping.Wrap,Foreground=Brushes.DarkOrange,Margin=new Thickness(0,4,0,4),Visibility=Visibility.Collapsed};
     panel.Children.Add(bridgeHint);
     // Hollow mode, the infill switch, the infill density and bridge creation all feed
     // UpdateDensityState, so each toggle direction is wired separately.
-    hollow.Checked+=(_,_)=>UpdateDensityState();
-    hollow.Unchecked+=(_,_)=>UpdateDensityState();
-    infillOn.Checked+=(_,_)=>UpdateDensityState();
-    infillOn.Unchecked+=(_,_)=>UpdateDensityState();
-    infill.ValueChanged+=(_,_)=>UpdateDensityState();
-    createBridges.Checked+=(_,_)=>UpdateDensityState();
-    createBridges.Unchecked+=(_,_)=>UpdateDensityState();
-    UpdateDensityState();
+    hollow.Checked+=HollowCheckedForBridges;
+    hollow.Unchecked+=HollowUncheckedForBridges;
+    infillOn.Checked+=InfillOnChecked;
+    infillOn.Unchecked+=InfillOnUnchecked;
+    infill.ValueChanged+=InfillChangedForBridges;
+    createBridges.Checked+=CreateBridgesChecked;
+    createBridges.Unchecked+=CreateBridgesUnchecked;
+    UpdateBridgeState();
     fillGaps=Check("Lücken auffüllen (Außenhaut)",current.FillGaps);
     Note("Empfohlen: schließt fehlende Boden- und Deckflächen anhand der Modellkontur auch bei 0 Verstärkungsschichten. Der Hohlraum bleibt leer; modellierte Öffnungen bleiben erhalten. Engste Bereiche und Überhänge müssen weiterhin geprüft werden.");
     vase=Check("Vasenmodus (Z-Spirale)",current.VaseMode);
     Note("Wirksam: 1 Wandlinie, mindestens 1 Bodenschicht, kein Deckel, Infill, Stützen oder Farbwechsel; ACE oder direkte Spule. Nur einfarbiges Einzelobjekt mit genau einem geschlossenen Konturring je Schicht. Normalprofil bleibt erhalten.");
-    vase.Checked+=(_,_)=>UpdateVaseState();
-    vase.Unchecked+=(_,_)=>UpdateVaseState();
+    vase.Checked+=VaseChecked;
+    vase.Unchecked+=VaseUnchecked;
     UpdateVaseState();
 
     Header("Temperatur und Kühlung");
@@ -359,7 +365,7 @@ public partial class MainWindow:System.Windows.Window
     skirtLines=Range("Skirt-Linien",1,5,current.SkirtLines);
     skirtDistance=Range("Skirt-Abstand (mm)",1,10,current.SkirtDistance);
     skirtDistance.TickFrequency=0.1;
-    adhesion.SelectionChanged+=(_,_)=>UpdateAdhesionState();
+    adhesion.SelectionChanged+=AdhesionSelectionChanged;
     UpdateAdhesionState();
     Note("0 mm Brim-Abstand für maximale Bodenhaftung; kleiner Abstand erleichtert späteres Entfernen, kann aber die Haftung reduzieren. Fehlender Platz am Druckbettrand wird gemeldet. Obere Brim-Ringe werden bei Modellkontakt ausgelassen; im Vasenmodus bleibt der Brim einlagig.");
     bed=Range("Druckbett (°C)",0,90,current.BedTemp);
@@ -384,7 +390,7 @@ public partial class MainWindow:System.Windows.Window
     panel.Children.Add(resinRange);
     // Fills the range hint under the resin layer box once. Only the exposure guidance below is
     // wired to later text changes.
-    UpdateResinLayerRange();
+    UpdateResinRange();
     exposure=Text("Normale Belichtungszeit (s)",resin.ExposureSeconds);
     bottomExposure=Text("Bodenbelichtung (s)",resin.BottomExposureSeconds);
     bottomLayers=Range("Bodenschichten",0,100,resin.BottomLayers);
@@ -397,9 +403,9 @@ public partial class MainWindow:System.Windows.Window
     panel.Children.Add(exposureHint);
     // Layer height and both exposure times feed the exposure hint, so editing any of the three
     // updates it.
-    foreach(var box in new[]{resinLayer,exposure,bottomExposure})box.TextChanged+=(_,_)=>UpdateExposureGuidance();
-    resinPreset.Click+=ApplyResinPreset;
-    UpdateExposureGuidance();
+    foreach(var box in new[]{resinLayer,exposure,bottomExposure})box.TextChanged+=ExposureTextChanged;
+    resinPreset.Click+=LoadPresetValuesClick;
+    UpdateResinPresetInfo();
 
     // The remaining rows go onto the preparation tab.
     panel=prepPage;
@@ -432,24 +438,24 @@ public partial class MainWindow:System.Windows.Window
     Note("Verbreiterte Füße verbessern die Auflage – mit oder ohne Raft. Raft deckt alle Stützfüße ab. Die Bodenschichten und Belichtungsdauer stehen unter „Druckparameter“.");
     // Raft, supports and hollow all change which foot options apply, so each check and uncheck
     // calls UpdateResinFootOptions.
-    foreach(var option in new[]{resinRaft,resinSupports,resinHollow}){option.Checked+=(_,_)=>UpdateResinFootOptions();option.Unchecked+=(_,_)=>UpdateResinFootOptions();}
-    UpdateResinFootOptions();
+    foreach(var option in new[]{resinRaft,resinSupports,resinHollow}){option.Checked+=ResinOptionChecked;option.Unchecked+=ResinOptionUnchecked;}
+    RefreshResinOptions();
 
-    if(showPreparation&&Profile.Technology==PrintTechnology.Resin)tabs.SelectedItem=resinPrepTab;
+    if(showPreparation&&owner.Profile.Technology==PrintTechnology.Resin)tabs.SelectedItem=resinPrepTab;
     // Cleared only after every control has been created and filled. The performance preview
     // handlers are attached after this point.
     loadingControls=false;
-    speedMode.SelectionChanged+=(_,_)=>UpdatePerformancePreview();
-    hollow.Checked+=(_,_)=>UpdatePerformancePreview();
-    hollow.Unchecked+=(_,_)=>UpdatePerformancePreview();
+    speedMode.SelectionChanged+=SpeedModeChanged;
+    vase.Click+=VaseClicked;
+    hollow.Click+=HollowClicked;
     // Every combo that affects speed, flow or material is wired to the preview, and the call below
     // fills it once up front.
-    foreach(var c in new[]{feed,nozzle,layer,supports,slot})c.SelectionChanged+=(_,_)=>UpdatePerformancePreview();
-    maxFlow.ValueChanged+=(_,_)=>UpdatePerformancePreview();
-    nozzleTemp.ValueChanged+=(_,_)=>UpdatePerformancePreview();
-    flow.ValueChanged+=(_,_)=>UpdatePerformancePreview();
-    performanceName.TextChanged+=(_,_)=>UpdatePerformancePreview();
-    UpdatePerformancePreview();
+    foreach(var c in new[]{feed,nozzle,layer,supports,slot})c.SelectionChanged+=LayerChanged;
+    maxFlow.ValueChanged+=MaxFlowChanged;
+    nozzleTemp.ValueChanged+=NozzleTempChanged;
+    flow.ValueChanged+=FlowChanged;
+    performanceName.TextChanged+=PerformanceNameChanged;
+    UpdatePerformance();
 
     sourceText=new TextBlock{TextWrapping=TextWrapping.Wrap,Margin=new Thickness(0,0,0,5)};
     loadPrinterValues=new Button
@@ -461,89 +467,45 @@ public partial class MainWindow:System.Windows.Window
     // Both items are inserted at index 0, so sourceText ends up first and the load button second,
     // above the FDM and resin panels.
     printPage.Children.Insert(0,loadPrinterValues);printPage.Children.Insert(0,sourceText);
-    loadPrinterValues.Click+=(_,_)=>
-    {
-      // Does nothing unless a printer connection exists and reports Running. A null connection
-      // also returns, because the null-conditional result is not true.
-      if(loadedSpoolPinter?.Running!=true)return;
-      // Keys ignore case, and nozzle fields are read first. A bed field with the same name
-      // overwrites the nozzle entry.
-      Dictionary<string,string?> data=new(StringComparer.OrdinalIgnoreCase);
-      foreach(var fields in new[]{loadedSpoolPinter.Fields.Nozzle,loadedSpoolPinter.Fields.Bed})
-      {
-        if(fields==null)continue;
-        foreach(var field in fields)data[field.Name]=loadedSpoolPinter.ExactTopic(field.Topic);
-      }
-      // The helper functions receive only the collected values. Their field names are dropped
-      // here.
-      string?[] snapshot=data.Values.ToArray();
-      int nozzle=QuickPrint.AnycubicSpoolPinter.NozzleTemperature(snapshot);
-      double? nozzleMinimum=QuickPrint.AnycubicSpoolPinter.NozzleTemperatureMinimum(snapshot);
-      int bed=QuickPrint.AnycubicSpoolPinter.BedTemperature(snapshot);
-      // Preheating counts as active if any non-blank value, trimmed and lower-cased, is one of the
-      // listed tokens. For example, " Heating " becomes "heating" and matches.
-      bool preparing=false;
-      foreach(var value in snapshot)
-      {
-        if(!string.IsNullOrWhiteSpace(value))
-        {
-          string normalized=value.Trim().ToLowerInvariant();
-          preparing|=normalized is "1" or "true" or "on" or "heating" or "preheating";
-        }
-      }
-      // Nozzle readings below 120 leave the slider alone. Otherwise the reported minimum is
-      // preferred when present, and the result is clamped to 150..300, so a minimum of 205 with a
-      // nozzle value of 215 sets 205.
-      if(nozzle>=120)nozzleTemp.Value=Math.Clamp(nozzleMinimum??nozzle,150,300);
-      // A negative bed value leaves the slider unchanged. Values above 90 are clamped, so 110
-      // becomes 90.
-      if(bed>=0)this.bed.Value=Math.Clamp(bed,0,90);
-      pinterPreheating=preparing&&nozzle>=120;
-      // The source text changes only for a usable nozzle reading. Below 120 it keeps its previous
-      // wording.
-      if(nozzle>=120)
-        sourceText.Text=preparing
-          ?$"{loadedSpoolPinter.DisplayName}: Vorwärmung aktiv; übernommene Werte {(nozzleMinimum.HasValue?$"{QuickPrint.AnycubicSpoolPinter.FormatNumber(nozzleMinimum.Value)}-":"")}{nozzle}/{(bed>=0?bed.ToString():"unverändert")} °C dauerhaft in DorlaLix übernehmen. Archivierung, Rollenzuordnung und Preisberechnung bleiben inaktiv."
-          :$"{loadedSpoolPinter.DisplayName}: gespeicherte Werte {(nozzleMinimum.HasValue?$"{QuickPrint.AnycubicSpoolPinter.FormatNumber(nozzleMinimum.Value)}-":"")}{nozzle}/{(bed>=0?bed.ToString():"unverändert")} °C als dauerhafte Standardwerte dieses Druckerprofils übernehmen. Archivierung, Rollenzuordnung und Preisberechnung bleiben inaktiv.";
-    };
+    // Fills the controls from the values stored for this printer (nozzle and bed included); Save
+    // keeps them.
+    loadPrinterValues.Click+=LoadPrinterValuesClick;
     // Records which profile the controls currently show, before printer changes are observed.
-    controlsPrinter=Profile.Name;UpdatePinterSource();
-    Printer.SelectionChanged+=PinterChanged;
-    reset.Click+=ResetOptions;
+    controlsPrinter=owner.Profile.Name;UpdateSettingsSource();
+    owner.Printer.SelectionChanged+=PrinterChanged;
+    reset.Click+=ResetDefaultsClick;
     // The settings are written before DialogResult is set, so a save that throws leaves the dialog
     // open.
-    ok.Click+=(_,_)=>
-    {
-      SaveDialogSettings();d.DialogResult=true;d.Close();
-    };
+    ok.Click+=SaveClick;
     // The try/finally guarantees that the borrowed panel goes back and the handlers are detached
     // even if showing or saving throws.
     try
     {
-      towerMaterialPoll.Start();
+      busyPoll.Start();
       DialogLayoutStore.ShowDialog(d,showPreparation==false);
     }
     finally
     {
-      towerMaterialPoll.Stop();
-      Printer.SelectionChanged-=ApplyPrinter;Printer.SelectionChanged-=PinterChanged;
+      busyPoll.Stop();
+      owner.Printer.SelectionChanged-=ApplyPrinter;owner.Printer.SelectionChanged-=PrinterChanged;
       // Order matters: the profile buttons leave the panel, the panel leaves the dialog page and
       // only then is it added back to the main window host.
-      PrinterSetupPanel.Children.Remove(manageProfiles);
-      printerPage.Children.Remove(PrinterSetupPanel);
-      PrinterSetupHost.Children.Add(PrinterSetupPanel);
+      owner.PrinterSetupPanel.Children.Remove(manageProfiles);
+      printerPage.Children.Remove(owner.PrinterSetupPanel);
+      owner.PrinterSetupHost.Children.Add(owner.PrinterSetupPanel);
       // The profile is read before ItemsSource is replaced, because replacing the source can reset
       // the selection. It is then selected again.
-      var selectedPrinter=Profile;
-      Printer.ItemsSource=configuredProfiles;
-      Printer.SelectedItem=selectedPrinter;
-      UpdatePrinterTechnology();
+      var selectedPrinter=owner.Profile;
+      owner.Printer.ItemsSource=owner.configuredProfiles;
+      owner.Printer.SelectedItem=selectedPrinter;
+      owner.UpdatePrinterTechnology();
       // Runs on both save and cancel, because printer choice and detected devices are stored right
       // away, independent of the print parameters.
-      SavePrinterSettings();
+      owner.SavePrinterSettings();
     }
     // Reopens preparation only if it was open before, the same profile is still selected, there
     // are items to prepare and no other operation has started.
-    if(reopenResin&&Profile==profileBeforeSettings&&items.Count>0&&!busy)await OpenResinPreparation(false);
+    if(reopenResin&&owner.Profile==profileBeforeSettings&&owner.items.Count>0&&!owner.busy)await owner.OpenResinPreparation(false);
+  }
   }
 }

@@ -76,7 +76,7 @@ public partial class MainWindow : Window
     private sealed partial class PrinterDialogContext
     {
         public MainWindow owner;
-        public Window dialog;
+        public Window d;
         public StackPanel fdmPanel;
         public StackPanel resinPanel;
         public TabItem resinPrepTab;
@@ -206,7 +206,7 @@ public partial class MainWindow : Window
 
         internal void MachineCodeButtonClick(object sender, RoutedEventArgs e)
         {
-            owner.EditMachineCode(dialog);
+            owner.EditMachineCode(d);
         }
 
         /// <summary>
@@ -239,7 +239,7 @@ public partial class MainWindow : Window
         internal void ReloadPrinterList()
         {
             // Replacing ItemsSource and SelectedItem raises selection events; the flag makes
-            // PrinterSelectionChanged ignore them, and finally clears it even if selection throws.
+            // ApplyPrinter ignore them, and finally clears it even if selection throws.
             changing = true;
             try
             {
@@ -264,7 +264,7 @@ public partial class MainWindow : Window
         /// Ignores events raised during a reload and any selection that is not a PrinterProfile,
         /// such as a cleared selection.
         /// </summary>
-        internal void PrinterSelectionChanged(object sender, SelectionChangedEventArgs args)
+        internal void ApplyPrinter(object sender, SelectionChangedEventArgs args)
         {
             if (changing || owner.Printer.SelectedItem is not PrinterProfile profile)
             {
@@ -323,17 +323,17 @@ public partial class MainWindow : Window
 
         internal void AddProfileClick(object sender, RoutedEventArgs e)
         {
-            owner.AddOrEditPrinter(dialog, false, SyncWithProfile);
+            owner.AddOrEditPrinter(d, false, SyncWithProfile);
         }
 
         internal void EditProfileClick(object sender, RoutedEventArgs e)
         {
-            owner.AddOrEditPrinter(dialog, true, SyncWithProfile);
+            owner.AddOrEditPrinter(d, true, SyncWithProfile);
         }
 
         internal void RemoveProfileClick(object sender, RoutedEventArgs e)
         {
-            owner.RemovePrinterProfile(dialog, SyncWithProfile);
+            owner.RemovePrinterProfile(d, SyncWithProfile);
         }
 
         /// <summary>
@@ -380,7 +380,7 @@ public partial class MainWindow : Window
         /// The layout helpers append to panel in call order, so the order of calls decides the
         /// order of controls in the dialog.
         /// </summary>
-        internal void AddSection(string title)
+        internal void Header(string title)
         {
             Border border = new()
             {
@@ -395,14 +395,14 @@ public partial class MainWindow : Window
             panel.Children.Add(border);
         }
 
-        internal void AddLabel(string text)
+        internal void Note(string text)
         {
             panel.Children.Add(new TextBlock { Text = text, Margin = new Thickness(0, 7, 0, 3), TextWrapping = TextWrapping.Wrap });
         }
 
-        internal ComboBox AddComboBox<T>(string text, T[] values, T selected)
+        internal ComboBox Combo<T>(string text, T[] values, T selected)
         {
-            AddLabel(text);
+            Note(text);
             ComboBox comboBox = new() { ItemsSource = values, SelectedItem = selected };
             panel.Children.Add(comboBox);
             return comboBox;
@@ -412,7 +412,7 @@ public partial class MainWindow : Window
         /// Ticks of 1 with snapping keep the value on whole numbers. The first label uses the
         /// value's default text, and later changes are formatted with up to two decimals.
         /// </summary>
-        internal Slider AddSlider(string text, int min, int max, double value)
+        internal Slider Range(string text, int min, int max, double value)
         {
             TextBlock label = new() { Margin = new Thickness(0, 7, 0, 3), Text = $"{text}: {value}" };
             panel.Children.Add(label);
@@ -429,13 +429,13 @@ public partial class MainWindow : Window
             return slider;
         }
 
-        internal CheckBox AddCheckBox(string text, bool value)
+        internal CheckBox Check(string text, bool value)
         {
             CheckBox checkBox = new()
             {
                 Content = text,
                 IsChecked = value,
-                Foreground = dialog.Foreground,
+                Foreground = d.Foreground,
                 Margin = new Thickness(0, 8, 0, 0)
             };
             panel.Children.Add(checkBox);
@@ -712,9 +712,9 @@ public partial class MainWindow : Window
         /// Writes the value in the current culture, matching the culture UpdateExposureHint uses to
         /// parse these boxes back.
         /// </summary>
-        internal TextBox AddTextBox(string title, double value)
+        internal TextBox Text(string title, double value)
         {
-            AddLabel(title);
+            Note(title);
             TextBox textBox = new() { Text = value.ToString(CultureInfo.CurrentCulture) };
             panel.Children.Add(textBox);
             return textBox;
@@ -785,7 +785,7 @@ public partial class MainWindow : Window
         /// The layer height is overwritten only when includeLayer is true. The hint is refreshed at
         /// the end because the exposure values it checks have just changed.
         /// </summary>
-        internal void ApplyResinDefaults(ResinPrintSettings defaults, bool includeLayer = false)
+        internal void ApplyResinExposure(ResinPrintSettings defaults, bool includeLayer = false)
         {
             if (includeLayer)
             {
@@ -810,7 +810,7 @@ public partial class MainWindow : Window
         {
             if (owner.Profile.Technology == PrintTechnology.Resin)
             {
-                ApplyResinDefaults(ResinProcessPresets.For(owner.Profile).Settings);
+                ApplyResinExposure(ResinProcessPresets.For(owner.Profile).Settings);
             }
         }
     }

@@ -48,7 +48,7 @@ namespace DorlaLix.App
                 MessageBox.Show(this, "Bitte in den Druckereinstellungen den lokalen Kobra 3 Max auswählen.", "Drucken", MessageBoxButton.OK, MessageBoxImage.None);
                 return;
             }
-            byte[] code;
+            FdmMachineCode code;
             try
             {
                 // Reading the machine code can throw, and the failure is shown as a blocked print

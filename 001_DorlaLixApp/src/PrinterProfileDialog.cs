@@ -174,7 +174,7 @@ sealed class PrinterProfileDialog:Window
    var custom=edit!=null||t.Name=="Benutzerdefiniert";
    // Resin profiles always get MaxSpeed 600. HardwareModel is kept when editing, cleared for
    // custom or "Generisch…" templates, and otherwise copied from the template's Model.
-   PrinterProfile p=new(label,t.Technology,custom?Parse(width.Text):t.Width,custom?Parse(depth.Text):t.Depth,custom?Parse(height.Text):t.Height)
+   PrinterProfile p=new(label,t.Technology,custom?Parse(width):t.Width,custom?Parse(depth):t.Depth,custom?Parse(height):t.Height)
    {
     MaxSpeed=t.Technology==PrintTechnology.Fdm?(custom?int.Parse(speed.Text,CultureInfo.CurrentCulture):t.MaxSpeed):600,
     HardwareModel=edit!=null?edit.HardwareModel:custom||t.Name.StartsWith("Generisch",StringComparison.Ordinal)?null:t.Model
