@@ -530,7 +530,7 @@ public partial class MainWindow : Window
     private async void PaintRegion(SceneObject o, Point3D p, int a, int b, int c)
     {
         // Tool priority is plane paint, then magic wand, then surface or fill painting; the
-        // triangle indices a, b and c are used only by the wand.
+        // triangle indices a, b and c name the clicked face for the wand and the region tools.
         if (PlanePaintTool.IsChecked == true)
         {
             await PaintPlaneAsync(o, (float)p.Z);
@@ -548,6 +548,6 @@ public partial class MainWindow : Window
         // the paint.
         float radius = (float)FillExtent.Value; byte slot = (byte)SelectedSlot;
         var point = new Vector3((float)p.X, (float)p.Y, (float)p.Z);
-        await RunEdit(() => ApplyPaint(o, point, mode, angle, curved, radius, slot));
+        await RunEdit(() => ApplyRegionTool(o, point, slot, mode, angle, a, b, c, curved, radius));
     }
 }

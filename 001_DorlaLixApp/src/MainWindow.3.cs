@@ -274,7 +274,7 @@ if(pointerAction==PointerAction.Paint&&pointerObject!=null)StartLivePaint(pointe
    {
     // The previewed Rect3D is turned into min/max corners for the bed check. VisualFor then picks
     // the visual for the out-of-bed or in-bed state.
-    var replacement=pointerObject.VisualFor(!BedPlacement.Fits(new(new((float)visualBounds.X,(float)visualBounds.Y,(float)visualBounds.Z),new((float)(visualBounds.X+visualBounds.SizeX),(float)(visualBounds.Y+visualBounds.SizeY),(float)(visualBounds.Z+visualBounds.SizeZ))),Profile));
+    var replacement=pointerObject.VisualFor(!BedPlacement.Fits((new Vector3((float)visualBounds.X,(float)visualBounds.Y,(float)visualBounds.Z),new Vector3((float)(visualBounds.X+visualBounds.SizeX),(float)(visualBounds.Y+visualBounds.SizeY),(float)(visualBounds.Z+visualBounds.SizeZ))),Profile));
     // The child is swapped only when the chosen visual changes, to avoid reassigning the same
     // visual on every move.
     if(!ReferenceEquals(dragPreview.Children[0],replacement))dragPreview.Children[0]=replacement;

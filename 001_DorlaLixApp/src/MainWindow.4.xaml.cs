@@ -148,7 +148,7 @@ public partial class MainWindow : Window
         ClearWand();
         float thickness = (float)PlanePaintThickness.Value;
         byte slot = (byte)SelectedSlot;
-        await RunEdit(async () => Apply(o, await Task.Run(() => CutPlane.Paint(o.Triangles, o.Colors, z, new Vector3(0, 0, 1), thickness, slot))));
+        await RunEdit(new dp { o = o, z = z, thickness = thickness, slot = slot, avv = this }.avx);
     }
     /// <summary>
     /// Draws the slab that a plane paint would colour: two rectangles at the slab's lower and upper

@@ -282,7 +282,7 @@ public partial class MainWindow : Window
     /// Returns the nearest hit object, hit point, face normal and three vertex indices. When
     /// nothing is hit, it returns null and -1 indices.
     /// </summary>
-    private System.ValueTuple<SceneObject?, Point3D, Vector3, int, int, int> PickObject(System.Windows.Point p)
+    private (SceneObject? Object, Point3D Point, Vector3 Normal, int A, int B, int C) PickObject(System.Windows.Point p)
     {
         SceneObject? best = null;
         Point3D point3 = default;

@@ -24,6 +24,18 @@ namespace DorlaLix.App;
 public partial class MainWindow : Window
 {
     /// <summary>
+    /// Opens the precise transform dialog for the selected object; its values are applied only
+    /// when the dialog closed with Übernehmen.
+    /// </summary>
+    private async void Transform_Click(object s, RoutedEventArgs e)
+    {
+        if (busy || SelectedObject is not { } item) return;
+        var d = new TransformDialog { Owner = this };
+        if (DialogLayoutStore.ShowDialog(d, true) != true) return;
+        await RunEdit(() => ApplyTransform(item, d));
+    }
+
+    /// <summary>
     /// Transforms the mesh on a worker thread. The model is dropped onto the bed with OnBed only
     /// when the rotation is non-zero, so a pure translation or scale keeps its Z position. The
     /// rotation is also appended to the object's stored orientation.

@@ -1,8 +1,8 @@
 /*
  * Shows a layer preview in a modal window, places model-creator output on the bed, switches theme
  * brushes, and keeps a canvas of travel-move lines for one job layer. The layer preview renders
- * one layer at a time from the loaded meshes, using local closures that share the slider, the
- * overlay checkboxes and the last rendered layer. Creator output goes through RunEdit, which takes
+ * one layer at a time from the loaded meshes through a LayerPreview state that shares the slider,
+ * the overlay checkboxes and the running render. Creator output goes through RunEdit, which takes
  * an undo snapshot and rechecks `closing` after every await. EnsureTravelScreen builds the shadow
  * and colored line paths once. ClearTravelScreen resets the cached job and layer, so the next
  * SetTravelScreen call redraws.
@@ -87,65 +87,32 @@ public partial class MainWindow : Window
         g.Children.Add(img);
         // Coalesces rapid slider moves into one render 100 ms after the last change.
         var debounce=new DispatcherTimer{Interval=TimeSpan.FromMilliseconds(100)};
-        TravelSliceImage current=null;
-        bool closed=false;
         // The margin is 4 % of the larger XY extent, at least 1. Example: a 50 × 30 footprint
         // gives margin 2, so chartW = 54 and chartH = 34.
         double margin=Math.Max(1,Math.Max(hi.X-lo.X,hi.Y-lo.Y)*0.04);
         double chartW=Math.Max(1,hi.X-lo.X+2*margin);
         double chartH=Math.Max(1,hi.Y-lo.Y+2*margin);
-        void draw() {
-            // Layer z is cut at height z·l, clamped to the top. Example: layer 51 at 0.2 would be
-            // 10.2, clamped to 10.1.
-            int z=(int)slider.Value;
-            double zp=Math.Min(top,z*l);
-            // Each call re-slices this layer from the meshes, and a null result is shown as a
-            // failure message.
-            current=resin?ResinSliceRendering.Render(meshes,lo,hi,zp,z,total):PatternRendering.RenderLayer(meshes,s,lo,hi,zp);
-            if (current==null) {
-                img.Source=null;
-                info.Text="Schicht konnte nicht berechnet werden.";
-                return;
-            }
-            // Supports are painted into the layer image on every render, using the same margin as
-            // the chart size.
-            LayerVisualRendering.DrawSupports(current.Image,current.Supports,lo,hi,margin);
-            bool wallVisible=walls.IsChecked==true,skinVisible=skin.IsChecked==true,infillVisible=infill.IsChecked==true;
-            // The overlay maps pattern coordinates to pixels with scale chart size per pixel.
-            // Example: chartW 54 over 540 px gives 0.1 per pixel.
-            if (wallVisible||skinVisible||infillVisible) PatternRendering.Overlay(current.Image,current.Pattern,wallVisible,skinVisible,infillVisible,(float)lo.X,(float)lo.Y,(float)(chartW/current.Image.PixelWidth),(float)(chartH/current.Image.PixelHeight));
-            // Copies the finished layer image into a new source at its pixel size.
-            img.Source=DrawingContextRenderer.RenderSource(CancellationToken.None,current.Image.PixelWidth,current.Image.PixelHeight,12,ctx=>ctx.DrawImage(current.Image,new System.Windows.Rect(0,0,current.Image.PixelWidth,current.Image.PixelHeight)));
-            // Resin shows height only. Hollow mode adds wall loops and the support count, and
-            // normal mode reports the number of section areas.
-            info.Text=resin?$"Schicht {z} / {total} · z = {zp:0.###} mm":s.HollowMode?
-                $"Schicht {z} / {total} · z = {zp:0.###} mm · Hohlraum: 0 % gefülltes Volumen · {s.WallLoops} Wandlinien · {current.Supports.Count} innere Stützen":
-                $"Schicht {z} / {total} · z = {zp:0.###} mm · {(current.Sections.Count==0?"kein Schnitt":$"{current.Sections.Count} Teilfläche(n)")}";
-        }
-        // Stopping first makes each pause in slider movement produce exactly one draw.
-        debounce.Tick+=(a,b)=> { debounce.Stop(); draw(); };
-        // Restarting on every change delays drawing until the slider has rested for the interval.
-        slider.ValueChanged+=(a,b)=> { debounce.Stop(); debounce.Start(); };
-        // Checkbox toggles redraw at once and cancel any pending slider tick, so the same layer is
-        // not drawn twice.
-        support.Checked+=(a,b)=> { debounce.Stop(); draw(); };
-        support.Unchecked+=(a,b)=> { debounce.Stop(); draw(); };
-        infill.Checked+=(a,b)=> { debounce.Stop(); draw(); };
-        infill.Unchecked+=(a,b)=> { debounce.Stop(); draw(); };
-        skin.Checked+=(a,b)=> { debounce.Stop(); draw(); };
-        skin.Unchecked+=(a,b)=> { debounce.Stop(); draw(); };
-        walls.Checked+=(a,b)=> { debounce.Stop(); draw(); };
-        walls.Unchecked+=(a,b)=> { debounce.Stop(); draw(); };
+        // The preview state holds the controls and the scene data; each render slices the layer
+        // on a worker, and a newer render cancels the one still running.
+        var preview=new LayerPreview{slider=slider,resin=resin,support=support,skin=skin,infill=infill,walls=walls,top=top,layer=l,info=info,total=total,meshes=meshes,lo=lo,margin=margin,hi=hi,settings=s,width=chartW,height=chartH,img=img,debounce=debounce};
+        // Stopping first makes each pause in slider movement produce exactly one render.
+        debounce.Tick+=preview.DebounceTick;
+        // Restarting on every change delays rendering until the slider has rested for the
+        // interval.
+        slider.ValueChanged+=preview.SliderChanged;
+        // Checkbox toggles render at once.
+        support.Checked+=preview.OptionToggled1;
+        support.Unchecked+=preview.OptionToggled2;
+        infill.Checked+=preview.OptionToggled3;
+        infill.Unchecked+=preview.OptionToggled4;
+        skin.Checked+=preview.OptionToggled5;
+        skin.Unchecked+=preview.OptionToggled6;
+        walls.Checked+=preview.OptionToggled7;
+        walls.Unchecked+=preview.OptionToggled8;
         // The first layer is drawn only once the window has loaded.
-        w.Loaded+=(a,b)=>draw();
-        // On close, the timer is stopped so no pending tick redraws, and the layer and image
-        // references are dropped.
-        w.Closed+=(a,b)=> {
-            closed=true;
-            debounce.Stop();
-            current=null;
-            img.Source=null;
-        };
+        w.Loaded+=preview.OptionToggled9;
+        // On close, the timer is stopped and a running render is cancelled, so nothing redraws.
+        w.Closed+=preview.WindowClosed;
         // The preview is modal, so this handler returns only after the window closes.
         DialogLayoutStore.ShowDialog(w,true);
     }

@@ -314,6 +314,12 @@ public partial class MainWindow
         }
     }
     /// <summary>
+    /// Runs an edit that reports its outcome: the message goes to the status line whether or not
+    /// the scene changed, and an unchanged scene has added no undo step.
+    /// </summary>
+    private Task RunEdit(Func<Task<SceneChange>> action)
+        => RunEdit(async () => Status.Text = (await action()).Message);
+    /// <summary>
     /// Filament projects store process settings and tower position. Resin projects store resin
     /// settings and a profile copy, plus a preparation only when the current layout still matches
     /// the meshes, profile and settings.
@@ -484,7 +490,7 @@ public partial class MainWindow
         if (dlg.ShowDialog(this) != true) return;
         // The meshes are gathered on the UI thread before the background save.
         var meshes = objs.Select(o => o.Mesh).ToArray();
-        await RunEdit(async () => await Task.Run(() => MeshStorage.Save(dlg.FileName, meshes)));
+        await RunEdit(() => SaveStl(dlg, meshes));
     }
     private async void Undo_Click(object s, RoutedEventArgs e)
     {

@@ -311,8 +311,9 @@ namespace DorlaLix.App
                         // The import works on a cloned palette, so the background task cannot
                         // change the live palette.
                         var importPalette = (uint[])palette.Clone();
-                        // Import3mf is called for every supported path, including STL.
-                        IReadOnlyList<ImportedModel> raw = await Task.Run(() => ModelImporter.Import3mf(path, importPalette));
+                        // The loader is called for every supported path, including STL.
+                        var source = new db { path = path, importPalette = importPalette };
+                        IReadOnlyList<ImportedModel> raw = await Task.Run(source.aut);
                         if (closing) break;
                         var existingBounds = items.Select(i => i.Mesh.Bounds()).ToArray();
                         var importedBounds = raw.Select(r => r.Mesh.Bounds()).ToArray();
@@ -324,21 +325,21 @@ namespace DorlaLix.App
                         var minimum = importedBounds.Select(b => b.Min).Aggregate(Vector3.Min);
                         var maximum = importedBounds.Select(b => b.Max).Aggregate(Vector3.Max);
                         var placed = BedPlacement.PlaceForEditing(new Mesh(new[] { minimum, maximum }, Array.Empty<Face>()), importProfile, existingBounds, 3f);
-                        var offset = placed.Vertices[0] - minimum;
+                        source.offset = placed.Vertices[0] - minimum;
                         // Declining the missing-colour prompt skips only this file.
                         if (raw.Any(r => r.MissingSourceColors)
                             && MessageBox.Show(this, "Einige Quellfilamentfarben fehlen. Soweit möglich werden die aktuellen Filamentfarben anhand der Fachnummer verwendet; übrige Flächen erhalten die Standardfarbe. Import fortsetzen?", "3MF-Farben", MessageBoxButton.YesNo, MessageBoxImage.None) != MessageBoxResult.Yes)
                             continue;
                         // Colours are mapped over all parts' faces joined in part order, and a
                         // null mapping skips the file.
-                        var mapping = ChooseImportPalette(raw.SelectMany(r => r.FaceColors).ToArray(), advancedImport: false);
+                        var mapping = ChooseImportPalette(raw.SelectMany(r => r.FaceColors).ToArray(), creator: false);
                         if (mapping is null) continue;
                         var pending = new List<SceneObject>();
                         int first = 0;
                         for (int j = 0; j < raw.Count; j++)
                         {
                             var part = raw[j];
-                            var next = await Task.Run(() => part.Mesh.Translate(offset));
+                            var next = await Task.Run(new dd { part = part, auv = source }.auw);
                             var colors = new byte[part.Mesh.Faces.Length];
                             // first walks through the joined slots. Example: parts with 100 and 50
                             // faces get slots 0-99 and 100-149.
@@ -388,14 +389,17 @@ namespace DorlaLix.App
         async void Optimize_Click(object s, RoutedEventArgs e)
         {
             if (busy || SelectedObject is not { } o) return;
-            // The new mesh gets the object's existing Colors array unchanged.
-            await RunEdit(() => ReplaceSelected(o.Mesh.Optimize(), o.Colors));
+            // The colour clean-up dialog previews the result, and an accepted change replaces the
+            // object's colours as one undo step.
+            await RunEdit(new df { aux = this, o = o }.auz);
         }
 
         async void Repair_Click(object s, RoutedEventArgs e)
         {
             if (busy || SelectedObject is not { } o) return;
-            await RunEdit(() => ReplaceSelected(o.Mesh.Repair(), o.Colors));
+            // The repair dialog previews the repaired mesh, and an accepted result replaces the
+            // object as one undo step.
+            await RunEdit(new dj { avh = this, o = o }.avj);
         }
 
         void RefreshPalette()
@@ -463,14 +467,12 @@ namespace DorlaLix.App
             await RunEdit(async () =>
             {
                 int sourceTriangles = o.Mesh.Faces.Length;
-                var result = MeshFineSubdivision.Refine(o.Mesh, o.Colors, edge, MeshFineSubdivision.DefaultMaximumTriangles);
+                var result = await Task.Run(() => PaintMeshRefinement.Refine(o.Mesh, o.Colors, edge));
                 // A result that is not finer is reported as no change, so no undo step is added.
                 if (result.Mesh.Faces.Length <= sourceTriangles)
                     return new SceneChange(false, $"Feinunterteilung nicht angewendet: Das Ergebnis hat weiterhin {sourceTriangles:N0} Dreiecke und ist nicht feiner als die Eingabe.");
                 await ReplaceSelected(result.Mesh, result.Colors);
-                // The note is added only when the triangle limit stopped refinement.
-                string limit = result.Stopped == MeshFineSubdivisionStopReason.TriangleLimit ? "Die Sicherheitsgrenze wurde erreicht. " : "";
-                return new SceneChange(true, $"{limit}Malauflösung: {sourceTriangles:N0} → {result.Mesh.Faces.Length:N0} Dreiecke.");
+                return new SceneChange(true, $"Malauflösung: {sourceTriangles:N0} → {result.Mesh.Faces.Length:N0} Dreiecke.");
             });
         }
 

@@ -186,9 +186,9 @@ public partial class MainWindow
         // The slot and the geometry are read on the UI thread before the background task starts.
         var slot=(byte)SelectedSlot;
         bool done=false;
-        // done becomes true only if Cut returns without throwing, so a failed cut leaves the tool
-        // open.
-        await RunEdit(()=>Task.Run(()=>{MeshEditor.Cut(item.Mesh,g.Normal,g.Level,slot);done=true;}));
+        // done becomes true only when CutObject committed the parts, so a failed cut leaves the
+        // tool open.
+        await RunEdit(async()=>done=await CutObject(item,g.Normal,g.Level,slot));
         if(done)SetWorkspaceTool(0);
     }
 
