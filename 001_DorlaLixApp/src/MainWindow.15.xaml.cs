@@ -21,9 +21,9 @@ namespace DorlaLix.App;
 
 public partial class MainWindow
 {
-    private sealed partial class cw
+    private sealed partial class PrintConfirmation
     {
-        internal void auj(object a, RoutedEventArgs b)
+        internal void OpenFolderClick(object a, RoutedEventArgs b)
         {
             // If the shell cannot open the folder, the exception text goes to the status bar
             // instead of escaping the click handler.
@@ -33,20 +33,20 @@ public partial class MainWindow
             }
             catch (global::System.Exception ex)
             {
-                auh.auf.att.Status.Text = ex.Message;
+                files.session.owner.Status.Text = ex.Message;
             }
         }
 
-        internal void auk()
+        internal void RefreshMappingInfo()
         {
             // When the changer is not used, there is nothing to map, so the dialog counts as
             // complete.
-            bool allAssigned = !auh.auf.useAce || mappings.All((row) => row.SelectedIndex.HasValue);
+            bool allAssigned = !files.session.useAce || mappings.All((row) => row.SelectedIndex.HasValue);
             // Counts distinct target slots, so several project slots sharing one target count
             // once: selections 0, 0, 1, 2 for four project slots give "4 → 3".
             int targetCount = mappings.Where((row) => row.SelectedIndex.HasValue).Select((row) => row.SelectedIndex.Value).Distinct()
                 .Count();
-            mappingInfo.Text = (allAssigned ? $"{auh.auf.slots.Length} Projektfächer → {targetCount} ACE-Fächer. Wechsel, Turm und Druckdaten werden bei Umlenkung neu berechnet." : "Bitte alle Zielfächer auswählen.");
+            mappingInfo.Text = (allAssigned ? $"{files.session.slots.Length} Projektfächer → {targetCount} ACE-Fächer. Wechsel, Turm und Druckdaten werden bei Umlenkung neu berechnet." : "Bitte alle Zielfächer auswählen.");
             // Both buttons stay disabled until every row has a selection, so aul never sees a row
             // without one when the changer is used.
             cancel.IsEnabled = allAssigned;
@@ -57,7 +57,7 @@ public partial class MainWindow
         {
             try
             {
-                if (auh.auf.useAce)
+                if (files.session.useAce)
                 {
                     // The assignment is rebuilt from scratch on each confirm, so a failed earlier
                     // attempt leaves no stale entries behind.
@@ -70,11 +70,11 @@ public partial class MainWindow
                         // Rejects a redirect that lacks confirmed performance values; the throw
                         // skips setting DialogResult, so the dialog stays open and the message box
                         // explains why.
-                        if (!auh.auf.att.PerformanceRemapAllowed(auh.auf.job, auh.auf.slots[i], aceSlot.Index))
+                        if (!files.session.owner.PerformanceRemapAllowed(files.session.job, files.session.slots[i], aceSlot.Index))
                         {
                             throw new InvalidOperationException("Für ein umgeleitetes Fach fehlen passende bestätigte Leistungswerte. Bitte das Modell diesem Fach zuordnen und neu slicen.");
                         }
-                        this.assignment.Add(auh.auf.slots[i], aceSlot.Index);
+                        this.assignment.Add(files.session.slots[i], aceSlot.Index);
                     }
                 }
                 // Set before DialogResult, so it is already stored by the time the dialog closes
@@ -88,36 +88,36 @@ public partial class MainWindow
             }
         }
 
-        internal void aum(object a, global::System.EventArgs b)
+        internal void MappingChanged(object a, global::System.EventArgs b)
         {
             // Any change of selection recomputes the summary text and the button states.
-            this.auk();
+            this.RefreshMappingInfo();
         }
 
-        internal void aun(object a, RoutedEventArgs b)
+        internal void StartClick(object a, RoutedEventArgs b)
         {
             // Confirms and starts the print.
             this.aul(false);
         }
 
-        internal void auo(object a, RoutedEventArgs b)
+        internal void CancelClick(object a, RoutedEventArgs b)
         {
             // Confirms but only writes the files.
             this.aul(true);
         }
 
-        internal FdmAceRemapResult aup()
+        internal FdmAceRemapResult RemapForAce()
         {
             // Reads the assignment that aul filled, so it is only meaningful after a successful
             // confirm.
-            return FdmAceRemap.Apply(auh.auf.job, auh.auf.project, auh.auf.profile, assignment, auh.auf.remapTower, auh.auf.remapMatrix);
+            return FdmAceRemap.Apply(files.session.job, files.session.project, files.session.profile, assignment, files.session.remapTower, files.session.remapMatrix);
         }
 
-        internal NativeLanPrintClient.AcePrintTarget auq(int slot)
+        internal NativeLanPrintClient.AcePrintTarget ToAceTarget(int slot)
         {
             // Pairs the project's colour for this slot with the slot the printer reported, which
             // RequireAceSlot has to supply.
-            return new NativeLanPrintClient.AcePrintTarget(auh.auf.project.Palette[slot], NativeLanPrintClient.RequireAceSlot(reportedSlots, slot));
+            return new NativeLanPrintClient.AcePrintTarget(files.session.project.Palette[slot], NativeLanPrintClient.RequireAceSlot(reportedSlots, slot));
         }
     }
 

@@ -277,7 +277,7 @@ public partial class MainWindow
         Status.Text = "G-Code und ACE-Druckpaket werden geschrieben …";
         try
         {
-            await Task.Run(() => WriteAcePrintFiles(job, profile, code, project, missing, gcode, overwriteGcode, overwritePackage));
+            await Task.Run(() => NativeLanPrintPackage.Write(NativePrintFileExport.PackagePath(gcode), gcode, job, profile, project, code, missing.Length != 0));
             Status.Text = "G-Code und ACE-Druckpaket gespeichert · nicht übertragen: " + gcode;
         }
         catch (Exception ex)

@@ -222,22 +222,8 @@ public partial class MainWindow : Window
         FilamentInventory? inventory = null; string? inventoryError = null;
         try { inventory = FilamentInventory.Load(FilamentInventoryPath); } catch (Exception ex) { inventoryError = ex.Message; }
         string key = FilamentPrinterKey;
-        AceSlotView View(int i)
-        {
-            var s = aceSlots.FirstOrDefault(x => x.Index == i);
-            var spool = inventory?.Mounted(key, i);
-            var verified = s is { State: 2, DeviceStatus: 2, Err: null } &&
-                s.Material != null && s.Color.HasValue;
-            // An error description is appended only when FirmwareGuide recognises the slot's error
-            // code.
-            var state = s == null ? "nicht gemeldet" :
-                $"{(s.State == 0 ? "leer" : s.State == 1 ? (verified ? "verifiziert" : "belegt") : "nicht bereit")}{(s.Err != null && FirmwareGuide.TryAce(s.Err.Value, out var error) ? $" · {error.Description}" : "")}";
-            // A mounted spool name takes precedence; otherwise the reported material appears when
-            // verified, or a prompt to assign a spool.
-            return spool is null
-                ? new(i, verified ? $"Fach {i + 1} · {s!.Material!.Trim()} · {state}" : $"Fach {i + 1} · Rolle zuordnen · {state}")
-                : new(i, $"{spool.Name} · Fach {i + 1} · {state}");
-        }
+        // dr builds each slot's view: palette colour, reported ACE colour and the mounted spool.
+        AceSlotView View(int i) => new dr { awa = this, inventory = inventory, key = key, inventoryError = inventoryError }.awb(i);
         AceList1.ItemsSource = Enumerable.Range(0, 4).Select(View).ToArray();
         AceList2.ItemsSource = Enumerable.Range(4, 4).Select(View).ToArray();
     }
@@ -268,7 +254,8 @@ public partial class MainWindow : Window
     {
         if (busy || Profile.Technology == PrintTechnology.Resin || !ReadAceButton.IsEnabled) return;
         bool quick = sender == QuickReadAceButton;
-        void Report(string text) => Status.Text = text;
+        // Messages go to the LAN status line, and to the main status bar for the quick button.
+        void Report(string text) => new dt { awd = this, quick = quick }.awe(text);
         string ip = (LanPrinters.SelectedItem as LanPrinter)?.Ip ?? PrinterIp.Text.Trim();
         if (!LanDiscovery.Private(ip)) { Report("Bitte lokalen Drucker auswählen oder IP eingeben."); return; }
         ReadAceButton.IsEnabled = false; DiscoverPrintersButton.IsEnabled = false;
@@ -290,7 +277,8 @@ public partial class MainWindow : Window
             string msg = string.Join("\n", Enumerable.Range(0, 8).Select(i => $"Fach {i+1}: {MaterialCatalog.Name(colors[i])} · 0x{(colors[i]>>16)&255:X2}{(colors[i]>>8)&255:X2}{colors[i]&255:X2}"));
             if (result.Any(x => x.Color != null) && MessageBox.Show(this, $"{msg}\n\nGemeldete Farben übernehmen? Vorhandene Modellfarben werden entsprechend der Slot-Zuordnung angezeigt.", "ACE-Filamente", MessageBoxButton.YesNo) == MessageBoxResult.Yes)
             {
-                await RunEdit(async () => await Task.CompletedTask);
+                // The palette change is one undoable project edit.
+                await RunEdit(new du { result = result, colors = colors, awf = new dt { awd = this, quick = quick } }.awh);
                 // The palette is remembered for this IP and settings are saved only when the
                 // current palette equals the proposed colours after the edit run.
                 if (palette.SequenceEqual(colors))

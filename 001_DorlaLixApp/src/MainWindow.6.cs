@@ -1,11 +1,13 @@
 /*
  * Runs one print job from the printer dialog: it reads the loaded ACE slots when needed, builds a
  * modal confirmation window with slot mapping and safety notes, then writes, uploads and starts
- * the job. PrintSession.Run drives the whole sequence. It shares a PrintFiles instance (output
- * paths plus a back reference to the session) with a PrintConfirmation that holds the window's
- * controls and the user's choices. Remapping for the ACE must finish before PrintFiles.Write,
- * because Write reads the session's job and project. The outer finally always clears the busy
- * state and closes the dialog, including on early returns.
+ * the job. StartLanPrint, called by JobPrint_Click, fills a PrintSession whose Run drives the
+ * whole sequence; ObserveStart waits for it while the progress dialog is shown, and JobPrint_Click
+ * closes the dialog afterwards. The session shares a PrintFiles instance (output paths plus a back
+ * reference to the session) with a PrintConfirmation that holds the window's controls and the
+ * user's choices. Remapping for the ACE must finish before PrintFiles.Write, because Write reads
+ * the session's job and project. The outer finally always clears the busy state, including on
+ * early returns.
  */
 using System;
 using System.Collections.Generic;
@@ -19,13 +21,78 @@ using DorlaLix.Core;
 namespace DorlaLix.App;
 
 public partial class MainWindow {
+    /// <summary>
+    /// Starts the LAN print of JobPrint_Click. The project and the machine code are read again here;
+    /// nothing can change them while the modal progress dialog is open. The caller shows that dialog
+    /// right after this call, so the session starts on the next dispatcher turn, once the dialog can
+    /// own the confirmation window. motion is not used by the session.
+    /// </summary>
+    async Task StartLanPrint(FdmJob job, PrinterProfile profile, string ip, uint color, int[] slots, bool multi, FdmPurgeMatrix? remapMatrix, int[] missingColors, FdmTowerPlacement? remapTower,
+        IProgress<string> progress, Action<PrinterSpeedPlan> reportPlan, Action<string> previewGcode, FdmMachineMotionProfile? motion, Window dialog, ProgressBar progressBar) {
+        await Task.Yield();
+        await new PrintSession {
+            owner = this, job = job, profile = profile, project = Snapshot(), code = ReadMachineCode(profile), ip = ip, color = color, slots = slots, multi = multi,
+            useAce = job.Settings.Feed == "ACE", remapMatrix = remapMatrix, missingColors = missingColors, remapTower = remapTower, progress = progress,
+            reportPlan = reportPlan, previewGcode = previewGcode, dialog = dialog, progressBar = progressBar
+        }.Run();
+    }
+
+    /// <summary>
+    /// Waits for the start begun by StartLanPrint. The session shows its own failures; one that
+    /// escapes it (reading the project or machine code) is shown here and releases the busy state.
+    /// Once the printer has been asked to start, the message says not to send the job again.
+    /// </summary>
+    async Task ObserveStart(Task start, Window dialog, Func<bool> acknowledged, Func<bool> duplicateSuppressed) {
+        try {
+            await start;
+        } catch (Exception error) {
+            busy = false;
+            UpdatePrintButton();
+            Status.Text = "Drucken: " + error.Message;
+            MessageBox.Show(dialog, error.Message + (acknowledged() ? "\n\nDer Druckstart wurde bereits angefordert. NICHT erneut senden, am Drucker prüfen." : ""), "DorlaLix · Druckauftrag", MessageBoxButton.OK, MessageBoxImage.Warning, MessageBoxResult.None);
+        }
+    }
+
+    /// <summary>
+    /// What the monitor of one printer address can show beside the live status: the local machine
+    /// G-code of the job just sent there.
+    /// </summary>
+    private sealed class PrinterMonitorLayout(string ip) {
+        public string Address { get; } = ip;
+        public string? PreviewGcode { get; set; }
+    }
+
     private sealed partial class PrintSession {
+        public MainWindow owner;
         /// <summary>
-        /// Every failure is caught inside the method, so nothing escapes the async void. Each
-        /// return still passes through the finally block that resets the owner and closes the
-        /// dialog.
+        /// job, project and slots are replaced by the ACE remap once the mapping is confirmed.
         /// </summary>
-        async void Run() {
+        public FdmJob job;
+        public WorkspaceProject project;
+        public int[] slots;
+        public PrinterProfile profile;
+        public FdmMachineCode code;
+        public string ip;
+        public uint color;
+        public bool multi, useAce;
+        public int[] missingColors;
+        public FdmPurgeMatrix? remapMatrix;
+        public FdmTowerPlacement? remapTower;
+        /// <summary>
+        /// Texts for the progress dialog's status line; the same reporter goes to the upload.
+        /// </summary>
+        public IProgress<string> progress;
+        public Action<PrinterSpeedPlan> reportPlan;
+        public Action<string> previewGcode;
+        public Window dialog;
+        public ProgressBar progressBar;
+        PrinterSpeedPlan monitorPlan;
+
+        /// <summary>
+        /// Every failure is caught inside the method, so nothing escapes the returned task. Each
+        /// return still passes through the finally block that resets the owner.
+        /// </summary>
+        internal async Task Run() {
             // Paths start empty so the catch block's File.Exists checks have a value even if the
             // failure happens before the paths are set.
             var files = new PrintFiles { session = this, package = "", gcode = "" };
@@ -46,7 +113,7 @@ public partial class MainWindow {
                     // single-spool prints.
                     confirm.reportedSlots = Array.Empty<AceSlot>();
                     if (useAce) {
-                        status.Text = "ACE-Fächer werden live abgefragt …";
+                        progress.Report("ACE-Fächer werden live abgefragt …");
                         progressBar.IsIndeterminate = true;
                         // Reads the slots live over the network before the dialog opens, so every
                         // mapping row can offer the slots that are actually loaded.
@@ -54,7 +121,7 @@ public partial class MainWindow {
                         progressBar.IsIndeterminate = false;
                         progressBar.Value = 100;
                     }
-                    status.Text = "Warte auf Auswahl der Zuführung und Druckfreigabe.";
+                    progress.Report("Warte auf Auswahl der Zuführung und Druckfreigabe.");
                     progressBar.IsIndeterminate = false;
                     progressBar.Value = 100;
 
@@ -164,7 +231,7 @@ public partial class MainWindow {
                     }
                     progressBar.IsIndeterminate = true;
                     if (useAce) {
-                        status.Text = "Berechne tatsächliche ACE-Werkzeuge, Spülung und Turm …";
+                        progress.Report("Berechne tatsächliche ACE-Werkzeuge, Spülung und Turm …");
                         // Runs the remap off the UI thread. Its result replaces the session's job
                         // and project, so slots must be recomputed from the new job before the
                         // targets are built.
@@ -177,10 +244,11 @@ public partial class MainWindow {
                         targets = slots.Select(confirm.ToAceTarget).ToArray();
                         NativeLanPrintClient.BuildAceSettings(targets);
                     }
-                    status.Text = "Erzeuge finalen Maschinen-G-Code und Druckpaket …";
+                    progress.Report("Erzeuge finalen Maschinen-G-Code und Druckpaket …");
                     // Writes both the G-code and the package using the session's now-final job,
                     // project and code.
                     await Task.Run(files.Write);
+                    previewGcode(files.gcode);
                     // Guards the upload. If either file is missing, the exception goes to the
                     // catch block, which reports it without sending anything.
                     if (!File.Exists(files.gcode) || !File.Exists(files.package))
@@ -216,6 +284,7 @@ public partial class MainWindow {
                     owner.Status.Text = "Druckstart bestätigt · " + filename + " · Lokal: " + files.gcode;
                     // A record copy of the plan carrying the printer's filename.
                     monitorPlan = plan with { Filename = filename };
+                    reportPlan(monitorPlan);
                     owner.RememberSentMaterial(owner.FilamentPrinterKey, filename, estimate, palette, useAce, job.TowerReport, spoolIds);
                     // A failed archive save does not undo the started print; it only replaces the
                     // status text.
@@ -233,9 +302,7 @@ public partial class MainWindow {
             } finally {
                 // Runs on success, cancel, keep-only and error alike, so the print button is
                 // always re-enabled through UpdatePrintButton.
-                done = true;
                 owner.busy = false;
-                dialog.Close();
                 owner.UpdatePrintButton();
             }
         }

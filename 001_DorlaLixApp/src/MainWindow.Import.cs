@@ -48,7 +48,7 @@ namespace DorlaLix.App
                 MessageBox.Show(this, "Bitte in den Druckereinstellungen den lokalen Kobra 3 Max auswählen.", "Drucken", MessageBoxButton.OK, MessageBoxImage.None);
                 return;
             }
-            byte[] code;
+            FdmMachineCode code;
             try
             {
                 // Reading the machine code can throw, and the failure is shown as a blocked print
@@ -139,17 +139,19 @@ namespace DorlaLix.App
             FdmTowerPlacement? effectiveTower = towerEnabled && !towerCollision ? new FdmTowerPlacement(towerPosition.X, towerPosition.Y, towerSize) { SizeMode = towerSizeMode } : null;
             // The print task starts here, before the dialog is shown. Its callbacks store the
             // monitor speed plan and put the preview G-code on the monitor layout.
-            Task start = StartLanPrint(job, Profile, ip, color, slots, multi, remapMatrix, missingColors, effectiveTower, progressReporter, plan => monitorPlan = plan, value => printerLayout.PreviewGcode = value, motionProfile);
+            Task start = StartLanPrint(job, Profile, ip, color, slots, multi, remapMatrix, missingColors, effectiveTower, progressReporter, plan => monitorPlan = plan, value => printerLayout.PreviewGcode = value, motionProfile, dialog, progress);
             busy = true;
             UpdatePrintButton();
             bool startRequested = false;
             // startRequested makes sure ObserveStart is attached only once, even if Loaded is
-            // raised again.
-            dialog.Loaded += (_, __) =>
+            // raised again. Once the start has ended, done lets the dialog close.
+            dialog.Loaded += async (_, __) =>
             {
                 if (startRequested) return;
                 startRequested = true;
-                _ = ObserveStart(start, dialog, () => acknowledged, () => latestStatus.DuplicateSuppressed);
+                await ObserveStart(start, dialog, () => acknowledged, () => latestStatus.DuplicateSuppressed);
+                done = true;
+                dialog.Close();
             };
             // ShowDialog blocks until the dialog closes. After that, monitorPlan is only set if
             // the start reported a speed plan.
