@@ -100,8 +100,8 @@ public partial class MainWindow
         JobPreviewInfo.Text = "Druckbahn-Geometrie wird einmalig vorbereitet …";
         try
         {
-            var progress = new Progress<int>(percent => JobPreviewInfo.Text = $"Druckbahn-Geometrie wird einmalig vorbereitet … {percent} %");
-            var cache = await Task.Run(() => BuildFdmViewCache(job, meshes, bridgeColors, speedColors, speedMax, displayPalette, progress, req.Token));
+            // BuildFdmViewCache reports its layer progress itself and runs its work on the pool.
+            var cache = await BuildFdmViewCache(req, job, meshes, displayPalette, speedColors, speedMax, bridgeColors);
             // The result is dropped if the preview was closed, a newer request replaced this one,
             // or this one was cancelled.
             if (!fdmPreviewActive || req != fdmViewCancel || req.IsCancellationRequested || cache is null) return;
@@ -291,4 +291,7 @@ public partial class MainWindow
             UpdatePrintButton();
         }
     }
+
+    private void WriteAcePrintFiles(FdmJob job, PrinterProfile profile, FdmMachineCode code, WorkspaceProject project, int[] missing, string gcode, bool overwriteGcode, bool overwritePackage)
+        => NativeLanPrintPackage.Write(NativePrintFileExport.PackagePath(gcode), gcode, job, profile, project, code, missing.Length != 0);
 }

@@ -75,7 +75,7 @@ public partial class MainWindow : Window
         // the all-layers block cache. Never update those payloads in place.
         fdmRefreshTimer?.Stop();
         ClearFdmGeometry();
-        BeginFdmCache(fdmJob);
+        PrepareFdmView(fdmJob);
     }
 
     private void QueueFdmView()
@@ -110,7 +110,7 @@ public partial class MainWindow : Window
             for (int i = prefix; i < next.Count; i++) { overlay.Children.Add(next[i]); visible.Add(next[i]); }
         }
 
-        Swap(fdmOpaque, fdmVisible, selectedParts.Select(part => part.Opaque).ToList());
+        Swap(fdmOpaque, fdmVisible, selectedParts.Select(part => (Model3D)part.Opaque).ToList());
 
         // A checkbox that does not exist counts as shown.
         bool showInfill = JobShowInfill?.IsChecked != false, showSupports = JobShowSupports?.IsChecked != false;

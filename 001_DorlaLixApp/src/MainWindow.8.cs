@@ -53,6 +53,7 @@ public partial class MainWindow : Window
         await ReplaceSelected(item.Mesh, colors);
     }
 
+#if FDM_ENGINE_LEGACY
     /// <summary>
     /// Returns null when busy, when the source is not Om3mf/M3mf, when more than one object is
     /// ordered, when tower placement is cancelled, or when the outer setup throws. Otherwise it
@@ -329,6 +330,7 @@ public partial class MainWindow : Window
         // Returns the fdmJob field, so callers and the window share one result.
         return fdmJob;
     }
+#endif
 
     /// <summary>
     /// req marks this build. Progress text is written only while the preview is active and req is

@@ -52,8 +52,8 @@ public partial class MainWindow
         // Take(2) stops after the second distinct colour. Two or more colours without the "ACE"
         // feed turn an otherwise valid job into a blocked one.
         if (problem is null && job.Settings.Feed != "ACE" && items.SelectMany(o => o.Colors).Distinct().Take(2).Count() > 1) problem = "Mehrfarbdruck benötigt ACE.";
-        // Valid "ACE" jobs leave this method entirely and are saved by SaveAceJob.
-        if (problem is null && job.Settings.Feed == "ACE") { await SaveAceJob(job, profile, machineCode); return; }
+        // Valid "ACE" jobs leave this method entirely and are saved by ExportAceFilesAsync.
+        if (problem is null && job.Settings.Feed == "ACE") { await ExportAceFilesAsync(job, profile, machineCode); return; }
         bool machine = problem is null;
         // The test-only fallback needs a complete job that is not vase mode and not calibration,
         // without "ACE" feed and without any support, tower or purge paths.
@@ -192,7 +192,7 @@ public partial class MainWindow
         // calibration layer at 300 gives 300.
         fdmMaxSpeed = Math.Max(1, Math.Max(job.Settings.Speed, job.Layers.Max(l => l.CalibrationSpeed)));
         UpdateFdmColorControls();
-        if (currentPreviewLoaded) QueueFdmView(); else BeginFdmCache(job);
+        if (currentPreviewLoaded) QueueFdmView(); else PrepareFdmView(job);
     }
     /// <summary>
     /// Does nothing when the preview is not active. The pending camera update is flushed before the
@@ -288,7 +288,7 @@ public partial class MainWindow
         {
             var correction = FdmKobraTimeCalibration.Totals(job);
             double scale = FdmKobraTimeCalibration.Scale(job);
-            if (scale > 0) limitDetails.Add($"Kobra-ETA: begrenzte Kleinmodell-Kalibrierung ({scale:P0} Gewicht); +{MotionDuration(correction.Overhead)} Richtungswechsel/Z/Rückzug · +{MotionDuration(correction.Complexity)} Komplexität · +{MotionDuration(correction.Floor)} Deck-/Boden · +{MotionDuration(correction.Retract)} Rückzüge. Keine Geschwindigkeitsänderung.");
+            if (scale > 0) limitDetails.Add($"Kobra-ETA: begrenzte Kleinmodell-Kalibrierung ({scale:P0} Gewicht); +{MotionDuration(correction.Extra)} Richtungswechsel/Z/Rückzug · +{MotionDuration(correction.Command)} Komplexität · +{MotionDuration(correction.Skin)} Deck-/Boden · +{MotionDuration(correction.Retract)} Rückzüge. Keine Geschwindigkeitsänderung.");
             else limitDetails.Add("Kobra-ETA: Bewegungsmodell ohne pauschale Messzuschläge; für diese Jobgröße bzw. dieses Profil fehlen vergleichbare Messwerte. ACE-Wechsel wie bisher separat.");
         }
         // Both Insert(0) calls put lines at the top. The route line is inserted last, so it comes

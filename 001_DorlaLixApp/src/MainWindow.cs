@@ -276,7 +276,7 @@ public partial class MainWindow
         // Tower geometry goes to the slicer only with several slots, the tower enabled and no
         // collision.
         FdmTowerPlacement? towerGeometry=singleAce||!towerEnabled||towerCollision?null:new(towerPosition.X,towerPosition.Y,towerSize){SizeMode=towerSizeMode};
-        float[,]? planningMatrix=null;
+        FdmPurgeMatrix? planningMatrix=null;
         if(settings.Feed=="ACE"){
             // A purge matrix that cannot be loaded stops the whole ACE slice.
             try{planningMatrix=ReadPurgeMatrix(FilamentPrinterKey,slicingColors);}
@@ -312,8 +312,8 @@ public partial class MainWindow
         dialog.Loaded+=(_,_)=>_=Task.Run(async()=>{
             try{
                 fdmJob=calibration is null
-                    ?await compute.SliceAsync(FdmModel.Prepare(source,settings,forceBaseMaterial:profile.FirstLayerRegionOnly),requested,settings,palette,cancellation.Token,planningMatrix,towerGeometry,progress,nativeProgress,profile.BedSize,profile.BedShape)
-                    :FdmCalibration.Slice(source[0].Mesh,calibration);
+                    ?await compute.SliceAsync(FdmModel.Prepare(source.Select(o=>(o.Mesh,o.Colors)),settings),requested,settings,palette,cancellation.Token,planningMatrix,towerGeometry,progress,nativeProgress,profile)
+                    :FdmCalibration.Slice(source[0].Mesh,calibration,settings,profile,cancellation.Token);
             }catch(OperationCanceledException){fdmJob=null;}catch(Exception ex){
                 // The message box is sent to the dispatcher because it must run on the UI thread.
                 fdmJob=null;Dispatcher.InvokeAsync(()=>MessageBox.Show(this,ex.Message,"DorlaLix",MessageBoxButton.OK,MessageBoxImage.Warning));
@@ -323,6 +323,15 @@ public partial class MainWindow
         // text as a warning.
         if(fdmJob is null){if(cancellation.IsCancellationRequested){Status.Text="Slicen abgebrochen.";return;}
             MessageBox.Show(this,Status.Text,"DorlaLix",MessageBoxButton.OK,MessageBoxImage.Warning);return;}
+        // The job keeps what it was sliced from, so CurrentFdmJob notices later changes.
+        slicedObjects=source;slicedProfile=profile;slicedSettings=settings;slicedPalette=slicingColors;slicedTowerPlacement=towerPlacement;
+        // A failed material estimate or ACE colour plan is only kept as a note for the stock summary.
+        try{filamentEstimate=FdmMaterialEstimate.Calculate(fdmJob);}catch(Exception ex){filamentEstimateError=ex.Message;}
+        if(settings.Feed=="ACE"){
+            const string planFailure="DRUCKSPERRE: ACE-Farbplanung fehlgeschlagen: ";
+            if(fdmJob.Warnings.FirstOrDefault(w=>w.StartsWith(planFailure,StringComparison.Ordinal)) is { } failed)colorPlanningError=failed[planFailure.Length..];
+            else{fdmColorPlan=FdmColorOrder.Inspect(fdmJob);plannedPurgeVolumes=planningMatrix?.VolumeMm3;}
+        }
         Status.Text=$"0.25h · {(calibration?.IsQuick==true?"Schnellkalibrierung":compute.SliceBackend)} · {fdmJob.Layers.Length} Schichten · {watch.Elapsed.TotalSeconds:F1} s · Prüfausgabe";
         try{
             string diagnosticsPath=Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),"DorlaLix","Slicing-Diagnose.txt");

@@ -81,6 +81,46 @@ public partial class MainWindow
 
         static Point3D P(Vector2 p, double height) => new(p.X, p.Y, height);
 
+        // Sixteen speed bands over 0..speedMax; FdmSegmentColor turns a band back into a speed.
+        static int SpeedBandIndex(double speed, double speedMax) => Math.Clamp((int)Math.Round(speed / speedMax * 16), 0, 16);
+        // A path with per-point Z has one speed: the highest it plans, else the job speed.
+        double Feedrate(FdmPath path) => path.SegmentSpeeds is { Length: > 0 } v ? v.Max() : job.Settings.Speed;
+
+        // The speed legend's gradient: blue, cyan, green, yellow, red from 0 to speedMax.
+        System.Windows.Media.Color SpeedColor(double speed)
+        {
+            System.Windows.Media.Color[] stops = { System.Windows.Media.Color.FromRgb(0x28, 0x5C, 0xFF), System.Windows.Media.Color.FromRgb(0x00, 0xD8, 0xD8),
+                System.Windows.Media.Color.FromRgb(0x50, 0xD0, 0x40), System.Windows.Media.Color.FromRgb(0xFF, 0xD4, 0x2A), System.Windows.Media.Color.FromRgb(0xF0, 0x30, 0x25) };
+            double position = Math.Clamp(speed / speedMax, 0, 1) * (stops.Length - 1);
+            int low = Math.Min((int)position, stops.Length - 2);
+            var blend = new gy { t = position - low };
+            var (a, b) = (stops[low], stops[low + 1]);
+            return System.Windows.Media.Color.FromRgb(LerpByte(a.R, b.R, ref blend), LerpByte(a.G, b.G, ref blend), LerpByte(a.B, b.B, ref blend));
+        }
+
+        // Speed colouring wins; otherwise a path with a slot takes its filament colour, else its kind colour.
+        System.Windows.Media.Color KindColor(FdmPathKind kind, int slot, System.Windows.Media.Color speed)
+            => speedColors ? speed
+                : displayPalette is not null && slot >= 0 && slot < displayPalette.Length
+                    ? System.Windows.Media.Color.FromRgb((byte)(displayPalette[slot] >> 16), (byte)(displayPalette[slot] >> 8), (byte)displayPalette[slot])
+                    : PathKindColor(kind);
+
+        // One frozen model per mesh, sorted by category: 0 opaque, 1 infill, 2 supports. The material
+        // has no back face so BatchFdmBlock can merge it.
+        void Bake(MeshGeometry3D geometry, (System.Windows.Media.Color color, int band) geometryKey)
+        {
+            if (geometry.Positions.Count == 0) return;
+            if (!materials.TryGetValue(geometryKey.color, out var material))
+            {
+                materials[geometryKey.color] = material = new DiffuseMaterial(new SolidColorBrush(geometryKey.color));
+                material.Freeze();
+            }
+            geometry.Freeze();
+            var model = new GeometryModel3D(geometry, material);
+            model.Freeze();
+            (geometryKey.band == 1 ? infillGroup : geometryKey.band == 2 ? supportGroup : group).Children.Add(model);
+        }
+
         // Unit direction that leaves the first point or arrives at the last one, skipping repeated
         // points. For (0,0),(0,0),(2,0) the start gives (1,0). It returns Vector2.Zero when every
         // point coincides.
@@ -121,6 +161,15 @@ public partial class MainWindow
                 AccumulateDirection(incomingDirections, (currentPath.Kind, points[^1]), end);
             }
 
+            // A wall end joins when exactly one wall of its kind arrives there and exactly one leaves.
+            bool JoinEnd((FdmPathKind, Vector2) end, out Vector2 incoming, out Vector2 outgoing)
+            {
+                incoming = outgoing = Vector2.Zero;
+                if (!incomingDirections.TryGetValue(end, out var a) || !outgoingDirections.TryGetValue(end, out var b) || a.count != 1 || b.count != 1) return false;
+                (incoming, outgoing) = (a.direction, b.direction);
+                return true;
+            }
+
             foreach (var path in layer.Paths)
             {
                 if (ct.IsCancellationRequested) return (null, "");
@@ -134,7 +183,7 @@ public partial class MainWindow
                 // gets the same band, computed from the path feedrate.
                 if (path.PointZ != null)
                 {
-                    if (speedColors) speedBands = Enumerable.Range(0, points.Length - 1).Select(s => PolygonView.SpeedBandIndex(path.Feedrate, speedMax)).ToArray();
+                    if (speedColors) speedBands = Enumerable.Range(0, points.Length - 1).Select(s => SpeedBandIndex(Feedrate(path), speedMax)).ToArray();
                 }
                 else if (!bridgeColors || path.BridgeSegments == null)
                 {
@@ -166,6 +215,14 @@ public partial class MainWindow
                 }
                 // Simplification can reduce a path below two points.
                 if (points.Length < 2) continue;
+                // Band of one original segment; a path without planned speeds counts at the job speed.
+                int SpeedBand(int segment) => SpeedBandIndex(path.SegmentSpeeds is { } v && segment < v.Length ? v[segment] : job.Settings.Speed, speedMax);
+                // Support paths get category 2 so they land in the support group the preview can hide.
+                (System.Windows.Media.Color, int) Key(int segment)
+                {
+                    var colorKey = FdmSegmentColor(path, segment, speedBands, bridgeColors, speedMax, SpeedColor, KindColor);
+                    return path.Kind == FdmPathKind.Support ? (colorKey.Color, 2) : colorKey;
+                }
                 var key = Key(0); if (!geometries.TryGetValue(key, out var g)) geometries[key] = g = new MeshGeometry3D();
                 // Cross-section is an octagon for outer walls and a square for all other kinds. Its
                 // length is the number of vertices per ring.
@@ -181,6 +238,11 @@ public partial class MainWindow
                 var closed = path.PointZ == null && points[0] == points[^1] && points.Length > 2;
                 var startJoin = JoinEnd((path.Kind, points[0]), out var startIn, out var startOut);
                 var endJoin = JoinEnd((path.Kind, points[^1]), out var endIn, out var endOut);
+                var tube = new FdmTubeState { speedBands = speedBands, points = points, closed = closed, startJoin = startJoin, startIn = startIn, startOut = startOut,
+                    endJoin = endJoin, endIn = endIn, endOut = endOut, g = g, key = key, ring = ring, rx = rx, rz = rz, zMid = zCenter, sides = sides };
+                // A full mesh is baked as it is and its key continues in a fresh one.
+                void SplitGeometry() { Bake(g, key); geometries[key] = g = new MeshGeometry3D(); }
+                int VertexRing(int i) { tube.g = g; tube.key = key; return FdmAddRing(job, k, path, i, ref tube); }
                 // Space for two rings is reserved before the first ring is written.
                 if (g.Positions.Count + sides * 2 > maxGeometryVertices) SplitGeometry();
                 var previous = VertexRing(0);
