@@ -1,10 +1,10 @@
 /*
  * Builds the FDM calibration dialog and the dialog for recording results, and keeps the section
  * outline at the cut plane up to date over the 3D view. Calibration_Click turns the user's choice
- * into a recipe or a demo name and replaces the project through RunEdit and ApplyFdmJob. When a
- * calibration preview is already open, it hands over to ShowCalibrationMeasurement, which saves a
- * measurement and can write a flow limit into the printing profile or a speed limit into the
- * results store. UpdateCutContour stores the newest cut request, and BuildCutContourLatest
+ * into a recipe or a demo name, replaces the project through RunEdit and ApplyFdmJob and slices
+ * it. When a calibration preview is already open, it hands over to ShowCalibrationMeasurement,
+ * which saves a measurement and can write a flow or speed limit into the performance profile.
+ * UpdateCutContour stores the newest cut request, and BuildCutContourLatest
  * computes segments and an occlusion index off the UI thread until no newer request remains.
  * DrawCutContourScreen then projects these onto the cutScreen canvas, and QueueCutScreen schedules
  * those redraws. The fields cutContourRequest, cutContourRevision and cutContourRunning are shared
@@ -89,6 +89,13 @@ namespace DorlaLix.App
                 Margin = new Thickness(0, 8, 0, 8)
             };
             panel.Children.Add(type);
+            TextBox Field(Panel parent, string label, string value)
+            {
+                parent.Children.Add(new TextBlock { Text = label, Margin = new Thickness(0, 6, 0, 2) });
+                var box = new TextBox { Text = value };
+                parent.Children.Add(box);
+                return box;
+            }
             var start = Field(panel, "Startwert (mm/s, mm³/s oder °C)", "50");
             var end = Field(panel, "Endwert", "600");
             var step = Field(panel, "Schritt (absteigend negativ)", "50");
@@ -160,7 +167,7 @@ namespace DorlaLix.App
                 else if (type.SelectedIndex == 4)
                     hint.Text = "Orientierter Förtebenchy mit 11,5 mm Ausgangsbreite und 3 % Offset, mit abschließendem Sprocket-Logo und Logo-Rückseite 3. Der reproduzierbare Träger-/Umriss-Druck dient als geometrischer Voxelschritthaltungstest.";
                 else if (type.SelectedIndex == 5)
-                    hint.Text = $"Geschwindigkeitssprünge auf nicht durch Kurven gebremsten geraden Bahnen. Die geplante Beschleunigungsgrenze steigt je Stufe. Core XY verwendet mit der Basis {settings.FastAcceleration} mm/s² 1.500, 2.000, … 5.000 mm/s². Ohne erkennbare Versätze ist die Maschine mechanisch verlässlich bis mindestens {settings.DefectiveTravelSpeed:0.#} mm/s; melden Sie hier die letzte 100-Schritt-Stufe ohne Positionsverlust.";
+                    hint.Text = $"Geschwindigkeitssprünge auf nicht durch Kurven gebremsten geraden Bahnen. Die geplante Beschleunigungsgrenze steigt je Stufe. Core XY verwendet mit der Basis {settings.FastAcceleration} mm/s² 1.500, 2.000, … 5.000 mm/s². Ohne erkennbare Versätze ist die Maschine mechanisch verlässlich bis mindestens {settings.TravelSpeed:0.#} mm/s; melden Sie hier die letzte 100-Schritt-Stufe ohne Positionsverlust.";
                 else
                     hint.Text = "Kleine beschriftete Türme: zuerst dasselbe TempTower/Geschwindigkeit mit 100–200, danach asymmetrisch 50/100/Testwert/350/400. Temperatur ist innerhalb jeder Stufe konstant; Schichten-Slider sichtbar ableiten.";
                 updating = false;
@@ -311,8 +318,7 @@ namespace DorlaLix.App
                         float.Parse(end.Text, CultureInfo.InvariantCulture),
                         float.Parse(step.Text, CultureInfo.InvariantCulture),
                         int.Parse(layers.Text, CultureInfo.InvariantCulture),
-                        type.SelectedIndex >= 4 || detailed.IsChecked == true,
-                        settings.FastAcceleration);
+                        type.SelectedIndex >= 4 || detailed.IsChecked == true);
                     dialog.DialogResult = true;
                 }
                 catch (Exception error)
@@ -327,35 +333,28 @@ namespace DorlaLix.App
             if (!await ConfirmProjectReplacementAsync("Testmodell laden")) return;
             var chosen = result;
             var name = chosen?.Name ?? demoName!;
+            bool loaded = false;
             await RunEdit(async () =>
             {
-                FdmJob job;
+                (Mesh Mesh, string Name) model;
                 if (demoName is not null)
                 {
+                    // Demo models come with the name the slicer recognises (vase mode, flow tower).
                     var demo = new FdmDemoModels();
-                    // The vase gets a letter from the scene size ('A' for an empty scene, 'B' for
-                    // one object), and the benchy gets the count itself. Both are read inside the
-                    // edit, after confirmation.
-                    job = demoName == "filament" ? demo.FilamentBarrier(Profile)
-                        : demoName == "vase" ? demo.Vase(Profile, (char)(EditScene().Count + 'A'))
-                        : demo.Benchy(Profile, EditScene().Count);
-                    // For demos that carry a calibration, every layer is copied with the fan kept
-                    // off and cooling 0.
-                    if (job.Calibration is not null)
-                        job.Layers = job.Layers.Select(layer => layer with { KeepFanOff = true, Cooling = 0f }).ToArray();
+                    model = demoName == "filament" ? demo.FilamentBarrier(Profile)
+                        : demoName == "vase" ? demo.Vase(Profile)
+                        : demo.Benchy(Profile);
                 }
                 else
                 {
-                    // Generating the recipe job runs on the thread pool so the UI stays responsive
-                    // inside RunEdit.
-                    job = await Task.Run(() => FdmJob.ForCalibration(chosen!, Profile).WithMagicRelief(chosen!, Profile));
+                    // Building the tower mesh runs on the thread pool so the UI stays responsive
+                    // inside RunEdit. The recipe travels in the object name, where
+                    // CurrentCalibration finds it when the tower is sliced.
+                    var tower = await Task.Run(() => FdmCalibration.BuildMesh(chosen!));
+                    model = (tower.CenterOnBed(Profile.Width / 2, Profile.Depth / 2), name);
                 }
-                // Builds a tiny 1 × 1e-6 × 1e-6 cube, centres it and stands it like a tower before
-                // the job is applied.
-                var mesh = Primitives.Cube(1, 1e-6f, 1e-6f);
-                mesh.TransformToModelCenter();
-                StandTower(mesh);
-                ApplyFdmJob(job, name, true);
+                await ApplyFdmJob(model.Mesh, model.Name);
+                loaded = true;
                 // Only the speed kind shows the reading instructions after loading; the
                 // temperature in the text is the print and bed temperature from the settings
                 // snapshot.
@@ -368,9 +367,24 @@ namespace DorlaLix.App
                         "Geschwindigkeitsgrenzen prüfen");
                 }
             });
+            // The loaded model is sliced at once, so its job opens in the layer preview.
+            if (loaded) JobSlice_Click(sender, e);
         }
+
         /// <summary>
-        /// Shared JSON file used by both measurement saving and accepted speed limits.
+        /// Replaces the project with the calibration or demo job's model alone on the plate, in
+        /// slot 0; the previous project goes onto the undo stack.
+        /// </summary>
+        private async Task ApplyFdmJob(Mesh mesh, string name)
+        {
+            var old = Snapshot();
+            ExitFdmPreview();
+            await Restore(old with { Objects = [new ProjectObject(name, mesh, new byte[mesh.Faces.Length], System.Numerics.Quaternion.Identity)] });
+            Remember(old);
+        }
+
+        /// <summary>
+        /// JSON file of the recorded calibration measurements.
         /// </summary>
         private static string CalibrationResultsPath
             => System.IO.Path.Combine(
@@ -380,8 +394,7 @@ namespace DorlaLix.App
         /// <summary>
         /// Lists every stage with its target value and the highest planned speed (and flow for flow
         /// recipes) taken from the job layers. Saves an optional measurement and, on request,
-        /// adopts the selected stage as a flow limit in the printing profile or as a speed limit in
-        /// the results store.
+        /// adopts the selected stage as a flow or speed limit in the performance profile.
         /// </summary>
         private void ShowCalibrationMeasurement(FdmJob job, FdmCalibrationRecipe recipe)
         {
@@ -397,20 +410,15 @@ namespace DorlaLix.App
             var values = recipe.Values();
             var unit = recipe.Unit;
             var list = new ListBox { Height = 200, Margin = new Thickness(0, 8, 0, 8) };
-            // For each stage, the highest MaxPlannedFlow over that stage's layers scales the
-            // distance from Start to the stage value. With Start 28, stage value 32 and max 0.5
-            // the result is 30. A stage without layers, or with max ≤ 1e-5, keeps its nominal
-            // value. The array stays empty for non-flow recipes and is indexed only under IsFlow.
+            // For each stage, the highest flow its long wall segments reach under the speed
+            // planner (FdmFlowCalibration.PlannedFlow). A stage without such segments, or with a
+            // flow ≤ 1e-5, keeps its nominal value. The array stays empty for non-flow recipes and
+            // is indexed only under IsFlow.
             var plannedFlows = recipe.IsFlow
                 ? Enumerable.Range(0, values.Length).Select(stage =>
                 {
-                    float max = job.Layers
-                        .Where(layer => layer.CalibrationStage == stage)
-                        .Select(layer => layer.MaxPlannedFlow)
-                        .DefaultIfEmpty(0).Max();
-                    return (double)(max <= 1e-5f
-                        ? values[stage]
-                        : recipe.Start + (values[stage] - recipe.Start) * max);
+                    double max = FdmFlowCalibration.PlannedFlow(job, stage);
+                    return max <= 1e-5 ? values[stage] : max;
                 }).ToArray()
                 : [];
             // Stage n covers Z from n × StageHeight to (n + 1) × StageHeight; a stage without
@@ -450,17 +458,18 @@ namespace DorlaLix.App
             {
                 var recommendation = new TextBlock { TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 5, 0, 0) };
                 panel.Children.Add(recommendation);
-                // The printer maximum is min(profile maximum, max(40, 0.987·d²·1000 − 49)) for
-                // nozzle diameter d. For d = 0.4 this gives 157.92 − 49 = 108.92 before the
-                // profile cap; for d = 0.2 the term is negative, so 40 applies.
+                // The printer maximum is min(60, max(40, 0.987·d²·1000 − 49)) for nozzle diameter
+                // d, 60 mm³/s being the highest flow a performance profile stores. For d = 0.4 this
+                // gives 157.92 − 49 = 108.92 before the cap; for d = 0.2 the term is negative, so
+                // 40 applies.
                 void Recommend()
                 {
                     if (list.SelectedIndex >= 0)
                         recommendation.Text =
-                            $"Diese Stufe als Ziellimit für {Profile.FilamentDiameter} mm Filament, "
+                            $"Diese Stufe als Ziellimit für 1.75 mm Filament, "
                             + $"{job.Settings.Nozzle} mm Düse und {job.Settings.NozzleTemp} °C übernehmen: "
                             + $"{plannedFlows[list.SelectedIndex]:F1} mm³/s · ~20 % Überlastreserve · Drucker-Maximum "
-                            + $"{Math.Min(Profile.MaxFilamentVolumetricSpeed, Math.Max(40, 0.987f * job.Settings.Nozzle * job.Settings.Nozzle * 1000f - 49f)):F1} mm³/s";
+                            + $"{Math.Min(60, Math.Max(40, 0.987f * job.Settings.Nozzle * job.Settings.Nozzle * 1000f - 49f)):F1} mm³/s";
                 }
                 list.SelectionChanged += (_, _) => Recommend();
                 Recommend();
@@ -483,16 +492,15 @@ namespace DorlaLix.App
             panel.Children.Add(applySpeed);
             if (recipe.Kind == "Geschwindigkeit")
             {
-                // Rewrites the check box text for the selected stage. The acceleration is 100 +
-                // 500 × ((stage number + 9) / 10) with integer division: stages 1–10 show 600 and
-                // stages 11–20 show 1100 mm/s².
+                // Rewrites the check box text for the selected stage, with the acceleration and
+                // corner limit the tower was printed with.
                 void DescribeSpeed()
                 {
                     if (list.SelectedIndex < 0) return;
                     float speed = values[list.SelectedIndex];
                     applySpeed.Content = new TextBlock
                     {
-                        Text = $"Fehlerfreie Stufe als Materiallimit speichern: {speed:F1} mm/s, max. Beschl. {100 + 500 * ((list.SelectedIndex + 1 + 9) / 10):F0} mm/s², Kurve {ScrollAdvance.Jerk(speed):F1} mm/s",
+                        Text = $"Fehlerfreie Stufe als Materiallimit speichern: {speed:F1} mm/s, max. Beschl. {job.Settings.FastAcceleration} mm/s², Kurve {job.Settings.FastCornerPercent} %",
                         TextWrapping = TextWrapping.Wrap, MaxWidth = 475
                     };
                 }
@@ -515,19 +523,19 @@ namespace DorlaLix.App
                     // Same printer maximum as in Recommend; it is 0 for non-flow recipes, where
                     // reachedDomain is null.
                     var allowedFlow = recipe.IsFlow
-                        ? Math.Min(Profile.MaxFilamentVolumetricSpeed,
+                        ? Math.Min(60f,
                             Math.Max(40,
                                 0.987f * job.Settings.Nozzle * job.Settings.Nozzle * 1000f - 49f))
                         : 0f;
-                    // An empty measured field stores null; otherwise the text must be a number in
-                    // 0–100000. reachedDomain records whether the stage's planned flow stayed at
-                    // least 0.001 below the printer maximum.
+                    // An empty measured field stores null; otherwise the text must be a number,
+                    // which the store accepts in 0–100000. reachedDomain records whether the
+                    // stage's planned flow stayed at least 0.001 below the printer maximum.
                     FdmCalibrationResultStore.Save(
                         CalibrationResultsPath, list.SelectedIndex, recipe, Profile,
                         job.Settings.NozzleTemp, job.Settings.BedTemp,
                         string.IsNullOrWhiteSpace(measured.Text)
                             ? null
-                            : MachineProfileCodec.Number(Parsing.Required(measured.Text, "Messwert"), 0, 100_000),
+                            : ParseDouble(measured),
                         observation.Text,
                         reachedDomain: recipe.IsFlow
                             ? plannedFlows[list.SelectedIndex] + 1e-3f < allowedFlow
@@ -552,54 +560,12 @@ namespace DorlaLix.App
                             throw new InvalidOperationException(
                                 "Diese Stufe hat den geplanten Volumenstrom-Zielbereich nicht erreicht. "
                                 + "Beobachtung hat keine automatische Wirksamkeit.");
-                        // Reloads the stored profiles, so the new limit is merged into the current
-                        // files and not into the profile already held in memory.
-                        var settings = ReadProcessSettings();
-                        var currentProfiles = new MachineProfileStore(
-                            MachineProfileStore.DefaultRoot, settings.MachineProfileId).Load();
-                        var flowProfile = currentProfiles.Find(settings.PrintingProfileId);
-                        flowProfile = flowProfile with
-                        {
-                            Preview = flowProfile.Preview with
-                            {
-                                FdmMaxPlannedFilamentVolumetricSpeed = plannedFlows[list.SelectedIndex],
-                                LimiterFilamentDiameter = Profile.FilamentDiameter,
-                                LimiterNozzleDiameter = job.Settings.Nozzle,
-                                LimiterFilamentName = "Kalibrierung",
-                                LimiterTemperature = job.Settings.NozzleTemp,
-                                LimiterBedTemperature = job.Settings.BedTemp,
-                                LimiterPrinterModel = "Kalibrierung"
-                            }
-                        };
-                        bool changed = false;
-                        // Coupling counts as active unless the stored parameters parse and say
-                        // Apply is false. A missing or unreadable value is treated as active. It
-                        // is switched off only when the new preview limit exceeds the profile's
-                        // limited value.
-                        bool receipt = ReceiptCoupling.FromJson(flowProfile.PreviewParameters)?.Apply != false;
-                        if (receipt && flowProfile.Preview.FdmMaxPlannedFilamentVolumetricSpeed
-                            > flowProfile.LimitedFdmMaxPlannedFilamentVolumetricSpeed)
-                        {
-                            flowProfile = flowProfile.WithPreviewParameters(
-                                ReceiptCoupling.Disabled().ToJson());
-                            changed = true;
-                        }
-                        // After saving, the shelf profiles and the printing profile list are
-                        // reloaded, and the cooling form is refreshed if one is open, so the UI
-                        // shows the stored limit.
-                        var updatedFlows = MachineProfileCodec.Save(currentProfiles, flowProfile);
-                        MachineProfileStore.DefaultStore.Save(updatedFlows, new FilamentInventory(),
-                            settings.MachineProfileId, settings.PrintingProfileId, settings.Spool);
-                        shelfMachineProfiles = MachineProfileStore.DefaultStore.Load();
-                        ReloadPrintingProfilesForMachineChange(settings.PrintingProfileId);
-                        if (updateCoolingForm is not null)
-                            updateCoolingForm(flowProfile);
-                        // The message depends on whether FdmJob.ModelDemonstratesFlow reports the
-                        // recipe's flow range as demonstrated.
+                        // The stage's flow, less the 10 % reserve, becomes the flow limit of the
+                        // performance profile for this printer, filament, nozzle and temperature;
+                        // ResolvePerformance applies it from the next slice on.
+                        StorePerformance(job.Settings with { MaxVolumetricFlow = FdmFlowCalibration.RecommendedLimit((int)Math.Floor(plannedFlows[list.SelectedIndex])) }, true, false);
                         MessageBox.Show(this,
-                            FdmJob.ModelDemonstratesFlow(Math.Min(lower, upper), Math.Max(lower, upper))
-                                ? "Sicherer Volumenstrom übernommen. Slicer-Ziellimit wurde gespeichert; vorhandene Stücke sind nach der Gültigkeitsprüfung als veraltet markiert."
-                                : "Sicherer Volumenstrom übernommen. Alle angezeigten Stücke stimmen mit dem Druckdomäne überein; Ziellimit wurde gespeichert.",
+                            "Sicherer Volumenstrom übernommen. Slicer-Ziellimit wurde gespeichert; vorhandene Stücke sind nach der Gültigkeitsprüfung als veraltet markiert.",
                             "DorlaLix");
                     }
                     if (applySpeed.IsChecked == true)
@@ -617,36 +583,9 @@ namespace DorlaLix.App
                             throw new InvalidOperationException(
                                 "Diese Stufe hat den geplanten Bereich nicht erreicht. "
                                 + "Beobachtung hat keine automatische Wirksamkeit.");
-                        // The step interval comes from the profile's speed, acceleration and jerk
-                        // values, and it feeds both the reachable acceleration and the arrival
-                        // calculation below.
-                        uint interval = FdmJob.AdaptiveIntervalMicroseconds(
-                            Profile.NominalSpeed, Profile.MaxSpeed, Profile.MaxAcceleration,
-                            Profile.DefaultAcceleration, Profile.MaxJerk, Profile.DefaultJerk);
-                        const float bellCurveTestDistance = 125f;
-                        // For the profile id "coreXY_generic_256", speed and acceleration come
-                        // from the stage number alone. Stage 1 gives min(5000, 1100) = 1100 mm/s,
-                        // and acceleration 1500 + ceil(0.04 − 1e-5) × 500 = 2000. Stage 25 is
-                        // still 2000, and stage 26 gives 2500. Other machines use the planned
-                        // maximum and the acceleration MotionProfile reports as reachable over 125
-                        // mm.
-                        var measuredSpeed = Profile.MachineProfileId == "coreXY_generic_256"
-                            ? Math.Min(5000f, 1000f + (list.SelectedIndex + 1) * 100f)
-                            : maximumPlanned;
-                        var measuredAcceleration = Profile.MachineProfileId == "coreXY_generic_256"
-                            ? 1500f + (int)Math.Ceiling((list.SelectedIndex + 1) / 25f - 1e-5f) * 500f
-                            : MotionProfile.MaximumReachableAcceleration(
-                                measuredSpeed, bellCurveTestDistance, interval);
-                        var arrival = MotionProfile.ArrivalByDistance(
-                            measuredAcceleration, Profile.Jerk,
-                            bellCurveTestDistance, MotionProfile.SafeCaptureBandDistance,
-                            interval);
-                        FdmCalibrationResultStore.SaveAcceptedSpeedLimit(
-                            CalibrationResultsPath, list.SelectedIndex, recipe,
-                            Profile,
-                            measuredSpeed,
-                            measuredAcceleration,
-                            arrival.FirstProfileCorner, MotionProfile.ScrollAdvance(interval));
+                        // The reached speed, with the tower's acceleration and corner limit, becomes
+                        // the speed limit of the performance profile.
+                        StorePerformance(job.Settings with { Speed = (int)Math.Floor(maximumPlanned) }, false, true);
                         MessageBox.Show(this, "Geschwindigkeitsgrenzen wurden gespeichert und gelten ab dem nächsten Slice.", "DorlaLix");
                     }
                     // Reached only when saving and every requested adoption succeeded.

@@ -14,6 +14,8 @@ public static class CalibrationModels
  /// gets. The fifth argument is round(10/layer) with a floor of 10, so a layer of 0.2 gives 50.
  /// </summary>
  public static FdmCalibrationRecipe Temperature(string material,double layer)=>new("Temperatur",material switch{"PLA"=>210,"PETG"=>250,"ABS"=>265,"ASA"=>260,"TPU"=>250,_=>throw new ArgumentException("Unbekanntes Filament.")},material switch{"PLA"=>180,"PETG"=>220,"ABS"=>235,"ASA"=>230,_=>220},-5,Math.Max(10,(int)Math.Round(10/layer)),layer,material);
+ /// <summary>Start and end temperature of the material's tower; no material counts as PLA.</summary>
+ public static (int Start,int End) Range(string? material){var r=Temperature(material??Materials[0],.2);return(r.Start,r.End);}
  public static Mesh Load(string file)
  {using var stream=typeof(CalibrationModels).Assembly.GetManifestResourceStream($"DorlaLix.CalibrationModels.{file}.stl") ?? throw new InvalidOperationException($"Kalibriervorlage fehlt: {file}");
  // Binary STL has an 80-byte header, a triangle count, then 50 bytes per triangle, so the stream

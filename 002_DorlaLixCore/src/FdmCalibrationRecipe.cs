@@ -28,6 +28,50 @@ public sealed record FdmCalibrationRecipe(
 
     public string Unit => Kind == "Temperatur" ? "°C" : IsFlow ? "mm³/s" : "mm/s";
 
+    /// <summary>Layer height of the towers the calibration dialog creates.</summary>
+    public const double DialogLayer = 0.2;
+
+    /// <summary>The dialog's kind list holds Kinds first; only the temperature entry takes a material.</summary>
+    public static bool IsTemperatureKind(int kind) => kind >= 0 && kind < Kinds.Length && Kinds[kind] == "Temperatur";
+
+    /// <summary>
+    /// Start values the dialog shows for a kind. The temperature kind takes the material's range
+    /// (PLA without one) with its 5 °C steps and 10 mm stages; index Kinds.Length is the fixed
+    /// 28–35 mm³/s follow-up flow test, later entries take no values.
+    /// </summary>
+    public static (int Start, int End, int Step, int LayerCount) DefaultValues(int kind, (int Start, int End)? range = null)
+    {
+        if (IsTemperatureKind(kind))
+        {
+            var (start, end) = range ?? CalibrationModels.Range(null);
+            return (start, end, start > end ? -5 : 5, Math.Max(10, (int)Math.Round(10 / DialogLayer)));
+        }
+        return kind switch { 0 => (50, 600, 50, 10), 1 => (50, 250, 50, 10), 3 => (5, 25, 5, 20), 4 => (28, 35, 1, 20), _ => (0, 0, 0, 0) };
+    }
+
+    /// <summary>
+    /// Recipe for a dialog entry: speed and flow run as quick test, or labelled (Open, Long) when
+    /// asked; quality is a plain or labelled tower; temperature uses the material's template when
+    /// its values are the template's, else a plain tower. Values checks the result, so wrong input
+    /// throws its message.
+    /// </summary>
+    public static FdmCalibrationRecipe Create(int kind, string? material, float start, float end, float step, int layersPerStage, bool labelled)
+    {
+        if (kind < 0 || kind >= Kinds.Length) throw new ArgumentOutOfRangeException(nameof(kind), "Unbekannte Kalibrierart.");
+        int first = (int)Math.Round(start), last = (int)Math.Round(end), increment = (int)Math.Round(step);
+        string template = Kinds[kind] switch
+        {
+            "Temperatur" => material is not null && CalibrationModels.Materials.Contains(material)
+                && CalibrationModels.Temperature(material, DialogLayer) is var t && (t.Start, t.End, t.Step) == (first, last, increment) ? material : "",
+            "Volumenstrom" => labelled ? "Long" : "Quick",
+            "Geschwindigkeit" => labelled ? "Open" : "Quick",
+            _ => labelled ? "Open" : ""
+        };
+        var recipe = new FdmCalibrationRecipe(Kinds[kind], first, last, increment, layersPerStage, DialogLayer, template);
+        recipe.Values();
+        return recipe;
+    }
+
     public int[] Values()
     {
         // A stage must span 10–100 layers, or up to 125 for a material template, and the layer
