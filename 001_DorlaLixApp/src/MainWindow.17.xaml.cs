@@ -30,7 +30,7 @@ namespace DorlaLix.App;
 
 public partial class MainWindow : Window
 {
-    private sealed partial class PurgeEditor
+    private sealed partial class PurgeMatrixEditor
     {
         internal void Minimal(object a, RoutedEventArgs b)
         {
@@ -42,7 +42,7 @@ public partial class MainWindow : Window
                 var replacement = new double[64];
                 for (int i = 0; i < cells.Length; i++)
                     if (cells[i] is { } textBox)
-                        replacement[i] = DorlaLix.Core.FdmPurgeMatrix.MinimalVolume(CellVolume(textBox, i));
+                        replacement[i] = DorlaLix.Core.FdmPurgeMatrix.MinimalVolume(ParseTransferCell(textBox, i));
                 // Text and custom flags are copied before the loop below changes them, so
                 // UndoMinimal can restore this exact state.
                 previousText = cells.Select(c => c?.Text).ToArray();
@@ -50,12 +50,12 @@ public partial class MainWindow : Window
                 for (int i = 0; i < cells.Length; i++)
                     if (cells[i] is { } textBox)
                     {
-                        double previous = CellVolume(textBox, i);
+                        double previous = ParseTransferCell(textBox, i);
                         // A cell becomes custom if the reduction changed its value, and a cell
                         // that was already custom stays custom because of the OR.
                         wasCustom[i] |= replacement[i] != previous;
                         textBox.Text = replacement[i].ToString("0.##", CultureInfo.CurrentCulture);
-                        SetCellColor(textBox, wasCustom[i] || replacement[i] != defaults.VolumeMm3[i]);
+                        MarkCustomValue(textBox, wasCustom[i] || replacement[i] != defaults.VolumeMm3[i]);
                     }
                 // Disabling the button makes the reduction a single step, so the undo snapshot
                 // always refers to the values before the one reduction.
@@ -79,16 +79,16 @@ public partial class MainWindow : Window
                     textBox.Text = previousText[i];
                     // The colour is recomputed from the restored text, because the restored value
                     // may still differ from the default even when the cell is not custom.
-                    SetCellColor(textBox, wasCustom[i] || CellVolume(textBox, i) != defaults.VolumeMm3[i]);
+                    MarkCustomValue(textBox, wasCustom[i] || ParseTransferCell(textBox, i) != defaults.VolumeMm3[i]);
                 }
-            ResetMinimal();
+            ResetUndo();
             error.Text = "";
         }
         internal void Defaults(object a, RoutedEventArgs b)
         {
             // Loading defaults also clears the reduction state, so a later undo cannot bring back
             // values from before the reset.
-            ResetMinimal();
+            ResetUndo();
             error.Text = "";
             for (int i = 0; i < cells.Length; i++)
                 if (cells[i] is { } textBox)
@@ -97,7 +97,7 @@ public partial class MainWindow : Window
                     // again.
                     wasCustom[i] = false;
                     textBox.Text = defaults.VolumeMm3[i].ToString("0.##", CultureInfo.CurrentCulture);
-                    SetCellColor(textBox, false);
+                    MarkCustomValue(textBox, false);
                 }
         }
         internal void Save(object a, RoutedEventArgs b)
@@ -112,7 +112,7 @@ public partial class MainWindow : Window
                 for (int i = 0; i < cells.Length; i++)
                     if (cells[i] is { } textBox)
                     {
-                        double value = CellVolume(textBox, i);
+                        double value = ParseTransferCell(textBox, i);
                         // Cells that equal the default and were never marked custom are left out,
                         // so the defaults keep applying to them.
                         if (wasCustom[i] || value != defaults.VolumeMm3[i])
@@ -132,7 +132,7 @@ public partial class MainWindow : Window
     {
         public TextBox cell = null!;
         public int index;
-        public PurgeEditor editor = null!;
+        public PurgeMatrixEditor editor = null!;
 
         /// <summary>
         /// The cell is highlighted when it was marked custom, when its text does not parse in the
@@ -141,7 +141,7 @@ public partial class MainWindow : Window
         /// </summary>
         internal void CellChanged(object a, TextChangedEventArgs b)
         {
-            SetCellColor(cell, editor.wasCustom[index]
+            MarkCustomValue(cell, editor.wasCustom[index]
                 || !double.TryParse(cell.Text, NumberStyles.Float, CultureInfo.CurrentCulture, out double value)
                 || value != editor.defaults.VolumeMm3[index]);
         }

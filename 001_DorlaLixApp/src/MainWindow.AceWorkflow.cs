@@ -26,7 +26,7 @@ public partial class MainWindow
         // Clicks are ignored while busy and for printer profiles that are not FDM, since only FDM
         // slots carry spools.
         if (busy || Profile.Technology != PrintTechnology.Fdm) return;
-        FilamentInventoryState state;
+        FilamentInventory state;
         // If loading fails, the dialog never opens, so none of the buttons below can write over an
         // inventory file that could not be read.
         try { state = FilamentInventory.Load(FilamentInventoryPath); }
@@ -39,10 +39,10 @@ public partial class MainWindow
         // comes from the current FDM job's settings when there is one, and otherwise from the
         // effective process settings.
         string key = FilamentPrinterKey; uint[] colors = (uint[])palette.Clone(); var estimate = CurrentMaterialEstimate(); bool ace = (CurrentFdmJob() ? fdmJob.Settings : ReadProcessSettings().Effective()).Feed == "ACE";
-        // A job sent earlier for this printer key replaces the estimate, colours and ACE flag with
-        // the values stored for that job. The source box then opens on that job.
+        // A job sent earlier for this printer key sets the ACE flag of that job, and the source box
+        // then opens on it; its stored estimate and colours are listed when that source is chosen.
         sentMaterials.TryGetValue(key, out var sent); bool actual = sent is not null;
-        if (actual) { estimate = sent!.Estimate; colors = (uint[])sent.Colors.Clone(); ace = sent.Ace; }
+        if (actual) ace = sent!.Ace;
         var d = FilamentWindow(this, "Filamentmanager · DorlaLix", 1230, 630);
         var root = new DockPanel { Margin = new Thickness(14) }; d.Content = root;
         var head = new StackPanel(); DockPanel.SetDock(head, Dock.Top); root.Children.Add(head);
@@ -83,13 +83,12 @@ public partial class MainWindow
         {
             // Index 1 shows the stored usage of the sent job. Otherwise usage is recomputed from
             // the key, colours and estimate captured when the dialog opened.
-            rows = source.SelectedIndex == 1 && sent is not null ? sent.Usage : FilamentInventory.ComputeUsage(key, colors, estimate);
+            rows = source.SelectedIndex == 1 && sent is not null ? state.ComputeUsage(key, sent.Colors, sent.Estimate) : state.ComputeUsage(key, colors, estimate);
             list.Items.Clear();
             foreach (var row in rows)
             {
-                // A spool is shown only if the slot has an assignment and that id still resolves
-                // in the spool list. An id that no longer resolves is shown as no spool.
-                FilamentSpool? spool = state.Assignments.TryGetValue(FilamentInventory.FilamentSlotId(key, row.Spool), out var id) && state.TryGetSpool(id, out var assigned) ? assigned : null;
+                // A spool is shown only if one is mounted in this slot of this printer.
+                FilamentSpool? spool = state.Mounted(key, (int)row.Spool);
                 // Example: 250 g remaining and 310 g needed gives -60, so the forecast reports a
                 // shortfall of 60 g. With no spool the forecast stays null and cannot be checked.
                 double? rest = spool is null ? null : spool.RemainingGrams - row.TotalGrams;
@@ -108,41 +107,55 @@ public partial class MainWindow
         uint SelectedSlot() => list.SelectedIndex >= 0 && list.SelectedIndex < rows.Length ? rows[list.SelectedIndex].Spool : 0;
         // A new spool starts as PLA with 1000 g nominal and 1000 g remaining. Its colour comes
         // from the selected slot's palette entry, with the slot clamped to the last entry.
-        AddButton("Neue Rolle einlegen", () => Action(() => { uint slot = SelectedSlot(); var item = EditSpool(d, new FilamentSpool("", "PLA", RgbColor(colors[Math.Min(slot, (uint)colors.Length - 1)]), 1000, 1000), isNew: true); if (item is null) return; state = FilamentInventory.InsertSpool(FilamentInventoryPath, key, slot, item); }));
+        AddButton("Neue Rolle einlegen", () => Action(() => { uint slot = SelectedSlot(); var item = EditSpool(d, new FilamentSpool(Guid.NewGuid(), "", "PLA", colors[Math.Min(slot, (uint)colors.Length - 1)] & 0xFFFFFF, 1000, 1000, 1.24), isNew: true); if (item is null) return; state = FilamentInventory.InsertSpool(FilamentInventoryPath, key, slot, item); }));
         // Only spools with a real remainder are offered. With none, the user is told to register a
         // new spool first.
-        AddButton("Vorhandene Rolle einlegen", () => Action(() => { var spools = state.Spools.Where(spool => spool.RemainingGrams > 1e-9).Select(spool => new StoredSpoolChoice(spool)).ToArray(); if (spools.Length == 0) { MessageBox.Show(d, "Kein gespeicherter Rollenrest vorhanden. Bitte zuerst eine neue Rolle anmelden.", Title, MessageBoxButton.OK, MessageBoxImage.Information); return; } var chosen = ChooseStoredSpool(d, spools); if (chosen is null) return; state = FilamentInventory.AssignSpool(FilamentInventoryPath, key, SelectedSlot(), chosen.Id); }));
+        AddButton("Vorhandene Rolle einlegen", () => Action(() => { var spools = state.Spools.Where(spool => spool.RemainingGrams > 1e-9).Select(spool => new StoredSpoolChoice(spool, spool.Label)).ToArray(); if (spools.Length == 0) { MessageBox.Show(d, "Kein gespeicherter Rollenrest vorhanden. Bitte zuerst eine neue Rolle anmelden.", Title, MessageBoxButton.OK, MessageBoxImage.Information); return; } var chosen = ChooseStoredSpool(d, spools); if (chosen is null) return; state = FilamentInventory.AssignSpool(FilamentInventoryPath, key, SelectedSlot(), chosen.Id); }));
         // Editing needs a resolvable assignment. EditSpool returns a copy that keeps every
         // property it does not edit, so the upsert replaces that same spool.
-        AddButton("Rolle bearbeiten / Rest korrigieren", () => Action(() => { uint slot = SelectedSlot(); if (!state.Assignments.TryGetValue(FilamentInventory.FilamentSlotId(key, slot), out var id) || !state.TryGetSpool(id, out var spool)) { MessageBox.Show(d, "Diesem Fach ist keine Rolle zugeordnet.", Title, MessageBoxButton.OK, MessageBoxImage.Information); return; } var edited = EditSpool(d, spool, isNew: false); if (edited is null) return; state = FilamentInventory.UpsertSpool(FilamentInventoryPath, edited); }));
+        AddButton("Rolle bearbeiten / Rest korrigieren", () => Action(() => { uint slot = SelectedSlot(); if (state.Mounted(key, (int)slot) is not { } spool) { MessageBox.Show(d, "Diesem Fach ist keine Rolle zugeordnet.", Title, MessageBoxButton.OK, MessageBoxImage.Information); return; } var edited = EditSpool(d, spool, isNew: false); if (edited is null) return; state = FilamentInventory.UpsertSpool(FilamentInventoryPath, edited); }));
         // Short-circuit evaluation skips the confirmation when the slot has no assignment.
         // Removing an assignment leaves the spool and its bookings stored.
-        AddButton("Rolle entnehmen", () => Action(() => { uint slot = SelectedSlot(); if (!state.Assignments.ContainsKey(FilamentInventory.FilamentSlotId(key, slot)) || MessageBox.Show(d, "Rollenzuordnung trennen? Netto-Filamentgewicht und Abbuchungen bleiben gespeichert.", Title, MessageBoxButton.OKCancel, MessageBoxImage.Warning) != MessageBoxResult.OK) return; state = FilamentInventory.RemoveAssignment(FilamentInventoryPath, key, slot); }));
+        AddButton("Rolle entnehmen", () => Action(() => { uint slot = SelectedSlot(); if (state.Mounted(key, (int)slot) is null || MessageBox.Show(d, "Rollenzuordnung trennen? Netto-Filamentgewicht und Abbuchungen bleiben gespeichert.", Title, MessageBoxButton.OKCancel, MessageBoxImage.Warning) != MessageBoxResult.OK) return; state = FilamentInventory.RemoveAssignment(FilamentInventoryPath, key, slot); }));
         AddButton("Verbrauch buchen", () => Action(() =>
           {
               // Only rows that actually use filament and whose slot has an assigned spool can be
               // booked.
-              var withUsage = rows.Where(row => row.TotalGrams > 1e-9 && state.Assignments.ContainsKey(FilamentInventory.FilamentSlotId(key, row.Spool))).ToArray();
+              var withUsage = rows.Where(row => row.TotalGrams > 1e-9 && state.Mounted(key, (int)row.Spool) is not null).ToArray();
               if (withUsage.Length == 0) { MessageBox.Show(d, "Kein verwaltetes Filament wird verwendet.", Title, MessageBoxButton.OK, MessageBoxImage.Information); return; }
-              // Assignments whose id no longer resolves become null and are dropped by OfType.
-              var choices = withUsage.Select(row => state.TryGetSpool(state.Assignments[FilamentInventory.FilamentSlotId(key, row.Spool)], out var spool) ? new StoredSpoolChoice(spool) : null).OfType<StoredSpoolChoice>().ToArray();
+              // One choice per used slot with its mounted spool.
+              var choices = withUsage.Select(row => state.Mounted(key, (int)row.Spool) is { } spool ? new StoredSpoolChoice(spool, spool.Label) : null).OfType<StoredSpoolChoice>().ToArray();
               // A single candidate is taken without asking. Several candidates open the chooser in
               // booking mode.
               FilamentSpool? target = choices.Length == 0 ? null : choices.Length == 1 ? choices[0].Spool : ChooseStoredSpool(d, choices, true);
               if (target is null) return;
               // The suggestion adds up every used slot that holds the target spool. For example,
               // slots 0 and 2 both holding it with 12 g and 30 g suggest 42 g.
-              double suggestion = withUsage.Where(row => Equals(state.Assignments[FilamentInventory.FilamentSlotId(key, row.Spool)], target.Id)).Sum(row => row.TotalGrams);
+              double suggestion = withUsage.Where(row => state.Mounted(key, (int)row.Spool)?.Id == target.Id).Sum(row => row.TotalGrams);
               double? grams = AskConsumedGrams(d, target, suggestion); if (grams is null) return;
               state = FilamentInventory.RecordConsumption(FilamentInventoryPath, target.Id, grams.Value);
           }));
         // The flush matrix applies only to ACE feeding, so its button is added only then.
-        if (ace) AddButton("Spülmengen-Matrix …", () => Action(() => ShowFlushMatrix(d)));
+        if (ace) AddButton("Spülmengen-Matrix …", () => Action(() => EditPurgeMatrix(d, key, colors)));
         source.SelectionChanged += (_, __) => Refresh();
         AddButton("Schließen", d.Close);
         // Once the modal dialog closes, the ACE lists and stock display are updated so they pick
         // up any changes made inside it.
         Refresh(); DialogLayoutStore.ShowDialog(d, true); UpdateAceLists(); UpdateFilamentStockInfo();
+    }
+    /// <summary>
+    /// A footer button whose action runs with the inventory's refusals (a spool already mounted
+    /// elsewhere, a booking above the remainder, an unreadable file) shown instead of thrown.
+    /// </summary>
+    void AddFooterButton(Panel row, string text, Action action)
+    {
+        var button = new Button { Content = text, Margin = new Thickness(0, 3, 8, 0) };
+        button.Click += (_, __) =>
+        {
+            try { action(); }
+            catch (Exception exception) { MessageBox.Show(Window.GetWindow(row), exception.Message, "Filamentmanager", MessageBoxButton.OK, MessageBoxImage.Warning); }
+        };
+        row.Children.Add(button);
     }
     /// <summary>
     /// Returns the edited copy of the spool, or null on cancel. For new spools the remaining weight
@@ -330,8 +343,8 @@ public partial class MainWindow
     /// Picks the handle nearest to the point within 9 pixels, or null if none is that close.
     /// </summary>
     FrameHandle? PickFrameHandle(Point p) => frameHandles
-        .Where(h => (h.Screen - p).Length <= 9).OrderBy(h => (h.Screen - p).LengthSquared)
-        .Select(h => h.Handle).FirstOrDefault();
+        .Where(h => (h.Item2 - p).Length <= 9).OrderBy(h => (h.Item2 - p).LengthSquared)
+        .Select(h => h.Item1).FirstOrDefault();
 
     /// <summary>
     /// Handle and travel positions depend on view size through the projection, so both are rebuilt

@@ -174,17 +174,17 @@ private FdmPurgeMatrix ReadPurgeMatrix(string key, uint[] colors)
 /// </summary>
 private bool EditPurgeMatrix(Window owner, string key, uint[] colors)
 {
-    FdmPurgeMatrix existing;
+    PurgeOverride[] existing;
     // A load failure ends the method before the file is touched, so an unreadable file is never
     // overwritten.
     try { existing=FdmPurgeMatrix.Load(PurgeMatrixPath); }
     catch (Exception ex) { MessageBox.Show(owner,"Spülmengen konnten nicht geladen werden. Die Datei bleibt unverändert.\n"+ex.Message,"Spülmengen",MessageBoxButton.OK,MessageBoxImage.Warning); return false; }
     // before holds the current effective values. defaults holds the suggestions without overrides,
-    // used for tooltips, Reset and the fallback for empty cells.
+    // used for tooltips, Reset and to tell which cells differ from the suggestion.
     var before=FdmPurgeMatrix.Create(colors,key,existing);
     var defaults=FdmPurgeMatrix.Create(colors,key,Array.Empty<PurgeOverride>());
-    // wasCustom is a working copy of the custom flags. Edits, Minimal, Undo and Reset change it,
-    // and it sets each cell's colour and the IsCustom array that is saved.
+    // wasCustom is a working copy of the custom flags. Minimal, Undo and Reset change it, and
+    // Save stores every cell that is custom or differs from its suggestion.
     var wasCustom=(bool[])before.IsCustom.Clone();
     var dialog=FilamentWindow(owner,"Spülmengen · ACE 1 / ACE 2",940,600);
     var root=new DockPanel{Margin=new Thickness(14)}; dialog.Content=root;
@@ -210,10 +210,12 @@ private bool EditPurgeMatrix(Window owner, string key, uint[] colors)
     root.Children.Add(new ScrollViewer{Content=grid,HorizontalScrollBarVisibility=ScrollBarVisibility.Auto,VerticalScrollBarVisibility=ScrollBarVisibility.Auto});
     void Header(UIElement e,int col,int row){Grid.SetColumn(e,col);Grid.SetRow(e,row);grid.Children.Add(e);}
     Header(new TextBlock{Text="Von ↓ / Nach →",VerticalAlignment=VerticalAlignment.Center},0,0);
+    // The editor holds the dialog's state; its handlers reduce, undo, reset and save the cells.
+    var editor=new PurgeMatrixEditor{grid=grid,colors=colors,wasCustom=wasCustom,defaults=defaults,undoMinimal=undoMinimal,minimal=minimal,error=errorText,existing=existing,key=key,d=dialog};
     for(int i=0;i<8;++i)
     {
-        Header(SlotHeader(i,false),0,i+1);
-        Header(SlotHeader(i,true),i+1,0);
+        Header(editor.SlotLabel(i,false),0,i+1);
+        Header(editor.SlotLabel(i,true),i+1,0);
     }
     var cells=new TextBox[64];
     for(int from=0;from<8;++from)for(int to=0;to<8;++to)
@@ -223,89 +225,17 @@ private bool EditPurgeMatrix(Window owner, string key, uint[] colors)
         int index=from*8+to;
         if(from==to){Header(new TextBlock{Text="—",HorizontalAlignment=System.Windows.HorizontalAlignment.Center,VerticalAlignment=VerticalAlignment.Center},from+1,to+1);continue;}
         var cell=new TextBox{Text=before.VolumeMm3[index].ToString("0.##",CultureInfo.CurrentCulture),Margin=new Thickness(3),MinHeight=24,HorizontalContentAlignment=System.Windows.HorizontalAlignment.Right,ToolTip=$"{SlotName(from)} → {SlotName(to)}; Vorschlag: {defaults.VolumeMm3[index]:0.##} mm³"};
-        Paint(cell,wasCustom[index]);
+        MarkCustomValue(cell,wasCustom[index]);
         cells[index]=cell;
-        cell.TextChanged += (_,_)=>
-        {
-            // A value equal to the suggestion clears the cell. The Clear() raises TextChanged
-            // again with empty text, which fails to parse and sets the flag to false, so an empty
-            // cell means "use the suggestion".
-            if(double.TryParse(cell.Text,NumberStyles.Float,CultureInfo.CurrentCulture,out double value) && value==defaults.VolumeMm3[index])
-                cell.Clear();
-            else
-                wasCustom[index]=!string.IsNullOrWhiteSpace(cell.Text);
-            Paint(cell,wasCustom[index]);
-            RefreshPreview();
-        };
+        // Each edit recolours the cell: custom, unreadable or away from the suggestion.
+        cell.TextChanged+=new PurgeCell{cell=cell,index=index,editor=editor}.CellChanged;
         Header(cell,from+1,to+1);
     }
-    // Builds a matrix from the current cell texts. Text that cannot be parsed falls back to the
-    // suggestion for that index.
-    FdmPurgeMatrix PreviewMatrix()
-    {
-        var values=new double[64];
-        for(int i=0;i<64;++i) values[i]=double.TryParse(cells[i].Text,NumberStyles.Float,CultureInfo.CurrentCulture,out double v) ? v : defaults.VolumeMm3[i];
-        return FdmPurgeMatrix.Create(colors,key,Array.Empty<PurgeOverride>()) with { VolumeMm3=values, IsCustom=(bool[])wasCustom.Clone() };
-    }
-    // Applies Minimized to the current values with the given mask and writes the results back.
-    // Setting Text raises each cell's TextChanged handler again.
-    void PreviewMinimal(bool[] mask)
-    {
-        var reduced=PreviewMatrix().Minimized(defaults,FdmPurgeMatrix.MinimalFactor,mask);
-        for(int i=0;i<64;++i)
-        {
-            cells[i].Text=reduced.VolumeMm3[i].ToString("0.##",CultureInfo.CurrentCulture);
-            wasCustom[i]=reduced.IsCustom[i];
-            Paint(cells[i],wasCustom[i]);
-        }
-    }
-    double[] previousText=null; bool[] previousCustom=null;
-    // The mask is false for cells whose value already equals suggestion × MinimalFactor. The state
-    // before the reduction is kept for a single undo step.
-    minimal.Click += (_,_)=>
-    {
-        double[] before=PreviewMatrix().VolumeMm3;
-        bool[] mask=before.Zip(defaults.VolumeMm3,(v,d)=>!v.Equals(d*FdmPurgeMatrix.MinimalFactor)).ToArray();
-        previousText=before;previousCustom=(bool[])wasCustom.Clone();
-        PreviewMinimal(mask);
-        undoMinimal.IsEnabled=true;
-    };
-    // Restores the values and flags stored by the last Minimal click. There is only one undo
-    // level, and the button is disabled afterwards.
-    undoMinimal.Click += (_,_)=>
-    {
-        if(previousText==null || previousCustom==null)return;
-        for(int i=0;i<64;++i){cells[i].Text=previousText[i].ToString("0.##",CultureInfo.CurrentCulture);wasCustom[i]=previousCustom[i];Paint(cells[i],wasCustom[i]);}
-        undoMinimal.IsEnabled=false;
-    };
-    // Puts every cell back to its suggestion and clears all custom flags. The pending undo is
-    // dropped.
-    reset.Click += (_,_)=>{for(int i=0;i<64;++i){cells[i].Text=defaults.VolumeMm3[i].ToString("0.##",CultureInfo.CurrentCulture);wasCustom[i]=false;Paint(cells[i],false);}undoMinimal.IsEnabled=false;RefreshPreview();};
-    // Off-diagonal cells must parse to a finite value within 0..MaximumMm3. The first invalid cell
-    // stops the save and leaves the dialog open. Diagonal entries stay 0.
-    save.Click += (_,_)=>
-    {
-        var values=new double[64];
-        for(int i=0;i<64;++i)
-        {
-            if(i/8==i%8)continue;
-            if(!double.TryParse(cells[i].Text,NumberStyles.Float,CultureInfo.CurrentCulture,out double value) || double.IsNaN(value) || double.IsInfinity(value) || value<0 || value>FdmPurgeMatrix.MaximumMm3)
-            {errorText.Text="Alle Spülmengen müssen zwischen 0 und 2000 mm³ liegen.";return;}
-            values[i]=value;
-        }
-        try
-        {
-            // The stored state is rebuilt from the file as loaded, so next.Equals(stored) detects
-            // whether anything changed.
-            var stored=FdmPurgeMatrix.Create(colors,key,existing);
-            var next=stored with {VolumeMm3=values,IsCustom=(bool[])wasCustom.Clone()};
-            // The file is written before the confirmation. If the user cancels the re-slice
-            // question, the dialog stays open with the changes already saved.
-            FdmPurgeMatrix.Save(PurgeMatrixPath,next);
-            if(next.Equals(stored)||ShowMessage("Jeder geänderte Spülmengeneintrag erzwingt beim nächsten Slicing ein erneutes Optimieren und Abfüllen aller Filamente. Stetige Farbübergänge glätten Farbverläufe, ohne die feste Materialaufteilung je Datei zu ändern. Neu slicen?","Spülmengen gespeichert",MessageBoxButton.OKCancel,MessageBoxImage.Information)==MessageBoxResult.OK)
-                dialog.DialogResult=true;
-        }catch(Exception ex){errorText.Text="Spülmengen konnten nicht gespeichert werden: "+ex.Message;}
-    };
+    editor.cells=cells;
+    minimal.Click+=editor.Minimal;
+    undoMinimal.Click+=editor.UndoMinimal;
+    reset.Click+=editor.Defaults;
+    save.Click+=editor.Save;
     // Only a DialogResult of true set by the Save handler gives true. Cancel or closing the window
     // gives false.
     return DialogLayoutStore.ShowDialog(dialog,true)==true;

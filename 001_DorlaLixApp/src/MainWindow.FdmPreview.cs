@@ -6,7 +6,7 @@
  * swap the model groups in the 3D scene for the preview overlay and back, locking and unlocking
  * controls as they go. Both share fdmPreviewActive, fdmViewCache and two debounce timers.
  * UpdateMotionSummary builds the time, speed-limit and per-feature text shown in the preview
- * panel.
+ * panel, and RefreshTravelScreen draws the chosen layer's travel moves over the view.
  */
 using System.IO;
 using System.Linq;
@@ -142,6 +142,36 @@ public partial class MainWindow
         fdmOverlay.Children.Clear();
         fdmOverlay.Children.Add(fdmOpaque);
         fdmOverlay.Children.Add(fdmTransparent);
+    }
+    /// <summary>
+    /// Draws the XY travel moves of the layer SetTravelScreen chose, at that layer's height, over
+    /// the view; it runs again after every camera change and resize. Normal moves, retracts and
+    /// filament changes go to their own path. A move with an end behind the camera is left out, the
+    /// rest is clipped to the view.
+    /// </summary>
+    void RefreshTravelScreen()
+    {
+        if (TravelScreenCanvas is null || travelScreenJob?.MotionReport is not { } report || travelScreenLayer < 0
+            || travelScreenLayer >= report.Layers.Length || travelScreenLayer >= travelScreenJob.Layers.Length) return;
+        EnsureTravelScreen();
+        float z = (float)travelScreenJob.Layers[travelScreenLayer].Z;
+        var geometries = new[] { new StreamGeometry(), new StreamGeometry(), new StreamGeometry() };
+        var contexts = geometries.Select(g => g.Open()).ToArray();
+        foreach (var travel in report.Layers[travelScreenLayer].Travels)
+        {
+            if (!ProjectHandle(new System.Numerics.Vector3(travel.From, z), out var from) || !ProjectHandle(new System.Numerics.Vector3(travel.To, z), out var to)
+                || !ClipTravelLine(ref from, ref to, View.ActualWidth, View.ActualHeight)) continue;
+            var context = contexts[travel.ToolChange ? 2 : travel.Retract ? 1 : 0];
+            context.BeginFigure(from, false, false);
+            context.LineTo(to, true, false);
+        }
+        for (int type = 0; type < 3; type++)
+        {
+            contexts[type].Close();
+            geometries[type].Freeze();
+            travelShadows[type].Data = travelLines[type].Data = geometries[type];
+        }
+        TravelScreenCanvas.Visibility = Visibility.Visible;
     }
     /// <summary>
     /// Debounces preview rebuilds to one QueueFdmView per 50 ms. Nothing is scheduled outside the

@@ -10,6 +10,7 @@
  */
 using System.Diagnostics;
 using System.Globalization;
+using System.IO;
 using System.Numerics;
 using System.Text.Json;
 using System.Windows;
