@@ -82,7 +82,10 @@ public static class FdmCalibration {
     /// loops directly. The passes then run with the recipe; an ACE feed prints the tower in slot 0.
     /// </summary>
     public static FdmJob Slice(Mesh mesh,FdmCalibrationRecipe r,PrintSettings? settings=null,PrinterProfile? profile=null,CancellationToken ct=default){
-        var s=Settings(settings??new PrintSettings(),r).Effective(); profile??=Profiles.Defaults[0];
+        profile??=Profiles.Defaults[0];
+        // Like the window's effective settings, both speeds stay within the printer's maximum.
+        var s=Settings(settings??new PrintSettings(),r).Effective();
+        s=s with{Speed=Math.Min(s.Speed,profile.MaxSpeed),TravelSpeed=Math.Min(s.TravelSpeed,profile.MaxSpeed)};
         var job=r.IsQuick?FdmQuickCalibration.Build(mesh,profile,s,r,null,ct):FdmSliceJob.Build([mesh],profile,s,null,ct);
         ct.ThrowIfCancellationRequested();
         return HybridComputeBackend.Passes(job,new FdmModel([mesh],[new byte[mesh.Faces.Length]]),null,profile,null,null,r,null,null,ct) ?? throw new InvalidOperationException("Kalibrierturm: keine Schichten berechnet.");
