@@ -6,7 +6,7 @@
  * swap the model groups in the 3D scene for the preview overlay and back, locking and unlocking
  * controls as they go. Both share fdmPreviewActive, fdmViewCache and two debounce timers.
  * UpdateMotionSummary builds the time, speed-limit and per-feature text shown in the preview
- * panel.
+ * panel, and RefreshTravelScreen draws the chosen layer's travel moves over the view.
  */
 using System.IO;
 using System.Linq;
@@ -52,8 +52,8 @@ public partial class MainWindow
         // Take(2) stops after the second distinct colour. Two or more colours without the "ACE"
         // feed turn an otherwise valid job into a blocked one.
         if (problem is null && job.Settings.Feed != "ACE" && items.SelectMany(o => o.Colors).Distinct().Take(2).Count() > 1) problem = "Mehrfarbdruck benötigt ACE.";
-        // Valid "ACE" jobs leave this method entirely and are saved by SaveAceJob.
-        if (problem is null && job.Settings.Feed == "ACE") { await SaveAceJob(job, profile, machineCode); return; }
+        // Valid "ACE" jobs leave this method entirely and are saved by ExportAceFilesAsync.
+        if (problem is null && job.Settings.Feed == "ACE") { await ExportAceFilesAsync(job, profile, machineCode); return; }
         bool machine = problem is null;
         // The test-only fallback needs a complete job that is not vase mode and not calibration,
         // without "ACE" feed and without any support, tower or purge paths.
@@ -144,6 +144,36 @@ public partial class MainWindow
         fdmOverlay.Children.Add(fdmTransparent);
     }
     /// <summary>
+    /// Draws the XY travel moves of the layer SetTravelScreen chose, at that layer's height, over
+    /// the view; it runs again after every camera change and resize. Normal moves, retracts and
+    /// filament changes go to their own path. A move with an end behind the camera is left out, the
+    /// rest is clipped to the view.
+    /// </summary>
+    void RefreshTravelScreen()
+    {
+        if (TravelScreenCanvas is null || travelScreenJob?.MotionReport is not { } report || travelScreenLayer < 0
+            || travelScreenLayer >= report.Layers.Length || travelScreenLayer >= travelScreenJob.Layers.Length) return;
+        EnsureTravelScreen();
+        float z = (float)travelScreenJob.Layers[travelScreenLayer].Z;
+        var geometries = new[] { new StreamGeometry(), new StreamGeometry(), new StreamGeometry() };
+        var contexts = geometries.Select(g => g.Open()).ToArray();
+        foreach (var travel in report.Layers[travelScreenLayer].Travels)
+        {
+            if (!ProjectHandle(new System.Numerics.Vector3(travel.From, z), out var from) || !ProjectHandle(new System.Numerics.Vector3(travel.To, z), out var to)
+                || !ClipTravelLine(ref from, ref to, View.ActualWidth, View.ActualHeight)) continue;
+            var context = contexts[travel.ToolChange ? 2 : travel.Retract ? 1 : 0];
+            context.BeginFigure(from, false, false);
+            context.LineTo(to, true, false);
+        }
+        for (int type = 0; type < 3; type++)
+        {
+            contexts[type].Close();
+            geometries[type].Freeze();
+            travelShadows[type].Data = travelLines[type].Data = geometries[type];
+        }
+        TravelScreenCanvas.Visibility = Visibility.Visible;
+    }
+    /// <summary>
     /// Debounces preview rebuilds to one QueueFdmView per 50 ms. Nothing is scheduled outside the
     /// preview or before a view cache exists.
     /// </summary>
@@ -192,7 +222,7 @@ public partial class MainWindow
         // calibration layer at 300 gives 300.
         fdmMaxSpeed = Math.Max(1, Math.Max(job.Settings.Speed, job.Layers.Max(l => l.CalibrationSpeed)));
         UpdateFdmColorControls();
-        if (currentPreviewLoaded) QueueFdmView(); else BeginFdmCache(job);
+        if (currentPreviewLoaded) QueueFdmView(); else PrepareFdmView(job);
     }
     /// <summary>
     /// Does nothing when the preview is not active. The pending camera update is flushed before the
@@ -288,7 +318,7 @@ public partial class MainWindow
         {
             var correction = FdmKobraTimeCalibration.Totals(job);
             double scale = FdmKobraTimeCalibration.Scale(job);
-            if (scale > 0) limitDetails.Add($"Kobra-ETA: begrenzte Kleinmodell-Kalibrierung ({scale:P0} Gewicht); +{MotionDuration(correction.Overhead)} Richtungswechsel/Z/Rückzug · +{MotionDuration(correction.Complexity)} Komplexität · +{MotionDuration(correction.Floor)} Deck-/Boden · +{MotionDuration(correction.Retract)} Rückzüge. Keine Geschwindigkeitsänderung.");
+            if (scale > 0) limitDetails.Add($"Kobra-ETA: begrenzte Kleinmodell-Kalibrierung ({scale:P0} Gewicht); +{MotionDuration(correction.Extra)} Richtungswechsel/Z/Rückzug · +{MotionDuration(correction.Command)} Komplexität · +{MotionDuration(correction.Skin)} Deck-/Boden · +{MotionDuration(correction.Retract)} Rückzüge. Keine Geschwindigkeitsänderung.");
             else limitDetails.Add("Kobra-ETA: Bewegungsmodell ohne pauschale Messzuschläge; für diese Jobgröße bzw. dieses Profil fehlen vergleichbare Messwerte. ACE-Wechsel wie bisher separat.");
         }
         // Both Insert(0) calls put lines at the top. The route line is inserted last, so it comes
