@@ -398,7 +398,7 @@ public partial class MainWindow
                     {
                         var planned = ResinSliceEngine.TryPlan(
                             state.Objects.Select(o => o.Mesh).ToArray(), restoredProfile, settings,
-                            cancellationToken: CancellationToken.None);
+                            ct: CancellationToken.None);
                         var layout = planned.Layout
                             ?? throw new InvalidOperationException(
                                 planned.Failure?.Message

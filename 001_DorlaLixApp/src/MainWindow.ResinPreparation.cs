@@ -10,6 +10,7 @@
  */
 using System.Diagnostics;
 using System.Globalization;
+using System.IO;
 using System.Numerics;
 using System.Text.Json;
 using System.Windows;
@@ -172,56 +173,24 @@ public partial class MainWindow
             panel.Children.Add(label);
             panel.Children.Add(bar);
             panel.Children.Add(cancel);
-            // done separates the worker's own close from a user close. Any close before then is
-            // vetoed and turned into cancellation, so the dialog stays open until the work has
-            // stopped.
-            bool done = false;
-            cancel.Click += (_, _) => cancellation.Cancel();
-            dialog.Closing += (_, args) =>
-            {
-                if (!done)
-                {
-                    args.Cancel = true;
-                    cancellation.Cancel();
-                }
-            };
+            // ResinSliceDialog runs the slice: until its worker is done, a close is vetoed and
+            // turned into cancellation, so the dialog stays open until the work has stopped.
             // Progress<T> captures the UI synchronization context here, so each report updates the
-            // bar on the UI thread.
-            var progress = new Progress<int>(value => bar.Value = value);
-            string error = null;
-            ResinSliceFailure failure = null;
+            // bar on the UI thread. On success it stores the job, the layout it was sliced with and
+            // the slice snapshot; a cancellation leaves both error and failure null, which is later
+            // reported as an abort.
+            var slicing = new ResinSliceDialog { cancellation = cancellation, cancel = cancel, label = label, bar = bar, source = source, profile = profile, settings = settings, planned = plannedLayout, owner = this, d = dialog };
+            slicing.progress = new Progress<int>(slicing.Report);
+            cancel.Click += slicing.CancelClick;
+            dialog.Closing += slicing.Closing;
             busy = true;
-            // The work starts once the dialog has loaded, so it is visible first. Cancellation is
-            // caught and leaves both error and failure null, which is later reported as an abort.
-            dialog.Loaded += async (_, _) =>
-            {
-                try
-                {
-                    var workflow = new ResinSlicingWorkflow();
-                    await workflow.RunAsync(source, profile, settings, plannedLayout, progress, cancellation.Token);
-                    resinJob = workflow.Result?.Job;
-                    error = workflow.Error;
-                    failure = workflow.Failure;
-                    // The slice snapshot is set only when a job was produced.
-                    if (resinJob != null)
-                    {
-                        resinSlicedObjects = source;
-                        resinSlicedProfile = profile;
-                        resinSlicedSettings = settings;
-                    }
-                }
-                catch (OperationCanceledException) { }
-                catch (Exception ex) { error = ex.Message; }
-                finally
-                {
-                    busy = false;
-                    done = true;
-                    dialog.Close();
-                }
-            };
+            // The work starts once the dialog has loaded, so it is visible first.
+            dialog.Loaded += slicing.StartSlicing;
             // Blocks until the worker's finally closes the dialog. A null resinJob afterwards
             // means a failure, an error or a cancellation.
             DialogLayoutStore.ShowDialog(dialog, true);
+            var failure = slicing.failure;
+            var error = slicing.error;
             if (resinJob == null)
             {
                 if (failure != null)
@@ -285,10 +254,11 @@ public partial class MainWindow
         }
         var profile = Profile;
         var settings = ReadResinSettings();
-        // Bounds of every other object are passed as occupied space, so the placement search
-        // avoids them. The search runs on the thread pool through RunEdit.
+        // Bounds of every other object are passed as occupied space, so the orientation search
+        // avoids them. OrientationSuggestion searches on the thread pool inside RunEdit, asks
+        // before applying and replaces the object as an undoable edit.
         var occupied = items.Where(o => !ReferenceEquals(o, selected)).Select(o => o.Mesh.Bounds()).ToArray();
-        await RunEdit(() => Task.Run(() => ResinMaskPreparation.FindPlacement(selected.Mesh, profile, settings, occupied)));
+        await RunEdit(() => new OrientationSuggestion { selected = selected, owner = this, profile = profile, settings = settings, occupied = occupied }.Apply());
     }
 
     private void ShowResinPreview()
@@ -379,9 +349,11 @@ public partial class MainWindow
         if(resinLayout==null||reset)
         {
             ResinMaskPreparation.Layout planned=null;
-            // Planning runs on the thread pool. planned stays null if RunEdit does not complete
+            // Planning runs on the thread pool through ResinPreviewPlanning, which reports
+            // progress and a failure in Status. planned stays null if RunEdit does not complete
             // it, and the method then stops. A new plan invalidates any sliced job.
-            await RunEdit(()=>Task.Run(()=>planned=ResinMaskPreparation.Plan(meshes,p,settings)));
+            var planning=new ResinPreviewPlanning{plan=new ResinPreviewPlan{owner=this,meshes=meshes,p=p,settings=settings}};
+            await RunEdit(planning.PlanAsync);planned=planning.planned;
             if(planned==null)return;
             resinLayout=planned;ClearResinJob();
         }
@@ -427,13 +399,13 @@ public partial class MainWindow
         try
         {
             // with copies the layout's settings and overrides only the quick panel fields. Parse
-            // errors from Pos end up in Status through the catch.
+            // errors from ParseResinSetting end up in Status through the catch.
             ResinPrintSettings current=resinLayout.Settings with
             {
                 SupportsEnabled=ResinQuickSupports.IsChecked==true,RaftEnabled=ResinQuickRaft.IsChecked==true,
                 HollowEnabled=ResinQuickHollow.IsChecked==true,RaftEdgeLift=ResinQuickBevel.IsChecked==true,
                 SupportBracing=ResinQuickBraces.IsChecked==true,
-                DenseSupports=ResinQuickDense.IsChecked==true,BraceDiameter=Pos(ResinQuickBraceThickness),SupportDiameter=Pos(ResinQuickDiameter),SupportSpacing=Pos(ResinQuickSpacing),WallThickness=Pos(ResinQuickWall),RaftThickness=Pos(ResinQuickRaftThickness)
+                DenseSupports=ResinQuickDense.IsChecked==true,BraceDiameter=ParseResinSetting(ResinQuickBraceThickness),SupportDiameter=ParseResinSetting(ResinQuickDiameter),SupportSpacing=ParseResinSetting(ResinQuickSpacing),WallThickness=ParseResinSetting(ResinQuickWall),RaftThickness=ParseResinSetting(ResinQuickRaftThickness)
             };await ApplyResinPreparationAsync(current);
         }
         catch(Exception ex) { Status.Text=ex.Message; }

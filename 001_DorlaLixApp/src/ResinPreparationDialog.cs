@@ -414,7 +414,7 @@ internal sealed class ResinPreparationDialog : Window
     {
         const double ModelTopScreenRatio = 0.35;
 
-        double modelHeight = objects.Max(o => o.Mesh.Bounds().max.Z) + (layout?.ModelOffset ?? 0);
+        double modelHeight = objects.Max(o => o.Mesh.Bounds().Max.Z) + (layout?.ModelOffset ?? 0);
         target = new Point3D(profile.Width / 2.0, profile.Depth / 2.0, modelHeight * ModelTopScreenRatio);
         distance = Math.Max(Math.Max(profile.Width, profile.Depth), modelHeight) * 1.65;
         UpdateCamera();
@@ -523,8 +523,8 @@ internal sealed class ResinPreparationDialog : Window
                 // Fallback: one box over all objects' X/Y bounds grown by RaftMargin and clipped
                 // to the plate; the status notes that only the display is simplified.
                 geometry = new MeshGeometry3D();
-                double minX = objects.Min(o => o.Mesh.Bounds().min.X), maxX = objects.Max(o => o.Mesh.Bounds().max.X);
-                double minY = objects.Min(o => o.Mesh.Bounds().min.Y), maxY = objects.Max(o => o.Mesh.Bounds().max.Y);
+                double minX = objects.Min(o => o.Mesh.Bounds().Min.X), maxX = objects.Max(o => o.Mesh.Bounds().Max.X);
+                double minY = objects.Min(o => o.Mesh.Bounds().Min.Y), maxY = objects.Max(o => o.Mesh.Bounds().Max.Y);
                 Box(geometry, Math.Max(0, minX - settings.RaftMargin), Math.Max(0, minY - settings.RaftMargin), 0,
                     Math.Min(profile.Width, maxX + settings.RaftMargin), Math.Min(profile.Depth, maxY + settings.RaftMargin), height);
                 status.Text += " · Raft-Anzeige vereinfacht (Export exakt).";
