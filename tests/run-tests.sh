@@ -1,5 +1,5 @@
 #!/usr/bin/env bash
-# Builds Core, the tests and the stand-in printer (stubs/printer), then runs the tests against
+# Builds the whole solution (Core, the App, the stand-ins and the tests), then runs the tests against
 # the stand-in over a private network of two namespaces joined by a veth pair: the stand-in runs
 # at 10.77.0.1/24, the tests at 10.77.0.2/24, where the veth is the only private interface. The
 # LAN tests read the printer's address from DORLALIX_TEST_PRINTER. No traffic goes anywhere else.
@@ -7,8 +7,7 @@
 set -euo pipefail
 cd "$(dirname "$0")/.."
 export DOTNET_CLI_TELEMETRY_OPTOUT=1 DOTNET_NOLOGO=1
-dotnet build stubs/printer -nologo -v q -clp:ErrorsOnly
-dotnet build tests/DorlaLix.Core.Tests -nologo -v q -clp:ErrorsOnly
+dotnet build DorlaLix.slnx -nologo -v q -clp:ErrorsOnly
 
 id=$$
 printer=dlx-printer-$id tests=dlx-tests-$id

@@ -54,20 +54,6 @@ public sealed record FdmPurgeMatrix(double[] VolumeMm3)
         return new(volumes) { IsCustom = custom };
     }
 
-    /// <summary>Reduces the masked off-diagonal cells by the factor; a changed cell becomes custom.</summary>
-    public FdmPurgeMatrix Minimized(FdmPurgeMatrix defaults, double factor, bool[] mask)
-    {
-        var volumes = (double[])VolumeMm3.Clone();
-        var custom = (bool[])IsCustom.Clone();
-        for (int i = 0; i < 64; i++)
-        {
-            if (i / 8 == i % 8 || !mask[i]) continue;
-            volumes[i] = VolumeMm3[i] * factor;
-            custom[i] |= volumes[i] != defaults.VolumeMm3[i];
-        }
-        return this with { VolumeMm3 = volumes, IsCustom = custom };
-    }
-
     /// <summary>A missing file holds no overrides.</summary>
     public static PurgeOverride[] Load(string path)
         => File.Exists(path)
@@ -81,9 +67,4 @@ public sealed record FdmPurgeMatrix(double[] VolumeMm3)
             throw new InvalidDataException("Alle Spülmengen müssen zwischen 0 und 2000 mm³ liegen.");
         PrinterProcessSettingsStore.Write(path, overrides);
     }
-
-    public bool Equals(FdmPurgeMatrix? other)
-        => other is not null && VolumeMm3.SequenceEqual(other.VolumeMm3) && IsCustom.SequenceEqual(other.IsCustom);
-
-    public override int GetHashCode() => VolumeMm3.Aggregate(0, (h, v) => HashCode.Combine(h, v));
 }

@@ -43,7 +43,7 @@ public class FilamentTests
     }
 
     [Fact]
-    public void PurgeOverrideComesBackAndMinimalIsUndone()
+    public void PurgeOverrideComesBackAndMinimalTakesAThird()
     {
         string path = TestMeshes.TempFile(".json");
         try
@@ -58,20 +58,8 @@ public class FilamentTests
             Assert.False(FdmPurgeMatrix.Create([.. colors[..1], 0x101010, .. colors[2..]], Printer, stored).IsCustom[8]);
             Assert.Throws<InvalidDataException>(() => FdmPurgeMatrix.Save(path, [new PurgeOverride(Printer, 2, 2, 0, 0, 100)]));
 
-            // "Minimal" as the editor applies it: cells already at a third of the suggestion stay.
-            var defaults = FdmPurgeMatrix.Create(colors, Printer, []);
-            var before = matrix with { VolumeMm3 = (double[])matrix.VolumeMm3.Clone() };
-            before.VolumeMm3[2] = defaults.VolumeMm3[2] * FdmPurgeMatrix.MinimalFactor;
-            var mask = before.VolumeMm3.Zip(defaults.VolumeMm3, (v, d) => !v.Equals(d * FdmPurgeMatrix.MinimalFactor)).ToArray();
-            var snapshot = ((double[])before.VolumeMm3.Clone(), (bool[])before.IsCustom.Clone());
-            var reduced = before.Minimized(defaults, FdmPurgeMatrix.MinimalFactor, mask);
-            Assert.Equal(300, reduced.Get(1, 0), 9);
-            Assert.Equal(before.VolumeMm3[2], reduced.VolumeMm3[2]);
-            Assert.True(reduced.IsCustom[3 * 8 + 4]);
-            // Undo restores the cells held before the reduction.
-            Assert.Equal(snapshot.Item1, before.VolumeMm3);
-            Assert.Equal(snapshot.Item2, before.IsCustom);
-            Assert.False(before.IsCustom[3 * 8 + 4]);
+            // "Minimal" as the purge editor applies it: each cell to a third of its value.
+            Assert.Equal(300, FdmPurgeMatrix.MinimalVolume(matrix.Get(1, 0)), 9);
         }
         finally { File.Delete(path); }
     }
