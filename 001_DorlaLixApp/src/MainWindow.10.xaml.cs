@@ -198,6 +198,8 @@ public partial class MainWindow : Window
         // recomputed after every camera change.
         RefreshFrameHandles();
         RefreshTravelScreen();
+        // Once startup restore is done, camera moves are stored shortly after the last change.
+        if (internalSettingsTimer != null) RestartInternalSettingsTimer();
     }
 
     private void Fit()

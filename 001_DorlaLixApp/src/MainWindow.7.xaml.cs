@@ -381,7 +381,9 @@ public partial class MainWindow : Window
         // Selecting the object first makes the menu handlers act on it.
         ObjectList.SelectedItem = o;
         ContextMenu m = new();
-        void mi(string h, RoutedEventHandler f) { MenuItem i = new() { Header = h }; i.Click += f; m.Items.Add(i); }
+        // The menu is a popup outside every window UiLanguage walks, so its labels are translated
+        // here.
+        void mi(string h, RoutedEventHandler f) { MenuItem i = new() { Header = UiLanguage.Text(h) }; i.Click += f; m.Items.Add(i); }
         mi("Feinjustierung …", Transform_Click);
         mi("Kopieren", Copy_Click);
         mi("Auf Druckplatte setzen", Lay_Click);

@@ -114,6 +114,8 @@ Projekt öffnen|Open project
 Modelle hinzufügen|Add models
 Projekt speichern|Save project
 Objekt exportieren|Export object
+STL-Creator|STL Creator
+Schichtvorschau|Layer preview
 Ausgewählte Objekte als eine STL exportieren|Export selected objects as one STL
 Druckeinstellungen|Print settings
 Druckeinstellungen · DorlaLix|Print settings · DorlaLix
@@ -124,6 +126,8 @@ Druckerüberwachung öffnen|Open printer monitor
 Filamentmanager|Filament manager
 Rollenbestand, Restgewicht und geschätzter Bahnverbrauch|Spool inventory, remaining weight and estimated use
 Hell / Dunkel umschalten|Switch light/dark mode
+In hellen Modus umschalten|Switch to light mode
+In dunklen Modus umschalten|Switch to dark mode
 Spenden · PayPal|Donate · PayPal
 Software-Info|Software info
 Urheberrecht, Nutzung, Haftung und Kontakt|Copyright, use, liability and contact
@@ -132,6 +136,7 @@ Drucker|Printer
 Eingerichteten Drucker wechseln|Switch configured printer
 Lokaler Netzwerkdrucker|Local network printer
 Drucker suchen|Discover printers
+IP-Adresse|IP address
 ACE-Farben auslesen|Read ACE colours
 Offline · manuelle Filamentfarben|Offline · manual filament colours
 Objekte|Objects
@@ -196,8 +201,12 @@ Abbrechen|Cancel
 Auf Druckplatte setzen|Place on build plate
 Kopieren|Duplicate
 Alle neu anordnen|Arrange all
+In Bauteile teilen|Split into parts
+Feinjustierung …|Fine adjustment …
 Objekt reparieren|Repair object
 Farboptimierung …|Optimise colours …
+Farboptimierung|Colour optimisation
+Farboptimierung · Inselgröße (mm)|Colour optimisation · island size (mm)
 Berechnungsbackend|Compute backend
 GPU bevorzugen|Prefer GPU
 Noch nicht geprüft|Not checked yet
@@ -210,6 +219,7 @@ Entfernen|Remove
 Von unten|Bottom view
 Rückgängig|Undo
 Wiederholen|Redo
+Wiederholt|Redone
 Ansicht zentrieren · alle Objekte einpassen|Centre view · fit all objects
 Layer|Layer
 Aktuelle Schicht|Current layer
@@ -451,6 +461,8 @@ Maschinenexport gesperrt|Machine export blocked
 Export gesperrt|Export blocked
 DorlaLix beenden|Exit DorlaLix
 Ungespeichertes Projekt|Unsaved project
+Testmodell laden|Load test model
+Projekt wird geöffnet …|Opening project …
 Projekt wird gespeichert …|Saving project …
 3MF-Projekt gespeichert|3MF project saved
 Resin-Projekt gespeichert|Resin project saved
