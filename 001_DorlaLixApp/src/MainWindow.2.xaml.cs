@@ -584,8 +584,12 @@ namespace DorlaLix.App
                                 "Diese Stufe hat den geplanten Bereich nicht erreicht. "
                                 + "Beobachtung hat keine automatische Wirksamkeit.");
                         // The reached speed, with the tower's acceleration and corner limit, becomes
-                        // the speed limit of the performance profile.
-                        StorePerformance(job.Settings with { Speed = (int)Math.Floor(maximumPlanned) }, false, true);
+                        // the speed limit of the performance profile and the printer's verified
+                        // machine limit for this feed.
+                        var reached = job.Settings with { Speed = Math.Min((int)Math.Floor(maximumPlanned), Profile.MaxSpeed) };
+                        FdmMachineMotionProfiles.Save(MachineMotionPath, new(PerformancePrinterKey, reached.Feed, reached.Speed,
+                            reached.FastAcceleration, reached.FastCornerPercent, Math.Min(reached.TravelSpeed, Profile.MaxSpeed), DateTime.Now));
+                        StorePerformance(reached, false, true);
                         MessageBox.Show(this, "Geschwindigkeitsgrenzen wurden gespeichert und gelten ab dem nächsten Slice.", "DorlaLix");
                     }
                     // Reached only when saving and every requested adoption succeeded.

@@ -229,7 +229,7 @@ private bool EditPurgeMatrix(Window owner, string key, uint[] colors)
         cells[index]=cell;
         // Each edit recolours the cell: custom, unreadable or away from the suggestion.
         cell.TextChanged+=new PurgeCell{cell=cell,index=index,editor=editor}.CellChanged;
-        Header(cell,from+1,to+1);
+        Header(cell,to+1,from+1);
     }
     editor.cells=cells;
     minimal.Click+=editor.Minimal;

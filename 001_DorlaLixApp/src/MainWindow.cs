@@ -284,6 +284,7 @@ public partial class MainWindow
         }
         compute.PreferGpu=GpuPreferred.IsChecked==true;
         var cancellation=new CancellationTokenSource();
+        FdmColorPlan? colorPlan=null;
         try{
         var dialog=new Window{Title="Slicen · DorlaLix",Owner=this,Width=400,Height=160,
             WindowStartupLocation=WindowStartupLocation.CenterOwner,ResizeMode=ResizeMode.NoResize};
@@ -312,7 +313,7 @@ public partial class MainWindow
         dialog.Loaded+=(_,_)=>_=Task.Run(async()=>{
             try{
                 fdmJob=calibration is null
-                    ?await compute.SliceAsync(FdmModel.Prepare(source.Select(o=>(o.Mesh,o.Colors)),settings),requested,settings,palette,cancellation.Token,planningMatrix,towerGeometry,progress,nativeProgress,profile)
+                    ?await compute.SliceAsync(FdmModel.Prepare(source.Select(o=>(o.Mesh,o.Colors)),settings),requested,settings,palette,cancellation.Token,planningMatrix,towerGeometry,progress,nativeProgress,profile,plan=>colorPlan=plan)
                     :FdmCalibration.Slice(source[0].Mesh,calibration,settings,profile,cancellation.Token);
             }catch(OperationCanceledException){fdmJob=null;}catch(Exception ex){
                 // The message box is sent to the dispatcher because it must run on the UI thread.
@@ -325,12 +326,15 @@ public partial class MainWindow
             MessageBox.Show(this,Status.Text,"DorlaLix",MessageBoxButton.OK,MessageBoxImage.Warning);return;}
         // The job keeps what it was sliced from, so CurrentFdmJob notices later changes.
         slicedObjects=source;slicedProfile=profile;slicedSettings=settings;slicedPalette=slicingColors;slicedTowerPlacement=towerPlacement;
+        // A reserved tower that the chain did not plan is noted; without its geometry the job is blocked.
+        if(towerNote is not null&&fdmJob.TowerReport is null)
+            fdmJob=fdmJob with{Warnings=[..fdmJob.Warnings,towerNote,..(towerGeometry is null?new[]{"DRUCKSPERRE: Reinigungsturm-Reservierung nicht verfügbar oder kollidiert mit dem Modell."}:[])],Complete=towerGeometry is not null&&fdmJob.Complete};
         // A failed material estimate or ACE colour plan is only kept as a note for the stock summary.
         try{filamentEstimate=FdmMaterialEstimate.Calculate(fdmJob);}catch(Exception ex){filamentEstimateError=ex.Message;}
         if(settings.Feed=="ACE"){
             const string planFailure="DRUCKSPERRE: ACE-Farbplanung fehlgeschlagen: ";
             if(fdmJob.Warnings.FirstOrDefault(w=>w.StartsWith(planFailure,StringComparison.Ordinal)) is { } failed)colorPlanningError=failed[planFailure.Length..];
-            else{fdmColorPlan=FdmColorOrder.Inspect(fdmJob);plannedPurgeVolumes=planningMatrix?.VolumeMm3;}
+            else{fdmColorPlan=colorPlan??FdmColorOrder.Inspect(fdmJob);plannedPurgeVolumes=planningMatrix?.VolumeMm3;}
         }
         Status.Text=$"0.25h · {(calibration?.IsQuick==true?"Schnellkalibrierung":compute.SliceBackend)} · {fdmJob.Layers.Length} Schichten · {watch.Elapsed.TotalSeconds:F1} s · Prüfausgabe";
         try{

@@ -260,12 +260,12 @@ public static void BrushKernel(Index1D index,ArrayView<float> centers,ArrayView<
 /// Slices the prepared model on the thread pool through BuildFdmSlice and runs the FDM passes on
 /// the result. Cancellation ends in an OperationCanceledException.
 /// </summary>
-public Task<FdmJob?> SliceAsync(FdmModel model,PrintSettings requested,PrintSettings settings,uint[] palette,CancellationToken ct,FdmPurgeMatrix? planningMatrix,FdmTowerPlacement? towerGeometry,IProgress<string>? progress,IProgress<int>? nativeProgress,PrinterProfile profile)
+public Task<FdmJob?> SliceAsync(FdmModel model,PrintSettings requested,PrintSettings settings,uint[] palette,CancellationToken ct,FdmPurgeMatrix? planningMatrix,FdmTowerPlacement? towerGeometry,IProgress<string>? progress,IProgress<int>? nativeProgress,PrinterProfile profile,Action<FdmColorPlan>? colorPlan=null)
 =>Task.Run(()=>
 {
     var computed=BuildFdmSlice(model.Meshes,profile,settings,nativeProgress,ct);
     ct.ThrowIfCancellationRequested();
-    return Passes(computed,model,requested,profile,planningMatrix,towerGeometry,null,palette,progress,ct);
+    return Passes(computed,model,requested,profile,planningMatrix,towerGeometry,null,palette,progress,ct,colorPlan);
 },ct);
 /// <summary>
 /// The passes after slicing, in their fixed order; each one returns a new job. A single ACE slot
@@ -274,7 +274,7 @@ public Task<FdmJob?> SliceAsync(FdmModel model,PrintSettings requested,PrintSett
 /// bridge checks, a calibration skips compaction and tower and gets its stages. A failed colour plan
 /// blocks the job, a failed material estimate only adds a note.
 /// </summary>
-internal static FdmJob? Passes(FdmJob? computed,FdmModel model,PrintSettings? requested,PrinterProfile profile,FdmPurgeMatrix? matrix,FdmTowerPlacement? tower,FdmCalibrationRecipe? calibration,uint[]? palette,IProgress<string>? progress,CancellationToken ct)
+internal static FdmJob? Passes(FdmJob? computed,FdmModel model,PrintSettings? requested,PrinterProfile profile,FdmPurgeMatrix? matrix,FdmTowerPlacement? tower,FdmCalibrationRecipe? calibration,uint[]? palette,IProgress<string>? progress,CancellationToken ct,Action<FdmColorPlan>? colorPlan=null)
 {
     if(computed is null)return null;
     var settings=computed.Settings;
@@ -294,7 +294,8 @@ internal static FdmJob? Passes(FdmJob? computed,FdmModel model,PrintSettings? re
         progress?.Report("Ordne Filamentfarben den Druckbahnen zu …");
         computed=FdmFilamentPreview.Apply(computed,model.Inputs,ct);
         progress?.Report("Optimiere Farbreihenfolge und ACE-Wechsel …");
-        try{computed=FdmColorOrder.Optimize(computed,matrix,ct).Job;}
+        // The plan keeps the change counts from before and after ordering for the material summary.
+        try{var plan=FdmColorOrder.Optimize(computed,matrix,ct);colorPlan?.Invoke(plan);computed=plan.Job;}
         catch(OperationCanceledException){throw;}
         catch(Exception e){computed=computed with{Complete=false,Warnings=[..computed.Warnings,"DRUCKSPERRE: ACE-Farbplanung fehlgeschlagen: "+e.Message]};}
     }

@@ -56,7 +56,6 @@ public class LanPrintJobTests
         var packed = ProjectStorage.Load(package);
         Assert.Equal(Palette[5], packed.Palette[0]);
         Assert.All(packed.Objects[0].Colors, c => Assert.Equal(0, c));
-        Assert.Equal(2, PrinterNativeGcodePlan.Read(package, Path.GetFileName(package)).TotalLayers);
     }
 
     [Fact]

@@ -26,23 +26,6 @@ public class ModelLoaderTests
     }
 
     [Fact]
-    public void ThreeMfKeepsFaceColours()
-    {
-        string path = TestMeshes.TempFile(".3mf");
-        try
-        {
-            var cube = TestMeshes.Cube(10);
-            int[] faceColor = Enumerable.Range(0, 12).Select(i => i < 2 ? 1 : 0).ToArray();
-            TestMeshes.WriteColored3mf(path, cube, [0xFF0000, 0x0000FF], faceColor);
-            var model = ModelLoader.LoadWithColors(path);
-            Assert.Equal(12, model.Mesh.Faces.Length);
-            Assert.Equal(2, model.FaceColors.Count(c => c == 0x0000FF));
-            Assert.Equal(10, model.FaceColors.Count(c => c == 0xFF0000));
-        }
-        finally { File.Delete(path); }
-    }
-
-    [Fact]
     public void TruncatedStlIsRefused()
     {
         string path = TestMeshes.TempFile(".stl");

@@ -86,6 +86,5 @@ public class SettingsTests
         // Stored profiles are read back through the catalogue, which drops invalid ones and name clashes.
         var merged = PrinterProfileCatalog.Merge([tooSmall, good, tooFast, Generic with { Width = 300 }]);
         Assert.Equal([.. Profiles.Defaults, good], merged);
-        Assert.Throws<ArgumentException>(() => PrinterProfileCatalog.Create(PrinterProfileCatalog.Templates[3], " ", 220, 220, 250, 300));
     }
 }

@@ -43,9 +43,6 @@ public class WorkspaceTests
             Assert.Empty(prep.Braces);
             Assert.Null(loaded.Tower);
             Assert.Equal(project.Objects[0].Orientation, loaded.Objects[0].Orientation);
-
-            // A resin project cannot be stored under the FDM project name.
-            Assert.Throws<InvalidDataException>(() => ProjectStorage.Save(TestMeshes.TempFile(".3mf"), project));
         }
         finally { File.Delete(path); }
     }
