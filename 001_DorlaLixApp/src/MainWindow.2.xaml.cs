@@ -262,11 +262,13 @@ namespace DorlaLix.App
                 }
                 if (type.SelectedIndex is 4 or 5 or 6) step.Text = "0";
                 // The loop stops only when 99 entries exist and does not read the end value.
-                // Whenever start and step parse, the summary therefore reports 99 towers.
+                // Whenever start and step parse, the summary therefore reports 99 towers; while
+                // one of them is being typed and does not parse yet, the summary stays.
+                if (!double.TryParse(start.Text, NumberStyles.Float, CultureInfo.InvariantCulture, out var first)
+                    || !double.TryParse(step.Text, NumberStyles.Float, CultureInfo.InvariantCulture, out var increment))
+                { updating = false; return; }
                 List<float> values = [];
-                for (var current = double.Parse(start.Text, CultureInfo.InvariantCulture);
-                     values.Count < 99;
-                     current += double.Parse(step.Text, CultureInfo.InvariantCulture))
+                for (var current = first; values.Count < 99; current += increment)
                     values.Add((float)Math.Round(current, 3));
                 // For 99 towers the travel is 98 × 60 + 20 = 5900 mm. The height per tower is the
                 // layer count × 0.2, so 10 layers give 2 mm.

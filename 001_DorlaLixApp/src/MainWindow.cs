@@ -293,9 +293,10 @@ public partial class MainWindow
         var bar=new ProgressBar{Minimum=0,Maximum=100,IsIndeterminate=false,Height=18,Margin=new Thickness(0,10,0,10)};
         var cancel=new Button{Content="Abbrechen"};
         content.Children.Add(label);content.Children.Add(bar);content.Children.Add(cancel);
-        // While cancellation is pending and the work is unfinished, closing is refused; the cancel
-        // button sets done first, so its own Close goes through.
-        bool done=false;dialog.Closing+=(_,a)=>{if(!done&&cancellation.IsCancellationRequested)a.Cancel=true;};
+        // While cancellation is pending and the work is unfinished, closing is refused; closing the
+        // window otherwise cancels like the button. The cancel button sets done first, so its own
+        // Close goes through.
+        bool done=false;dialog.Closing+=(_,a)=>{if(done)return;if(cancellation.IsCancellationRequested)a.Cancel=true;else cancellation.Cancel();};
         cancel.Click+=(_,_)=>{cancellation.Cancel();
             // Native OpenGL can require several seconds to drain its driver queue. Hide
             // the slicing dialog immediately; the background operation exits at its next safe phase
@@ -318,7 +319,7 @@ public partial class MainWindow
             }catch(OperationCanceledException){fdmJob=null;}catch(Exception ex){
                 // The message box is sent to the dispatcher because it must run on the UI thread.
                 fdmJob=null;Dispatcher.InvokeAsync(()=>MessageBox.Show(this,ex.Message,"DorlaLix",MessageBoxButton.OK,MessageBoxImage.Warning));
-            }finally{done=true;Dispatcher.InvokeAsync(()=>{if(dialog.IsVisible)dialog.Close();});}});
+            }finally{done=true;Dispatcher.InvokeAsync(()=>{busy=false;if(dialog.IsVisible)dialog.Close();});}});
         DialogLayoutStore.ShowDialog(dialog,true);
         // A null job after a cancel gives a status note; any other null shows the current status
         // text as a warning.
