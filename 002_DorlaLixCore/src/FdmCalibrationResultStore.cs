@@ -3,7 +3,7 @@
  * (calibration-results.json): printer, the recipe by its object-name tag, the chosen stage with
  * its target value, the job's nozzle and bed temperature, the measured value and the observation.
  * Load rejects the whole file if any entry fails Valid. Save appends one entry and writes through a
- * temporary file that is then moved over the target, like the performance profile stores.
+ * temporary file that is then moved over the target, as the process settings store does.
  */
 using System.Text.Json;
 
@@ -46,14 +46,6 @@ public static class FdmCalibrationResultStore
         var result = new FdmCalibrationResult(profile.Model, recipe.Name, stage, values[stage], recipe.Unit,
             temperature, bedTemperature, measured, observation ?? "", reachedDomain, DateTime.Now);
         if (!result.Valid()) throw new ArgumentException("Messwert: 0–100000.");
-        var results = Load(path).Append(result).ToArray();
-        Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(path))!);
-        var temp = path + "." + Guid.NewGuid().ToString("N") + ".tmp";
-        try
-        {
-            File.WriteAllText(temp, JsonSerializer.Serialize(results, new JsonSerializerOptions { WriteIndented = true }));
-            File.Move(temp, path, overwrite: true);
-        }
-        finally { if (File.Exists(temp)) File.Delete(temp); }
+        PrinterProcessSettingsStore.Write(path, Load(path).Append(result).ToArray());
     }
 }
