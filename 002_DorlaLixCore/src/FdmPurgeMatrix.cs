@@ -24,7 +24,7 @@ public sealed record FdmPurgeMatrix(double[] VolumeMm3)
     public static double MinimalVolume(double volume) => volume * MinimalFactor;
 
     /// <summary>Uncalibrated start value for a change between two RGB colours, in mm³.</summary>
-    public static double Suggested(uint from, uint to)
+    private static double Suggested(uint from, uint to)
     {
         static double Channel(uint c, int shift) => ((c >> shift) & 0xFF) / 255.0;
         static double Luma(uint c) => 0.2126 * Channel(c, 16) + 0.7152 * Channel(c, 8) + 0.0722 * Channel(c, 0);
