@@ -261,17 +261,18 @@ namespace DorlaLix.App
                     }
                 }
                 if (type.SelectedIndex is 4 or 5 or 6) step.Text = "0";
-                // The loop stops only when 99 entries exist and does not read the end value.
-                // Whenever start and step parse, the summary therefore reports 99 towers; while
-                // one of them is being typed and does not parse yet, the summary stays.
+                // The loop stops once a value lies past the end value, or at 99 entries when the
+                // step is 0; while start, end or step is being typed and does not parse yet, the
+                // summary stays.
                 if (!double.TryParse(start.Text, NumberStyles.Float, CultureInfo.InvariantCulture, out var first)
+                    || !double.TryParse(end.Text, NumberStyles.Float, CultureInfo.InvariantCulture, out var last)
                     || !double.TryParse(step.Text, NumberStyles.Float, CultureInfo.InvariantCulture, out var increment))
                 { updating = false; return; }
                 List<float> values = [];
-                for (var current = first; values.Count < 99; current += increment)
+                for (var current = first; values.Count < 99 && (current - first) * (current - last) <= 1e-9; current += increment)
                     values.Add((float)Math.Round(current, 3));
-                // For 99 towers the travel is 98 × 60 + 20 = 5900 mm. The height per tower is the
-                // layer count × 0.2, so 10 layers give 2 mm.
+                // For n towers the travel is (n − 1) × 60 + 20 mm, 680 mm for 50 → 600 by 50. The
+                // height per tower is the layer count × 0.2, so 10 layers give 2 mm.
                 hint.Text = $"{values.Count} Türme × 60 mm Breite × jeweils {layers.Text} Schichten. Verfahrweg: {(values.Count - 1) * 60 + 20} mm. Z-Stufentabelle mit {(double.TryParse(layers.Text, out var count) ? count * .2 : 0):0.#} mm je Turm. Ein 100-Schnittpunkt-Test braucht kein Borter.";
                 updating = false;
             }
@@ -375,7 +376,8 @@ namespace DorlaLix.App
 
         /// <summary>
         /// Replaces the project with the calibration or demo job's model alone on the plate, in
-        /// slot 0; the previous project goes onto the undo stack.
+        /// slot 0; the previous project goes onto the undo stack, and the test model is saved as a
+        /// new project, never over the replaced one's file.
         /// </summary>
         private async Task ApplyFdmJob(Mesh mesh, string name)
         {
@@ -383,6 +385,7 @@ namespace DorlaLix.App
             ExitFdmPreview();
             await Restore(old with { Objects = [new ProjectObject(name, mesh, new byte[mesh.Faces.Length], System.Numerics.Quaternion.Identity)] });
             Remember(old);
+            ResetProjectSaveTracking();
         }
 
         /// <summary>

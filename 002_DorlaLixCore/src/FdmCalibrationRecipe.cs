@@ -53,11 +53,14 @@ public sealed record FdmCalibrationRecipe(
     /// Recipe for a dialog entry: speed and flow run as quick test, or labelled (Open, Long) when
     /// asked; quality is a plain or labelled tower; temperature uses the material's template when
     /// its values are the template's, else a plain tower. Values checks the result, so wrong input
-    /// throws its message.
+    /// throws its message. The dialog writes a labelled tower's layer count as 100 + layers − 1
+    /// (119 for 20 layers) and, once the box is unchecked again, as 333 + layers − 1; both are
+    /// read back here.
     /// </summary>
     public static FdmCalibrationRecipe Create(int kind, string? material, float start, float end, float step, int layersPerStage, bool labelled)
     {
         if (kind < 0 || kind >= Kinds.Length) throw new ArgumentOutOfRangeException(nameof(kind), "Unbekannte Kalibrierart.");
+        layersPerStage -= labelled ? 99 : layersPerStage >= 333 ? 332 : 0;
         int first = (int)Math.Round(start), last = (int)Math.Round(end), increment = (int)Math.Round(step);
         string template = Kinds[kind] switch
         {

@@ -12,7 +12,7 @@ namespace DorlaLix.Core;
 public static class FdmPrintTimeEstimate
 {
     /// <summary>Provisional firmware time of one ACE change (cut, unload, load, flush); heating and setup excluded.</summary>
-    public const double AceChangeSeconds = 30;
+    public const double AceChangeSeconds = 75;
 
     /// <summary>
     /// A job without a motion report covering every layer gets one computed first. The calibrated

@@ -3,9 +3,9 @@
  * rebuilds the mesh to remove them. Inspect groups every face edge by its unordered vertex pair
  * and checks how many faces use it and in which direction. Repair runs fixed steps in order: merge
  * equal vertices, drop degenerate faces, cancel stacked faces, pass the result through
- * MeshEdgePreparation.Prepare, flip faces until each connected sheet agrees, then fan small flat
- * holes. If defects remain, RepairLocal starts again from the mesh as it was before Prepare, and
- * its result is used only when it passes every one of its checks.
+ * MeshEdgePreparation.Prepare, flip faces until each connected sheet agrees and each closed sheet
+ * faces outward, then fan small flat holes. If defects remain, RepairLocal starts again from the
+ * mesh as it was before Prepare, and its result is used only when it passes every one of its checks.
  */
 using System.Numerics;
 
@@ -170,24 +170,34 @@ public static class MeshTopologyRepair
             (adjacency[y.Face] ??= new()).Add((x.Face, same));
         }
         var sign = new sbyte[faces.Count];
+        // sheet[i] numbers the connected sheet of face i; closedSheet and volume hold, per sheet,
+        // whether every edge of it has two faces and six times its signed volume once oriented.
+        var sheet = new int[faces.Count];
+        var closedSheet = new List<bool>();
+        var volume = new List<double>();
         for (int i = 0; i < faces.Count; i++)
         {
             if (sign[i] != 0) continue;
-            // Each connected sheet keeps the winding of its lowest-index face. Nothing decides
-            // whether that winding faces outward.
+            // Each connected sheet first takes the winding of its lowest-index face.
             var q = new Queue<int>(); sign[i] = 1; q.Enqueue(i);
+            sheet[i] = closedSheet.Count; closedSheet.Add(true); volume.Add(0);
             while (q.Count > 0)
             {
                 int cur = q.Dequeue();
+                closedSheet[^1] &= adjacency[cur]?.Count == 3;
+                var f = faces[cur];
+                volume[^1] += sign[cur] * (double)Vector3.Dot(vertices[f.A], Vector3.Cross(vertices[f.B], vertices[f.C]));
                 if (adjacency[cur] != null) foreach (var (other, same) in adjacency[cur])
                 {
                     // The first sign given to a face stays. If a sheet cannot be oriented,
                     // conflicting links are skipped without being reported.
                     sbyte wanted = (sbyte)(same ? -sign[cur] : sign[cur]);
-                    if (sign[other] == 0) { sign[other] = wanted; q.Enqueue(other); }
+                    if (sign[other] == 0) { sign[other] = wanted; sheet[other] = sheet[cur]; q.Enqueue(other); }
                 }
             }
         }
+        // A closed sheet whose signed volume is negative faces inward and is turned as a whole.
+        for (int i = 0; i < faces.Count; i++) if (closedSheet[sheet[i]] && volume[sheet[i]] < 0) sign[i] = (sbyte)-sign[i];
         // Swapping B and C reverses the winding but keeps the same three vertices.
         for (int i = 0; i < faces.Count; i++) if (sign[i] < 0) { var f = faces[i]; faces[i] = new Face(f.A, f.C, f.B); }
 

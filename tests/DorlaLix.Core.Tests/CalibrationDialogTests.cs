@@ -19,8 +19,13 @@ public class CalibrationDialogTests
         var (petgStart, petgEnd) = CalibrationModels.Range("PETG");
         Assert.Equal("PETG", FdmCalibrationRecipe.Create(2, "PETG", petgStart, petgEnd, -5, 50, false).Template);
         Assert.Equal("", FdmCalibrationRecipe.Create(2, "PETG", petgStart, petgEnd + 10, -5, 50, false).Template);
-        Assert.Equal(("Long", "Quick", "Open"), (FdmCalibrationRecipe.Create(3, null, 5, 25, 5, 20, true).Template,
-            FdmCalibrationRecipe.Create(0, null, 50, 600, 50, 10, false).Template, FdmCalibrationRecipe.Create(0, null, 50, 300, 50, 20, true).Template));
+        // The dialog writes a labelled tower's layers as 100 + layers − 1, and 333 + layers − 1 once unchecked again.
+        Assert.Equal(("Long", "Quick", "Open"), (FdmCalibrationRecipe.Create(3, null, 5, 25, 5, 119, true).Template,
+            FdmCalibrationRecipe.Create(0, null, 50, 600, 50, 10, false).Template, FdmCalibrationRecipe.Create(0, null, 50, 300, 50, 119, true).Template));
+        Assert.Equal(20, FdmCalibrationRecipe.Create(0, null, 50, 300, 50, 119, true).LayersPerStage);
+        var plain = FdmCalibrationRecipe.Create(0, null, 50, 300, 50, 352, false);
+        Assert.Equal((20, "Quick"), (plain.LayersPerStage, plain.Template));
+        Assert.Contains("mindestens 4 mm", Assert.Throws<InvalidOperationException>(() => FdmCalibrationRecipe.Create(1, null, 50, 250, 50, 109, true)).Message);
         Assert.Throws<InvalidOperationException>(() => FdmCalibrationRecipe.Create(0, null, 50, 600, 70, 10, false));
 
         // The fixed follow-up flow test is a labelled flow tower standing on the bed centre.

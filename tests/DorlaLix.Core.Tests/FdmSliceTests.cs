@@ -76,7 +76,7 @@ public class FdmSliceTests
         string gcode = Gcode(job);
         Assert.Equal(tower.Changes, Regex.Matches(gcode, "; FLUSH_START").Count);
         Assert.Equal(tower.Changes, FdmPrintTimeEstimate.CumulativeChanges(job)[^1]);
-        Assert.Contains("; Estimated ACE overhead: 30 s/change", gcode);
+        Assert.Contains("; Estimated ACE overhead: 75 s/change", gcode);
 
         var estimate = FdmMaterialEstimate.CalculateFinal(job, matrix);
         Assert.True(estimate.Slots[0].TotalMm3 > 0 && estimate.Slots[1].TotalMm3 > 0);

@@ -104,6 +104,16 @@ public class MeshEditingTests
             Assert.True(MeshGeometryCheck.Inspect(result.Mesh)!.Passed);
             Assert.Equal(cube.Bounds(), result.Mesh.Bounds());
         }
+        // A cube with one face flipped comes back closed and facing outward, whichever face it was.
+        foreach (var flipped in new[] { 0, 5 })
+        {
+            var cube = TestMeshes.Cube(20);
+            var faces = cube.Faces.Select((f, i) => i == flipped ? new Face(f.A, f.C, f.B) : f).ToArray();
+            var result = MeshTopologyRepair.Repair(cube with { Faces = faces }, new byte[faces.Length]);
+            Assert.True(result.After.Closed);
+            var v = result.Mesh.Vertices;
+            Assert.Equal(8000, result.Mesh.Faces.Sum(f => Vector3.Dot(v[f.A], Vector3.Cross(v[f.B], v[f.C])) / 6.0), 3);
+        }
     }
 
     [Fact]
