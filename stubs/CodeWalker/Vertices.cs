@@ -11,11 +11,7 @@ namespace CodeWalker.GameFiles;
 public enum VertexDeclarationTypes : ulong { }
 
 /// <summary>Vertex layout identifier; the callers use the declaration's presence mask as its value.</summary>
-public enum VertexType : uint
-{
-    /// <summary>Position, normal, colour and first texture coordinate (mask 89).</summary>
-    PNCT = 89,
-}
+public enum VertexType : uint { }
 
 /// <summary>Storage type of one vertex component (the 4-bit code in VertexDeclarationTypes).</summary>
 public enum VertexComponentType : byte
@@ -33,9 +29,9 @@ public class VertexDeclaration
 
     public VertexComponentType GetComponentType(int index) => (VertexComponentType)(((ulong)Types >> (index * 4)) & 0xF);
 
-    public bool HasComponent(int index) => index >= 0 && index < 16 && (Flags & (1u << index)) != 0;
+    internal bool HasComponent(int index) => index >= 0 && index < 16 && (Flags & (1u << index)) != 0;
 
-    public static int SizeOf(VertexComponentType type) => type switch
+    internal static int SizeOf(VertexComponentType type) => type switch
     {
         VertexComponentType.Nothing => 0,
         VertexComponentType.Float2 or VertexComponentType.Half4 or VertexComponentType.Short4 or VertexComponentType.UShort4 => 8,
@@ -45,7 +41,7 @@ public class VertexDeclaration
     };
 
     /// <summary>Byte offset of component index inside one vertex.</summary>
-    public int GetComponentOffset(int index)
+    internal int GetComponentOffset(int index)
     {
         int offset = 0;
         for (int i = 0; i < index; i++) if (HasComponent(i)) offset += SizeOf(GetComponentType(i));

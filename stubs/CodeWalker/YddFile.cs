@@ -165,7 +165,7 @@ public class YddFile
                     Count(td.Textures);
                     foreach (var t in td.Textures ?? [])
                     {
-                        Str(t.Name); w.Write(t.NameHash); w.Write(t.Width); w.Write(t.Height); w.Write(t.Levels); w.Write((byte)t.Format);
+                        Str(t.Name); w.Write(t.NameHash); w.Write(t.Width); w.Write(t.Height);
                         Blob(t.Data);
                     }
                 }
@@ -187,7 +187,6 @@ public class YddFile
 
         private void WriteShader(ShaderFX s, TextureDictionary td)
         {
-            Str(s.Name); w.Write(s.NameHash); Str(s.FileName); w.Write(s.RenderBucket);
             var ps = s.ParametersList?.Parameters;
             Count(ps);
             foreach (var p in ps ?? [])
@@ -342,13 +341,10 @@ public class YddFile
                 if (r.ReadBoolean())
                 {
                     group.TextureDictionary = new TextureDictionary();
-                    var textures = Array(22, () => new Texture
+                    group.TextureDictionary.Textures = Array(17, () => new Texture
                     {
-                        Name = Str(), NameHash = r.ReadUInt32(), Width = r.ReadUInt16(), Height = r.ReadUInt16(),
-                        Levels = r.ReadByte(), Format = (TextureFormat)r.ReadByte(), Data = Blob(),
+                        Name = Str(), NameHash = r.ReadUInt32(), Width = r.ReadUInt16(), Height = r.ReadUInt16(), Data = Blob(),
                     });
-                    group.TextureDictionary.Textures = textures;
-                    group.TextureDictionary.TextureNameHashes = textures?.Select(t => t.NameHash).ToArray();
                 }
                 bool hasShaders = r.ReadBoolean();
                 shaders = Array(1, () => r.ReadBoolean() ? ReadShader(group.TextureDictionary) : null);
@@ -366,7 +362,7 @@ public class YddFile
 
         private ShaderFX ReadShader(TextureDictionary td)
         {
-            var s = new ShaderFX { Name = Str(), NameHash = r.ReadUInt32(), FileName = Str(), RenderBucket = r.ReadByte() };
+            var s = new ShaderFX();
             var ps = Array(3, () =>
             {
                 var p = new ShaderParameter { Name = Str(), DataType = (ShaderParamType)r.ReadByte() };

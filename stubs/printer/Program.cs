@@ -11,10 +11,13 @@
  *   multiColorBox (ACE units), print start/update/stop, video, lastWill.
  * - Printer state idle -> printing (progress rising over --print-seconds, default 6) -> finished;
  *   stop goes back to idle. While printing or finished, a status report is pushed every second.
+ *   At print start the nozzle and bed targets and the layer count come from the package's
+ *   Metadata/plate_1.gcode; the current layer is progress × that count.
  * - For tests: GET /stub/log (state, uploads with size and MD5, every MQTT request), POST
  *   /stub/reset (idle, empty log). Uploaded files are kept in --data (default ./stand-in-data).
  */
 using System.Buffers;
+using System.IO.Compression;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using System.Text;
@@ -55,7 +58,7 @@ var requests = new List<JsonNode>();
 var uploaded = new List<JsonNode>();
 string state = "free", filename = "", taskId = "";
 DateTimeOffset started = default;
-int speedMode = 2, nozzleTarget = 210, bedTarget = 60;
+int speedMode = 2, nozzleTarget = 0, bedTarget = 0, totalLayers = 0;
 var ace = JsonNode.Parse("""
 [ { "id": 0, "loaded_slot": 0, "slots": [
     { "index": 0, "type": "PLA", "color": [255, 0, 0] },
@@ -80,12 +83,37 @@ JsonObject Report()
             ["project"] = new JsonObject
             {
                 ["state"] = state, ["filename"] = filename, ["taskid"] = taskId, ["progress"] = Math.Round(progress, 1),
-                ["curr_layer"] = (int)(progress / 10), ["total_layers"] = 10, ["print_speed_mode"] = speedMode,
+                ["curr_layer"] = (int)(progress / 100 * totalLayers), ["total_layers"] = totalLayers, ["print_speed_mode"] = speedMode,
                 ["remain_time"] = Math.Round((100 - progress) / 100 * printSeconds / 60, 3),
                 ["print_time"] = Math.Round(progress / 100 * printSeconds / 60, 3)
             }
         };
     }
+}
+
+// The job's targets and layer count from the package's machine code as the project writes it: the
+// last M104/M109 and M140/M190 before the first ";LAYER:" marker, and the number of those markers.
+static (int Nozzle, int Bed, int Layers)? Plate(string path)
+{
+    try
+    {
+        using var zip = ZipFile.OpenRead(path);
+        if (zip.GetEntry("Metadata/plate_1.gcode") is not { } entry) return null;
+        using var reader = new StreamReader(entry.Open());
+        int nozzle = 0, bed = 0, layers = 0;
+        for (string? line; (line = reader.ReadLine()) != null;)
+        {
+            if (line.StartsWith(";LAYER:", StringComparison.Ordinal)) layers++;
+            else if (layers == 0 && line.Split(';')[0].Split(' ', StringSplitOptions.RemoveEmptyEntries) is [var code, ['S', .. var value]]
+                && double.TryParse(value, System.Globalization.CultureInfo.InvariantCulture, out double target))
+            {
+                if (code is "M104" or "M109") nozzle = (int)Math.Round(target);
+                else if (code is "M140" or "M190") bed = (int)Math.Round(target);
+            }
+        }
+        return layers > 0 ? (nozzle, bed, layers) : null;
+    }
+    catch (InvalidDataException) { return null; }
 }
 
 var mqtt = new MqttServerFactory().CreateMqttServer(new MqttServerOptionsBuilder()
@@ -156,7 +184,9 @@ mqtt.InterceptingPublishAsync += async e =>
                     using var file = File.OpenRead(path);
                     if (Convert.ToHexString(MD5.HashData(file)).ToLowerInvariant() != md5) refusal = "md5 mismatch";
                 }
-                if (refusal == null) { state = "printing"; filename = name; taskId = Hex(4); started = DateTimeOffset.UtcNow; speedMode = 2; nozzleTarget = 210; bedTarget = 60; }
+                var plate = refusal == null ? Plate(path) : null;
+                if (refusal == null && plate == null) refusal = "no plate gcode";
+                if (refusal == null) { state = "printing"; filename = name; taskId = Hex(4); started = DateTimeOffset.UtcNow; speedMode = 2; (nozzleTarget, bedTarget, totalLayers) = plate!.Value; }
             }
             if (refusal != null) await Push(kind, action, new JsonObject { ["state"] = "failed", ["reason"] = refusal }, msgid, 10001);
             else await Push(kind, action, Report(), msgid, 200, "accepted");

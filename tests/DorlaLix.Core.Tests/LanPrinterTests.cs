@@ -30,13 +30,15 @@ public class LanPrinterTests
     static bool Asked(JsonElement log, string kind, string action) =>
         log.GetProperty("requests").EnumerateArray().Any(r => r.GetProperty("kind").GetString() == kind && r.GetProperty("action").GetString() == action);
 
-    /// <summary>A print package as NativeLanPrintPackage writes it for a small direct-spool job.</summary>
+    /// <summary>A print package as NativeLanPrintPackage writes it for a small direct-spool job of two layers at 215/55 °C.</summary>
     static string Package()
     {
         string gcode = Path.Combine(Directory.CreateTempSubdirectory("dorlalix-lan-").FullName, "DorlaLix_Test_" + Guid.NewGuid().ToString("N")[..6] + ".gcode");
         string package = NativeLanPrintPackage.PackagePath(gcode);
         var profile = Profiles.Defaults[0];
-        NativeLanPrintPackage.Write(package, gcode, LanPrintJobTests.Job("Direkte Spule", -1), profile, LanPrintJobTests.Project(0), FdmMachineCode.Default(profile), false);
+        var job = LanPrintJobTests.Job("Direkte Spule", -1);
+        job = job with { Settings = job.Settings with { BedTemp = 55 }, Layers = [.. job.Layers.Select(l => l with { PlannedNozzleTemp = 215 })] };
+        NativeLanPrintPackage.Write(package, gcode, job, profile, LanPrintJobTests.Project(0), FdmMachineCode.Default(profile), false);
         return package;
     }
 
@@ -120,10 +122,13 @@ public class LanPrinterTests
             }
         }
 
+        // The printer reports the job it was sent: its layer count and its temperatures.
+        var sent = await Until(s => s.TotalLayers is not null && s.NozzleTarget is not null && s.BedTarget is not null);
+        Assert.Equal((2d, 215d, 55d), (sent.TotalLayers, sent.NozzleTarget, sent.BedTarget));
         await monitor.RequestSpeed(await Until(s => PrinterFirmwareSpeed.CanChange(s, DateTimeOffset.UtcNow)), 3);
-        await monitor.RequestTemperature(await Until(s => PrinterTemperature.CanChange(s, DateTimeOffset.UtcNow)), 215, 65);
+        await monitor.RequestTemperature(await Until(s => PrinterTemperature.CanChange(s, DateTimeOffset.UtcNow)), 220, 65);
         var log = await Log();
-        Assert.Equal((3, 215, 65), (log.GetProperty("speedMode").GetInt32(), log.GetProperty("nozzleTarget").GetInt32(), log.GetProperty("bedTarget").GetInt32()));
+        Assert.Equal((3, 220, 65), (log.GetProperty("speedMode").GetInt32(), log.GetProperty("nozzleTarget").GetInt32(), log.GetProperty("bedTarget").GetInt32()));
         monitor.SetCamera(true);
 
         await Until(_ => finished >= 3);
