@@ -288,7 +288,7 @@ public static class FdmMachineWriter
         W($"; DorlaLix 0.25g ETA calibration only: weight {F(timeCalibrationScale)}; kinematic extra s: {F(timeCalibration.Extra)}; complexity extra s: {F(timeCalibration.Command)}; skin extra s: {F(timeCalibration.Skin)}; regular retract extra s: {F(timeCalibration.Retract)}");
         int[] changePrefix = FdmPrintTimeEstimate.CumulativeChanges(job);
         double changeAllowance = FdmPrintTimeEstimate.AllowancePerChange(job, profile);
-        // For example, 3600 s of motion plus 10 changes × 30 s gives 3900 s.
+        // For example, 3600 s of motion plus 10 changes × 75 s gives 4350 s.
         double finalEstimate = estimatedMotionPrefix[^1] + changePrefix[^1] * changeAllowance;
         if (changeAllowance > 0 && changePrefix[^1] > 0) W("; Estimated ACE overhead: " + F(changeAllowance) + " s/change (provisional; excludes heating/setup)");
         W(FdmPrintTimeEstimate.ProgressCommand(0, finalEstimate));
