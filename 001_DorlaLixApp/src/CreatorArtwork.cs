@@ -90,7 +90,7 @@ internal static class CreatorArtwork
         if(combined==null||combined.Bounds.IsEmpty)throw new InvalidDataException("SVG enthält keine unterstützte gefüllte Kontur.");
         // Defaults to CSS pixels, at 25.4/96 mm per unit. With width="50mm" and a viewBox width of
         // 100, the scale is 50/100 = 0.5 mm per unit.
-        double scale=25.4/96;var vb=Numbers((string?)doc.Attribute("viewBox")??"");var w=(string?)doc.Attribute("width");if(vb.Length==4&&vb[2]>0&&w!=null){var rw=N(w);if(rw>0)scale=rw*(w.EndsWith("mm")?1:w.EndsWith("cm")?10:w.EndsWith("in")?25.4:25.4/96)/vb[2];}
+        double scale=25.4/96;var vb=Numbers((string?)doc.Attribute("viewBox")??"");var w=(string?)doc.Attribute("width");if(vb.Length==4&&vb[2]>0&&w!=null){var rw=N(w);if(rw>0&&!w.Trim().EndsWith("%"))scale=rw*(w.EndsWith("mm")?1:w.EndsWith("cm")?10:w.EndsWith("in")?25.4:w.EndsWith("pt")?25.4/72:w.EndsWith("pc")?25.4/6:25.4/96)/vb[2];}
         return Extrude(combined,scale,3);
     }
 }
