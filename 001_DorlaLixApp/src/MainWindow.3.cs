@@ -106,7 +106,7 @@ if(workspaceTool==4)
 // Rotation rings and scale handles can be grabbed even when their handle
 // strokes are outside the picked object's bounding box.
 activeHandle=PaintMode.IsChecked==true?null:PickFrameHandle(p);
-activeRotationRing=PickRotationRing(p);
+activeRotationRing=PaintMode.IsChecked==true?null:PickRotationRing(p);
 // Grabbing a handle or ring acts on the current selection, even if the ray hit a different model
 // or no model.
 pointerObject=activeHandle!=null||activeRotationRing!=null?SelectedObject:picked.Item1;
