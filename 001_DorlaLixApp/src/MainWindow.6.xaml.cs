@@ -262,7 +262,7 @@ public partial class MainWindow:System.Windows.Window
       {
         Width=16,Height=16,CornerRadius=new CornerRadius(2),
         BorderBrush=Brushes.Gray,BorderThickness=new Thickness(1),
-        Background=new SolidColorBrush(WinColor.FromRgb((byte)(color>>FdmViewBlockSize),(byte)(color>>8),(byte)color)),
+        Background=new SolidColorBrush(WinColor.FromRgb((byte)(color>>16),(byte)(color>>8),(byte)color)),
         Margin=new Thickness(0,0,7,0)
       });
       item.Children.Add(new TextBlock
