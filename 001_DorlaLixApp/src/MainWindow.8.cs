@@ -114,6 +114,7 @@ public partial class MainWindow : Window
         // Everything below uses source[0] for single-object paths, so more than one object is
         // rejected here.
         if (source.Length > 1) { ShowMessage(Window.GetWindow(this), "FDM-Druck", "Der Offline-FDM-Motor schneidet derzeit ein Modell, eine Baugruppe oder einen kompatiblen .om-.3mf-Projektdruck. Löse mehrere ungeeignete Körper in Einzeldrucke auf."); return null; }
+        busy = true;
         // A placement label saved from an earlier successful slice is reused, and no new placement
         // is computed. towerGeometry and towerNote stay null on this branch, so the later tower
         // steps are skipped.
@@ -181,7 +182,7 @@ public partial class MainWindow : Window
                     ? $"Reinigungsturm {option.Description}: Wand {towerGeometry.Columns.Count}, Tiefe {towerGeometry.Depth:0.0}, {towerGeometry.BrimLayers.Count} Brimmschichten, Skins {option.TowerPlan.SkinSpacingMm:0.00} mm, Füllung {option.TowerPlan.InfillSpacingMm:0.00} mm."
                     : option.Warning;
             }
-            catch (OperationCanceledException) { dialog?.Close(); Status.Text = "G-Code-Vorbereitung abgebrochen"; return null; }
+            catch (OperationCanceledException) { done = true; busy = false; dialog?.Close(); Status.Text = "G-Code-Vorbereitung abgebrochen"; return null; }
             catch (Exception e) when (e is ArgumentOutOfRangeException or InvalidOperationException) { dialog?.Close(); towerNote = "Reinigungsturm wurde ausgelassen: " + e.Message; }
             catch (Exception e) { dialog?.Close(); towerNote = "Reinigungsturm-Platzierung fehlgeschlagen: " + e.Message; }
         }
@@ -226,7 +227,7 @@ public partial class MainWindow : Window
                         computed = FdmPathContinuity.Apply(computed, cancellation.Token);
                         computed = FdmSkinMinimum.Apply(computed, cancellation.Token);
                     }
-                    if (computed is not null && singleAce && !cancellation.IsCancellationRequested)
+                    if (computed is not null && singleAce && aceSlot is not null && !cancellation.IsCancellationRequested)
                     {
                         progress.Report("Ordne alle Bahnen dem gewählten ACE-Fach zu …");
                         // The slot splits into groups of four, for example slot 6 gives ACE 6/4+1
@@ -338,7 +339,7 @@ public partial class MainWindow : Window
             catch (Exception e) { Status.Text = "Slicen: " + e.Message; fdmJob = null; }
             finally { done = true; busy = false; dialog.Close(); }
         }
-        catch (Exception e) { Status.Text = "Slicen: " + e.Message; fdmJob = null; return null; }
+        catch (Exception e) { Status.Text = "Slicen: " + e.Message; fdmJob = null; busy = false; return null; }
         // Returns the fdmJob field, so callers and the window share one result.
         return fdmJob;
     }
