@@ -148,17 +148,17 @@ internal static class CutMeshPreparation
             Face f = faces[i];
             // For triangle (0,1,2) with vertex 7 on edge 0–1, the ring is 0,7,1,2.
             List<int> ring = [.. Ring((f.A, f.B)), .. Ring((f.B, f.C)), .. Ring((f.C, f.A))];
-            if (ring.Count == 3) { repaired.Add(f); repairedColors.Add(colors![i]); continue; }
+            if (ring.Count == 3) { repaired.Add(f); if (colors != null) repairedColors.Add(colors[i]); continue; }
             int center = vertices.Count;
             vertices.Add((vertices[f.A] + vertices[f.B] + vertices[f.C]) / 3f);
             // Fans (center, ring[j], ring[j+1]), which keeps the face's winding; the four-vertex
             // example becomes four triangles.
-            for (int j = 0; j < ring.Count; j++) { repaired.Add(new Face(center, ring[j], ring[(j + 1) % ring.Count])); repairedColors.Add(colors![i]); }
+            for (int j = 0; j < ring.Count; j++) { repaired.Add(new Face(center, ring[j], ring[(j + 1) % ring.Count])); if (colors != null) repairedColors.Add(colors[i]); }
         }
         // The final recount must find no open edges and no edges used by more than two faces.
         counts = Edges(repaired);
         int open = counts.Count(e => e.Value == 1), multi = counts.Count(e => e.Value > 2);
         if (open != 0 || multi != 0) return (mesh, colors, $"Modell nicht geschlossen: {open} offene, {multi} mehrfach belegte Kanten. Bitte Objekt reparieren.");
-        return (new Mesh([.. vertices], [.. repaired]), [.. repairedColors], null);
+        return (new Mesh([.. vertices], [.. repaired]), colors == null ? null : repairedColors.ToArray(), null);
     }
 }
