@@ -551,7 +551,7 @@ public static class FdmFilamentPreview
                     }
                     // The slot with the most sampled length wins; ties go to the lowest slot.
                     byte choice = (byte)Array.IndexOf(runArea, runArea.Max());
-                    EmitWhole(pt.Points, pt.Kind, choice, 0);
+                    EmitWhole(pt.Points, pt.Kind, choice, pt.Width);
                     infillAssigned++;
                     continue;
                 }
