@@ -56,9 +56,9 @@ if(rings.Sum(r=>r.Length)>6000)return new([],rings.Count,"Schichtkontur zu kompl
 // Simple and Apart also return false when cancelled, hence the cancellation check before falling
 // back.
 for(int r=0;r<rings.Count;r++){if(!Simple(rings[r])){if(!ct.IsCancellationRequested)return LayerDistanceWalls.Build(rings.ToArray(),width,count,ct,field,fillOverlap);return null;}for(int o=0;o<r;o++)if(!Apart(rings[r],rings[o],Eps)){if(!ct.IsCancellationRequested)return LayerDistanceWalls.Build(rings.ToArray(),width,count,ct,field,fillOverlap);return null;}}
-// Outer rings (even depth) end up with negative area and holes with positive area, so the left
+// Outer rings (even depth) end up with positive area and holes with negative area, so the left
 // normal used below always points into the material.
-for(int r=0;r<rings.Count;r++){var ring=rings[r];int depth=0;for(int other=0;other<rings.Count;other++)if(r!=other&&Inside(ring[0],rings[other]))depth++;if(Area(ring)>0==(depth%2==0))Array.Reverse(ring);}
+for(int r=0;r<rings.Count;r++){var ring=rings[r];int depth=0;for(int other=0;other<rings.Count;other++)if(r!=other&&Inside(ring[0],rings[other]))depth++;if(Area(ring)>0!=(depth%2==0))Array.Reverse(ring);}
 var walls=new List<WallPath>();string? warning=null;
 // Wall centres lie at (i+0.5)*width; only the last of several walls shifts outward by fillOverlap,
 // e.g. width 0.4, count 3, overlap 0.1 gives 0.2, 0.6, 0.9.

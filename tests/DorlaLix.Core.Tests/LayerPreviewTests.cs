@@ -28,6 +28,9 @@ public class LayerPreviewTests
         Assert.Equal(1, middle.Walls.Contours);
         Assert.Equal(new[] { 0, 1 }, middle.Walls.Paths.Select(p => p.Index).Distinct().Order());
         Assert.All(middle.Walls.Paths.SelectMany(p => p.Points), p => Assert.True(Inside(p, 0.1f)));
+        // A plain square is offset exactly: the outer wall's corners lie half a nozzle inside.
+        Assert.All(middle.Walls.Paths.Where(p => p.Index == 0).SelectMany(p => p.Points),
+            p => Assert.True(Math.Abs(Math.Min(p.X, 20 - p.X) - 0.2) < 1e-3 && Math.Abs(Math.Min(p.Y, 20 - p.Y) - 0.2) < 1e-3));
         Assert.NotEmpty(middle.Infill.Paths);
         Assert.All(middle.Infill.Paths, s => Assert.True(Inside(s.A, 0.5f) && Inside(s.B, 0.5f)));
         Assert.Empty(middle.Skin.Paths);
