@@ -224,7 +224,7 @@ public static class ProjectStorage
         for (int k = 0; k < project.Objects.Length; k++) { el("item"); a("objectid", I(k + 2)); w.WriteEndElement(); }
         w.WriteEndElement(); w.WriteEndElement(); w.WriteEndDocument();
       }
-       using var reopened = System.IO.Compression.ZipFile.OpenRead(tmp);
+       using (var reopened = System.IO.Compression.ZipFile.OpenRead(tmp))
        // The sum of the uncompressed entry lengths is checked before the move, so an oversized
        // package throws and its temp file is deleted.
        if (reopened.Entries.Sum(e => e.Length) > XmlLimit)
