@@ -225,7 +225,9 @@ public static class StlCreator
         // One rotated or non-box block sends the whole list to CreatorBoolean.TryBuild.
         if (blocks.All(AxisBox))
         {
-            var box = BoxCsg(blocks, ct);
+            Mesh? box;
+            try { box = BoxCsg(blocks, ct); }
+            catch (InvalidOperationException ex) { return new(null, ex.Message, -1); }
             if (box is null || ct.IsCancellationRequested) return CreatorBuildAttempt.Cancelled();
             var colors = new uint[box.Faces.Length];
             for (int i = 0; i < colors.Length; i++)

@@ -34,6 +34,10 @@ public class CreatorTests
         Assert.Equal(-1, tooMany.BlockIndex);
         var invalid = StlCreator.TryBuildColored([box, box with { Width = 0 }]);
         Assert.Equal(1, invalid.BlockIndex);
+        // A cut that removes all material is a failed attempt with its message, not an exception.
+        var empty = StlCreator.TryBuildColored([box, box with { Cut = true }]);
+        Assert.Null(empty.Result);
+        Assert.Equal("Konstruktion enthält kein Material.", empty.Message);
     }
 
     [Fact]
