@@ -61,7 +61,7 @@ namespace DorlaLix.App
                 {
                     // Green comes from bits 8 to 15 and blue from the low 8 bits, since each byte
                     // cast keeps only the low 8 bits of the shifted value.
-                    var material = new DiffuseMaterial(new SolidColorBrush(Color.FromRgb((byte)(color >> FdmViewBlockSize), (byte)(color >> 8), (byte)color)));
+                    var material = new DiffuseMaterial(new SolidColorBrush(Color.FromRgb((byte)(color >> 16), (byte)(color >> 8), (byte)color)));
                     material.Freeze();
                     return (Material)material;
                 }).ToArray();
