@@ -118,7 +118,7 @@ public sealed record PrintSettings(
         if (!SeamModes.Contains(SeamMode) || TravelSpeed is < 50 or > 600 || RetractLengthTenths is < 0 or > 100
             || RetractSpeed is < 5 or > 100 || RetractMinTravel is < 1 or > 20)
             return "Ungültige Fahrweg-/Rückzugseinstellungen.";
-        if (BridgeDensityPercent is < 20 or > 100) return "Brückendichte: 20–100 %.";
+        if (BridgeDensityPercent is < MinBridgeDensityPercent or > MaxBridgeDensityPercent) return "Brückendichte: 20–100 %.";
         if (BridgeSpeed is < 10 or > 150 || FanFirst is < 0 or > 100 || FanNormal is < 0 or > 100
             || FanBridge is < 0 or > 100 || FanRampLayers is < 1 or > 20 || NozzleTemp is < 150 or > 300)
             return "Ungültige Brücken-/Lüfter-/Temperatureinstellungen.";

@@ -182,17 +182,17 @@ public sealed partial record PrinterSpeedPlan(string Filename, double? PlannedMm
     /// 1,200 mm after 2 minutes gives 10. The first is the current layer's distance over its
     /// command time, falling back to PlannedMmPerSecond.
     /// </summary>
-    public (double? PlannedMmPerSecond, double? SignedPercentPerMinute) Values(PrinterStatus status, DateTimeOffset now)
+    public (double? PlannedMmPerSecond, double? AverageMmPerSecond) Values(PrinterStatus status, DateTimeOffset now)
     {
         if (status.LastStatus is not { } last || now - last >= TimeSpan.FromSeconds(35) ||
             !Active(status.State) || !Matches(status.Filename))
             return (null, null);
-        double? signed = null;
+        double? average = null;
         // The layer index is clamped, so a layer beyond the plan reads the total distance.
         if (status.ElapsedMinutes is > 0 and < 525600 && status.CurrentLayer is >= 1 and < int.MaxValue && CompletedDistanceMm.Length > 0)
         {
             var completedLayers = Math.Clamp((int)status.CurrentLayer.Value - 1, 0, CompletedDistanceMm.Length - 1);
-            signed = CompletedDistanceMm[completedLayers] / (status.ElapsedMinutes.Value * 60);
+            average = CompletedDistanceMm[completedLayers] / (status.ElapsedMinutes.Value * 60);
         }
         var planned = PlannedMmPerSecond;
         // A layer with zero command time, or missing or misaligned command rows, keeps the
@@ -204,7 +204,7 @@ public sealed partial record PrinterSpeedPlan(string Filename, double? PlannedMm
             var delta = CompletedCommandSeconds[row] - CompletedCommandSeconds[row - 1];
             if (delta > 0) planned = (CompletedDistanceMm[row] - CompletedDistanceMm[row - 1]) / delta;
         }
-        return (planned, signed);
+        return (planned, average);
     }
 }
 

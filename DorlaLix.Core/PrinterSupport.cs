@@ -83,16 +83,16 @@ public static class PrinterMonitorEstimates
             double minutes = r / 60.0;
             // The speed reading must be no older than 35 seconds and not in the future, and the
             // percent must lie in 1..1000, which also keeps the division below away from zero.
-            bool legacyMode3 = s.LastFirmwareSpeed is { } at
+            bool freshSpeedFactor = s.LastFirmwareSpeed is { } at
                 && now - at >= TimeSpan.Zero
                 && now - at < TimeSpan.FromSeconds(35)
                 && s.FirmwareSpeedPercent is > 0 and <= 1000;
             // With the factor missing or stale the plan time stays unscaled; FirmwareSpeedMode
             // then only changes the label, not the minutes.
-            if (legacyMode3)
+            if (freshSpeedFactor)
                 minutes *= 100.0 / s.FirmwareSpeedPercent!.Value;
 
-            string source = legacyMode3
+            string source = freshSpeedFactor
                 ? "geschätzt aus Bahnplan · Firmwarefaktor · ohne Startzeit"
                 : s.FirmwareSpeedMode is 1 or 3
                     ? "geschätzt aus Bahnplan · ohne Firmwarekorrektur"

@@ -81,15 +81,15 @@ public sealed class PrinterTelemetry
                 Include(fields, project, ProjectKeys.Where(k => k != "state").ToArray(), now);
                 var taskId = Str(project, "task_id") ?? Str(project, "taskid") ?? Str(data, "task_id") ?? Str(data, "taskid");
                 if (!string.IsNullOrWhiteSpace(taskId)) fields["taskid"] = (JsonSerializer.SerializeToElement(taskId), now);
-                string? active2 = State(state) ? state : State(topState) ? topState : null;
+                string? resolvedState = State(state) ? state : State(topState) ? topState : null;
                 // A busy printer with no state, a finished state or an idle one is shown as busy.
-                if (topState == "busy" && (active2 == null || active2 is "complete" or "completed" or "finished" || Idle(active2))) active2 = "busy";
+                if (topState == "busy" && (resolvedState == null || resolvedState is "complete" or "completed" or "finished" || Idle(resolvedState))) resolvedState = "busy";
                 // A busy report without project state keeps a printing, paused or heating state
                 // stored under 35 seconds earlier: stored at 10 s and reported busy at 30 s, it
                 // stays printing; at 45 s it becomes busy.
                 if (topState == "busy" && state == null && fields.TryGetValue("state", out var previous) && now - previous.Time < TimeSpan.FromSeconds(35) && previous.Value.ToString() is "printing" or "paused" or "preheating" or "heating")
-                    active2 = previous.Value.ToString();
-                if (active2 != null) { fields["state"] = (JsonSerializer.SerializeToElement(active2), now); lastStatus = now; }
+                    resolvedState = previous.Value.ToString();
+                if (resolvedState != null) { fields["state"] = (JsonSerializer.SerializeToElement(resolvedState), now); lastStatus = now; }
             }
         }
         // The snapshot is taken after the state update above.
@@ -120,14 +120,12 @@ public sealed class PrinterTelemetry
         // unbekannt is the fallback when the state is missing or expired, and counts as inactive.
         var active = !Idle(printerState) && printerState != "unbekannt";
         var progress = active ? N(fields, "progress") : null;
-        var s = firmwareSpeed;
         // Progress outside 0 to 100 is dropped, job fields are null while inactive, and
         // LastJobIdentity is when the filename was last written.
-        var speedStatus = s.Apply(new PrinterStatus(printerState, active ? Text(fields, "filename") ?? "—" : "—", progress is >= 0 and <= 100 ? progress : null,
+        return firmwareSpeed.Apply(new PrinterStatus(printerState, active ? Text(fields, "filename") ?? "—" : "—", progress is >= 0 and <= 100 ? progress : null,
             active ? N(fields, "curr_layer") : null, active ? N(fields, "total_layers") : null, active ? N(fields, "remain_time") : null, active ? N(fields, "print_time") : null,
             N(temperatures, "curr_nozzle_temp"), N(temperatures, "target_nozzle_temp"), N(temperatures, "curr_hotbed_temp"), N(temperatures, "target_hotbed_temp"),
             lastStatus, lastTemperature, notice)
         { TaskId = active ? Text(fields, "taskid") : null, LastJobIdentity = active && fields.TryGetValue("filename", out var file) ? file.Time : null }, now);
-        return speedStatus;
     }
 }

@@ -12,7 +12,7 @@ public sealed class PrinterTimingTrace {
     /// stem is the tracked job or null; last, lastState and lastLayer describe the last written row
     /// and are cleared when stem changes.
     /// </summary>
-    private string? arn, stem, lastState;
+    private string? folder, stem, lastState;
     /// <summary>
     /// Tells whether the file's header ends with the total-layers column, so a row has that column
     /// only when its header does.
@@ -22,7 +22,7 @@ public sealed class PrinterTimingTrace {
     private DateTimeOffset? last;
 
     public PrinterTimingTrace(string? folder = null) {
-        arn = folder;
+        this.folder = folder;
     }
 
     // Der Zusatzwert (Gesamtschichten) ist hinter der bisherigen Spaltenbasis angehängt.
@@ -32,12 +32,12 @@ public sealed class PrinterTimingTrace {
         if (s.LastStatus is not DateTimeOffset origin || now - origin >= TimeSpan.FromSeconds(35) || now < origin) return;
         var jobName = PrinterSpeedPlan.JobName(s.Filename);
         // Bezeichnung unseres eigenen Testauftrags („DorlaLix_Test_…", alnum/Unterstrich, < 100 Zeichen).
-        var pTest = jobName.StartsWith("DorlaLix_Test_", StringComparison.Ordinal) && jobName.Length < 100 && System.Linq.Enumerable.All(jobName, c => char.IsAsciiLetterOrDigit(c) || c == '_');
-        var pEnd = s.State is "finished" or "complete" or "canceled" or "completed" or "cancelled" or "free" or "idle" or "ready" or "error" or "standby" or "stopped" or "failed"; var dir = arn ?? PrinterSpeedPlanArchive.DefaultFolder;
+        var isTestJob = jobName.StartsWith("DorlaLix_Test_", StringComparison.Ordinal) && jobName.Length < 100 && System.Linq.Enumerable.All(jobName, c => char.IsAsciiLetterOrDigit(c) || c == '_');
+        var isEndState = s.State is "finished" or "complete" or "canceled" or "completed" or "cancelled" or "free" or "idle" or "ready" or "error" or "standby" or "stopped" or "failed"; var dir = folder ?? PrinterSpeedPlanArchive.DefaultFolder;
         // An end state with no tracked job has nothing to close, so it is dropped.
-        if (pEnd && stem is null) return;
+        if (isEndState && stem is null) return;
         // Nur eigene Testaufträge mit vorhandener G-Code-Datei werden verfolgt.
-        if (pTest && File.Exists(Path.Combine(dir, jobName + ".gcode"))) { if (stem != jobName) { stem = jobName; last = null; lastLayer = null; lastState = null; } } else if (!pEnd || stem is null) return;
+        if (isTestJob && File.Exists(Path.Combine(dir, jobName + ".gcode"))) { if (stem != jobName) { stem = jobName; last = null; lastLayer = null; lastState = null; } } else if (!isEndState || stem is null) return;
         // With equal state and layer, reports at 12:00:00 and 12:00:04 give one row, and one at
         // 12:00:10 gives a second.
         if (stem is not null && (last is null || origin > last) && (lastState != s.State || lastLayer != s.CurrentLayer || last is null || origin - last.Value >= TimeSpan.FromSeconds(10))) {
@@ -45,7 +45,7 @@ public sealed class PrinterTimingTrace {
             if (!File.Exists(p)) { File.WriteAllText(p, "Zeit;Status;Schicht;Fortschritt_pct;Drucker_Rest_min;Drucker_Laufzeit_min;Duese_C;Duese_Soll_C;Bett_C;Bett_Soll_C;Firmwaremodus;Firmware_pct;Gesamtschichten" + Environment.NewLine); extended = true; }
             else if (last is null) { using var r = new StreamReader(p); extended = r.ReadLine()?.EndsWith(";Gesamtschichten", StringComparison.Ordinal) == true; }
             // Clearing stem on an end state makes later end reports return early.
-            File.AppendAllText(p, string.Join(";", origin.ToLocalTime().ToString("O"), st, N(s.CurrentLayer), N(s.Progress), N(s.RemainingMinutes), N(s.ElapsedMinutes), N(s.Nozzle), N(s.NozzleTarget), N(s.Bed), N(s.BedTarget), N(s.FirmwareSpeedMode is { } f ? f : (double?)null), N(s.FirmwareSpeedPercent)) + (extended ? ";" + N(s.TotalLayers) : "") + Environment.NewLine); last = origin; lastState = s.State; lastLayer = s.CurrentLayer; if (pEnd) stem = null;
+            File.AppendAllText(p, string.Join(";", origin.ToLocalTime().ToString("O"), st, N(s.CurrentLayer), N(s.Progress), N(s.RemainingMinutes), N(s.ElapsedMinutes), N(s.Nozzle), N(s.NozzleTarget), N(s.Bed), N(s.BedTarget), N(s.FirmwareSpeedMode is { } f ? f : (double?)null), N(s.FirmwareSpeedPercent)) + (extended ? ";" + N(s.TotalLayers) : "") + Environment.NewLine); last = origin; lastState = s.State; lastLayer = s.CurrentLayer; if (isEndState) stem = null;
         }
     }
 }

@@ -553,7 +553,7 @@ public static class ResinMaskPreparation {
   double px = (double)solid[0].Width / p.Width, py = (double)solid[0].Height / p.Depth;
   // Braces start above the raft, the foot height and 0.4 mm. They end below the shorter column's
   // Top by the tip length plus 0.4 mm, so feet and tips stay free.
-  int raftLayers = RaftLayers(s), reservedTipLayers = (int)Math.Ceiling((s.SupportFootHeight + .4) / s.Layer);
+  int raftLayers = RaftLayers(s), footLayers = (int)Math.Ceiling((s.SupportFootHeight + .4) / s.Layer);
   int tipLayers = (int)Math.Ceiling((s.SupportTipLength + .4) / s.Layer);
   var degree = new int[columns.Count]; long search = 0;
   for (int i = 0; i < columns.Count; i++) {
@@ -576,7 +576,7 @@ public static class ResinMaskPreparation {
     int maximum = Math.Min(a.Top, b.Top) - tipLayers;
     bool established = false, reversed = false;
     int spacing = Math.Max(height + 1, (int)Math.Ceiling(8 / s.Layer));
-    for (int first = raftLayers + reservedTipLayers; first + height <= maximum; first += spacing) {
+    for (int first = raftLayers + footLayers; first + height <= maximum; first += spacing) {
      var candidate = new ResinSupportBrace(reversed ? b : a, reversed ? a : b, first, first + height, diameter);
      bool clear = true;
      for (int k = candidate.First; k <= candidate.Last && clear; k++) {
@@ -769,10 +769,10 @@ public static class ResinMaskPreparation {
   long removed = 0;
   for (int y = 0; y < h; y++) {
    ct.ThrowIfCancellationRequested();
-   var outer = ErodeAxis(eroded.Select(rows => rows[y]).ToArray(), bottom, ct);
+   var cavity = ErodeAxis(eroded.Select(rows => rows[y]).ToArray(), bottom, ct);
    for (int i = 0; i < source.Length; i++) {
-    result[i].Rows[y] = Subtract(source[i].Rows[y], outer[i]);
-    foreach (var span in outer[i]) removed += span.End - span.Start;
+    result[i].Rows[y] = Subtract(source[i].Rows[y], cavity[i]);
+    foreach (var span in cavity[i]) removed += span.End - span.Start;
    }
   }
   return (result, removed);
@@ -921,7 +921,7 @@ public static class ResinMaskPreparation {
  /// of everything printed below, and its tip touches model pixels. The returned flag is true when a
  /// work limit stopped the search.
  /// </summary>
- private static (List<ResinSupportColumn>, bool cancelled) FindSupports(ResinRasterMask[] solid, ResinRasterMask[] output, PrinterProfile p, ResinPrintSettings s, CancellationToken ct) {
+ private static (List<ResinSupportColumn>, bool budgetReached) FindSupports(ResinRasterMask[] solid, ResinRasterMask[] model, PrinterProfile p, ResinPrintSettings s, CancellationToken ct) {
   int w = solid[0].Width, h = solid[0].Height;
   int raftLayers = RaftLayers(s);
   double px = (double)w / p.Width, py = (double)h / p.Depth;
@@ -955,7 +955,7 @@ public static class ResinMaskPreparation {
       // column-layer products used for manual placement. Reaching any of them stops the search.
       if (++work > 500_000 || complexity > 3000 || (long)complexity * solid.Length > 5_000_000 || (long)complexity * solid.Length * (2L * Math.Max(ry, footRy) + 1) > 35_000_000) { stop = true; break; }
       if (center >= footRx && center + footRx < w && y >= footRy && y + footRy < h && Clear(current, center, y, rx, ry)) {
-       long contact = Contact(output[i], center, y, tipRx, tipRy);
+       long contact = Contact(model[i], center, y, tipRx, tipRy);
        if (contact > 0) {
         var candidate = new ResinSupportColumn(center, y, i - 1, 0);
         if (!s.OptimizeSupports) { columns.Add(candidate); occupied.Add(key); }

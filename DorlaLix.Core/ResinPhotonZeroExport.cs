@@ -69,12 +69,12 @@ public static class ResinPhotonZeroExport
         // A change of colour flushes the previous run; a first dark pixel just extends the initial
         // empty dark run.
         void Add(bool white, int n) { if (n <= 0) return; if (lit != white) { Flush(); lit = white; } run += n; }
-        var lit2 = new bool[checked(mask.Width * mask.Height)];
+        var rotated = new bool[checked(mask.Width * mask.Height)];
         // Pixel (x, r) moves to x × Height + Height − 1 − r, so the output walks source columns
         // left to right, each from the bottom row upward; for 854 × 480, pixel (0, 479) lands at
         // index 0.
-        for (int r = 0; r < mask.Height; r++) foreach (var s in mask.Rows[r]) for (int x = s.Start; x < s.End; x++) lit2[x * mask.Height + mask.Height - 1 - r] = true;
-        foreach (bool value in lit2) Add(value, 1); Flush();
+        for (int r = 0; r < mask.Height; r++) foreach (var s in mask.Rows[r]) for (int x = s.Start; x < s.End; x++) rotated[x * mask.Height + mask.Height - 1 - r] = true;
+        foreach (bool value in rotated) Add(value, 1); Flush();
         // The checksum covers only the runs, which are copied out before its two bytes are
         // appended big-endian.
         var payload = stream.ToArray(); ushort crc = LayerChecksum(payload);
@@ -153,35 +153,35 @@ public static class ResinPhotonZeroExport
                 { using var stream = (zip.GetEntry(ResinSliceJob.LayerEntry(index)) ?? throw new InvalidDataException("Belichtungsmaske fehlt.")).Open(); return ReadMask(stream, p.ResinScreen.PixelsX, p.ResinScreen.PixelsY); }
                 using var output = new FileStream(partial, FileMode.CreateNew, FileAccess.ReadWrite);
                 using var w = new BinaryWriter(output, Encoding.ASCII, true);
-                // layer marks where the preview section starts, preview where the layer table
-                // starts, and layers where mask data begins; for n = 100 these are 144, 75436 and
-                // 75436 + 20 + 3200 = 78656.
-                int n = m.Layers.Length; uint layer = unchecked((uint)(FileHeaderBytes + HeaderBytes)); uint preview = layer + unchecked((uint)PreviewBytes);
-                uint layers = checked(preview + 20u + (uint)n * LayerRecordBytes);
-                Mark(w, "ANYCUBIC", 12); w.Write(1); w.Write(4); w.Write(FileHeaderBytes); w.Write(0); w.Write(layer); w.Write(0); w.Write(preview); w.Write(0); w.Write(layers);
+                // previewOffset marks where the preview section starts, layerTableOffset where the
+                // layer table starts, and maskDataOffset where mask data begins; for n = 100 these are
+                // 144, 75436 and 75436 + 20 + 3200 = 78656.
+                int n = m.Layers.Length; uint previewOffset = unchecked((uint)(FileHeaderBytes + HeaderBytes)); uint layerTableOffset = previewOffset + unchecked((uint)PreviewBytes);
+                uint maskDataOffset = checked(layerTableOffset + 20u + (uint)n * LayerRecordBytes);
+                Mark(w, "ANYCUBIC", 12); w.Write(1); w.Write(4); w.Write(FileHeaderBytes); w.Write(0); w.Write(previewOffset); w.Write(0); w.Write(layerTableOffset); w.Write(0); w.Write(maskDataOffset);
                 Mark(w, "HEADER", 12); w.Write(HeaderBytes - 16); w.Write(115.5f); w.Write((float)s.Layer); w.Write((float)s.ExposureSeconds); w.Write((float)s.WaitBeforeExposure); w.Write((float)s.BottomExposureSeconds); w.Write((float)s.BottomLayers); w.Write((float)s.LiftDistance); w.Write((float)(s.LiftSpeed / 60)); w.Write((float)(s.RetractSpeed / 60)); w.Write((float)m.ResinMl);
                 // The Y pixel count precedes X, in line with the rotated masks.
                 w.Write(1); w.Write((uint)p.ResinScreen.PixelsY); w.Write((uint)p.ResinScreen.PixelsX); w.Write((float)m.ResinMl); w.Write(0f);
                 Mark(w, "$", 4); w.Write(0); w.Write(checked((uint)Math.Ceiling(m.Seconds))); w.Write(0); w.Write(0);
                 // These position checks catch any drift between the fields written and the offsets
                 // stored in the file header.
-                if (output.Position != layer) throw new InvalidDataException("PW0-Headergröße fehlerhaft.");
+                if (output.Position != previewOffset) throw new InvalidDataException("PW0-Headergröße fehlerhaft.");
                 Mark(w, "PREVIEW", 12); w.Write(PreviewBytes - 16); w.Write(PreviewWidth); Mark(w, "*", 4); w.Write(PreviewHeight);
                 var thumb = job.ObjectThumbnail; if (thumb == null || thumb.Length != PreviewWidth * PreviewHeight) throw new InvalidDataException("PW0-Objektvorschau fehlt.");
                 foreach (var color in thumb) w.Write(color);
-                if (output.Position != preview) throw new InvalidDataException("PW0-Vorschaugröße fehlerhaft.");
+                if (output.Position != layerTableOffset) throw new InvalidDataException("PW0-Vorschaugröße fehlerhaft.");
                 // The table records stay unwritten for now: the stream jumps past them and returns
                 // once the offsets and sizes are known.
-                Mark(w, "LAYERDEF", 12); w.Write(checked(4 + n * LayerRecordBytes)); w.Write(n); output.Position = layers;
+                Mark(w, "LAYERDEF", 12); w.Write(checked(4 + n * LayerRecordBytes)); w.Write(n); output.Position = maskDataOffset;
                 var offsets = new uint[n]; var sizes = new uint[n];
                 // Each mask must match the pixel count recorded in the manifest, and cancellation
                 // is checked before each layer.
                 for (int i = 0; i < n; i++) { ct.ThrowIfCancellationRequested(); var mask = Read(i); if (mask.Pixels != m.Layers[i].Pixels) throw new InvalidDataException("Pixelzahl der Belichtungsmaske stimmt nicht."); var encoded = EncodeMask(mask); offsets[i] = checked((uint)output.Position); sizes[i] = (uint)encoded.Length; w.Write(encoded); }
-                output.Position = preview + 20;
+                output.Position = layerTableOffset + 20;
                 // Each 32-byte record holds the offset, size, lift distance, lift speed, that
                 // layer's exposure, layer height and two zero fields.
                 for (int i = 0; i < n; i++) { w.Write(offsets[i]); w.Write(sizes[i]); w.Write((float)s.LiftDistance); w.Write((float)(s.LiftSpeed / 60)); w.Write((float)m.Layers[i].ExposureSeconds); w.Write((float)s.Layer); w.Write(0); w.Write(0); }
-                if (output.Position != layers) throw new InvalidDataException("PW0-Schichttabelle fehlerhaft.");
+                if (output.Position != maskDataOffset) throw new InvalidDataException("PW0-Schichttabelle fehlerhaft.");
             }
             // The move replaces any existing target; afterwards the finally block finds no partial
             // file, while on failure it deletes the partial file.

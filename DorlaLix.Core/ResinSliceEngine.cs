@@ -189,7 +189,7 @@ public static class ResinSliceEngine
         var temp = Path.Combine(Path.GetTempPath(), $"DorlaLix-resin-{Guid.NewGuid():N}.zip");
         var sweeps = meshes.Select(m => new ResinMeshSweep(m)).ToArray();
         ResinRasterMask? previous = null;
-        double m2 = 0, seconds = 0;
+        double resinMl = 0, seconds = 0;
         long zipBytes = 0;
         var warnings = new System.Collections.Generic.List<string>
         {
@@ -271,7 +271,7 @@ public static class ResinSliceEngine
                     };
                     // pixels × pixel area × layer height gives mm³, and dividing by 1000 gives
                     // millilitres.
-                    m2 += pixels * pixelArea * settings.Layer / 1000.0;
+                    resinMl += pixels * pixelArea * settings.Layer / 1000.0;
                     // Lift and retract speeds are per minute, hence the factor of 60. For example,
                     // 5 mm at 60 per minute takes 5 s each way, which is added to the exposure and
                     // wait times.
@@ -320,7 +320,7 @@ public static class ResinSliceEngine
                 // empty connection on port 80, so the profile's own connection settings never
                 // reach manifest.json.
                 var process_profile = profile with { ResinNetwork = new ResinConnection("", 80, false) };
-                manifest = new ResinSliceManifest(process, process_profile, settings, layers, m2, seconds, [.. warnings])
+                manifest = new ResinSliceManifest(process, process_profile, settings, layers, resinMl, seconds, [.. warnings])
                 {
                     GeneratedSupports = supports,
                     HollowPixelsRemoved = hollowRemoved,

@@ -77,11 +77,11 @@ public static class StlCreator
         {
             // Floor corners run counter-clockwise from above; the next quad lists them backwards
             // so the floor faces down.
-            int w = g.V(new(-x, -y, 0)), dx = g.V(new(x, -y, 0)), dy = g.V(new(x, y, 0)), dz = g.V(new(-x, y, 0));
-            g.Q(w, dz, dy, dx);
+            int floor0 = g.V(new(-x, -y, 0)), floor1 = g.V(new(x, -y, 0)), floor2 = g.V(new(x, y, 0)), floor3 = g.V(new(-x, y, 0));
+            g.Q(floor0, floor3, floor2, floor1);
             // Each wall quad is wound so its normal points outward.
-            if (b.Shape == "Quader") { int a = g.V(new(-x, -y, z)), c = g.V(new(x, -y, z)), d = g.V(new(x, y, z)), e = g.V(new(-x, y, z)); g.Q(w, dx, c, a); g.Q(dx, dy, d, c); g.Q(dy, dz, e, d); g.Q(dz, w, a, e); g.Q(a, c, d, e); }
-            else { int top1 = g.V(new(x, y, z)), top2 = g.V(new(-x, y, z)); g.T(w, top2, dz); g.T(dx, dy, top1); g.Q(dy, dz, top2, top1); g.Q(w, dx, top1, top2); }
+            if (b.Shape == "Quader") { int a = g.V(new(-x, -y, z)), c = g.V(new(x, -y, z)), d = g.V(new(x, y, z)), e = g.V(new(-x, y, z)); g.Q(floor0, floor1, c, a); g.Q(floor1, floor2, d, c); g.Q(floor2, floor3, e, d); g.Q(floor3, floor0, a, e); g.Q(a, c, d, e); }
+            else { int top1 = g.V(new(x, y, z)), top2 = g.V(new(-x, y, z)); g.T(floor0, top2, floor3); g.T(floor1, floor2, top1); g.Q(floor2, floor3, top2, top1); g.Q(floor0, floor1, top1, top2); }
         }
         else if (b.Shape == "Pyramide") { int[] b4 = { g.V(new(-x, -y, 0)), g.V(new(x, -y, 0)), g.V(new(x, y, 0)), g.V(new(-x, y, 0)) }; g.Q(b4[0], b4[3], b4[2], b4[1]); int a = g.V(new(0, 0, z)); for (int i = 0; i < 4; i++) g.T(b4[i], b4[(i + 1) % 4], a); }
         else if (b.Shape == "Dach")
