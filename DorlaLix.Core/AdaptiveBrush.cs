@@ -116,15 +116,15 @@ public sealed class AdaptiveBrush
         for (int i = 0; i < raw.Length; i++)
         {
             ct.ThrowIfCancellationRequested();
-            var previous = raw[i];
+            var current = raw[i];
             // Gaps are filled only inside one stroke segment, when the gap is at most three radii
             // and the normals agree at least as closely as max(cos, 0.5). Sharp turns and jumps
             // stay unfilled.
-            if (i > 0 && !previous.BreakBefore)
+            if (i > 0 && !current.BreakBefore)
             {
                 var before = raw[i - 1];
-                float distance = Vector3.Distance(before.Point, previous.Point);
-                if (distance > 0f && distance <= 3f * radius && Vector3.Dot(before.Normal, previous.Normal) >= MathF.Max(cos, 0.5f) - 1e-6f)
+                float distance = Vector3.Distance(before.Point, current.Point);
+                if (distance > 0f && distance <= 3f * radius && Vector3.Dot(before.Normal, current.Normal) >= MathF.Max(cos, 0.5f) - 1e-6f)
                 {
                     // Spacing is 0.12 radius, at least 0.005. Example: radius 1 and distance 0.6
                     // give 5 steps, inserting points at t = 0.2, 0.4, 0.6, 0.8 before the raw
@@ -133,14 +133,14 @@ public sealed class AdaptiveBrush
                     for (int k = 1; k < steps; k++)
                     {
                         float t = (float)k / steps;
-                        Vector3 n = Vector3.Lerp(before.Normal, previous.Normal, t);
+                        Vector3 n = Vector3.Lerp(before.Normal, current.Normal, t);
                         // Interpolated normals that cancel to zero are dropped together with their
                         // point.
-                        if (n.LengthSquared() > 0f) samples.Add(new Sample(Vector3.Lerp(before.Point, previous.Point, t), Vector3.Normalize(n)));
+                        if (n.LengthSquared() > 0f) samples.Add(new Sample(Vector3.Lerp(before.Point, current.Point, t), Vector3.Normalize(n)));
                     }
                 }
             }
-            samples.Add(new Sample(previous.Point, previous.Normal));
+            samples.Add(new Sample(current.Point, current.Normal));
         }
         return samples.ToArray();
     }

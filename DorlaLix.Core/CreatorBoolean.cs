@@ -18,7 +18,7 @@ internal static class CreatorBoolean
     /// first boolean attempt.
     /// </summary>
     private const float Eps = 0.00015f;
-    #region Mineout boolean
+    #region CSG boolean
     private sealed class Budget(CancellationToken ct)
     {
         /// <summary>

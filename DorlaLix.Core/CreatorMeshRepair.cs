@@ -11,7 +11,7 @@ using System.Numerics;
 
 namespace DorlaLix.Core;
 /// <summary>
-/// Deterministic local repair for Creator (GC7).
+/// Deterministic local repair for Creator.
 /// </summary>
 public static class CreatorMeshRepair
 {
@@ -80,7 +80,7 @@ public static class CreatorMeshRepair
             closed ? "Reparatur erfolgreich – Kanten geschlossen." : improved ? "Teilreparatur – es bleiben fehlerhafte Kanten."
             : "Keine sichere Verbesserung möglich. Original bleibt erhalten.");
     }
-    // GC7 repair contract: only boundaries made of single, mutually coplanar
+    // Repair contract: only boundaries made of single, mutually coplanar
     // rings may receive one projected cap per group. Rings that share a vertex
     // position are rejected. Every cap must consume exactly both missing
     // orientations of its own rings before it is added. A pinch, multiple or

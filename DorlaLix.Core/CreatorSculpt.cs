@@ -8,7 +8,7 @@ using System.Numerics;
 
 namespace DorlaLix.Core;
 /// <summary>
-/// GC24/25 pure local sculpt mathematics. Radius/feather are UI policy;
+/// Pure local sculpt mathematics. Radius/feather are UI policy;
 /// core receives the already-selected dose and returns a deterministic field.
 /// </summary>
 public static class CreatorSculpt

@@ -346,8 +346,8 @@ internal static class CutCapTriangulation
             // Even depth marks an outer ring, which must be counter-clockwise, and odd depth a
             // hole, which must be clockwise; signed keeps its values from before reversal, but
             // only their magnitudes are read after this.
-            bool wantCCW = signed[index] > 0;
-            bool isCCW = depth[index] % 2 == 0;
+            bool isCCW = signed[index] > 0;
+            bool wantCCW = depth[index] % 2 == 0;
             if (wantCCW != isCCW)
             {
                 rings[index].Reverse();

@@ -87,7 +87,7 @@ internal static class FdmAdhesionRoute
             done[pick] = true; outp[n] = cur is { } c0 ? Near(rings[pick], c0, ct) : rings[pick];
             // Because the ring is closed, its end equals its entry point, which becomes the
             // reference for the next choice.
-            var e = outp[n].Points[^1]; cur = e; foreach (int k in after[pick]) parents[k]--;
+            cur = outp[n].Points[^1]; foreach (int k in after[pick]) parents[k]--;
         }
         // Alternative: keep the input order, entering each ring at its point nearest the previous end.
         var previous = (FdmPath[])rings.Clone();

@@ -165,12 +165,11 @@ public static class FdmBedAdhesion
         FillEnclosed(mask, nx, ny, ct);
         // Auto mode passes the mask grid and the top layer's Z to the region assessment. Other
         // modes get no regions.
-        var autoRegions = autoMode
+        var bedRegions = autoMode
             ? FdmAutoAdhesion.Assess(
                 mask, nx, ny, x0, y0, step,
                 job.Layers[^1].Z, ct)
             : Array.Empty<FdmAutoAdhesion.Region>();
-        var bedRegions = autoRegions;
         var brimRegions = bedRegions.Where(region => region.NeedsBrim).ToArray();
         // When auto mode finds regions but none needs a brim, only an informational warning is
         // added. No rings are placed and Complete is left as it was.

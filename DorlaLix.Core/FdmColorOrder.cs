@@ -46,7 +46,7 @@ public static class FdmColorOrder
     /// change is counted across it. The last element holds the slot of the first known extruding
     /// path, or -1.
     /// </summary>
-    private static (int Transitions, int[] Counts, int UnknownCount, int FirstUnknownIndex) Scan(FdmLayer[] layers, CancellationToken ct)
+    private static (int Transitions, int[] Counts, int UnknownCount, int FirstSlot) Scan(FdmLayer[] layers, CancellationToken ct)
     {
         int[] counts = new int[64]; int previous = -1; int first = -1; int transitions = 0; int unknown = 0;
         foreach (var layer in layers) foreach (var path in layer.Paths)
@@ -117,7 +117,7 @@ public static class FdmColorOrder
         // tolerance) got worse; otherwise the original layers and counts are reported.
         if (after.Transitions > before.Transitions || newPurge > oldPurge + 1e-6) { layers = job.Layers; after = before; }
         var warnings = job.Warnings.Append($"ACE-Bahnplanung: {before.Transitions:N0} → {after.Transitions:N0} erkennbare Wechsel (phasenweise, schichtübergreifend); {after.UnknownCount:N0} unzugeordnete Extrusionsbahnen. Druckfreigabe erfordert zusätzlich vollständige Turmplanung.").ToArray();
-        return new FdmColorPlan(job with { Layers = layers, Warnings = warnings, Complete = job.Complete && after.UnknownCount == 0 }, before.Transitions, after.Transitions, after.Counts, before.Counts, after.UnknownCount, after.FirstUnknownIndex);
+        return new FdmColorPlan(job with { Layers = layers, Warnings = warnings, Complete = job.Complete && after.UnknownCount == 0 }, before.Transitions, after.Transitions, after.Counts, before.Counts, after.UnknownCount, after.FirstSlot);
     }
     private readonly record struct Phase(int Layer, int Start, int Count, int Mask);
     /// <summary>

@@ -341,22 +341,22 @@ public static class FdmFilamentPreview
         var warnings = job.Warnings.ToList();
         var sw = System.Diagnostics.Stopwatch.StartNew();
         // Counts faces per slot, not surface area.
-        var area = new long[8];
+        var faceCounts = new long[8];
         // Every face needs exactly one slot in 0..7.
         foreach (var o in objects)
         {
             if (o.Slots.Length != o.Mesh.Faces.Length || o.Slots.Any(s => s >= 8))
                 throw new InvalidDataException("Ungültige Filamentzuordnung im Modell.");
             foreach (byte s in o.Slots)
-                area[s]++;
+                faceCounts[s]++;
         }
         // The slot painted on the most faces, ties going to the lowest index. It serves as the
         // automatic support slot and as the only slot when one is in use.
-        byte supportAuto = (byte)Array.IndexOf(area, area.Max());
+        byte supportAuto = (byte)Array.IndexOf(faceCounts, faceCounts.Max());
         // A negative setting selects the automatic slot.
         byte supportSlot = job.Settings.SupportSlot >= 0 ? (byte)job.Settings.SupportSlot : supportAuto;
         // With at most one slot in use every path simply takes the dominant slot.
-        bool singleSlot = area.Count(c => c > 0) <= 1;
+        bool singleSlot = faceCounts.Count(c => c > 0) <= 1;
 
         var layers = new FdmLayer[job.Layers.Length];
         double[] lengths = new double[8];
@@ -734,12 +734,12 @@ public static class FdmFilamentPreview
             if (!s.project) return s.source.Nearest(p).Slot;
             double distance = s.arc[s.segment - 1] + s.length * t;
             double step = job.Settings.Nozzle * 0.5;
-            var normal = PointAt(distance + step, ref s) - PointAt(distance - step, ref s);
-            if (normal.LengthSquared() > 1e-12f)
+            var chord = PointAt(distance + step, ref s) - PointAt(distance - step, ref s);
+            if (chord.LengthSquared() > 1e-12f)
             {
-                normal = Vector2.Normalize(normal);
-                if (Vector2.Dot(normal, s.tangent) > 0.8f)
-                    return s.source.SurfaceSlot(p, normal, (float)(job.Settings.Nozzle * 1.25));
+                chord = Vector2.Normalize(chord);
+                if (Vector2.Dot(chord, s.tangent) > 0.8f)
+                    return s.source.SurfaceSlot(p, chord, (float)(job.Settings.Nozzle * 1.25));
             }
             return s.source.SurfaceSlot(p, s.tangent, (float)(job.Settings.Nozzle * 1.25));
         }

@@ -98,38 +98,38 @@ public static class FdmInfillCompaction
                 // Only raw infill with at least three points, no overhang segments and zero width
                 // is touched; every other path keeps its points.
                 var p = paths[q]; if (p.Kind != FdmPathKind.Infill || p.Points.Length < 3 || !FdmLocalRoute.Raw(p) || p.OverhangSegments is not null || p.Width > 0) continue;
-                // anchor is the index of the last kept point, and chord is the travelled length
+                // anchor is the index of the last kept point, and runLength is the travelled length
                 // from it up to src[i].
-                var src = p.Points; var points = new List<Vector2> { src[0] }; int anchor = 0; double chord = 0d;
+                var src = p.Points; var points = new List<Vector2> { src[0] }; int anchor = 0; double runLength = 0d;
                 // With the corner pass, a merged point may lie up to 0.01 mm (at most
                 // a fortieth of the nozzle) off the chord and the chord may be 0.5 %
                 // shorter than the run; otherwise the limits are 0.0005 mm and 0.01 %.
                 double maxDeviation = testSupport ? Math.Min(0.01d, settings.Nozzle * 0.025d) : 0.0005d;
-                // For example, a 10 mm chord allows a straight span down to 9.95 mm with the
+                // For example, a 10 mm run allows a straight span down to 9.95 mm with the
                 // corner limits and 9.999 mm without them.
                 double maxShortening = testSupport ? 0.995d : 0.9999d;
                 bool lostLength = false;
                 for (int i = 1; i < src.Length; i++)
                 {
-                    if ((i & 255) == 0) ct.ThrowIfCancellationRequested(); chord += Vector2.Distance(src[i - 1], src[i]);
+                    if ((i & 255) == 0) ct.ThrowIfCancellationRequested(); runLength += Vector2.Distance(src[i - 1], src[i]);
                     // A point directly after the anchor is always accepted, since there is nothing
                     // between them to drop.
                     if (i == anchor + 1) continue;
-                    var span = src[i] - src[anchor]; double spanLen = span.LengthSquared();
+                    var span = src[i] - src[anchor]; double spanLengthSq = span.LengthSquared();
                     // Spans of 1e-6 mm or less, and runs of more than 128 points, are not tested
                     // and end the current run.
-                    bool safe = spanLen > 1e-12 && i - anchor <= 128;
-                    double lateral = 0d, maximumDeviation = 0d;
+                    bool safe = spanLengthSq > 1e-12 && i - anchor <= 128;
+                    double previousT = 0d, maximumDeviation = 0d;
                     if (safe) for (int j = anchor + 1; j < i; j++)
                     {
                         // t is each skipped point's projection onto the span as a fraction of its
                         // length. It must not go backwards or pass the end, so the merged run
                         // keeps its direction.
-                        double t = Vector2.Dot(src[j] - src[anchor], span) / spanLen;
+                        double t = Vector2.Dot(src[j] - src[anchor], span) / spanLengthSq;
                         // Distances are squared, hence the comparison with maxDeviation squared.
                         double distance = Vector2.DistanceSquared(src[j], src[anchor] + (float)t * span);
-                        if (t < lateral || t > 1 || distance > maxDeviation * maxDeviation) { safe = false; break; }
-                        lateral = t; maximumDeviation = Math.Max(maximumDeviation, distance);
+                        if (t < previousT || t > 1 || distance > maxDeviation * maxDeviation) { safe = false; break; }
+                        previousT = t; maximumDeviation = Math.Max(maximumDeviation, distance);
                     }
                     // A merge that leaves the chord noticeably is only taken when the
                     // new segment crosses no outer boundary; such a merge marks the
@@ -140,17 +140,17 @@ public static class FdmInfillCompaction
                         // branch runs only for merges the near-straight pass would refuse.
                         outer ??= new(layer, ct);
                         // Spans past nine square millimetres are kept as corners.
-                        safe = spanLen <= 9d && outer.Crosses(src[anchor], src[i], ct) is false;
+                        safe = spanLengthSq <= 9d && outer.Crosses(src[anchor], src[i], ct) is false;
                         // lostLength is set only when the length test below will actually take the
                         // merge.
-                        if (safe && Math.Sqrt(spanLen) >= chord * maxShortening) lostLength = true;
+                        if (safe && Math.Sqrt(spanLengthSq) >= runLength * maxShortening) lostLength = true;
                     }
                     // Continuing extends the run: src[i-1] is dropped and the next point is tested
                     // against the same anchor.
-                    if (safe && Math.Sqrt(spanLen) >= chord * maxShortening) continue;
+                    if (safe && Math.Sqrt(spanLengthSq) >= runLength * maxShortening) continue;
                     // Otherwise the previous point stays as a corner and a new span
                     // starts there.
-                    points.Add(src[i - 1]); anchor = i - 1; chord = Vector2.Distance(src[i - 1], src[i]);
+                    points.Add(src[i - 1]); anchor = i - 1; runLength = Vector2.Distance(src[i - 1], src[i]);
                 }
                 // The last point is always kept, and the first was added at the start, so a path
                 // never loses its endpoints.

@@ -115,7 +115,7 @@ internal static class FdmInteriorBridges
                     // Probes are about 0.4 nozzle widths apart. The two ends are not probed here,
                     // since they were checked above.
                     bool clear = true;
-                    float trueballast = 0;
+                    float longestGap = 0;
                     int lastRequired = 0;
                     for (int k = 1; k < probes; k++)
                     {
@@ -125,19 +125,19 @@ internal static class FdmInteriorBridges
                         if (edge > d && spanLength - edge > d && passable.Supported(inverseP)) { clear = false; break; }
                         if (!supported.Supported(inverseP))
                             continue;
-                        // trueballast holds the longest gap between consecutive probes supported
+                        // longestGap holds the longest gap between consecutive probes supported
                         // by the layer below, measured from the start. The statement after the
                         // loop closes the gap to the far end.
-                        trueballast = Math.Max(trueballast, (k - lastRequired) * spanLength / probes);
+                        longestGap = Math.Max(longestGap, (k - lastRequired) * spanLength / probes);
                         lastRequired = k;
                     }
                     // For example, a 5 mm span with a 0.4 mm nozzle gets 32 probes. With no
                     // supported interior probe, the stretch is the whole 5 mm, inside the 0.8 to
                     // 16 mm window.
-                    trueballast = Math.Max(trueballast, (probes - lastRequired) * spanLength / probes);
+                    longestGap = Math.Max(longestGap, (probes - lastRequired) * spanLength / probes);
                     // Spans whose longest unsupported stretch is under two widths, or beyond the
                     // span limit, are rejected.
-                    if (!clear || trueballast < 2 * d || trueballast > maximumSpan) continue;
+                    if (!clear || longestGap < 2 * d || longestGap > maximumSpan) continue;
                     var run = new HashSet<(int, int)>();
                     // Collect the uncovered roof seeds near the span; a span that
                     // reaches none of them is not needed.
@@ -158,7 +158,7 @@ internal static class FdmInteriorBridges
                     // A seed cell counts once per angle, even when several spans reach it.
                     gained.UnionWith(run);
                     extruded += spanLength;
-                    worst = Math.Max(worst, trueballast);
+                    worst = Math.Max(worst, longestGap);
                     // Each span is its own two-point bridge path.
                     local.Add(new(new[] { s0, s1 }, FdmPathKind.Bridge, -1));
                 }

@@ -170,11 +170,10 @@ public static class FdmMachineWriter
                     if (a == 0 && i > 0)
                     {
                         Vector2 prev = p.Points[i - 1];
-                        // loX holds the larger X and hiX the smaller. The test therefore checks
-                        // whether the segment's bounding box overlaps the band X 10–110 around Y
-                        // 2, widened by the nozzle.
-                        double loY = Math.Min(prev.Y, q.Y), hiY = Math.Max(prev.Y, q.Y), loX = Math.Max(prev.X, q.X), hiX = Math.Min(prev.X, q.X);
-                        if (loY < 2 + 2 * s.Nozzle && hiY > 2 - 2 * s.Nozzle && loX > 10 - s.Nozzle && hiX < 110 + s.Nozzle)
+                        // The test checks whether the segment's bounding box overlaps the band
+                        // X 10–110 around Y 2, widened by the nozzle.
+                        double loY = Math.Min(prev.Y, q.Y), hiY = Math.Max(prev.Y, q.Y), hiX = Math.Max(prev.X, q.X), loX = Math.Min(prev.X, q.X);
+                        if (loY < 2 + 2 * s.Nozzle && hiY > 2 - 2 * s.Nozzle && hiX > 10 - s.Nozzle && loX < 110 + s.Nozzle)
                             return "Erste Schicht kollidiert möglicherweise mit der 100-mm-Spüllinie (X10–110, Y=2). Modell weiter nach innen verschieben.";
                     }
                     // Spiral Z must stay between the previous layer top and this layer's Z, and

@@ -64,7 +64,7 @@ public sealed record FdmMaterialEstimate(
         // Rows 0–7 are slots, row 8 takes every path for non-"ACE" feeds, and row 9 takes "ACE"
         // paths with an out-of-range slot; columns are other, infill, support, tower.
         double[,] totals = new double[10, 4];
-        bool verified = job.Settings.Feed == "ACE";
+        bool isAce = job.Settings.Feed == "ACE";
         foreach (FdmLayer layer in job.Layers)
         {
             ct.ThrowIfCancellationRequested();
@@ -74,7 +74,7 @@ public sealed record FdmMaterialEstimate(
                 if (p.Kind == FdmPathKind.TowerPurge) continue;
                 // For example, under "ACE" slot 3 goes to row 3 and slot -1 to row 9; otherwise
                 // any slot goes to row 8.
-                int slot = verified ? (p.Slot is >= 0 and < 8 ? p.Slot : 9) : 8;
+                int slot = isAce ? (p.Slot is >= 0 and < 8 ? p.Slot : 9) : 8;
                 int category = p.Kind switch
                 {
                     FdmPathKind.Infill => 1,

@@ -41,7 +41,7 @@ public static class FdmMotionStatistics{
   // doubled to match. It also increments the job-wide retract counter.
   void Retract(ref double retract,ref double extra){retracts++;double d=settings.RetractLengthTenths/10d,seconds=2*d/settings.RetractSpeed;retract+=seconds;extra+=Math.Max(0,2*MoveSeconds(d,settings.RetractSpeed,Math.Min(10000d,FdmSpeedPlanner.PrintAcceleration(settings,k)))-seconds);}
   for(k=0;k<job.Layers.Length;k++){
-   ct.ThrowIfCancellationRequested();var layer=job.Layers[k];var travels=new List<FdmTravel>();long pathsThisLayer=1,layerRetracts=0;
+   ct.ThrowIfCancellationRequested();var layer=job.Layers[k];var travels=new List<FdmTravel>();long motionCommands=1,layerRetracts=0;
    double sum=0,layerTravel=0,retract=0,z=0,layerExtra=0,skinExtra=0;
    bool kobraSkin=k>0&&FdmKobraTimeCalibration.Eligible(job);
    // Layers whose paths carry per-point Z get no separate layer Z move, because their dz is
@@ -54,7 +54,7 @@ public static class FdmMotionStatistics{
      if((i&4095)==0)ct.ThrowIfCancellationRequested();
      // The segment length includes dz when PointZ exists, but length2d (used for volume and the
      // short-path test) stays XY only. Zero-length segments add no commands.
-     double xy=Vector2.Distance(path.Points[i-1],path.Points[i]);var z0=path.PointZ;double dz=z0==null?0:z0[i]-z0[i-1];double d=Math.Sqrt(xy*xy+dz*dz);if(d<=0)continue;pathsThisLayer++;length2d+=xy;planned+=d;
+     double xy=Vector2.Distance(path.Points[i-1],path.Points[i]);var z0=path.PointZ;double dz=z0==null?0:z0[i]-z0[i-1];double d=Math.Sqrt(xy*xy+dz*dz);if(d<=0)continue;motionCommands++;length2d+=xy;planned+=d;
      seconds+=FdmSpeedPlanner.Duration(path,i-1,d,k+1,layer.Height,settings);
      if(kobraSkin&&FdmSkinMinimum.IsSkin(path.Kind)&&path.SegmentSpeeds is {} speeds&&i-1<speeds.Length)skinExtra+=FdmKobraTimeCalibration.SkinAllowance(d,FdmMachineWriter.CommandSpeed(job,k,path,i-1));
     }
@@ -76,7 +76,7 @@ public static class FdmMotionStatistics{
        bool ordered=(!machine||lastSlot>=0&&lastSlot<8&&path.Slot==lastSlot)&&!multiChange&&settings.RetractLengthTenths>0&&hop>=settings.RetractMinTravel;
        // The command count adds 1 for the travel, 2 for retract/unretract and 2 more on the first
        // layer when there is no change.
-       travels.Add(new(previous,path.Points[0],ordered,multiChange,lastLayer!=k));pathsThisLayer+=1+(ordered?2:0)+(k==0&&!multiChange?2:0);
+       travels.Add(new(previous,path.Points[0],ordered,multiChange,lastLayer!=k));motionCommands+=1+(ordered?2:0)+(k==0&&!multiChange?2:0);
        if(!multiChange){double lift=FdmMachineWriter.TravelHopForLayer(k);Z(lift,ref z,ref layerExtra);Z(lift,ref z,ref layerExtra);} // vor/nach G0.
        // Slot-change travels use the plain travel acceleration. Other travels use the per-layer,
        // per-path variant.
@@ -91,7 +91,7 @@ public static class FdmMotionStatistics{
    }
    // The last constructor value is the cumulative end time of this layer across all four
    // components.
-   total+=sum;travelTi+=layerTravel;retractTi+=retract;zTi+=z;layers[k]=new(travels.ToArray(),sum,layerTravel,retract,z,total+travelTi+retractTi+zTi){MotionCommands=pathsThisLayer,KinematicExtraSeconds=layerExtra,KobraSkinExtraSeconds=skinExtra,RegularRetracts=layerRetracts};
+   total+=sum;travelTi+=layerTravel;retractTi+=retract;zTi+=z;layers[k]=new(travels.ToArray(),sum,layerTravel,retract,z,total+travelTi+retractTi+zTi){MotionCommands=motionCommands,KinematicExtraSeconds=layerExtra,KobraSkinExtraSeconds=skinExtra,RegularRetracts=layerRetracts};
   }
   var features=Enum.GetValues<FdmPathKind>().Select(kind=>new FdmFeatureMotion(kind,counts[(int)kind],length[(int)kind],volumes[(int)kind],time[(int)kind])).ToArray();
   var motion=new FdmMotionReport(layers,features,total,travelTi,retractTi,zTi,dist,retracts,changes);

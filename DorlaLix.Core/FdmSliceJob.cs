@@ -27,7 +27,7 @@ public static class FdmSliceJob
         Func<double, CancellationToken, LayerSegment[]>? intersect = null,
         LayerDistanceWalls.FieldProvider? field = null)
     {
-        // 0.23y: if the fast-path job needs review, repeat the entire job on the CPU path.
+        // If the fast-path job needs review, repeat the entire job on the CPU path.
         FdmJob? job = BuildCore(meshes, profile, settings, progress, ct, intersect, field);
         // A null result means cancellation or a null from some stage. It is passed on as null,
         // with no warnings.
@@ -52,7 +52,7 @@ public static class FdmSliceJob
     }
 
     /// <summary>
-    /// Conservative pre-print discriminator for 0.23y: only actual slice problems,
+    /// Conservative pre-print discriminator: only actual slice problems,
     /// never support-material acceptance heuristics.
     /// </summary>
     public static bool RequiresCpuReview(FdmJob job) =>
@@ -73,15 +73,15 @@ public static class FdmSliceJob
         LayerDistanceWalls.FieldProvider? field)
     {
         // A wall result counts as printable when it has no warning, contains an outer loop (Index
-        // 0), and has no positive-width path narrower than dx, the layer thickness. Paths with
+        // 0), and has no positive-width path narrower than the layer thickness. Paths with
         // Width 0 are exempt from the width test.
-        bool Printable(LayerWallResult dy, double dx) =>
-            dy.Warning == null && dy.Paths.Any(p => p.Index == 0) &&
-            !dy.Paths.Any(p => p.Width > 0 && p.Width < dx);
+        bool Printable(LayerWallResult walls, double thickness) =>
+            walls.Warning == null && walls.Paths.Any(p => p.Index == 0) &&
+            !walls.Paths.Any(p => p.Width > 0 && p.Width < thickness);
 
         // Converts Stopwatch ticks to seconds. For example, with a frequency of 10,000,000, a
         // value of 25,000,000 ticks gives 2.5 s.
-        double Sec(long dy) => (double)dy / Stopwatch.Frequency;
+        double Sec(long ticks) => (double)ticks / Stopwatch.Frequency;
 
         // Rejects NaN or infinite coordinates and anything outside the rectangle from 0 to
         // profile.Width and 0 to profile.Depth.

@@ -198,7 +198,7 @@ public static class FdmSpeedPlanner
             if ((i & 0xfff) == 0) ct.ThrowIfCancellationRequested();
             // half shrinks near the ends so the probes stay on the path; under 0.04 mm no corner
             // is measured.
-            double want = window; double half = Math.Min(want, Math.Min(arc[i], arc[^1] - arc[i])); if (half < .04) continue;
+            double half = Math.Min(window, Math.Min(arc[i], arc[^1] - arc[i])); if (half < .04) continue;
             // The back and forward probe positions never decrease with i, so cursor and far only
             // move forward and the pass stays linear.
             Vector2 a = At(arc[i] - half, ref cursor, pts, arc), b = At(arc[i] + half, ref far, pts, arc), incoming = pts[i] - a, outgoing = b - pts[i];

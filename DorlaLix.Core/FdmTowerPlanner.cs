@@ -236,7 +236,7 @@ public static class FdmTowerPlanner
         // change.
         var topZ = job.Settings.Tower == "Ein" ? count - 1 : touched;
         var full = MakeSection(s, x, y, w);
-        var minimum = full.Capacity;
+        var fullCapacity = full.Capacity;
         var requiredCapacity = new double[topZ + 1];
         var needed = 0.0;
         // Walking down keeps a running maximum, so no layer holds less raster than any layer above
@@ -246,10 +246,10 @@ public static class FdmTowerPlanner
         {
             var cross = CrossSection(job.Layers[z].Height, job.Settings);
             if (cross <= 0 || !double.IsFinite(cross)) return Fail(job, "Ungültige Schichthöhe oder Extrusionsmenge.");
-            needed = Math.Max(needed, Math.Min(minimum, volume[z] / cross));
+            needed = Math.Max(needed, Math.Min(fullCapacity, volume[z] / cross));
             requiredCapacity[z] = needed;
             // Without compact, the two bottom layers always get the full raster.
-            if (z < 2 && !compact) requiredCapacity[z] = minimum;
+            if (z < 2 && !compact) requiredCapacity[z] = fullCapacity;
         }
 
         var sections = Enumerable.Repeat(full, topZ + 1).ToArray();
@@ -277,10 +277,10 @@ public static class FdmTowerPlanner
                     // widths and kept between 6 and maxStep; for example, 120 mm at 0.4 gives 15
                     // mm, or 38 steps.
                     var measuredLayer = job.Layers[topZ].Z - (z == 0 ? 0 : job.Layers[z - 1].Z);
-                    var layerThickness = compact
+                    var minSteps = compact
                         ? Math.Min(maxStep, Math.Max(6, (int)Math.Ceiling(Math.Max(8.0, measuredLayer / 8.0) / w)))
                         : 6;
-                    var stepLow = layerThickness; var stepHigh = maxStep;
+                    var stepLow = minSteps; var stepHigh = maxStep;
                     // Binary search for the smallest step count whose capacity meets the
                     // requirement, relying on capacity growing with the side; if none does, it
                     // ends at maxStep and gives the full section.
@@ -350,7 +350,7 @@ public static class FdmTowerPlanner
                     // left; under half a width no purge is laid and the full request becomes
                     // residue.
                     var want = Math.Min(tape.Remaining, change.Volume * purgeShare / cross);
-                    var age = 0.0;
+                    var laidPurge = 0.0;
                     if (want >= w * 0.5)
                     {
                         var points = tape.Take(want);
@@ -360,13 +360,13 @@ public static class FdmTowerPlanner
                             // Keeps the index of the layer's last purge so the tower paths can be
                             // inserted right after it.
                             patterned.Add(purge); pendingPurge = patterned.Count - 1;
-                            age = Length(purge) * cross; direct += age;
+                            laidPurge = Length(purge) * cross; direct += laidPurge;
                             if (Length(purge) >= MinimumPrimeLength(job.Settings) - 0.001) primed++;
                         }
                     }
                     // Residue uses the uncapped matrix amount, so the firmware cap also shows up
                     // here.
-                    residue += Math.Max(0, change.Requested - age);
+                    residue += Math.Max(0, change.Requested - laidPurge);
                 }
                 patterned.Add(layer.Paths[p]);
             }

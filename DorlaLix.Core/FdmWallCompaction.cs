@@ -23,23 +23,23 @@ public static class FdmWallCompaction
             {
                 var p = paths[q];
                 if (!FdmLocalRoute.Wall(p) || p.Points.Length < 3 || !FdmLocalRoute.Raw(p) || p.OverhangSegments is not null || p.Width > 0) continue;
-                var src = p.Points; var points = new List<Vector2> { src[0] }; int anchor = 0; double chord = 0;
+                var src = p.Points; var points = new List<Vector2> { src[0] }; int anchor = 0; double runLength = 0;
                 for (int i = 1; i < src.Length; i++)
                 {
                     if ((i & 255) == 0) ct.ThrowIfCancellationRequested();
-                    chord += Vector2.Distance(src[i - 1], src[i]);
+                    runLength += Vector2.Distance(src[i - 1], src[i]);
                     if (i == anchor + 1) continue;
-                    var span = src[i] - src[anchor]; double spanLen = span.LengthSquared();
-                    bool safe = spanLen > 1e-12 && i - anchor <= 128;
-                    double lateral = 0;
+                    var span = src[i] - src[anchor]; double spanLengthSq = span.LengthSquared();
+                    bool safe = spanLengthSq > 1e-12 && i - anchor <= 128;
+                    double previousT = 0;
                     if (safe) for (int j = anchor + 1; j < i; j++)
                     {
-                        double t = Vector2.Dot(src[j] - src[anchor], span) / spanLen;
-                        if (t < lateral || t > 1 || Vector2.DistanceSquared(src[j], src[anchor] + (float)t * span) > 0.0005 * 0.0005) { safe = false; break; }
-                        lateral = t;
+                        double t = Vector2.Dot(src[j] - src[anchor], span) / spanLengthSq;
+                        if (t < previousT || t > 1 || Vector2.DistanceSquared(src[j], src[anchor] + (float)t * span) > 0.0005 * 0.0005) { safe = false; break; }
+                        previousT = t;
                     }
-                    if (safe && Math.Sqrt(spanLen) >= chord * 0.9999) continue;
-                    points.Add(src[i - 1]); anchor = i - 1; chord = Vector2.Distance(src[i - 1], src[i]);
+                    if (safe && Math.Sqrt(spanLengthSq) >= runLength * 0.9999) continue;
+                    points.Add(src[i - 1]); anchor = i - 1; runLength = Vector2.Distance(src[i - 1], src[i]);
                 }
                 points.Add(src[^1]); before += src.Length - 1L; after += points.Count - 1L;
                 if (points.Count < src.Length) paths[q] = p with { Points = [.. points] };

@@ -553,36 +553,36 @@ static class JobSupportPreview
         // max(0.2, 0.324) = 0.324 for nozzle 0.4 and step 1.2.
         float pad = Math.Max(edge * 0.5f, step * 0.27f);
         // Pillars stop two layers below the contact they serve, leaving a gap under the part.
-        const int absolutePositions = 2;
+        const int contactGapLayers = 2;
         int total = 0;
         var targets = Enumerable.Repeat(-1, cells).ToArray();
         var reached = Enumerable.Repeat(-1, cells).ToArray();
         // Layers ascend, so targets keeps the highest contact per cell, minus two; total counts
         // every contact on layer 2 and above.
-        for (int k = absolutePositions; k < contacts.Length; k++)
+        for (int k = contactGapLayers; k < contacts.Length; k++)
             for (int c = 0; c < cells; c++)
-                if (contacts[k][c]) { targets[c] = k - absolutePositions; total++; }
+                if (contacts[k][c]) { targets[c] = k - contactGapLayers; total++; }
         var pillars = Enumerable.Range(0, cells).Where(i => targets[i] >= 0).ToArray();
-        var verticalAnchors = new LayerSegment[cells];
-        var combinedAnchors = new LayerSegment[cells];
+        var xSegments = new LayerSegment[cells];
+        var ySegments = new LayerSegment[cells];
         var selected = new LayerSegment[cells];
-        var midpointOrigin = new bool[cells];
-        var nearestOrigin = new bool[cells];
-        var verticalNearest = Enumerable.Repeat(-1, cells).ToArray();
+        var xFree = new bool[cells];
+        var yFree = new bool[cells];
+        var yReached = Enumerable.Repeat(-1, cells).ToArray();
         foreach (int c in pillars)
         {
             float x = x0 + (c % w + 0.5f) * step, y = y0 + (c / w + 0.5f) * step;
-            verticalAnchors[c] = new LayerSegment(new Vector2(x - pad, y), new Vector2(x + pad, y));
-            combinedAnchors[c] = new LayerSegment(new Vector2(x, y - pad), new Vector2(x, y + pad));
+            xSegments[c] = new LayerSegment(new Vector2(x - pad, y), new Vector2(x + pad, y));
+            ySegments[c] = new LayerSegment(new Vector2(x, y - pad), new Vector2(x, y + pad));
             // An orientation is usable only if its segment stays at least half a nozzle inside the
             // bed; bed sizes are measured from 0.
-            midpointOrigin[c] = x - pad >= edgeHalf && x + pad + edgeHalf <= bedWidth
+            xFree[c] = x - pad >= edgeHalf && x + pad + edgeHalf <= bedWidth
                 && y >= edgeHalf && y + edgeHalf <= bedDepth;
-            nearestOrigin[c] = y - pad >= edgeHalf && y + pad + edgeHalf <= bedDepth
+            yFree[c] = y - pad >= edgeHalf && y + pad + edgeHalf <= bedDepth
                 && x >= edgeHalf && x + edgeHalf <= bedWidth;
         }
         var preview = new SupportContourClearance(layers, s.Nozzle, ct);
-        for (int target = 0; target < layers.Count - absolutePositions; target++)
+        for (int target = 0; target < layers.Count - contactGapLayers; target++)
         {
             ct.ThrowIfCancellationRequested();
             // Climbing layer by layer, an orientation is dropped for good at its first collision.
@@ -591,27 +591,27 @@ static class JobSupportPreview
             foreach (int c in pillars)
             {
                 if (target > targets[c]) continue;
-                if (midpointOrigin[c]) midpointOrigin[c] = preview.IsSegmentFree(target, verticalAnchors[c], edgeHalf);
-                if (nearestOrigin[c]) nearestOrigin[c] = preview.IsSegmentFree(target, combinedAnchors[c], edgeHalf);
+                if (xFree[c]) xFree[c] = preview.IsSegmentFree(target, xSegments[c], edgeHalf);
+                if (yFree[c]) yFree[c] = preview.IsSegmentFree(target, ySegments[c], edgeHalf);
                 // An exhausted clearance budget makes the collision results unreliable, so the
                 // whole column plan is abandoned.
                 if (preview.Exhausted) return null;
-                if (!contacts[target + absolutePositions][c]) continue;
-                if (midpointOrigin[c]) reached[c] = target;
-                if (nearestOrigin[c]) verticalNearest[c] = target;
+                if (!contacts[target + contactGapLayers][c]) continue;
+                if (xFree[c]) reached[c] = target;
+                if (yFree[c]) yReached[c] = target;
             }
         }
         foreach (int c in pillars)
         {
             // The X-direction segment is the default; the Y-direction segment wins only if it
             // reaches a strictly higher contact.
-            if (verticalNearest[c] > reached[c])
+            if (yReached[c] > reached[c])
             {
-                reached[c] = verticalNearest[c];
-                selected[c] = combinedAnchors[c];
+                reached[c] = yReached[c];
+                selected[c] = ySegments[c];
             }
             else
-                selected[c] = verticalAnchors[c];
+                selected[c] = xSegments[c];
         }
         var result = new LayerSegment[layers.Count][];
         int reuses = 0;
@@ -621,8 +621,8 @@ static class JobSupportPreview
             // A pillar occupies every layer from 0 up to its reached layer; a pillar that reached
             // nothing stays at -1 and appears on no layer.
             result[k] = pillars.Where(i => reached[i] >= k).Select(i => selected[i]).ToArray();
-            if (k + absolutePositions < contacts.Length)
-                reuses += pillars.Count(i => reached[i] >= k && contacts[k + absolutePositions][i]);
+            if (k + contactGapLayers < contacts.Length)
+                reuses += pillars.Count(i => reached[i] >= k && contacts[k + contactGapLayers][i]);
         }
         // Unresolved is contacts not served, plus all contacts on layer 1, which no pillar can
         // serve because pillars only start below layer 2 contacts.

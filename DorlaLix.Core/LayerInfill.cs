@@ -80,10 +80,10 @@ public static class LayerInfill
         settings = settings.Effective();
         if (ct.IsCancellationRequested) return null;
         if (!settings.InfillEnabled || settings.Infill <= 0 || lines.Length == 0) return Skip();
-        double trand = settings.Nozzle;
+        double nozzle = settings.Nozzle;
         // Builds one loop more than the wall count so the extra innermost loop can serve as the
         // infill boundary. A caller-supplied prepared result is used instead when given.
-        LayerWallResult f = prepared ?? LayerWalls.Build(lines, trand, settings.WallLoops + 1, ct, null, trand * 0.25);
+        LayerWallResult f = prepared ?? LayerWalls.Build(lines, nozzle, settings.WallLoops + 1, ct, null, nozzle * 0.25);
         if (f == null) return null;
         // Any wall warning except one starting with the prefix checked here makes the boundary
         // untrustworthy.
@@ -118,7 +118,7 @@ public static class LayerInfill
                 if (neighbourLines.Length == 0) return Skip();
                 // Zero loops: this only checks that the neighbour contour is unambiguous. Its
                 // walls are not used.
-                var neighbourWalls = LayerWalls.Build(neighbourLines, trand, 0, ct, null, 0);
+                var neighbourWalls = LayerWalls.Build(neighbourLines, nozzle, 0, ct, null, 0);
                 if (neighbourWalls == null) return null;
                 if (neighbourWalls.Warning != null)
                     return Skip($"Infill ausgelassen: Nachbarschicht {neighbour}/{total}, Schnitt Z={cz:F6} mm nicht eindeutig ({neighbourWalls.Warning}).");
@@ -181,14 +181,14 @@ public static class LayerInfill
             // With nozzle 0.4 and 20% infill, rows are 2.0 apart straight or 4.0 apart crossed.
             if (shape == "Gitter")
             {
-                if (Lines(false, 2 * trand / density)) Lines(true, 2 * trand / density);
+                if (Lines(false, 2 * nozzle / density)) Lines(true, 2 * nozzle / density);
             }
-            else Lines(index % 2 == 0, trand / density);
+            else Lines(index % 2 == 0, nozzle / density);
         }
         else if (shape == "Wabe")
         {
             // Hexagon circumradius, never below one nozzle width.
-            double radius = Math.Max(trand, 2 * trand / (Math.Sqrt(3) * density));
+            double radius = Math.Max(nozzle, 2 * nozzle / (Math.Sqrt(3) * density));
             double vx = Math.Sqrt(3) * radius, vy = 1.5 * radius;
             // vy is the column spacing and vx the row spacing. Index ranges are padded by 2 cells
             // so hexagons overlapping the box edge are included.
@@ -209,13 +209,13 @@ public static class LayerInfill
         }
         else if (shape is "Kubisch" or "Adaptiv kubisch")
         {
-            double period = 3 * trand / density;
+            double period = 3 * nozzle / density;
             // Layer mid-height drives the line offset, so the three line families shift with Z.
             double phase = (index - 0.5) * settings.Layer;
             bool adaptive = shape == "Adaptiv kubisch";
             // With nozzle 0.4 and 20% infill, period=6, threshold=max(1.2,3.3)=3.3 and
             // coarse=max(0.4,0.825)=0.825.
-            double threshold = Math.Max(3 * trand, period * 0.55), coarse = Math.Max(trand, threshold / 4);
+            double threshold = Math.Max(3 * nozzle, period * 0.55), coarse = Math.Max(nozzle, threshold / 4);
             for (int axis = 0; axis < 3 && !failed && !ct.IsCancellationRequested; axis++)
             {
                 // Three families with normals 120° apart; tangent runs along each line.
@@ -224,7 +224,7 @@ public static class LayerInfill
                 double a0 = corners.Min(p => System.Numerics.Vector2.Dot(p, normal)), a1 = corners.Max(p => System.Numerics.Vector2.Dot(p, normal));
                 // Projects the box corners onto normal and tangent to find which lines, and how
                 // long, cover the box. The length is padded by one nozzle width.
-                double b0 = corners.Min(p => System.Numerics.Vector2.Dot(p, tangent)) - trand, b1 = corners.Max(p => System.Numerics.Vector2.Dot(p, tangent)) + trand;
+                double b0 = corners.Min(p => System.Numerics.Vector2.Dot(p, tangent)) - nozzle, b1 = corners.Max(p => System.Numerics.Vector2.Dot(p, tangent)) + nozzle;
                 double offset = -phase / Math.Sqrt(2), first = Math.Ceiling((a0 - offset) / period), last = Math.Floor((a1 - offset) / period);
                 for (long line = (long)first; line <= last && !failed && !ct.IsCancellationRequested; line++)
                 {
@@ -260,7 +260,7 @@ public static class LayerInfill
             if (settings.EffectiveTopSkinLayers == 0) return Skip("Blitz: keine Deckschichten eingestellt.");
             // Looks ceil(6·nozzle/layer) layers up, clamped to 1..64. Nozzle 0.4 with layer 0.2
             // gives 12.
-            int scan = (int)Math.Min(64, Math.Max(1, Math.Ceiling(6 * trand / settings.Layer)));
+            int scan = (int)Math.Min(64, Math.Max(1, Math.Ceiling(6 * nozzle / settings.Layer)));
             int roofIndex = Math.Min(total, index + scan);
             // At the last layer there is no roof above, so nothing is built.
             if (roofIndex <= index) return Skip();
@@ -272,7 +272,7 @@ public static class LayerInfill
             var roof = LayerSkin.Build(meshes, topLines, roofIndex, total, top, settings, ct, null, intersect, false, null);
             if (roof == null) return null;
             if (roof.Warning != null) return Skip("Blitz: Deckbereich nicht eindeutig.");
-            double cell = Math.Max(4 * trand, 2 * trand / density);
+            double cell = Math.Max(4 * nozzle, 2 * nozzle / density);
             var pending = new Dictionary<(long X, long Y), List<System.Numerics.Vector2>>();
             foreach (var roofPath in roof.Paths)
             {
@@ -315,7 +315,7 @@ public static class LayerInfill
         {
             // Grid step is a sixteenth of the period. With nozzle 0.4 and 20% infill, period=6 and
             // step=0.375.
-            double period = Math.Max(4 * trand, 3 * trand / density), step = period / 16, omega = 2 * Math.PI / period;
+            double period = Math.Max(4 * nozzle, 3 * nozzle / density), step = period / 16, omega = 2 * Math.PI / period;
             double phase = omega * ((index - 0.5) * settings.Layer), sinZ = Math.Sin(phase), cosZ = Math.Cos(phase);
             // Gyroid implicit function evaluated at this layer's mid-height phase. Its zero
             // contour is the infill line.
@@ -358,10 +358,10 @@ public static class LayerInfill
         // Continuous rows are offered only for straight infill with spacing at most three nozzle
         // widths, i.e. at least one third density. The innermost loop and the neighbour masks are
         // passed on for validation.
-        if (connectRows && shape == "Geradlinig" && trand / density <= 3 * trand)
+        if (connectRows && shape == "Geradlinig" && nozzle / density <= 3 * nozzle)
         {
             var source = paths.Select(p => new FdmPath(new[] { p.A, p.B }, FdmPathKind.Infill, -1)).ToArray();
-            result = result with { Continuous = FdmRowSerpentine.Build(source, index % 2 == 0, trand / density,
+            result = result with { Continuous = FdmRowSerpentine.Build(source, index % 2 == 0, nozzle / density,
                 FdmRowSerpentine.MaskValidator(edges, masks.Skip(1).ToArray(), Array.Empty<LayerSegment[]>(), ct, true, false, 2000000L),
                 ct, .75, false) };
         }

@@ -48,7 +48,7 @@ public static class LayerSupports
         if (!float.IsFinite(minX) || !float.IsFinite(maxX))
             return Empty("Keine gültige Stützgeometrie.");
 
-        const int MaximumColumns = 1_000_000;
+        const int MaximumLayerCells = 1_000_000;
         const long MaximumCells = 12_000_000;
         // Pitch is three nozzle widths but at least 1.2, so a 0.4 nozzle gives 1.2 and a 0.6
         // nozzle gives 1.8; left and bottom snap down to a pitch multiple.
@@ -59,7 +59,7 @@ public static class LayerSupports
         var rows = Math.Ceiling((maxY - bottom) / pitch) + 1.0;
         // One layer grid is capped at a million cells and the whole stack at twelve million,
         // checked in double before any cast to int.
-        if (columns * rows * total > MaximumCells || columns * rows > MaximumColumns)
+        if (columns * rows * total > MaximumCells || columns * rows > MaximumLayerCells)
             return Empty("Stützvorschau zu groß für die aktuelle Rasterberechnung.");
 
         var gridColumns = (int)columns;
