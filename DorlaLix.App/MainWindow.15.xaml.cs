@@ -47,13 +47,13 @@ public partial class MainWindow
             int targetCount = mappings.Where((row) => row.SelectedIndex.HasValue).Select((row) => row.SelectedIndex.Value).Distinct()
                 .Count();
             mappingInfo.Text = (allAssigned ? $"{files.session.slots.Length} Projektfächer → {targetCount} ACE-Fächer. Wechsel, Turm und Druckdaten werden bei Umlenkung neu berechnet." : "Bitte alle Zielfächer auswählen.");
-            // Both buttons stay disabled until every row has a selection, so aul never sees a row
+            // Both buttons stay disabled until every row has a selection, so Confirm never sees a row
             // without one when the changer is used.
-            cancel.IsEnabled = allAssigned;
+            keepFiles.IsEnabled = allAssigned;
             start.IsEnabled = allAssigned;
         }
 
-        internal void aul(bool filesOnly)
+        internal void Confirm(bool filesOnly)
         {
             try
             {
@@ -97,18 +97,18 @@ public partial class MainWindow
         internal void StartClick(object a, RoutedEventArgs b)
         {
             // Confirms and starts the print.
-            this.aul(false);
+            this.Confirm(false);
         }
 
-        internal void CancelClick(object a, RoutedEventArgs b)
+        internal void KeepFilesClick(object a, RoutedEventArgs b)
         {
             // Confirms but only writes the files.
-            this.aul(true);
+            this.Confirm(true);
         }
 
         internal FdmAceRemapResult RemapForAce()
         {
-            // Reads the assignment that aul filled, so it is only meaningful after a successful
+            // Reads the assignment that Confirm filled, so it is only meaningful after a successful
             // confirm.
             return FdmAceRemap.Apply(files.session.job, files.session.project, files.session.profile, assignment, files.session.remapTower, files.session.remapMatrix);
         }
@@ -121,7 +121,7 @@ public partial class MainWindow
         }
     }
 
-    private sealed class db
+    private sealed class ImportLoad
     {
         public string path;
 
@@ -133,71 +133,69 @@ public partial class MainWindow
         /// The offset function is created on first use and stored here, so every part of one import
         /// shares the same instance.
         /// </summary>
-        public Func<Vector3, Vector3> aus;
+        public Func<Vector3, Vector3> shiftVertex;
 
-        internal IReadOnlyList<ImportedModel> aut()
+        internal IReadOnlyList<ImportedModel> Load()
         {
-            string modelPath = this.path;
-            uint[] palette = importPalette;
             // Loads without a cancellation option, so an import cannot be stopped once it has
             // started.
-            return ModelLoader.LoadObjectsWithColors(modelPath, default(global::System.Threading.CancellationToken), palette);
+            return ModelLoader.LoadObjectsWithColors(path, default(global::System.Threading.CancellationToken), importPalette);
         }
 
-        public db()
+        public ImportLoad()
         {
         }
     }
 
-    private sealed class dd
+    private sealed class ImportPartShift
     {
         public ImportedModel part;
 
-        public db auv;
+        public ImportLoad load;
 
-        internal Mesh auw()
+        internal Mesh ShiftedMesh()
         {
             Vector3[] vertices = this.part.Mesh.Vertices;
             Func<Vector3, Vector3> selector;
-            if ((selector = this.auv.aus) == null)
+            if ((selector = this.load.shiftVertex) == null)
             {
                 // Shifts every vertex by the import offset: an offset of (10, 0, 0) moves (1, 2,
                 // 3) to (11, 2, 3).
-                selector = (this.auv.aus = ((Vector3 v) => v + this.auv.offset));
+                selector = (this.load.shiftVertex = ((Vector3 v) => v + this.load.offset));
             }
             // Only the vertices are replaced; the face array is passed on as it is, so face
             // indices stay valid.
             return new Mesh(vertices.Select(selector).ToArray(), this.part.Mesh.Faces);
         }
 
-        public dd()
+        public ImportPartShift()
         {
         }
     }
 
-    private sealed class df
+    private sealed class ColorCleanupEdit
     {
-        public MainWindow aux;
+        public MainWindow owner;
 
         public SceneObject o;
 
-        public Func<byte, int, bool> auy;
+        public Func<byte, int, bool> changedFaceFilter;
 
-        internal async Task auz()
+        internal async Task RunAsync()
         {
-            dg previewState = new dg();
-            previewState.avb = this;
+            ColorCleanupPreview previewState = new ColorCleanupPreview();
+            previewState.edit = this;
             // The palette is copied, so later palette edits in the window do not change the
             // colours the preview draws with.
-            previewState.colors = (uint[])aux.palette.Clone();
+            previewState.colors = (uint[])owner.palette.Clone();
             previewState.preview = null;
-            ColorOptimizationDialog dialog = new ColorOptimizationDialog(aux, aux.camera, o.Mesh, o.Colors, o.OriginalVisual, (float)aux.IslandSize.Value, previewState.avc, aux.colorCleanupProtect, aux.colorCleanupAutomatic);
+            ColorOptimizationDialog dialog = new ColorOptimizationDialog(owner, owner.camera, o.Mesh, o.Colors, o.OriginalVisual, (float)owner.IslandSize.Value, previewState.BuildPreviewAsync, owner.colorCleanupProtect, owner.colorCleanupAutomatic);
             bool accepted = DialogLayoutStore.ShowDialog(dialog, true).GetValueOrDefault();
             // The dialog's settings are kept and saved even when the user cancels.
-            aux.IslandSize.Value = dialog.CleanupSize;
-            aux.colorCleanupProtect = dialog.ProtectDetails;
-            aux.colorCleanupAutomatic = dialog.AutomaticMode;
-            aux.SaveViewSettings();
+            owner.IslandSize.Value = dialog.CleanupSize;
+            owner.colorCleanupProtect = dialog.ProtectDetails;
+            owner.colorCleanupAutomatic = dialog.AutomaticMode;
+            owner.SaveViewSettings();
             if (!accepted)
             {
                 return;
@@ -210,46 +208,46 @@ public partial class MainWindow
                 return;
             }
             Func<byte, int, bool> changedFace;
-            if ((changedFace = this.auy) == null)
+            if ((changedFace = this.changedFaceFilter) == null)
             {
-                changedFace = (this.auy = this.ava);
+                changedFace = (this.changedFaceFilter = this.FaceChanged);
             }
             // Counts faces whose new colour differs from the old one at the same index: [1, 2, 2]
             // against [1, 1, 2] gives 1.
             int changed = result.Where(changedFace).Count();
-            await aux.ReplaceSelected(o.Mesh, result, null);
-            aux.Status.Text = $"Farboptimierung: {changed:N0} Dreiecke geändert · Rückgängig verfügbar.";
+            await owner.ReplaceSelected(o.Mesh, result, null);
+            owner.Status.Text = $"Farboptimierung: {changed:N0} Dreiecke geändert · Rückgängig verfügbar.";
         }
 
-        internal bool ava(byte v, int i)
+        internal bool FaceChanged(byte v, int i)
         {
             return v != this.o.Colors[i];
         }
 
-        public df()
+        public ColorCleanupEdit()
         {
         }
     }
 
-    private sealed class dg
+    private sealed class ColorCleanupPreview
     {
         public SolidColorMeshPreview preview;
 
         public uint[] colors;
 
-        public df avb;
+        public ColorCleanupEdit edit;
 
-        internal async Task<Model3D> avc(byte[] paint, global::System.Threading.CancellationToken ct)
+        internal async Task<Model3D> BuildPreviewAsync(byte[] paint, global::System.Threading.CancellationToken ct)
         {
             // The preview is built once on the first request and reused for every later paint
             // variant.
             if (preview == null)
             {
-                Vector3[] normals = await avb.aux.compute.FaceNormalsAsync(avb.o.Mesh, ct);
+                Vector3[] normals = await edit.owner.compute.FaceNormalsAsync(edit.o.Mesh, ct);
                 // Cancellation is checked between stages, so a request superseded during normal
                 // computation never builds or returns a model.
                 ct.ThrowIfCancellationRequested();
-                preview = await Task.Run(() => new SolidColorMeshPreview(avb.o.Mesh, normals, colors, false), ct);
+                preview = await Task.Run(() => new SolidColorMeshPreview(edit.o.Mesh, normals, colors, false), ct);
             }
             ct.ThrowIfCancellationRequested();
             Model3D model = await Task.Run(() => preview.Build(paint), ct);
@@ -257,87 +255,87 @@ public partial class MainWindow
             return model;
         }
 
-        public dg()
+        public ColorCleanupPreview()
         {
         }
     }
 
-    private sealed class dj
+    private sealed class RepairEdit
     {
-        public MainWindow avh;
+        public MainWindow owner;
 
         public SceneObject o;
 
-        public Func<Mesh, byte[], Task<Model3D>> avi;
+        public Func<Mesh, byte[], Task<Model3D>> previewBuilder;
 
-        internal async Task avj()
+        internal async Task RunAsync()
         {
             Func<Mesh, byte[], Task<Model3D>> buildPreview;
-            if ((buildPreview = this.avi) == null)
+            if ((buildPreview = this.previewBuilder) == null)
             {
-                buildPreview = (this.avi = this.avk);
+                buildPreview = (this.previewBuilder = this.BuildPreviewAsync);
             }
-            RepairPreviewDialog dialog = new RepairPreviewDialog(avh, avh.camera, o.Mesh, o.Colors, buildPreview, o.OriginalVisual);
+            RepairPreviewDialog dialog = new RepairPreviewDialog(owner, owner.camera, o.Mesh, o.Colors, buildPreview, o.OriginalVisual);
             if (!DialogLayoutStore.ShowDialog(dialog, true).GetValueOrDefault() || dialog.Result == null)
             {
                 return;
             }
             // Keeps the current face colours when the repair dialog returns none.
-            await avh.ReplaceSelected(dialog.Result, dialog.ResultColors ?? o.Colors, null);
+            await owner.ReplaceSelected(dialog.Result, dialog.ResultColors ?? o.Colors, null);
         }
 
-        internal async Task<Model3D> avk(Mesh m, byte[] paint)
+        internal async Task<Model3D> BuildPreviewAsync(Mesh m, byte[] paint)
         {
             // Uses no cancellation token, so a started preview always runs to completion.
-            Vector3[] normals = await avh.compute.FaceNormalsAsync(m, global::System.Threading.CancellationToken.None);
-            return await BuildColoredVisual(m, normals, paint, (uint[])avh.palette.Clone());
+            Vector3[] normals = await owner.compute.FaceNormalsAsync(m, global::System.Threading.CancellationToken.None);
+            return await BuildColoredVisual(m, normals, paint, (uint[])owner.palette.Clone());
         }
 
-        public dj()
+        public RepairEdit()
         {
         }
     }
 
-    private sealed class dm
+    private sealed class PaintRefinementEdit
     {
         public SceneObject o;
 
         public float edge;
 
-        public MainWindow avo;
+        public MainWindow owner;
 
-        public Func<(Mesh m, byte[] c)> avp;
+        public Func<(Mesh m, byte[] c)> refiner;
 
-        internal async Task avq()
+        internal async Task RunAsync()
         {
             Func<(Mesh m, byte[] c)> refine;
-            if ((refine = this.avp) == null)
+            if ((refine = this.refiner) == null)
             {
-                refine = (this.avp = this.avr);
+                refine = (this.refiner = this.Refine);
             }
             (Mesh m, byte[] c) refined = await Task.Run(refine);
             // Getting the same mesh instance back means nothing was refined, so nothing is
             // replaced.
             if (ReferenceEquals(refined.m, o.Mesh))
             {
-                avo.Status.Text = "Malauflösung unverändert (bereits fein oder Dreieckslimit).";
+                owner.Status.Text = "Malauflösung unverändert (bereits fein oder Dreieckslimit).";
                 return;
             }
-            await avo.ReplaceSelected(refined.m, refined.c, null);
-            avo.Status.Text = $"Malauflösung: {o.Mesh.Faces.Length:N0} → {refined.m.Faces.Length:N0} Dreiecke";
+            await owner.ReplaceSelected(refined.m, refined.c, null);
+            owner.Status.Text = $"Malauflösung: {o.Mesh.Faces.Length:N0} → {refined.m.Faces.Length:N0} Dreiecke";
         }
 
-        internal (Mesh m, byte[] c) avr()
+        internal (Mesh m, byte[] c) Refine()
         {
             return PaintMeshRefinement.Refine(this.o.Mesh, this.o.Colors, this.edge, 1500000);
         }
 
-        public dm()
+        public PaintRefinementEdit()
         {
         }
     }
 
-    private sealed class dp
+    private sealed class PlanePaintEdit
     {
         public SceneObject o;
 
@@ -347,41 +345,41 @@ public partial class MainWindow
 
         public byte slot;
 
-        public MainWindow avv;
+        public MainWindow owner;
 
-        public Func<(Mesh m, byte[] c)> avw;
+        public Func<(Mesh m, byte[] c)> painter;
 
-        internal async Task avx()
+        internal async Task RunAsync()
         {
             Func<(Mesh m, byte[] c)> paintPlane;
-            if ((paintPlane = this.avw) == null)
+            if ((paintPlane = this.painter) == null)
             {
-                paintPlane = (this.avw = this.avy);
+                paintPlane = (this.painter = this.Paint);
             }
             (Mesh m, byte[] c) painted = await Task.Run(paintPlane);
             // Getting the same mesh instance back means the band already had the chosen colour.
             if (ReferenceEquals(painted.m, o.Mesh))
             {
-                avv.Status.Text = "Ebene bereits in der gewählten Farbe.";
+                owner.Status.Text = "Ebene bereits in der gewählten Farbe.";
                 return;
             }
-            await avv.ReplaceSelected(painted.m, painted.c, null);
-            avv.Status.Text = $"Ebene eingefärbt · Z = {z:F2} mm · Dicke {thickness:F1} mm · Rückgängig verfügbar";
+            await owner.ReplaceSelected(painted.m, painted.c, null);
+            owner.Status.Text = $"Ebene eingefärbt · Z = {z:F2} mm · Dicke {thickness:F1} mm · Rückgängig verfügbar";
         }
 
-        internal (Mesh m, byte[] c) avy()
+        internal (Mesh m, byte[] c) Paint()
         {
             return PlanePainting.Paint(this.o.Mesh, this.o.Colors, this.z, this.thickness, this.slot, 4000000);
         }
 
-        public dp()
+        public PlanePaintEdit()
         {
         }
     }
 
-    private sealed class dr
+    private sealed class AceSlotViewBuilder
     {
-        public MainWindow awa;
+        public MainWindow owner;
 
         public FilamentInventory inventory;
 
@@ -389,17 +387,17 @@ public partial class MainWindow
 
         public string inventoryError;
 
-        internal AceSlotView awb(int i)
+        internal AceSlotView Build(int i)
         {
             // The printer's report may lack this slot, so reported can be null.
-            AceSlot reported = awa.aceSlots.FirstOrDefault((x) => x.Index == i);
-            uint slotColor = awa.palette[i];
+            AceSlot reported = owner.aceSlots.FirstOrDefault((x) => x.Index == i);
+            uint slotColor = owner.palette[i];
             // Splits a 0xRRGGBB value into channels: 0xFF8000 gives red 255, green 128, blue 0.
             Color swatch = Color.FromRgb((byte)(slotColor >> 16), (byte)(slotColor >> 8), (byte)slotColor);
             string reportedText = ((reported?.Color is uint reportedColor) ? $"ACE meldet #{reportedColor:X6} · {reported.Material}" : "Keine ACE-Farbe gemeldet");
             FilamentSpool? spool = inventory?.Mounted(key, i);
             // The colour mismatch check runs only when a spool is mounted in the slot.
-            bool wrongColor = spool != null && MainWindow.WrongSpoolColor(spool, i, awa.palette);
+            bool wrongColor = spool != null && MainWindow.WrongSpoolColor(spool, i, owner.palette);
             string remaining = ((spool == null) ? "Rest ?" : $"~ {spool.RemainingGrams:0.#} g");
             // With no spool, an inventory read error is shown if there was one; otherwise the text
             // says no spool is recorded.
@@ -410,58 +408,58 @@ public partial class MainWindow
         }
     }
 
-    private sealed class dt
+    private sealed class LanStatusReporter
     {
-        public MainWindow awd;
+        public MainWindow owner;
 
         public bool quick;
 
-        internal void awe(string message)
+        internal void Report(string message)
         {
             // LAN messages always reach the LAN status line and reach the main status bar only
             // when quick is set.
-            awd.LanStatus.Text = message;
+            owner.LanStatus.Text = message;
             if (quick)
             {
-                awd.Status.Text = message;
+                owner.Status.Text = message;
             }
         }
     }
 
-    private sealed class du
+    private sealed class AcePaletteEdit
     {
         public AceSlot[] result;
 
         public uint[] colors;
 
-        public dt awf;
+        public LanStatusReporter reporter;
 
-        internal string awg(int i)
+        internal string DescribeSlot(int i)
         {
             AceSlot aceSlot = result.FirstOrDefault((x) => x.Index == i);
             // Splits a flat slot index into unit and slot: i = 5 gives "ACE 2 · Fach 2".
             return $"ACE {i / 4 + 1} · Fach {i % 4 + 1}: " + ((aceSlot?.Color is uint reportedColor) ? $"#{reportedColor:X6} · {aceSlot.Material}" : "keine Farbe gemeldet");
         }
 
-        internal async Task awh()
+        internal async Task ApplyAsync()
         {
             // The snapshot is taken before the restore, so the state passed to Remember is the one
             // from before the palette change.
-            WorkspaceProject before = awf.awd.Snapshot();
-            await awf.awd.Restore(before with { Palette = colors });
+            WorkspaceProject before = reporter.owner.Snapshot();
+            await reporter.owner.Restore(before with { Palette = colors });
             // Runs only after Restore completes, so a restore that fails adds no undo entry.
-            awf.awd.Remember(before);
+            reporter.owner.Remember(before);
         }
 
-        public du()
+        public AcePaletteEdit()
         {
         }
     }
 
-    private sealed partial class ee
+    private sealed partial class CutContourRequestContext
     {
         public CutContourRequest request;
 
-        public MainWindow awt;
+        public MainWindow owner;
     }
 }

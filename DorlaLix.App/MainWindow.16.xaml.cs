@@ -115,7 +115,7 @@ public partial class MainWindow : Window
             UpdatePerformance();
         }
 
-        internal void LayerChanged(object sender, SelectionChangedEventArgs args)
+        internal void PerformanceInputChanged(object sender, SelectionChangedEventArgs args)
         {
             UpdatePerformance();
         }
@@ -235,7 +235,7 @@ public partial class MainWindow : Window
         }
 
         /// <summary>
-        /// Model-preparation values only. Numbers go into text boxes through rd, which SaveClick
+        /// Model-preparation values only. Numbers go into text boxes through CultureText, which SaveClick
         /// reads back with Parse, both in the current culture. The closing RefreshResinOptions
         /// makes the enabled states match the checkboxes, whatever events the assignments raised.
         /// </summary>
@@ -244,22 +244,22 @@ public partial class MainWindow : Window
             resinRaft.IsChecked = defaults.RaftEnabled;
             resinRaftContour.IsChecked = defaults.RaftContour;
             resinRaftEdge.IsChecked = defaults.RaftEdgeLift;
-            resinRaftThickness.Text = rd(defaults.RaftThickness);
-            resinRaftMargin.Text = rd(defaults.RaftMargin);
+            resinRaftThickness.Text = CultureText(defaults.RaftThickness);
+            resinRaftMargin.Text = CultureText(defaults.RaftMargin);
             resinSupports.IsChecked = defaults.SupportsEnabled;
             resinOptimize.IsChecked = defaults.OptimizeSupports;
-            resinTipLength.Text = rd(defaults.SupportTipLength);
+            resinTipLength.Text = CultureText(defaults.SupportTipLength);
             resinFoot.Value = defaults.SupportFootPercent;
-            resinFootHeight.Text = rd(defaults.SupportFootHeight);
-            resinModelLift.Text = rd(defaults.ModelLift);
-            resinSupportSpacing.Text = rd(defaults.SupportSpacing);
-            resinSupportDiameter.Text = rd(defaults.SupportDiameter);
+            resinFootHeight.Text = CultureText(defaults.SupportFootHeight);
+            resinModelLift.Text = CultureText(defaults.ModelLift);
+            resinSupportSpacing.Text = CultureText(defaults.SupportSpacing);
+            resinSupportDiameter.Text = CultureText(defaults.SupportDiameter);
             resinDense.IsChecked = defaults.DenseSupports;
             resinBracing.IsChecked = defaults.SupportBracing;
-            resinBraceDiameter.Text = rd(defaults.BraceDiameter);
-            resinSupportTip.Text = rd(defaults.SupportTipDiameter);
+            resinBraceDiameter.Text = CultureText(defaults.BraceDiameter);
+            resinSupportTip.Text = CultureText(defaults.SupportTipDiameter);
             resinHollow.IsChecked = defaults.HollowEnabled;
-            resinWall.Text = rd(defaults.WallThickness);
+            resinWall.Text = CultureText(defaults.WallThickness);
             RefreshResinOptions();
         }
 
@@ -501,7 +501,7 @@ public partial class MainWindow : Window
         /// <summary>
         /// The resin text boxes are written and read back in the current culture, as Text fills them.
         /// </summary>
-        internal static string rd(double value) => value.ToString(CultureInfo.CurrentCulture);
+        internal static string CultureText(double value) => value.ToString(CultureInfo.CurrentCulture);
         internal static double Parse(TextBox box) => double.Parse(box.Text, NumberStyles.Float, CultureInfo.CurrentCulture);
     }
 

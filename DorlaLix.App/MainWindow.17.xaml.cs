@@ -465,39 +465,39 @@ public partial class MainWindow : Window
         /// <summary>
         /// Option toggles render at once, without the debounce timer.
         /// </summary>
-        internal void OptionToggled1(object a, RoutedEventArgs b)
+        internal void SupportChecked(object a, RoutedEventArgs b)
         {
             Render();
         }
-        internal void OptionToggled2(object a, RoutedEventArgs b)
+        internal void SupportUnchecked(object a, RoutedEventArgs b)
         {
             Render();
         }
-        internal void OptionToggled3(object a, RoutedEventArgs b)
+        internal void InfillChecked(object a, RoutedEventArgs b)
         {
             Render();
         }
-        internal void OptionToggled4(object a, RoutedEventArgs b)
+        internal void InfillUnchecked(object a, RoutedEventArgs b)
         {
             Render();
         }
-        internal void OptionToggled5(object a, RoutedEventArgs b)
+        internal void SkinChecked(object a, RoutedEventArgs b)
         {
             Render();
         }
-        internal void OptionToggled6(object a, RoutedEventArgs b)
+        internal void SkinUnchecked(object a, RoutedEventArgs b)
         {
             Render();
         }
-        internal void OptionToggled7(object a, RoutedEventArgs b)
+        internal void WallsChecked(object a, RoutedEventArgs b)
         {
             Render();
         }
-        internal void OptionToggled8(object a, RoutedEventArgs b)
+        internal void WallsUnchecked(object a, RoutedEventArgs b)
         {
             Render();
         }
-        internal void OptionToggled9(object a, RoutedEventArgs b)
+        internal void WindowLoaded(object a, RoutedEventArgs b)
         {
             Render();
         }

@@ -115,7 +115,7 @@ namespace DorlaLix.App
                 // The first material whose name prefixes the spool's material is preselected. Any
                 // failure while loading the inventory is ignored and leaves index 0 selected.
                 var spool = FilamentInventory.Load(FilamentInventoryPath)
-                    .Mounted(FilamentPrinterKey, settings.Feed == "ACE" ? 0 : 8);
+                    .Mounted(FilamentPrinterKey, settings.Feed == "ACE" ? 0 : FilamentInventory.DirectSlot);
                 if (spool is not null)
                 {
                     var matched = CalibrationModels.Materials.FirstOrDefault(x =>
@@ -144,17 +144,17 @@ namespace DorlaLix.App
                 detailed.IsChecked = false;
                 // True only for real recipe kinds; the extra entries at or beyond Kinds.Length are
                 // fixed models that take no user parameters.
-                var anyType = type.SelectedIndex < FdmCalibrationRecipe.Kinds.Length;
+                var isRecipeKind = type.SelectedIndex < FdmCalibrationRecipe.Kinds.Length;
                 var temperature = FdmCalibrationRecipe.IsTemperatureKind(type.SelectedIndex);
-                step.IsEnabled = anyType;
-                layers.IsEnabled = anyType;
-                detailed.IsEnabled = anyType;
+                step.IsEnabled = isRecipeKind;
+                layers.IsEnabled = isRecipeKind;
+                detailed.IsEnabled = isRecipeKind;
                 material.IsEnabled = temperature;
                 // For the extra entries, index Kinds.Length selects the first fixed text and the
                 // vase and benchy entries share the second. Recipe kinds get texts by index; for
                 // kind 5 the hint includes the acceleration and speed values from the settings
                 // snapshot.
-                if (!anyType)
+                if (!isRecipeKind)
                     hint.Text = type.SelectedIndex == FdmCalibrationRecipe.Kinds.Length
                         ? "Filamenttest fest: Geschwindigkeit 200 mm/s, Volumenstrom 32 mm³/s, 12 Schichten. Das Ergebnis steht auf einem Tower oder als Funktionstest dauerhaft auf Platte 1."
                         : "Vaseninfill liegt vorne auf den internen Plattenpositionen drei und vier außerhalb des Modells. Der größte Benchy bleibt vollständig auf Platte 1.";
@@ -674,7 +674,7 @@ namespace DorlaLix.App
                         // CutContourWork compares the request's revision with the shared counter, so
                         // both the segment pass and the occlusion indexes stop early on the thread
                         // pool once a newer request exists.
-                        (result, index) = await Task.Run(() => new CutContourWork { awt = this, request = request }.Build());
+                        (result, index) = await Task.Run(() => new CutContourWork { owner = this, request = request }.Build());
                     }
                     catch (Exception error)
                     {
@@ -798,7 +798,7 @@ namespace DorlaLix.App
             // Nothing is drawn until a build has stored both segments and an occlusion index.
             if (cutScreen is null || cutContourSegments.Length == 0 || cutOcclusion.Length == 0) return;
             var visible = new StreamGeometry();
-            var view = new ej
+            var view = new CutView
             {
                 width = width, height = height, focal = focal, near = near, visible = visible,
                 origin3 = new System.Numerics.Vector3((float)eye.X, (float)eye.Y, (float)eye.Z)

@@ -45,7 +45,7 @@ public partial class MainWindow : Window
     /// </summary>
     private int[] PerformanceSlots(PrintSettings s)
     {
-        if (s.Feed != "ACE") return new[] { 8 };
+        if (s.Feed != "ACE") return new[] { FilamentInventory.DirectSlot };
         var used = items.SelectMany(o => o.Colors).Select(c => (int)c).Distinct().OrderBy(c => c).ToList();
         if (s.Supports != "Aus" && s.SupportSlot >= 0 && !used.Contains(s.SupportSlot)) used.Add(s.SupportSlot);
         return used.Where(c => c >= 0 && c < 8).ToArray();
@@ -148,7 +148,7 @@ public partial class MainWindow : Window
         ClearWand();
         float thickness = (float)PlanePaintThickness.Value;
         byte slot = (byte)SelectedSlot;
-        await RunEdit(new dp { o = o, z = z, thickness = thickness, slot = slot, avv = this }.avx);
+        await RunEdit(new PlanePaintEdit { o = o, z = z, thickness = thickness, slot = slot, owner = this }.RunAsync);
     }
     /// <summary>
     /// Draws the slab that a plane paint would colour: two rectangles at the slab's lower and upper
@@ -222,8 +222,8 @@ public partial class MainWindow : Window
         FilamentInventory? inventory = null; string? inventoryError = null;
         try { inventory = FilamentInventory.Load(FilamentInventoryPath); } catch (Exception ex) { inventoryError = ex.Message; }
         string key = FilamentPrinterKey;
-        // dr builds each slot's view: palette colour, reported ACE colour and the mounted spool.
-        AceSlotView View(int i) => new dr { awa = this, inventory = inventory, key = key, inventoryError = inventoryError }.awb(i);
+        // AceSlotViewBuilder builds each slot's view: palette colour, reported ACE colour and the mounted spool.
+        AceSlotView View(int i) => new AceSlotViewBuilder { owner = this, inventory = inventory, key = key, inventoryError = inventoryError }.Build(i);
         AceList1.ItemsSource = Enumerable.Range(0, 4).Select(View).ToArray();
         AceList2.ItemsSource = Enumerable.Range(4, 4).Select(View).ToArray();
     }
@@ -255,7 +255,7 @@ public partial class MainWindow : Window
         if (busy || Profile.Technology == PrintTechnology.Resin || !ReadAceButton.IsEnabled) return;
         bool quick = sender == QuickReadAceButton;
         // Messages go to the LAN status line, and to the main status bar for the quick button.
-        void Report(string text) => new dt { awd = this, quick = quick }.awe(text);
+        void Report(string text) => new LanStatusReporter { owner = this, quick = quick }.Report(text);
         string ip = (LanPrinters.SelectedItem as LanPrinter)?.Ip ?? PrinterIp.Text.Trim();
         if (!LanDiscovery.Private(ip)) { Report("Bitte lokalen Drucker auswählen oder IP eingeben."); return; }
         ReadAceButton.IsEnabled = false; DiscoverPrintersButton.IsEnabled = false;
@@ -278,7 +278,7 @@ public partial class MainWindow : Window
             if (result.Any(x => x.Color != null) && MessageBox.Show(this, $"{msg}\n\nGemeldete Farben übernehmen? Vorhandene Modellfarben werden entsprechend der Slot-Zuordnung angezeigt.", "ACE-Filamente", MessageBoxButton.YesNo) == MessageBoxResult.Yes)
             {
                 // The palette change is one undoable project edit.
-                await RunEdit(new du { result = result, colors = colors, awf = new dt { awd = this, quick = quick } }.awh);
+                await RunEdit(new AcePaletteEdit { result = result, colors = colors, reporter = new LanStatusReporter { owner = this, quick = quick } }.ApplyAsync);
                 // The palette is remembered for this IP and settings are saved only when the
                 // current palette equals the proposed colours after the edit run.
                 if (palette.SequenceEqual(colors))

@@ -57,18 +57,18 @@ public partial class MainWindow : Window
         3, 0, 4, 3, 4, 7
     };
 
-    private Point ProjectCutPoint(Point3D p, ref ej view)
+    private Point ProjectCutPoint(Point3D p, ref CutView view)
     {
         // Centre plus X·focal/Z, with Y flipped because screen y grows downward; e.g. width 800,
         // focal 500, X 1, Z 5 gives x 500. Z must be nonzero.
         return new Point(view.width * 0.5 + p.X * view.focal / p.Z, view.height * 0.5 - p.Y * view.focal / p.Z);
     }
 
-    private bool ClipSegmentToScreen(Point start, Point end, out double lo, out double hi, ref ej view)
+    private bool ClipSegmentToScreen(Point start, Point end, out double lo, out double hi, ref CutView view)
     {
         // Liang–Barsky style clipping: the parameter range starts as the whole segment [0,1] and
         // each edge test narrows it.
-        ek range;
+        ClipRange range;
         Vector delta = end - start;
         range.low = 0.0;
         range.high = 1.0;
@@ -81,7 +81,7 @@ public partial class MainWindow : Window
         return inside;
     }
 
-    private static bool ClipEdge(double p, double q, ref ek range)
+    private static bool ClipEdge(double p, double q, ref ClipRange range)
     {
         // A near-zero p means the segment runs parallel to this edge, so it is kept only if its
         // start is on the inner side and the range is left unchanged.
@@ -103,7 +103,7 @@ public partial class MainWindow : Window
         return range.low <= range.high;
     }
 
-    private bool IsCutPointVisible(Vector3 p, double depth, int face, ref ej view)
+    private bool IsCutPointVisible(Vector3 p, double depth, int face, ref CutView view)
     {
         Vector3 delta = p - view.origin3;
         float distance = delta.Length();
@@ -130,7 +130,7 @@ public partial class MainWindow : Window
         return true;
     }
 
-    private void AddCutStroke(Color color, double thickness, ref ej view)
+    private void AddCutStroke(Color color, double thickness, ref CutView view)
     {
         SolidColorBrush solidColorBrush = new SolidColorBrush(color);
         // Freezing makes the brush unmodifiable, so WPF can share it without change tracking.
@@ -224,7 +224,7 @@ public partial class MainWindow : Window
         };
     }
 
-    private static byte LerpByte(byte from, byte to, ref gy blend)
+    private static byte LerpByte(byte from, byte to, ref ByteBlend blend)
     {
         // E.g. 0 to 255 at t 0.5 gives 127.5, which rounds to even, 128.
         return (byte)Math.Round(from + ((to - from) * blend.t));
@@ -282,7 +282,7 @@ public partial class MainWindow : Window
         map[key] = (d, 1);
     }
 
-    private static void AddCapTriangles(int start, bool firstCap, ref hc mesh)
+    private static void AddCapTriangles(int start, bool firstCap, ref TubeCap mesh)
     {
         // Fan of sides−2 triangles around vertex start, and fewer than 3 sides adds none. firstCap
         // swaps the winding so the two caps face opposite ways; e.g. 4 sides give
@@ -389,7 +389,7 @@ public partial class MainWindow : Window
         return result;
     }
 
-    private static void AddMenuItem(string label, RoutedEventHandler handler, ref fk context)
+    private static void AddMenuItem(string label, RoutedEventHandler handler, ref MenuTarget context)
     {
         MenuItem menuItem = new()
         {
@@ -399,7 +399,7 @@ public partial class MainWindow : Window
         context.menu.Items.Add(menuItem);
     }
 
-    private Vector3D ToCameraSpace(Vector2 v, ref fv viewport, ref fw basis)
+    private Vector3D ToCameraSpace(Vector2 v, ref ViewportSize viewport, ref CameraBasis basis)
     {
         // Dot products with right, up and forward give camera-space coordinates, valid when those
         // axes are orthonormal.
@@ -407,7 +407,7 @@ public partial class MainWindow : Window
         return new Vector3D(Vector3D.DotProduct(vector3D, basis.right), Vector3D.DotProduct(vector3D, basis.up), Vector3D.DotProduct(vector3D, basis.forward));
     }
 
-    private Point ProjectCameraPoint(Vector3D v, ref fv viewport, ref fw basis)
+    private Point ProjectCameraPoint(Vector3D v, ref ViewportSize viewport, ref CameraBasis basis)
     {
         // Same pinhole formula as ProjectCutPoint, using this viewport's size and basis.focal; v.Z
         // must be nonzero.
@@ -454,35 +454,35 @@ public partial class MainWindow : Window
     /// The view the cut-contour helpers take by ref: pixel size, focal length, near distance, the
     /// eye in world space and the geometry the visible strokes are drawn from.
     /// </summary>
-    private struct ej { public double width, height, focal, near; public Vector3 origin3; public Geometry visible; }
+    private struct CutView { public double width, height, focal, near; public Vector3 origin3; public Geometry visible; }
 
     /// <summary>
     /// The parameter range [low, high] that ClipEdge narrows.
     /// </summary>
-    private struct ek { public double low, high; }
+    private struct ClipRange { public double low, high; }
 
     /// <summary>
     /// The blend factor t (0 to 1) that LerpByte uses.
     /// </summary>
-    private struct gy { public double t; }
+    private struct ByteBlend { public double t; }
 
     /// <summary>
     /// The tube mesh g a cap goes into and the number of vertices per ring.
     /// </summary>
-    private struct hc { public MeshGeometry3D g; public int sides; }
+    private struct TubeCap { public MeshGeometry3D g; public int sides; }
 
     /// <summary>
     /// The context menu AddMenuItem adds to.
     /// </summary>
-    private struct fk { public ContextMenu menu; }
+    private struct MenuTarget { public ContextMenu menu; }
 
     /// <summary>
     /// Viewport size in pixels.
     /// </summary>
-    private struct fv { public double w, h; }
+    private struct ViewportSize { public double w, h; }
 
     /// <summary>
     /// Camera basis, focal length in pixels and the Z height a 2D point is lifted to.
     /// </summary>
-    private struct fw { public Vector3D right, up, forward; public double focal, z; }
+    private struct CameraBasis { public Vector3D right, up, forward; public double focal, z; }
 }

@@ -206,7 +206,7 @@ public partial class MainWindow {
                     panel.Children.Add(leveling);
 
                     var buttons = new WrapPanel { HorizontalAlignment = HorizontalAlignment.Right };
-                    confirm.cancel = new Button { Content = "Nur Dateien behalten", Margin = new Thickness(4) };
+                    confirm.keepFiles = new Button { Content = "Nur Dateien behalten", Margin = new Thickness(4) };
                     confirm.start = new Button { Content = "Übertragen und starten", Margin = new Thickness(4) };
                     // Stays false unless set during the dialog. When true, files are written but
                     // nothing is uploaded.
@@ -218,8 +218,8 @@ public partial class MainWindow {
                         row.Changed += confirm.MappingChanged;
                     confirm.RefreshMappingInfo();
                     confirm.start.Click += confirm.StartClick;
-                    confirm.cancel.Click += confirm.CancelClick;
-                    buttons.Children.Add(confirm.cancel);
+                    confirm.keepFiles.Click += confirm.KeepFilesClick;
+                    buttons.Children.Add(confirm.keepFiles);
                     buttons.Children.Add(confirm.start);
                     panel.Children.Add(buttons);
 
@@ -331,7 +331,7 @@ public partial class MainWindow {
         public string folder;
         public List<AcePrintMappingRow> mappings;
         public TextBlock mappingInfo;
-        public Button cancel;
+        public Button keepFiles;
         public Button start;
         /// <summary>
         /// Per-slot ACE assignment that starts empty for each confirmation.

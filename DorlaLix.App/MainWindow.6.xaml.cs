@@ -94,7 +94,7 @@ public partial class MainWindow:System.Windows.Window
     var printerPage=new StackPanel{Margin=new Thickness(10)};
     tabs.Items.Add(new TabItem{Header="Drucker",Content=new ScrollViewer{Content=printerPage,VerticalScrollBarVisibility=ScrollBarVisibility.Auto}});
     printerPage.Children.Add(new TextBlock{Text="Druckverfahren",Margin=new Thickness(0,0,0,4)});
-    // Index 0 stands for FDM and index 1 for resin. The SwitchTechnology handler relies on this
+    // Index 0 stands for FDM and index 1 for resin. The TechnologySelectionChanged handler relies on this
     // order.
     technology=new ComboBox
     {
@@ -198,7 +198,7 @@ public partial class MainWindow:System.Windows.Window
     Header("Druckgeschwindigkeit");
     speedMode=Combo("Druckmodus",PrintSettings.SpeedModes,current.SpeedMode);
     Note("Qualität: ruhige Sichtflächen. Standard: ausgewogen. Hochgeschwindigkeit: schneller Druck. Tempo, Beschleunigung, Kurven, Leerfahrt und Arbeits-Volumenstrom werden automatisch abgestimmt.");
-    // This label is filled by UpdatePerformancePreview. The preview handlers are attached near the
+    // This label is filled by UpdatePerformance. The preview handlers are attached near the
     // end of the method.
     performanceInfo=new TextBlock{TextWrapping=TextWrapping.Wrap,Margin=new Thickness(0,5,0,5),FontWeight=FontWeights.SemiBold};
     panel.Children.Add(performanceInfo);
@@ -231,7 +231,7 @@ public partial class MainWindow:System.Windows.Window
     shape=Combo("Stützform",new[]{"Baum","Normal"},current.SupportShape);
     overhang=Range("Überhangwinkel zur Horizontalen (°) · Native",15,85,current.SupportOverhangAngle);
     // The child count is taken before Range adds its row, so strengthLabel becomes the first
-    // element of the tree-strength row. UpdateSupportStrengthVisibility can then hide the whole
+    // element of the tree-strength row. UpdateTreeStrengthVisibility can then hide the whole
     // row together with its note.
     int suppPanelIndex=panel.Children.Count;
     treeStrength=Range("Baumstützen-Stärke (% · Native)",50,150,current.TreeStrengthPercent);
@@ -287,7 +287,7 @@ public partial class MainWindow:System.Windows.Window
     towerSizeMode=Combo("Reinigungsturm-Größe",PrintSettings.TowerSizeModes,current.TowerSizeMode);
     Note("ACE: 2–4 verwendete Fächer = Minimal (16 × 16 mm), ab 5 = Standard (28 × 28 mm). Eine Farbe ohne Stützen = kein Turm. Bei direkter Spule gilt die manuelle Größe. Spülkapazität bleibt begrenzt.");
     // As with the supports, the saved vase flag stands in for the vase box that does not exist yet
-    // when UpdateTowerHollowState first runs.
+    // when UpdateTowerSizeMode first runs.
     vaseForTower=current.VaseMode;
     tower.SelectionChanged+=TowerSelectionChanged;
     feed.SelectionChanged+=FeedTowerSelectionChanged;
@@ -314,7 +314,7 @@ public partial class MainWindow:System.Windows.Window
     pattern=Combo("Füllmuster",PrintSettings.InfillPatterns.Select(PrintSettings.InfillLabel).ToArray(),PrintSettings.InfillLabel(current.InfillShape));
     walls=Range("Wandlinien",0,50,current.WallLoops);
     Note("Hohlraum: kein Infill, 4 Wandlinien empfohlen; automatische Baumstützen innen und außen.");
-    // The warning starts collapsed. UpdateWallWarning, which runs right below and on every wall or
+    // The warning starts collapsed. UpdateHollowState, which runs right below and on every wall or
     // hollow change, decides whether it shows.
     wallWarning=new TextBlock{Text="Empfehlung: 4 Wandlinien für mehr Stabilität. Weniger Wandlinien werden unverändert verwendet; bei kleinen Figuren individuell testen.",TextWrapping=TextWrapping.Wrap,Foreground=Brushes.DarkOrange,Margin=new Thickness(0,4,0,4),Visibility=Visibility.Collapsed};
     panel.Children.Add(wallWarning);
@@ -327,7 +327,7 @@ public partial class MainWindow:System.Windows.Window
     bridgeHint=new TextBlock{Text="Brückendruck ohne Infill: 4 Deckschichten empfohlen, keine Pflicht. Die gewählte Deckverstärkung bleibt unverändert.",TextWrapping=TextWrapping.Wrap,Foreground=Brushes.DarkOrange,Margin=new Thickness(0,4,0,4),Visibility=Visibility.Collapsed};
     panel.Children.Add(bridgeHint);
     // Hollow mode, the infill switch, the infill density and bridge creation all feed
-    // UpdateDensityState, so each toggle direction is wired separately.
+    // UpdateBridgeState, so each toggle direction is wired separately.
     hollow.Checked+=HollowCheckedForBridges;
     hollow.Unchecked+=HollowUncheckedForBridges;
     infillOn.Checked+=InfillOnChecked;
@@ -437,7 +437,7 @@ public partial class MainWindow:System.Windows.Window
     resinFootHeight=Text("Stützfußhöhe (mm)",resin.SupportFootHeight);
     Note("Verbreiterte Füße verbessern die Auflage – mit oder ohne Raft. Raft deckt alle Stützfüße ab. Die Bodenschichten und Belichtungsdauer stehen unter „Druckparameter“.");
     // Raft, supports and hollow all change which foot options apply, so each check and uncheck
-    // calls UpdateResinFootOptions.
+    // calls RefreshResinOptions.
     foreach(var option in new[]{resinRaft,resinSupports,resinHollow}){option.Checked+=ResinOptionChecked;option.Unchecked+=ResinOptionUnchecked;}
     RefreshResinOptions();
 
@@ -450,7 +450,7 @@ public partial class MainWindow:System.Windows.Window
     hollow.Click+=HollowClicked;
     // Every combo that affects speed, flow or material is wired to the preview, and the call below
     // fills it once up front.
-    foreach(var c in new[]{feed,nozzle,layer,supports,slot})c.SelectionChanged+=LayerChanged;
+    foreach(var c in new[]{feed,nozzle,layer,supports,slot})c.SelectionChanged+=PerformanceInputChanged;
     maxFlow.ValueChanged+=MaxFlowChanged;
     nozzleTemp.ValueChanged+=NozzleTempChanged;
     flow.ValueChanged+=FlowChanged;

@@ -24,7 +24,7 @@ public partial class MainWindow : Window
 {
     private sealed partial class CutContourWork
     {
-        public MainWindow awt = null!;
+        public MainWindow owner = null!;
         public CutContourRequest request = null!;
         /// <summary>
         /// Returns (null, null) as soon as cancellation is seen at any stage, so callers must treat
@@ -57,7 +57,7 @@ public partial class MainWindow : Window
                 // Reuses the index already cached for this mesh or builds one from the mesh
                 // through the factory, so repeated builds over the same meshes avoid rebuilding
                 // indexes.
-                orderedOcclusion.Add(awt.cutOcclusionCache.GetValue(sceneMesh, key => new CutOcclusionIndex(key)));
+                orderedOcclusion.Add(owner.cutOcclusionCache.GetValue(sceneMesh, key => new CutOcclusionIndex(key)));
             }
 
             return (segments, orderedOcclusion.ToArray());
@@ -69,7 +69,7 @@ public partial class MainWindow : Window
         /// </summary>
         internal bool IsCancelled()
         {
-            return Volatile.Read(ref awt.cutContourRevision) != request.Revision;
+            return Volatile.Read(ref owner.cutContourRevision) != request.Revision;
         }
     }
 
@@ -543,7 +543,7 @@ public partial class MainWindow : Window
         internal void UpdateBridgePitch()
         {
             double nozzleSize = nozzle.SelectedItem is double selected ? selected : settings.Nozzle;
-            double pitch = nozzleSize * 100 / Math.Clamp(bridgeDensity.Value, 20, 100);
+            double pitch = nozzleSize * 100 / Math.Clamp(bridgeDensity.Value, PrintSettings.MinBridgeDensityPercent, PrintSettings.MaxBridgeDensityPercent);
             bridgePitchInfo.Text = $"Brücken-Sollabstand (mm): {pitch:0.00}";
         }
 
@@ -789,16 +789,16 @@ public partial class MainWindow : Window
         {
             if (includeLayer)
             {
-                resinLayer.Text = rd(defaults.Layer);
+                resinLayer.Text = CultureText(defaults.Layer);
             }
 
-            exposure.Text = rd(defaults.ExposureSeconds);
-            bottomExposure.Text = rd(defaults.BottomExposureSeconds);
+            exposure.Text = CultureText(defaults.ExposureSeconds);
+            bottomExposure.Text = CultureText(defaults.BottomExposureSeconds);
             bottomLayers.Value = defaults.BottomLayers;
-            lift.Text = rd(defaults.LiftDistance);
-            liftSpeed.Text = rd(defaults.LiftSpeed);
-            resinRetract.Text = rd(defaults.RetractSpeed);
-            resinWait.Text = rd(defaults.WaitBeforeExposure);
+            lift.Text = CultureText(defaults.LiftDistance);
+            liftSpeed.Text = CultureText(defaults.LiftSpeed);
+            resinRetract.Text = CultureText(defaults.RetractSpeed);
+            resinWait.Text = CultureText(defaults.WaitBeforeExposure);
             UpdateExposureHint();
         }
 

@@ -65,10 +65,10 @@ public partial class MainWindow : Window
         // Gives world units per screen pixel at the centre's depth, since FieldOfView is the
         // horizontal angle; for example, 45°, depth 100 and width 1000 give 0.0828, so the
         // 58-pixel floor is about 4.8 units.
-        double pixelsPerUnit = 2 * Math.Tan(camera.FieldOfView * Math.PI / 360)
+        double unitsPerPixel = 2 * Math.Tan(camera.FieldOfView * Math.PI / 360)
             * centerDepth / View.ActualWidth;
         float radius = (float)Math.Max((max - min).Length() * .56,
-            pixelsPerUnit * 58);
+            unitsPerPixel * 58);
         // A centre at or behind the camera yields a zero or negative depth, so no rings are drawn.
         if (!float.IsFinite(radius) || radius <= 0) return;
 
@@ -203,9 +203,9 @@ public partial class MainWindow : Window
         up.Normalize();
         // Tangent of half the horizontal field of view; the vertical offset is scaled by
         // height/width, and a pointer at the view centre yields forward itself.
-        double height2 = Math.Tan(camera.FieldOfView * Math.PI / 360);
-        Vector3D ray = forward + right * ((2 * p.X / width - 1) * height2)
-            + up * ((1 - 2 * p.Y / height) * height2 * height / width);
+        double tanHalfFov = Math.Tan(camera.FieldOfView * Math.PI / 360);
+        Vector3D ray = forward + right * ((2 * p.X / width - 1) * tanHalfFov)
+            + up * ((1 - 2 * p.Y / height) * tanHalfFov * height / width);
         ray.Normalize();
         Vector3 a = RotationAxis(axis);
         Vector3D axis3 = new(a.X, a.Y, a.Z);

@@ -101,16 +101,16 @@ public partial class MainWindow : Window
         // interval.
         slider.ValueChanged+=preview.SliderChanged;
         // Checkbox toggles render at once.
-        support.Checked+=preview.OptionToggled1;
-        support.Unchecked+=preview.OptionToggled2;
-        infill.Checked+=preview.OptionToggled3;
-        infill.Unchecked+=preview.OptionToggled4;
-        skin.Checked+=preview.OptionToggled5;
-        skin.Unchecked+=preview.OptionToggled6;
-        walls.Checked+=preview.OptionToggled7;
-        walls.Unchecked+=preview.OptionToggled8;
+        support.Checked+=preview.SupportChecked;
+        support.Unchecked+=preview.SupportUnchecked;
+        infill.Checked+=preview.InfillChecked;
+        infill.Unchecked+=preview.InfillUnchecked;
+        skin.Checked+=preview.SkinChecked;
+        skin.Unchecked+=preview.SkinUnchecked;
+        walls.Checked+=preview.WallsChecked;
+        walls.Unchecked+=preview.WallsUnchecked;
         // The first layer is drawn only once the window has loaded.
-        w.Loaded+=preview.OptionToggled9;
+        w.Loaded+=preview.WindowLoaded;
         // On close, the timer is stopped and a running render is cancelled, so nothing redraws.
         w.Closed+=preview.WindowClosed;
         // The preview is modal, so this handler returns only after the window closes.
@@ -336,8 +336,7 @@ public partial class MainWindow : Window
         // The paths are built only once; a set first line means all six already exist.
         if (travelLines[0]!=null) return;
         System.Windows.Shapes.Path Line(System.Windows.Media.Brush brush,double width) {
-            var item=new System.Windows.Shapes.Path{Stroke=brush,StrokeThickness=width,StrokeStartLineCap=System.Windows.Media.PenLineCap.Round,StrokeEndLineCap=System.Windows.Media.PenLineCap.Round,IsHitTestVisible=false,Stretch=System.Windows.Media.Stretch.None};
-            return item;
+            return new System.Windows.Shapes.Path{Stroke=brush,StrokeThickness=width,StrokeStartLineCap=System.Windows.Media.PenLineCap.Round,StrokeEndLineCap=System.Windows.Media.PenLineCap.Round,IsHitTestVisible=false,Stretch=System.Windows.Media.Stretch.None};
         }
         // Index 0 holds normal moves, 1 retracts and 2 tool changes, matching the cyan, orange and
         // magenta counts in the info text.

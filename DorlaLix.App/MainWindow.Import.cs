@@ -63,16 +63,16 @@ namespace DorlaLix.App
             // Validate returns null for an acceptable job, otherwise a reason text. A further rule
             // applies without the ACE feed: all objects together must use exactly one distinct
             // colour. Up to five warnings with the block prefix are kept as extra diagnostics.
-            string culled = FdmMachineWriter.Validate(job, Profile, code);
-            if (culled is null && job.Settings.Feed != "ACE" && items.SelectMany(o => o.Colors).Distinct().ToArray().Length != 1)
-                culled = "Mehrfarbdruck benötigt ACE."; string?[] diagnostics = job.Warnings.Where(w => w.StartsWith("DRUCKSPERRE:", StringComparison.Ordinal)).Take(5).ToArray();
-            if (culled is not null)
+            string blockReason = FdmMachineWriter.Validate(job, Profile, code);
+            if (blockReason is null && job.Settings.Feed != "ACE" && items.SelectMany(o => o.Colors).Distinct().ToArray().Length != 1)
+                blockReason = "Mehrfarbdruck benötigt ACE."; string?[] diagnostics = job.Warnings.Where(w => w.StartsWith("DRUCKSPERRE:", StringComparison.Ordinal)).Take(5).ToArray();
+            if (blockReason is not null)
             {
                 // Diagnostics are only shown together with a block reason; with no diagnostics the
                 // detail text stays empty.
                 string detail = diagnostics.Length == 0 ? "" : "\n\nWeitere Diagnosen:\n" + string.Join("\n", diagnostics);
                 string feedNote = job.Settings.Feed == "ACE" ? "ACE bleibt als Zuführung aktiv. Kein Wechsel auf direkte Spule erforderlich." : "Zuführung: direkte Spule.";
-                MessageBox.Show(this, culled + "\n\n" + feedNote + detail, "Drucken gesperrt", MessageBoxButton.OK, MessageBoxImage.Warning);
+                MessageBox.Show(this, blockReason + "\n\n" + feedNote + detail, "Drucken gesperrt", MessageBoxButton.OK, MessageBoxImage.Warning);
                 return;
             }
             // The snapshot drives slot mapping. ProjectSlots throwing also blocks the print.
@@ -314,8 +314,8 @@ namespace DorlaLix.App
                         // change the live palette.
                         var importPalette = (uint[])palette.Clone();
                         // The loader is called for every supported path, including STL.
-                        var source = new db { path = path, importPalette = importPalette };
-                        IReadOnlyList<ImportedModel> raw = await Task.Run(source.aut);
+                        var source = new ImportLoad { path = path, importPalette = importPalette };
+                        IReadOnlyList<ImportedModel> raw = await Task.Run(source.Load);
                         if (closing) break;
                         var existingBounds = items.Select(i => i.Mesh.Bounds()).ToArray();
                         var importedBounds = raw.Select(r => r.Mesh.Bounds()).ToArray();
@@ -341,7 +341,7 @@ namespace DorlaLix.App
                         for (int j = 0; j < raw.Count; j++)
                         {
                             var part = raw[j];
-                            var next = await Task.Run(new dd { part = part, auv = source }.auw);
+                            var next = await Task.Run(new ImportPartShift { part = part, load = source }.ShiftedMesh);
                             var colors = new byte[part.Mesh.Faces.Length];
                             // first walks through the joined slots. Example: parts with 100 and 50
                             // faces get slots 0-99 and 100-149.
@@ -393,7 +393,7 @@ namespace DorlaLix.App
             if (busy || SelectedObject is not { } o) return;
             // The colour clean-up dialog previews the result, and an accepted change replaces the
             // object's colours as one undo step.
-            await RunEdit(new df { aux = this, o = o }.auz);
+            await RunEdit(new ColorCleanupEdit { owner = this, o = o }.RunAsync);
         }
 
         async void Repair_Click(object s, RoutedEventArgs e)
@@ -401,7 +401,7 @@ namespace DorlaLix.App
             if (busy || SelectedObject is not { } o) return;
             // The repair dialog previews the repaired mesh, and an accepted result replaces the
             // object as one undo step.
-            await RunEdit(new dj { avh = this, o = o }.avj);
+            await RunEdit(new RepairEdit { owner = this, o = o }.RunAsync);
         }
 
         void RefreshPalette()

@@ -354,10 +354,9 @@ public partial class MainWindow
             // paths per kind in that order.
             diagnosticLines.Add("Schicht;Z;Aussen;Innen;Boden;Deck;Skin;Infill;Stuetzen;Turm;Turmspuelen;Bodenhaftung;Innenbruecken");
             for(int i=0;i<fdmJob.Layers.Length;i++){var layer=fdmJob.Layers[i];
-                var up=diagnosticLines;
                 // Rows are 1-based, with Z in invariant culture: the first layer at 0.2 gives
                 // "1;0.200000;" followed by the counts.
-                up.Add($"{i+1};{layer.Z.ToString("F6",CultureInfo.InvariantCulture)};"+
+                diagnosticLines.Add($"{i+1};{layer.Z.ToString("F6",CultureInfo.InvariantCulture)};"+
                     string.Join(";",Enum.GetValues<FdmPathKind>().Select(kind=>layer.Paths.Count(p=>p.Kind==kind))));
             }
             File.WriteAllLines(diagnosticsPath,diagnosticLines);

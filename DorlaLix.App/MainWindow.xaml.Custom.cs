@@ -93,7 +93,7 @@ public partial class MainWindow
                 System.Windows.Media.Color.FromRgb(0x50, 0xD0, 0x40), System.Windows.Media.Color.FromRgb(0xFF, 0xD4, 0x2A), System.Windows.Media.Color.FromRgb(0xF0, 0x30, 0x25) };
             double position = Math.Clamp(speed / speedMax, 0, 1) * (stops.Length - 1);
             int low = Math.Min((int)position, stops.Length - 2);
-            var blend = new gy { t = position - low };
+            var blend = new ByteBlend { t = position - low };
             var (a, b) = (stops[low], stops[low + 1]);
             return System.Windows.Media.Color.FromRgb(LerpByte(a.R, b.R, ref blend), LerpByte(a.G, b.G, ref blend), LerpByte(a.B, b.B, ref blend));
         }
@@ -249,7 +249,7 @@ public partial class MainWindow
                 // The start cap is dropped when the path is closed or joins another wall. For
                 // per-point-Z paths it is also dropped when the layer below has such paths, which
                 // the path continues.
-                if (!closed && !startJoin && (path.PointZ == null || k == 0 || !job.Layers[k - 1].Paths.Any(p => p.PointZ != null))) { var cap = new hc { g = g, sides = sides }; AddCapTriangles(previous, true, ref cap); }
+                if (!closed && !startJoin && (path.PointZ == null || k == 0 || !job.Layers[k - 1].Paths.Any(p => p.PointZ != null))) { var cap = new TubeCap { g = g, sides = sides }; AddCapTriangles(previous, true, ref cap); }
                 for (var i = 1; i < points.Length; i++)
                 {
                     if (ct.IsCancellationRequested) return (null, "");
@@ -287,7 +287,7 @@ public partial class MainWindow
                 }
                 // The end cap mirrors the start-cap rule, using the layer above and treating the
                 // last layer as having nothing above it.
-                if (!closed && !endJoin && (path.PointZ == null || k + 1 >= job.Layers.Length || !job.Layers[k + 1].Paths.Any(p => p.PointZ != null))) { var cap = new hc { g = g, sides = sides }; AddCapTriangles(previous, false, ref cap); }
+                if (!closed && !endJoin && (path.PointZ == null || k + 1 >= job.Layers.Length || !job.Layers[k + 1].Paths.Any(p => p.PointZ != null))) { var cap = new TubeCap { g = g, sides = sides }; AddCapTriangles(previous, false, ref cap); }
             }
         }
 
@@ -321,7 +321,7 @@ public partial class MainWindow
         // from many paths.
         foreach (var (geometryKey, geometry) in geometries) { if (ct.IsCancellationRequested) return (null, ""); Bake(geometry, geometryKey); }
 
-        if (contour.Positions.Count > 0) { var m = Shape(contour, System.Windows.Media.Colors.Yellow); group.Children.Add(m); }
+        if (contour.Positions.Count > 0) group.Children.Add(Shape(contour, System.Windows.Media.Colors.Yellow));
 
         // Frozen models are read-only and can be handed to another thread; WPF requires this when
         // the build runs off the UI thread.

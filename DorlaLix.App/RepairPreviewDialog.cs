@@ -104,11 +104,11 @@ internal sealed class RepairPreviewDialog : Window
         controls.Children.Add(smoothPanel);
         smoothPanel.Visibility=Visibility.Collapsed;
 
-        // The sliders are created here because their fields are readonly; tl places them in the
+        // The sliders are created here because their fields are readonly; AddSlider places them in the
         // smoothing panel, which stays collapsed while topology repair is checked.
-        tolerance=tl("Formabweichung (mm)",0.005,0.5,0.15,0.005);
-        passes=tl("Glättungsdurchgänge",0,30,12,1);
-        angle=tl("Kantenschutz (Grad)",15,90,45,1);
+        tolerance=AddSlider("Formabweichung (mm)",0.005,0.5,0.15,0.005);
+        passes=AddSlider("Glättungsdurchgänge",0,30,12,1);
+        angle=AddSlider("Kantenschutz (Grad)",15,90,45,1);
         topology.Checked+=(_,_)=>
         {
             retryMesh=null;
@@ -336,7 +336,7 @@ internal sealed class RepairPreviewDialog : Window
     /// Creates a labelled snapping slider in the smoothing panel. ValueChanged is attached after
     /// Value is set, so building the sliders does not trigger Schedule.
     /// </summary>
-    private Slider tl(string name,double min,double max,double value,double tick)
+    private Slider AddSlider(string name,double min,double max,double value,double tick)
     {
         TextBlock label=new(){Text=$"{name}: {value:0.###}"};Slider s=new(){Minimum=min,Maximum=max,Value=value,TickFrequency=tick,IsSnapToTickEnabled=true};
         s.ValueChanged+=(_,_)=>{label.Text=$"{name}: {s.Value:0.###}";Schedule();};

@@ -49,7 +49,7 @@ sealed class StlCreatorDialog : Window
     /// </summary>
     readonly List<CreatorBlock> blocks = new();
     readonly ListBox list = new() { DisplayMemberPath = "Caption", MinHeight = 100 };
-    readonly ComboBox shape = new() { ItemsSource = DorlaLix.Core.CreatorBlock.Shapes.Concat(new[] { "Import" }).ToArray() };
+    readonly ComboBox shape = new() { ItemsSource = DorlaLix.Core.CreatorBlock.Shapes.Concat(new[] { DorlaLix.Core.CreatorBlock.ImportShape }).ToArray() };
     readonly CheckBox cut = new() { Content = "Transparent · Material abziehen" };
     /// <summary>
     /// Editor text boxes keyed W, D, H, X, Y, Z, Rx, Ry, Rz, Wall and Segments, filled by Fields in
@@ -357,7 +357,7 @@ sealed class StlCreatorDialog : Window
     void ApplyCreatorMesh(int i, CreatorBlock b, Mesh m)
     {
         var (lo, hi) = m.Bounds(); var size = NumericVector3.Max(hi - lo, new NumericVector3(.05f)); var center = (lo + hi) * .5f;
-        var valid = b with { Shape = "Import", Imported = m, Label = string.IsNullOrWhiteSpace(b.Label) ? b.Shape : b.Label, Width = size.X, Depth = size.Y, Height = size.Z, X = center.X, Y = center.Y, Z = center.Z, Rx = 0, Ry = 0, Rz = 0, Rounding = 0 };
+        var valid = b with { Shape = CreatorBlock.ImportShape, Imported = m, Label = string.IsNullOrWhiteSpace(b.Label) ? b.Shape : b.Label, Width = size.X, Depth = size.Y, Height = size.Z, X = center.X, Y = center.Y, Z = center.Z, Rx = 0, Ry = 0, Rz = 0, Rounding = 0 };
         string? reason = valid.Validate();
         if (reason is not null) throw new InvalidOperationException(reason);
         blocks[i] = valid; RefreshList(i); Rebuild();
@@ -1036,7 +1036,7 @@ sealed class StlCreatorDialog : Window
             var old = blocks[i]; string sh = shape.SelectedItem as string ?? old.Shape;
             // Text and Import blocks need a mesh, so they cannot be made by switching the shape of
             // a procedural block.
-            if ((sh == "Text" || sh == "Import") && old.Imported is null) throw new InvalidOperationException("Text oder Import über die Formenpalette hinzufügen.");
+            if ((sh == "Text" || sh == CreatorBlock.ImportShape) && old.Imported is null) throw new InvalidOperationException("Text oder Import über die Formenpalette hinzufügen.");
             var candidate = new CreatorBlock(sh, cut.IsChecked == true, N("W"), N("D"), N("H"), N("Wall"), int.Parse(values["Segments"].Text, System.Globalization.CultureInfo.CurrentCulture), N("X"), N("Y"), N("Z"), N("Rx"), N("Ry"), N("Rz"), currentColor, old.Imported, old.Label, 0);
             // The last constructor argument is the rounding, set here from the slider limited to
             // the new shape's MaxRounding.
@@ -1220,7 +1220,7 @@ sealed class StlCreatorDialog : Window
         bool flat = size.Z == 0;
         size = NumericVector3.Max(size, new NumericVector3(.05f));
         double z = flat ? 0 : size.Z * .5;
-        blocks.Add(new(kind, false, size.X, size.Y, size.Z, 2, 48, NextX(size.X), 0, z, 0, 0, 0, (uint)(kind is "Text" ? ShapeColor("Text") : 0x4FBDB6), m, label, 0));
+        blocks.Add(new(kind, false, size.X, size.Y, size.Z, 2, 48, NextX(size.X), 0, z, 0, 0, 0, kind is "Text" ? ShapeColor("Text") : 0x4FBDB6, m, label, 0));
         RefreshList(blocks.Count - 1); Rebuild(true);
     }
 
@@ -1247,7 +1247,7 @@ sealed class StlCreatorDialog : Window
                 var document = await Task.Run(() => CreatorYddDocument.Load(dialog.FileName));
                 if (closed || blocks.Count >= 40 || !CommitPending()) return;
                 var overview = new CreatorVertexDialog(document.Preview, document, Path.GetFileName(dialog.FileName), workDark) { Owner = this };
-                if (DialogLayoutStore.ShowDialog(overview, true) == true) AddMesh(overview.EditedMesh, "Import", Path.GetFileName(dialog.FileName));
+                if (DialogLayoutStore.ShowDialog(overview, true) == true) AddMesh(overview.EditedMesh, CreatorBlock.ImportShape, Path.GetFileName(dialog.FileName));
                 else Rebuild(); // preserve procedural preview if the user cancels the overview
                 return;
             }
@@ -1256,7 +1256,7 @@ sealed class StlCreatorDialog : Window
                 : ext is ".stl" or ".obj" or ".gltf" or ".glb" ? CreatorImport.Load(dialog.FileName)
                 : CreatorArtwork.Photo(dialog.FileName));
             if (closed || blocks.Count >= 40 || !CommitPending()) return;
-            AddMesh(imported, "Import", Path.GetFileName(dialog.FileName));
+            AddMesh(imported, CreatorBlock.ImportShape, Path.GetFileName(dialog.FileName));
         }
         catch (Exception ex) { if (!closed) status.Text = ex.Message; }
         finally
@@ -1331,8 +1331,7 @@ sealed class StlCreatorDialog : Window
     {
         // Saving first means structural changes are on disk before the possibly long build.
         SaveCreatorSessionNow();
-        var previous = calculation;
-        previous?.Cancel();
+        calculation?.Cancel();
         using var source = new CancellationTokenSource(); calculation = source;
         // Every build takes a new revision number, so only the newest pending build may publish
         // its result.
@@ -1576,10 +1575,10 @@ sealed class StlCreatorDialog : Window
         {
             Quad(left, front, right, back, -.12);
             Finish(workDark ? Color.FromRgb(54, 65, 75) : Color.FromRgb(211, 214, 218));
-            const double pitch = 10.0;
-            for (double x = Math.Ceiling(left / pitch) * pitch; x <= right; x += pitch)
+            const double gridSpacing = 10.0;
+            for (double x = Math.Ceiling(left / gridSpacing) * gridSpacing; x <= right; x += gridSpacing)
                 Quad(Math.Max(left, x - .14), front, Math.Min(right, x + .14), back, -.08);
-            for (double y = Math.Ceiling(front / pitch) * pitch; y <= back; y += pitch)
+            for (double y = Math.Ceiling(front / gridSpacing) * gridSpacing; y <= back; y += gridSpacing)
                 Quad(left, Math.Max(front, y - .14), right, Math.Min(back, y + .14), -.08);
             Finish(workDark ? Color.FromRgb(78, 91, 105) : Color.FromRgb(168, 175, 182));
             // Two wider strips mark the X and Y axes through the origin.
