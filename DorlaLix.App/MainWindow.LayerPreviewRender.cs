@@ -21,7 +21,7 @@ namespace DorlaLix.App;
 public partial class MainWindow : Window
 {
     /// <summary>
-    /// The layer preview window's state (fields in MainWindow.17.xaml.cs); every render request
+    /// The layer preview window's state (fields in MainWindow.DialogHelpers.cs); every render request
     /// draws through PreviewLayer.
     /// </summary>
     private sealed partial class LayerPreview
