@@ -344,7 +344,7 @@ namespace DorlaLix.App
                 {
                     // Demo models come with the name the slicer recognises (vase mode, flow tower).
                     var demo = new FdmDemoModels();
-                    model = demoName == "filament" ? demo.FilamentBarrier(Profile)
+                    model = demoName == "filament" ? demo.FlowFollowUpTower(Profile)
                         : demoName == "vase" ? demo.Vase(Profile)
                         : demo.Benchy(Profile);
                 }

@@ -250,16 +250,16 @@ public sealed class AdaptiveBrush
         // locking.
         Parallel.For(0, originalCount, new ParallelOptions { CancellationToken = ct }, i => { var f = original.Faces[i]; var v = original.Vertices; coverage[i] = tree.Classify(v[f.A], v[f.B], v[f.C], faceNormals[i]); });
 
-        var geometricSeeds = new bool[originalCount];
+        var reached = new bool[originalCount];
         var queue = new Queue<int>();
         foreach (var sample in raw)
         {
             int seed = sample.SeedFace;
             // Seeds are the stroke's own faces that have some coverage. Out-of-range or uncovered
             // seed indices are ignored and duplicates are queued once.
-            if (seed >= 0 && seed < originalCount && coverage[seed] != Outside && !geometricSeeds[seed])
+            if (seed >= 0 && seed < originalCount && coverage[seed] != Outside && !reached[seed])
             {
-                geometricSeeds[seed] = true;
+                reached[seed] = true;
                 queue.Enqueue(seed);
             }
         }
@@ -270,16 +270,16 @@ public sealed class AdaptiveBrush
             if ((visited & 1023) == 0) ct.ThrowIfCancellationRequested();
             int current = queue.Dequeue();
             foreach (int next in topology.Neighbors(current))
-                if (!geometricSeeds[next] && coverage[next] != Outside)
+                if (!reached[next] && coverage[next] != Outside)
                 {
-                    geometricSeeds[next] = true;
+                    reached[next] = true;
                     queue.Enqueue(next);
                 }
         }
 
         bool any = false;
         // Returns null when every reached face already has the slot colour.
-        for (int i = 0; i < originalCount; i++) if (geometricSeeds[i] && originalColors[i] != slot) { any = true; break; }
+        for (int i = 0; i < originalCount; i++) if (reached[i] && originalColors[i] != slot) { any = true; break; }
         if (!any) return null;
 
         var vertices = new List<Vector3>(original.Vertices);
@@ -292,7 +292,7 @@ public sealed class AdaptiveBrush
         {
             // Faces not reached, or already in the slot colour, become Outside and are never
             // reclassified; Inside faces take the slot colour at once.
-            byte cover = geometricSeeds[i] && originalColors[i] != slot ? coverage[i] : Outside;
+            byte cover = reached[i] && originalColors[i] != slot ? coverage[i] : Outside;
             byte color = cover == Inside ? slot : originalColors[i];
             work.Add(new WorkFace(original.Faces[i], i, color, cover));
         }

@@ -150,8 +150,8 @@ public sealed class ColorCleanupPipeline
             stack[0] = first; region[first] = first;
             var bounds = (Lo: new Vector3(float.PositiveInfinity), Hi: new Vector3(float.NegativeInfinity));
             // externalOnly survives only if the region is closed, touches exactly one other
-            // colour, and has no sharp border to it; displacement records that colour.
-            double componentArea = 0; int displacement = -1; bool externalOnly = true;
+            // colour, and has no sharp border to it; neighborColor records that colour.
+            double componentArea = 0; int neighborColor = -1; bool externalOnly = true;
             while (pointer < used)
             {
                 if ((pointer & 1023) == 0) ct.ThrowIfCancellationRequested();
@@ -166,7 +166,7 @@ public sealed class ColorCleanupPipeline
                     {
                         if (region[other] < 0) { region[other] = first; stack[used++] = other; }
                     }
-                    else { if (Sharp(f, other, SharpCos)) externalOnly = false; if (displacement < 0) displacement = source[other]; else if (displacement != source[other]) externalOnly = false; }
+                    else { if (Sharp(f, other, SharpCos)) externalOnly = false; if (neighborColor < 0) neighborColor = source[other]; else if (neighborColor != source[other]) externalOnly = false; }
                 }
             }
             float extent = (bounds.Hi - bounds.Lo).Length();
@@ -177,14 +177,14 @@ public sealed class ColorCleanupPipeline
             else protectedRegion[largest] = true;
             // A single face with a diagonal of at most 0.3 (for size 2), whose colour also appears
             // elsewhere.
-            bool protectedFeature = used == 1 && extent <= size * 0.15f && totals[color] > 1;
+            bool singleTinyFace = used == 1 && extent <= size * 0.15f && totals[color] > 1;
             // The area of a circle with diameter size; for size 2 this is about 3.14.
             double maxArea = Math.PI * size * size / 4;
             // With protectDetails, only single tiny faces pass. The face list is copied because
             // the stack is reused for the next region.
-            if (islandAllowed && externalOnly && displacement >= 0 && extent <= size && componentArea <= maxArea
-                && (!protectDetails || protectedFeature))
-                islands.Add(new Island(stack.AsSpan(0, used).ToArray(), (byte)displacement));
+            if (islandAllowed && externalOnly && neighborColor >= 0 && extent <= size && componentArea <= maxArea
+                && (!protectDetails || singleTinyFace))
+                islands.Add(new Island(stack.AsSpan(0, used).ToArray(), (byte)neighborColor));
         }
         int islandResult = 0;
         foreach (var island in islands)
@@ -235,11 +235,11 @@ public sealed class ColorCleanupPipeline
             if (diameter[f] > size) coarseBoundary++;
             else if (edgeClosed && !protectedRegion[f]) { boundary.Add(f); eligible[f] = true; }
         }
-        int displaced = 0, detail = 0, surface = 0;
+        int surfaceFaces = 0, tipFaces = 0, contourFaces = 0;
         // Mode 4 runs island merging plus all three stages, in the order 1, 2, 3.
-        if (mode is 1 or 4) detail = RemoveZigZagBands(2, SharpCos, 0.2f) + RemoveNarrowTransitions(2, SharpCos, 0.15f);
-        if (mode is 2 or 4) surface = RemoveZigZagBands(4, SharpCos, 0.02f) + RemoveNarrowTransitions(2, SharpCos, 0.02f) + RemoveZigZagBands(2, SharpCos, 0.02f);
-        if (mode is 3 or 4) displaced = RemoveZigZagBands(3, StrictCos, 0.01f);
+        if (mode is 1 or 4) tipFaces = RemoveZigZagBands(2, SharpCos, 0.2f) + RemoveNarrowTransitions(2, SharpCos, 0.15f);
+        if (mode is 2 or 4) contourFaces = RemoveZigZagBands(4, SharpCos, 0.02f) + RemoveNarrowTransitions(2, SharpCos, 0.02f) + RemoveZigZagBands(2, SharpCos, 0.02f);
+        if (mode is 3 or 4) surfaceFaces = RemoveZigZagBands(3, StrictCos, 0.01f);
         int changed = 0; double before = 0, after = 0;
         for (int f = 0; f < count; f++)
         {
@@ -257,7 +257,7 @@ public sealed class ColorCleanupPipeline
         }
         // The mode 1, 2 and 3 stage counts fill TipFaces, ContourFaces and SurfaceFaces
         // respectively.
-        return new ColorCleanupResult(colors, changed, islandResult, detail, surface, displaced, protectedRegions, coarseBoundary, before, after);
+        return new ColorCleanupResult(colors, changed, islandResult, tipFaces, contourFaces, surfaceFaces, protectedRegions, coarseBoundary, before, after);
 
         // Zwei benachbarte gleichfarbige Randfacetten innerhalb der Glättungsgröße übernehmen gemeinsam
         // die umgebende Farbe, wenn ihnen nur eine eigene Kante bleibt und die fremden Kanten überwiegen.

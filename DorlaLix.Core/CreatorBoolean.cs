@@ -193,10 +193,10 @@ internal static class CreatorBoolean
     /// </summary>
     private static bool Overlap(Mesh a, Mesh b)
     {
-        var (pos, max) = a.Bounds(); var (pos2, max2) = b.Bounds();
-        return pos.X <= max2.X + Eps && pos2.X <= max.X + Eps &&
-               pos.Y <= max2.Y + Eps && pos2.Y <= max.Y + Eps &&
-               pos.Z <= max2.Z + Eps && pos2.Z <= max.Z + Eps;
+        var (min, max) = a.Bounds(); var (min2, max2) = b.Bounds();
+        return min.X <= max2.X + Eps && min2.X <= max.X + Eps &&
+               min.Y <= max2.Y + Eps && min2.Y <= max.Y + Eps &&
+               min.Z <= max2.Z + Eps && min2.Z <= max.Z + Eps;
     }
 
     /// <summary>

@@ -23,8 +23,8 @@ public static class CreatorExtrusion {
 			float y0=ys[l],y1=ys[l+1],mid=(y0+y1)/2;if(y1-y0<1e-6f)continue;
 			// Edges crossing the band midpoint, sorted by x, pair up into inside intervals
 			// (even-odd rule). For example, a square gives one pair: its left and right sides.
-			var xs=edges.Where(e=>mid>Math.Min(e.A.Y,e.B.Y)&&mid<Math.Max(e.A.Y,e.B.Y)).OrderBy(e=>X(e,mid)).ToArray();
-			if(xs.Length%2!=0) throw new InvalidOperationException("Kontur nicht geschlossen."); for(int i=0;i<xs.Length;i+=2) {var b=xs[i];var t=xs[i+1];float bl=X(b,y0),br=X(t,y0),tr=X(t,y1),tl=X(b,y1);spans.Add((bl,br,tr,tl,l));rows[l].AddRange([bl,br]);rows[l+1].AddRange([tr,tl]);}
+			var crossing=edges.Where(e=>mid>Math.Min(e.A.Y,e.B.Y)&&mid<Math.Max(e.A.Y,e.B.Y)).OrderBy(e=>X(e,mid)).ToArray();
+			if(crossing.Length%2!=0) throw new InvalidOperationException("Kontur nicht geschlossen."); for(int i=0;i<crossing.Length;i+=2) {var left=crossing[i];var right=crossing[i+1];float bl=X(left,y0),br=X(right,y0),tr=X(right,y1),tl=X(left,y1);spans.Add((bl,br,tr,tl,l));rows[l].AddRange([bl,br]);rows[l+1].AddRange([tr,tl]);}
 		}
 		var vertices=new List<Vector3>();var faces=new List<Face>();Dictionary<(long X,long Y),int> ids=new();Dictionary<(int A,int B),(int Count,int A,int B)> edgeCount=new();int V(float x,float y){(long X,long Y) key=((long)Math.Round(x*10000),(long)Math.Round(y*10000));if(ids.TryGetValue(key,out int id))return id;id=vertices.Count;ids[key]=id;vertices.Add(new(x,y,height));return id;}
 		// T drops degenerate or clockwise triangles (cross product Z below 1e-8), so only

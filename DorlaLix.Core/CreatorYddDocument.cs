@@ -95,7 +95,7 @@ public sealed class CreatorYddDocument
             DrawableModelsBlock blocks = drawable.DrawableModels;
             // Picks the first non-empty level among High, Med, Low, VLow and Extra; if High is
             // empty and Med filled, Med's models become the visible preview.
-            DrawableModel[] generalModels = new[] { blocks.High, blocks.Med, blocks.Low, blocks.VLow, blocks.Extra }.FirstOrDefault(x => x != null && x.Length > 0);
+            DrawableModel[] visibleModels = new[] { blocks.High, blocks.Med, blocks.Low, blocks.VLow, blocks.Extra }.FirstOrDefault(x => x != null && x.Length > 0);
             foreach (DrawableModel model in drawable.AllModels ?? Array.Empty<DrawableModel>())
             {
                 foreach (DrawableGeometry geometry in model.Geometries ?? Array.Empty<DrawableGeometry>())
@@ -119,7 +119,7 @@ public sealed class CreatorYddDocument
                     }
                     // Start is the running total before this geometry, so a first geometry of 100
                     // vertices gets Start 0 and the next gets Start 100.
-                    result.Add(new Section(drawable, model, geometry, total, data.VertexCount, generalModels?.Contains(model) == true));
+                    result.Add(new Section(drawable, model, geometry, total, data.VertexCount, visibleModels?.Contains(model) == true));
                     // checked makes overflow throw, and the 1,500,000 cap over all levels bounds
                     // the flattened array.
                     total = checked(total + data.VertexCount); if (total > 1_500_000) { throw new InvalidDataException("YDD-Netz zu groß."); }
@@ -178,7 +178,7 @@ public sealed class CreatorYddDocument
         var remap = ids.Select((id, i) => (id, i)).ToDictionary(t => t.id, t => t.i);
         return new([.. ids.Select(i => vertices[i])], [.. Preview.Faces.Select(f => new Face(remap[f.A], remap[f.B], remap[f.C]))]);
     }
-    private static SharpDX.Vector4 Box(Vector3 p, float w)
+    private static SharpDX.Vector4 ToVector4(Vector3 p, float w)
     {
         return new(p.X, p.Y, p.Z, w);
     }
@@ -188,7 +188,7 @@ public sealed class CreatorYddDocument
     private static AABB_s Bounds(Vector3[] v, AABB_s old)
     {
         Vector3 min = v.Aggregate(Vector3.Min), max = v.Aggregate(Vector3.Max);
-        return new() { Min = Box(min, old.Min.W), Max = Box(max, old.Max.W) };
+        return new() { Min = ToVector4(min, old.Min.W), Max = ToVector4(max, old.Max.W) };
     }
     /// <summary>
     /// Rotates n by the rotation taking a onto b. For parallel a and b the cross product vanishes:
@@ -249,7 +249,7 @@ public sealed class CreatorYddDocument
                             var tangent = vertexData.GetVector4(i, 14);
                             Vector3 rotated = RotateNormal(new(tangent.X, tangent.Y, tangent.Z), normalsOld[i], normalsNew[i]);
                             // The tangent's W component is written back unchanged.
-                            vertexData.SetVector4(i, 14, Box(rotated, tangent.W));
+                            vertexData.SetVector4(i, 14, ToVector4(rotated, tangent.W));
                         }
                     }
                 }

@@ -103,7 +103,7 @@ namespace DorlaLix.Core
                     normal = normal.LengthSquared() > 1e-20f ? Vector3.Normalize(normal) : Vector3.UnitZ;
                     // Per-face colours are used only when the array has exactly one entry per
                     // face; otherwise every face is white.
-                    uint fallbackCol = colours != null && colours.Length == mesh.Faces.Length ? colours[f0 + local] : 0xFFFFFF;
+                    uint color = colours != null && colours.Length == mesh.Faces.Length ? colours[f0 + local] : 0xFFFFFF;
                     for (int j = 0; j < 3; j++)
                     {
                         int vi = local * 3 + j; var p = j == 0 ? pa : (j == 1 ? pb : pc);
@@ -113,7 +113,7 @@ namespace DorlaLix.Core
                         data.SetVector3(vi, 0, D(p)); data.SetVector3(vi, 3, D(normal));
                         // Splits 0xRRGGBB into bytes, so 0x336699 gives R=0x33, G=0x66, B=0x99,
                         // always with alpha 255.
-                        data.SetColour(vi, 4, new SharpDX.Color((byte)(fallbackCol>>16), (byte)(fallbackCol>>8), (byte)fallbackCol, (byte)255));
+                        data.SetColour(vi, 4, new SharpDX.Color((byte)(color>>16), (byte)(color>>8), (byte)color, (byte)255));
                         // UV0 is taken from the X and Y of the scaled position.
                         data.SetVector2(vi, 6, new SharpDX.Vector2(p.X, p.Y));
                     }
@@ -135,8 +135,8 @@ namespace DorlaLix.Core
             var drawable = new Drawable { Name = name, LightAttributes = new ResourceSimpleList64<LightAttributes>(), FileVFT=0x40573178, FileUnknown=1, ShaderGroup=group, BoundingBoxMin=D(lo), BoundingBoxMax=D(hi), BoundingCenter=D(center), BoundingSphereRadius=mesh.Vertices.Max(v=>Vector3.Distance(v/1000f,center)), LodDistHigh=9998,LodDistMed=9998,LodDistLow=9998,LodDistVlow=9998, FlagsHigh=1 };
             drawable.DrawableModels = new() { Owner = drawable, High = [model] };
             drawable.BuildAllModels(); drawable.BuildVertexDecls(); drawable.BuildRenderMasks();
-            var ymap = new YddFile { DrawableDict = new() { FileUnknown = 1, Hashes=[JenkHash.GenHash(name)], Drawables = new(){ data_items=[drawable] } } };
-            var ydd = ymap.Save();
+            var yddFile = new YddFile { DrawableDict = new() { FileUnknown = 1, Hashes=[JenkHash.GenHash(name)], Drawables = new(){ data_items=[drawable] } } };
+            var ydd = yddFile.Save();
             var preview = new CreatorYddDocument(ydd);
             // Parses the saved bytes again and rejects the result if it loads as skinned or its
             // preview face count differs from the input.

@@ -98,21 +98,21 @@ internal static class CutMeshPreparation
         // Sorted axes let each boundary edge use binary searches instead of scanning
         // every boundary vertex. Exact collinear vertices are kept as one
         // gap-free chain, including when several are inserted on the same edge.
-        int[][] splitFirstAxis = Enumerable.Range(0, 3)
+        int[][] sortedByAxis = Enumerable.Range(0, 3)
             .Select(axis => candidates.OrderBy(id => axis == 0 ? vertices[id].X : axis == 1 ? vertices[id].Y : vertices[id].Z).ToArray()).ToArray();
         float Comp(int id, int axis) => axis == 0 ? vertices[id].X : axis == 1 ? vertices[id].Y : vertices[id].Z;
         var splits = new Dictionary<(int A, int B), int[]>();
         long candidateChecks = 0;
         foreach ((int a, int b) in boundary)
         {
-            Vector3 a0 = vertices[a], ab = vertices[b], dir = ab - a0;
+            Vector3 a0 = vertices[a], b0 = vertices[b], dir = b0 - a0;
             double l2 = dir.LengthSquared();
             // A zero-length edge has no direction to project onto, so it is skipped.
             if (l2 <= 1e-8) continue;
             // Uses the axis along which the edge extends most; any vertex lying on the edge must
             // fall inside the edge's range on that axis, padded by Tol.
             int axis = Math.Abs(dir.X) >= Math.Abs(dir.Y) && Math.Abs(dir.X) >= Math.Abs(dir.Z) ? 0 : Math.Abs(dir.Y) >= Math.Abs(dir.Z) ? 1 : 2;
-            int[] axisIds = splitFirstAxis[axis];
+            int[] axisIds = sortedByAxis[axis];
             double lower = Math.Min(Comp(a, axis), Comp(b, axis)) - Tol, upper = Math.Max(Comp(a, axis), Comp(b, axis)) + Tol;
             // Lower-bound binary search for the first vertex whose coordinate is at least lower.
             // The loop below stops once it passes upper.
@@ -130,7 +130,7 @@ internal static class CutMeshPreparation
                 double t = Vector3.Dot(inner - a0, dir) / l2;
                 // Keeps only vertices strictly between the endpoints, within 1e-4 of the line, and
                 // not coinciding with either endpoint.
-                if (t <= 0 || t >= 1 || Vector3.DistanceSquared(inner, a0 + dir * (float)t) > 1e-8 || Vector3.DistanceSquared(inner, a0) <= 1e-8 || Vector3.DistanceSquared(inner, ab) <= 1e-8) continue;
+                if (t <= 0 || t >= 1 || Vector3.DistanceSquared(inner, a0 + dir * (float)t) > 1e-8 || Vector3.DistanceSquared(inner, a0) <= 1e-8 || Vector3.DistanceSquared(inner, b0) <= 1e-8) continue;
                 hits.Add((t, id));
             }
             // Sorting by t orders the inserted vertices from the lower index to the higher one,

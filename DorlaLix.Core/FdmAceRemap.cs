@@ -21,7 +21,7 @@ public static class FdmAceRemap
         // absent from the mapping are left unchanged below.
         if (old.Any(s => !mapping.TryGetValue(s, out int p) || p is < 0 or >= 8)) throw new InvalidOperationException("ACE: nicht alle Projektfächer sind zugeordnet.");
         PrintSettings s = source.Settings with { SupportSlot = mapping.TryGetValue(source.Settings.SupportSlot, out int support) ? support : source.Settings.SupportSlot };
-        WorkspaceProject p2 = project with { Objects = project.Objects.Select(o => o with { Colors = [.. o.Colors.Select(c => (byte)(mapping.TryGetValue(c, out int v) ? v : c))] }).ToArray(), Process = s };
+        WorkspaceProject remappedProject = project with { Objects = project.Objects.Select(o => o with { Colors = [.. o.Colors.Select(c => (byte)(mapping.TryGetValue(c, out int v) ? v : c))] }).ToArray(), Process = s };
         // An identity mapping needs no replanning when only one slot prints or the stored flush
         // volumes already equal the matrix. In that case the source job and the unmodified project
         // are returned.
@@ -66,6 +66,6 @@ public static class FdmAceRemap
         routed = FdmCoolingPlanner.Apply(routed, ct);
         routed = FdmSpeedPlanner.Apply(routed, ct);
         routed = FdmMotionStatistics.Apply(routed, ct);
-        return new FdmAceRemapResult(routed, p2);
+        return new FdmAceRemapResult(routed, remappedProject);
     }
 }

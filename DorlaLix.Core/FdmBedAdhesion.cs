@@ -44,7 +44,7 @@ public static class FdmBedAdhesion
     {
         // Builds a failure result: layers stay untouched, Complete is cleared, and the same text
         // is appended twice, once plainly and once with the blocking prefix.
-        FdmJob Bounded(string text) => job with
+        FdmJob Blocked(string text) => job with
         {
             Complete = false,
             Warnings = job.Warnings.Append("Bodenhaftung: " + text)
@@ -59,17 +59,17 @@ public static class FdmBedAdhesion
         // Only paths with at least two points count toward the footprint, so single-point paths
         // are ignored everywhere below.
         var drawn = first.Paths.Where(p => p.Points.Length >= 2).ToArray();
-        if (drawn.Length == 0) return Bounded("Keine Druckbahnen auf der ersten Schicht.");
+        if (drawn.Length == 0) return Blocked("Keine Druckbahnen auf der ersten Schicht.");
         float w = (float)s.Nozzle;
         if (w <= 0f || !float.IsFinite(w) ||
             drawn.Any(p => p.Points.Any(
                 v => !float.IsFinite(v.X) || !float.IsFinite(v.Y))))
-            return Bounded("Ungültige erste Schicht.");
+            return Blocked("Ungültige erste Schicht.");
         // Every generated ring uses the slot of the first drawn path. With the "ACE" feed, that
         // slot must lie in 0..7.
         int slot = drawn[0].Slot;
         if (s.Feed == "ACE" && (slot < 0 || slot > 7))
-            return Bounded("Erstes Filamentfach nicht bekannt; keine zusätzliche Bahn erzeugt.");
+            return Blocked("Erstes Filamentfach nicht bekannt; keine zusätzliche Bahn erzeugt.");
         bool autoMode = s.AdhesionMode == "Automatisch";
         bool useBrim = s.AdhesionMode == "Brim" || autoMode;
         // Rings are spaced at 90% of the nozzle width so that neighbours overlap. Example: w = 0.4
@@ -95,7 +95,7 @@ public static class FdmBedAdhesion
         // Rejects grids whose step would exceed w/2.8 (about 0.143 mm for a 0.4 nozzle), which
         // happens once the padded box exceeds roughly 271,000 mm² at that nozzle.
         if (step > w / 2.8f)
-            return Bounded("Rasterbudget überschritten; Brim/Skirt nicht erzeugt. Modelle separat slicen.");
+            return Blocked("Rasterbudget überschritten; Brim/Skirt nicht erzeugt. Modelle separat slicen.");
         // The + 1 makes both box edges grid nodes. Node (xx, yy) sits at x0 + xx*step, y0 +
         // yy*step.
         int nx = (int)Math.Ceiling((maxX - x0) / step) + 1;
@@ -103,7 +103,7 @@ public static class FdmBedAdhesion
         // At least 3 nodes per axis keeps the cell loops and bilinear sampling meaningful. The
         // long product cannot overflow before the budget check.
         if (nx < 3 || ny < 3 || (long)nx * ny > GridBudget)
-            return Bounded("Rasterbudget überschritten; keine Haftungsbahnen.");
+            return Blocked("Rasterbudget überschritten; keine Haftungsbahnen.");
         int total = nx * ny;
 
         // Mask: 1 printed, 2 outside (reachable from the border), 0 enclosed hole.
@@ -125,7 +125,7 @@ public static class FdmBedAdhesion
                 float segLen = ab.Length();
                 float ab2 = ab.LengthSquared();
                 if (!float.IsFinite(segLen))
-                    return Bounded("Ungültige Bahnlänge.");
+                    return Blocked("Ungültige Bahnlänge.");
                 // Samples lie at most one step apart along the segment, so consecutive windows
                 // overlap and no node beside the segment is missed.
                 int subdivisions = Math.Max(
@@ -159,7 +159,7 @@ public static class FdmBedAdhesion
             }
         }
         // Fails when every path was too thin to cover any node.
-        if (!mask.Contains((byte)1)) return Bounded("Keine rasterbare Bodenfläche.");
+        if (!mask.Contains((byte)1)) return Blocked("Keine rasterbare Bodenfläche.");
         // After the fill, 0 means an enclosed hole. Holes are seeded like printed cells below, so
         // no ring is placed inside them.
         FillEnclosed(mask, nx, ny, ct);
@@ -184,7 +184,7 @@ public static class FdmBedAdhesion
             };
         }
         if (autoMode && bedRegions.Length == 0)
-            return Bounded("Automatische Haftungsbewertung nicht möglich; Brim manuell wählen.");
+            return Blocked("Automatische Haftungsbewertung nicht möglich; Brim manuell wählen.");
 
         // Felzenszwalb-Huttenlocher squared Euclidean distance transform from
         // the printed and enclosed cells.
@@ -246,7 +246,7 @@ public static class FdmBedAdhesion
                 points += loop.Length;
                 // Caps the total number of ring points across all rings.
                 if (points > 1_000_000)
-                    return Bounded("Bahn-Budget überschritten; keine Haftungsbahnen.");
+                    return Blocked("Bahn-Budget überschritten; keine Haftungsbahnen.");
                 rings.Add(new FdmPath(
                     loop, FdmPathKind.Adhesion, slot));
             }
@@ -257,7 +257,7 @@ public static class FdmBedAdhesion
             : useBrim ? "Brim" : "Skirt";
         // Zero rings is a blocking failure. The message depends on whether bed edges caused it.
         if (rings.Count == 0)
-            return Bounded(blockedByBed > 0
+            return Blocked(blockedByBed > 0
                 ? mode + " passt nicht vollständig auf die Druckplatte. Modell(e) weiter nach innen verschieben."
                 : mode + " konnte nicht aus geschlossenen Konturen erzeugt werden.");
         // Order the rings from the start of the first printed path.

@@ -72,8 +72,7 @@ public static class FdmCalibration {
         // stage 2; templates look up the stage at mid-layer height.
         var layers=job.Layers.Select((l,i)=>{int st=r.Template==""||r.IsQuick? i/r.LayersPerStage:r.StageAt(l.Z-l.Height*0.5); return l with{CalibrationStage=st,CalibrationSpeed=r.Kind=="Temperatur"||r.IsFlow?0:values[st],PlannedNozzleTemp=r.Kind=="Temperatur"?values[st]:job.Settings.NozzleTemp};}).ToArray();
         if(r.Template=="Long") layers=FdmCalibrationPaths.CombineStraightWalls(layers);
-        var result=job with{Layers=layers,Calibration=r};
-        return result with{Warnings=[.. job.Warnings,$"Kalibrierung {r.Kind}: {string.Join(" / ",values)} {r.Unit}, {r.StageHeight:F2} mm je Stufe. {(r.IsFlow?"Nur für diesen Test: stufenweise Volumenstromgrenze (Normalprofil unverändert)." : "Volumenstromlimit bleibt wirksam.")} Erste Schicht und Beschleunigung bleiben wirksam. Sollwerte, Messung am Druckstück erforderlich; Maschinenexport separat geprüft."]};
+        return job with{Layers=layers,Calibration=r,Warnings=[.. job.Warnings,$"Kalibrierung {r.Kind}: {string.Join(" / ",values)} {r.Unit}, {r.StageHeight:F2} mm je Stufe. {(r.IsFlow?"Nur für diesen Test: stufenweise Volumenstromgrenze (Normalprofil unverändert)." : "Volumenstromlimit bleibt wirksam.")} Erste Schicht und Beschleunigung bleiben wirksam. Sollwerte, Messung am Druckstück erforderlich; Maschinenexport separat geprüft."]};
     }
 
     /// <summary>

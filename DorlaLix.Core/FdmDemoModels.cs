@@ -9,7 +9,7 @@ namespace DorlaLix.Core;
 
 public sealed class FdmDemoModels
 {
-    public (Mesh Mesh, string Name) FilamentBarrier(PrinterProfile profile)
+    public (Mesh Mesh, string Name) FlowFollowUpTower(PrinterProfile profile)
     {
         var (start, end, step, layers) = FdmCalibrationRecipe.DefaultValues(FdmCalibrationRecipe.Kinds.Length);
         var recipe = new FdmCalibrationRecipe("Volumenstrom", start, end, step, layers, FdmCalibrationRecipe.DialogLayer, "Long");

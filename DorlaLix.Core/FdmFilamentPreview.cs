@@ -163,7 +163,7 @@ public static class FdmFilamentPreview
             // so the line crosses a path that runs along X.
             var normal = new Vector2(-tangent.Y, tangent.X);
             // best starts at the cast limit and shrinks to the closest crossing, which tightens
-            // the pruning at 117.
+            // the pruning in Search.
             float best = maxDistance;
             byte slot = 0;
             bool found = false;
@@ -361,11 +361,11 @@ public static class FdmFilamentPreview
         var layers = new FdmLayer[job.Layers.Length];
         double[] lengths = new double[8];
         // last is the slot of the previous emitted path; -1 makes the next path count no switch.
-        int switches = 0, last = -1, unassigned = 0, shortGaps = 0, infillIllogical = 0, infillAssigned = 0, solidAligned = 0;
+        int switches = 0, last = -1, unassigned = 0, shortGaps = 0, infillWithoutWalls = 0, infillAssigned = 0, solidAligned = 0;
         List<FdmPath> paths;
 
         // Each layer is sampled at SampleZ, otherwise at mid-height: Z 0.6 and Height 0.2 give
-        // 0.5. The binary search at 284 needs these heights in ascending order.
+        // 0.5. The binary search below needs these heights in ascending order.
         double[] layerZ = job.Layers.Select(static l => l.SampleZ ?? (l.Z - l.Height * 0.5)).ToArray();
 
         var layersAt = Enumerable.Range(0, layerZ.Length).Select(static _ => new List<(int, int)>()).ToArray();
@@ -380,8 +380,8 @@ public static class FdmFilamentPreview
                     // Checks for cancellation once every 1024 faces.
                     if ((f & 0x3ff) == 0) ct.ThrowIfCancellationRequested();
                     Face face = mesh.Faces[f];
-                    double lo = mesh.Vertices[face.A].Z, re = mesh.Vertices[face.B].Z, mi = mesh.Vertices[face.C].Z;
-                    double min = Math.Min(lo, Math.Min(re, mi)), max = Math.Max(lo, Math.Max(re, mi));
+                    double za = mesh.Vertices[face.A].Z, zb = mesh.Vertices[face.B].Z, zc = mesh.Vertices[face.C].Z;
+                    double min = Math.Min(za, Math.Min(zb, zc)), max = Math.Max(za, Math.Max(zb, zc));
                     // A flat face never lies strictly on both sides of a sample height, so it is
                     // skipped.
                     if (min == max) continue;
@@ -439,7 +439,7 @@ public static class FdmFilamentPreview
             paths = new List<FdmPath>();
             // Keyed by path index, so the main loop can emit retagged walls in the original path
             // order.
-            var reTaggedObjects = new Dictionary<int, List<FdmPath>>();
+            var retaggedWalls = new Dictionary<int, List<FdmPath>>();
             var anchorEdges = new List<Edge>();
             var infillAnchors = new List<Edge>();
 
@@ -456,7 +456,7 @@ public static class FdmFilamentPreview
                     // Outer walls cast across their own direction onto the sliced edges, and their
                     // short fragments are merged.
                     var retagged = ProjectPath(q, objectIndex, project: true);
-                    reTaggedObjects[pi] = retagged;
+                    retaggedWalls[pi] = retagged;
                     AddEdges(retagged, anchorEdges);
                     AddEdges(retagged, infillAnchors);
                 }
@@ -472,7 +472,7 @@ public static class FdmFilamentPreview
                     // Without projection each sample takes the nearest surface edge, and no
                     // fragments are merged.
                     var retagged = ProjectPath(p, surface, project: false);
-                    reTaggedObjects[pi] = retagged;
+                    retaggedWalls[pi] = retagged;
                     AddEdges(retagged, infillAnchors);
                 }
             }
@@ -517,7 +517,7 @@ public static class FdmFilamentPreview
                 // the end; resetting last keeps it out of the switch count.
                 if (objectIndex is null) { unassigned++; paths.Add(pt); last = -1; continue; }
 
-                if (reTaggedObjects.TryGetValue(pti, out var retaggedRuns))
+                if (retaggedWalls.TryGetValue(pti, out var retaggedRuns))
                 {
                     foreach (var rt in retaggedRuns)
                         EmitWhole(rt.Points, rt.Kind, (byte)rt.Slot, rt.Width);
@@ -531,13 +531,13 @@ public static class FdmFilamentPreview
                     // Without wall edges the cross-section's edges stand in.
                     var drape = clipAnchors ?? objectIndex;
                     // Counts infill and bridge paths that fall back to the sliced edges.
-                    if (clipAnchors is null) infillIllogical++;
-                    var runArea = new double[8];
+                    if (clipAnchors is null) infillWithoutWalls++;
+                    var slotLength = new double[8];
                     for (int pi = 1; pi < pt.Points.Length; pi++)
                     {
                         ct.ThrowIfCancellationRequested();
-                        var lo = pt.Points[pi - 1]; var re = pt.Points[pi];
-                        double span = Vector2.Distance(lo, re);
+                        var segStart = pt.Points[pi - 1]; var segEnd = pt.Points[pi];
+                        double span = Vector2.Distance(segStart, segEnd);
                         if (span <= 0) continue;
                         // Samples about one nozzle apart, never closer than 0.2. Example: a 1.0 mm
                         // segment with nozzle 0.4 gives 3 samples at 1/6, 1/2 and 5/6, each adding
@@ -546,11 +546,11 @@ public static class FdmFilamentPreview
                         for (int s = 0; s < count; s++)
                         {
                             if ((s & 0xff) == 0) ct.ThrowIfCancellationRequested();
-                            runArea[drape.Nearest(Vector2.Lerp(lo, re, (s + .5f) / count)).Slot] += span / count;
+                            slotLength[drape.Nearest(Vector2.Lerp(segStart, segEnd, (s + .5f) / count)).Slot] += span / count;
                         }
                     }
                     // The slot with the most sampled length wins; ties go to the lowest slot.
-                    byte choice = (byte)Array.IndexOf(runArea, runArea.Max());
+                    byte choice = (byte)Array.IndexOf(slotLength, slotLength.Max());
                     EmitWhole(pt.Points, pt.Kind, choice, pt.Width);
                     infillAssigned++;
                     continue;
@@ -572,7 +572,7 @@ public static class FdmFilamentPreview
         warnings.Add("Filamentvorschau: Außenwand-Normalprojektion auf eingefärbte Schnittkontur; Innenwände folgen Außenwänden. Deckflächen sind Näherungen. Infill übernimmt pro zusammenhängender Bahn genau einen wandgewichteten Filamentslot. Stützfilament Auto = häufigster Modellslot. Wechsel und Spülmengen werden anschließend geplant.");
         warnings.Add($"Farbkontinuität: {shortGaps} kurze alternierende Außenwand-Farbfragmente bis {job.Settings.Nozzle:F3} mm zusammengeführt (einschließlich Kontur-Naht).");
         warnings.Add($"Vollmaterial-Farbkontinuität: {solidAligned:N0} zu kurze Farbläufe an benachbarte Farbe angeschlossen; Geometrie erhalten, Außenwandfarben unverändert.");
-        warnings.Add($"Infill-Farbzuordnung: {infillAssigned:N0} durchgehend einfarbige Bahnen; {infillIllogical} Bahnen ohne Wandreferenz (Ersatz: eingefärbte Schnittkante).");
+        warnings.Add($"Infill-Farbzuordnung: {infillAssigned:N0} durchgehend einfarbige Bahnen; {infillWithoutWalls} Bahnen ohne Wandreferenz (Ersatz: eingefärbte Schnittkante).");
         // The slot is shown 1-based with a group of four and a position in it: slot 5 shows as 6,
         // group 2, position 2.
         warnings.Add($"Stützfilament: Slot {supportSlot + 1} (ACE {supportSlot / 4 + 1}, Fach {supportSlot % 4 + 1}) · {(job.Settings.SupportSlot >= 0 ? "manuell" : "automatisch")}");
@@ -681,9 +681,8 @@ public static class FdmFilamentPreview
 
         void AppendPoint(Vector2 v, ref RunState s)
         {
-            var run = s.run;
             // Keeps consecutive duplicate points out of a run.
-            if (run[^1] != v) s.run.Add(v);
+            if (s.run[^1] != v) s.run.Add(v);
         }
 
         void EmitPoint(Vector2 v, int slot, ref RunState s)

@@ -20,7 +20,7 @@ internal static class FdmHollowBranchRecovery
         float nozzle=(float)s.Nozzle,pitch=nozzle*.34f,half=nozzle*.45f,reach=Math.Min(step*1.8f,TreeSupportFoundation.MaxBridge(nozzle)*.5f);
         int layers=model.Length;added=0;
         var extra=Enumerable.Range(0,layers).Select(_=>new Dictionary<Cell,LayerSegment>()).ToArray();
-        var blocked=new SupportContourClearance?[layers];
+        var clearance=new SupportContourClearance?[layers];
         var roots=new TreeSupportFoundation.Backing?[layers];
         var combined=Enumerable.Range(0,layers).Select(k=>model[k].Concat(tree[k]).ToArray()).ToArray();
         // The counter is shared by every clearance query. Beyond 1,600,000 queries, Free returns
@@ -68,13 +68,13 @@ internal static class FdmHollowBranchRecovery
         {
             if(!knownFree[k].TryGetValue(c,out bool free)){
                 long q=queries+1;queries=q;if(q>1600000)return false;
-                var seg=Segment(c);blocked[k]??=new(combined,s.Nozzle,ct,solidContours:false);
+                var seg=Segment(c);clearance[k]??=new(combined,s.Nozzle,ct,solidContours:false);
                 // The segment must keep one nozzle width from every bed edge and must pass the
                 // clearance check against model and tree on that layer.
-                free=seg.A.X>=nozzle&&seg.A.Y>=nozzle&&seg.B.X+nozzle<=bedWidth&&seg.B.Y+nozzle<=bedDepth&&blocked[k]!.IsSegmentFree(k,seg,nozzle);
+                free=seg.A.X>=nozzle&&seg.A.Y>=nozzle&&seg.B.X+nozzle<=bedWidth&&seg.B.Y+nozzle<=bedDepth&&clearance[k]!.IsSegmentFree(k,seg,nozzle);
                 // When the clearance check is exhausted, false is cached for later lookups even if
                 // this call found the segment free.
-                knownFree[k][c]=free&&!blocked[k]!.Exhausted;
+                knownFree[k][c]=free&&!clearance[k]!.Exhausted;
             }
             if(!free)return false;
             // This spacing check is not cached because extra keeps growing. It rejects cells
@@ -108,14 +108,14 @@ internal static class FdmHollowBranchRecovery
             // Works as a beam search that descends one layer per step and returns the lowest
             // Route, whose Above links lead back up to the tip.
             var contact=Cell(p,false);var open=new List<Route>();int range=(int)Math.Ceiling(reach/pitch);
-            var children=new List<(Cell Cell,float Start)>();
+            var children=new List<(Cell Cell,float Cost)>();
             // Candidate tips lie within √0.82 of the reach, about 0.91 of it. They start with
             // their squared distance to the target as cost.
             for(int dy=-range;dy<=range;dy++)for(int dx=-range;dx<=range;dx++){var c=new Cell(contact.X+dx,contact.Y+dy,false);float d=Vector2.DistanceSquared(Center(c),p);if(d<=reach*reach*.82f)children.Add((c,d));}
-            foreach(var child in children.OrderBy(q=>q.Start)){
+            foreach(var child in children.OrderBy(q=>q.Cost)){
                 // Both orientations are tried, and the first free tip that already stands is
                 // returned. Up to 16 other free tips seed the search.
-                foreach(var tip in new[]{child.Cell,child.Cell with{Vertical=true}})if(Free(k,tip)){var candidate=new Route(k,tip,null,child.Start);if(RootStands(k,tip))return candidate;if(open.Count<16)open.Add(candidate);}
+                foreach(var tip in new[]{child.Cell,child.Cell with{Vertical=true}})if(Free(k,tip)){var candidate=new Route(k,tip,null,child.Cost);if(RootStands(k,tip))return candidate;if(open.Count<16)open.Add(candidate);}
             }
             var frontier=open.OrderBy(r=>r.Cost).Take(16).ToArray();
             for(int l=k;l>=0&&frontier.Length>0;l--){ct.ThrowIfCancellationRequested();if(queries>1600000)break;foreach(var item in frontier)if(RootStands(l,item.Cell))return item;if(l==0)break;

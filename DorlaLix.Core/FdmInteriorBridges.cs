@@ -116,7 +116,7 @@ internal static class FdmInteriorBridges
                     // since they were checked above.
                     bool clear = true;
                     float longestGap = 0;
-                    int lastRequired = 0;
+                    int lastSupported = 0;
                     for (int k = 1; k < probes; k++)
                     {
                         float edge = spanLength * k / probes;
@@ -128,13 +128,13 @@ internal static class FdmInteriorBridges
                         // longestGap holds the longest gap between consecutive probes supported
                         // by the layer below, measured from the start. The statement after the
                         // loop closes the gap to the far end.
-                        longestGap = Math.Max(longestGap, (k - lastRequired) * spanLength / probes);
-                        lastRequired = k;
+                        longestGap = Math.Max(longestGap, (k - lastSupported) * spanLength / probes);
+                        lastSupported = k;
                     }
                     // For example, a 5 mm span with a 0.4 mm nozzle gets 32 probes. With no
                     // supported interior probe, the stretch is the whole 5 mm, inside the 0.8 to
                     // 16 mm window.
-                    longestGap = Math.Max(longestGap, (probes - lastRequired) * spanLength / probes);
+                    longestGap = Math.Max(longestGap, (probes - lastSupported) * spanLength / probes);
                     // Spans whose longest unsupported stretch is under two widths, or beyond the
                     // span limit, are rejected.
                     if (!clear || longestGap < 2 * d || longestGap > maximumSpan) continue;
@@ -148,9 +148,9 @@ internal static class FdmInteriorBridges
                     {
                         var probe = Vector2.Lerp(s0, s1, k / (float)seedSamples);
                         var center = CellAndRow(probe);
-                        for (int ox = -1; ox <= 1; ox++) for (int oy = -1; oy <= 1; oy++)
+                        for (int oy = -1; oy <= 1; oy++) for (int ox = -1; ox <= 1; ox++)
                         {
-                            var c = (center.cell + oy, center.row + ox);
+                            var c = (center.cell + ox, center.row + oy);
                             if (seeds.TryGetValue(c, out var seed) && Vector2.DistanceSquared(probe, seed) <= pitch * pitch) run.Add(c);
                         }
                     }

@@ -29,7 +29,7 @@ public class CalibrationDialogTests
         Assert.Throws<InvalidOperationException>(() => FdmCalibrationRecipe.Create(0, null, 50, 600, 70, 10, false));
 
         // The fixed follow-up flow test is a labelled flow tower standing on the bed centre.
-        var (mesh, name) = new FdmDemoModels().FilamentBarrier(FdmSliceTests.Kobra);
+        var (mesh, name) = new FdmDemoModels().FlowFollowUpTower(FdmSliceTests.Kobra);
         var flow = FdmCalibrationRecipe.Parse(name)!;
         Assert.Equal(("Volumenstrom", 28, 35), (flow.Kind, flow.Start, flow.End));
         Assert.True(FdmCalibration.Matches(mesh, flow));
