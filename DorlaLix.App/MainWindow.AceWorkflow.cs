@@ -88,11 +88,11 @@ public partial class MainWindow
             foreach (var row in rows)
             {
                 // A spool is shown only if one is mounted in this slot of this printer.
-                FilamentSpool? spool = state.Mounted(key, (int)row.Spool);
+                FilamentSpool? spool = state.Mounted(key, (int)row.Slot);
                 // Example: 250 g remaining and 310 g needed gives -60, so the forecast reports a
                 // shortfall of 60 g. With no spool the forecast stays null and cannot be checked.
                 double? rest = spool is null ? null : spool.RemainingGrams - row.TotalGrams;
-                list.Items.Add(new { Fach = "Fach " + (row.Spool + 1), Rolle = spool is null ? "keine Rolle angemeldet" : spool.Name + " · " + spool.Material, Rest = spool is null ? "-" : GramsText(spool.RemainingGrams), Modell = GramsText(row.ModelGrams), Infill = GramsText(row.InfillGrams), Stuetzen = GramsText(row.SupportGrams), Turm = GramsText(row.TowerGrams), Spuelen = GramsText(row.PurgeGrams), Wechsel = row.ColorChangeLayers.ToString(), Bedarf = GramsText(row.TotalGrams), Prognose = rest is null ? "ohne Rolle nicht prüfbar" : rest.Value < 0 ? "reicht nicht, es fehlen " + GramsText(-rest.Value) : "reicht, danach " + GramsText(rest.Value) + " Rest" });
+                list.Items.Add(new { Fach = "Fach " + (row.Slot + 1), Rolle = spool is null ? "keine Rolle angemeldet" : spool.Name + " · " + spool.Material, Rest = spool is null ? "-" : GramsText(spool.RemainingGrams), Modell = GramsText(row.ModelGrams), Infill = GramsText(row.InfillGrams), Stuetzen = GramsText(row.SupportGrams), Turm = GramsText(row.TowerGrams), Spuelen = GramsText(row.PurgeGrams), Wechsel = row.ColorChanges.ToString(), Bedarf = GramsText(row.TotalGrams), Prognose = rest is null ? "ohne Rolle nicht prüfbar" : rest.Value < 0 ? "reicht nicht, es fehlen " + GramsText(-rest.Value) : "reicht, danach " + GramsText(rest.Value) + " Rest" });
             }
             summary.Text = source.SelectedItem + " · Gesamtbedarf " + GramsText(rows.Sum(row => row.TotalGrams));
             // The 1e-9 threshold counts a spool as empty once floating-point residue is all that
@@ -104,7 +104,7 @@ public partial class MainWindow
         void Action(Action action) { action(); state = FilamentInventory.Load(FilamentInventoryPath); Refresh(); }
         void AddButton(string text, Action action) => AddFooterButton(buttonRow, text, action);
         // Slot 0 is the fallback when nothing is selected or the index is out of range.
-        uint SelectedSlot() => list.SelectedIndex >= 0 && list.SelectedIndex < rows.Length ? rows[list.SelectedIndex].Spool : 0;
+        uint SelectedSlot() => list.SelectedIndex >= 0 && list.SelectedIndex < rows.Length ? rows[list.SelectedIndex].Slot : 0;
         // A new spool starts as PLA with 1000 g nominal and 1000 g remaining. Its colour comes
         // from the selected slot's palette entry, with the slot clamped to the last entry.
         AddButton("Neue Rolle einlegen", () => Action(() => { uint slot = SelectedSlot(); var item = EditSpool(d, new FilamentSpool(Guid.NewGuid(), "", "PLA", colors[Math.Min(slot, (uint)colors.Length - 1)] & 0xFFFFFF, 1000, 1000, DefaultDensity), isNew: true); if (item is null) return; state = FilamentInventory.InsertSpool(FilamentInventoryPath, key, slot, item); }));
@@ -121,17 +121,17 @@ public partial class MainWindow
           {
               // Only rows that actually use filament and whose slot has an assigned spool can be
               // booked.
-              var withUsage = rows.Where(row => row.TotalGrams > 1e-9 && state.Mounted(key, (int)row.Spool) is not null).ToArray();
+              var withUsage = rows.Where(row => row.TotalGrams > 1e-9 && state.Mounted(key, (int)row.Slot) is not null).ToArray();
               if (withUsage.Length == 0) { MessageBox.Show(d, "Kein verwaltetes Filament wird verwendet.", Title, MessageBoxButton.OK, MessageBoxImage.Information); return; }
               // One choice per used slot with its mounted spool.
-              var choices = withUsage.Select(row => state.Mounted(key, (int)row.Spool) is { } spool ? new StoredSpoolChoice(spool, spool.Label) : null).OfType<StoredSpoolChoice>().ToArray();
+              var choices = withUsage.Select(row => state.Mounted(key, (int)row.Slot) is { } spool ? new StoredSpoolChoice(spool, spool.Label) : null).OfType<StoredSpoolChoice>().ToArray();
               // A single candidate is taken without asking. Several candidates open the chooser in
               // booking mode.
               FilamentSpool? target = choices.Length == 0 ? null : choices.Length == 1 ? choices[0].Spool : ChooseStoredSpool(d, choices, true);
               if (target is null) return;
               // The suggestion adds up every used slot that holds the target spool. For example,
               // slots 0 and 2 both holding it with 12 g and 30 g suggest 42 g.
-              double suggestion = withUsage.Where(row => state.Mounted(key, (int)row.Spool)?.Id == target.Id).Sum(row => row.TotalGrams);
+              double suggestion = withUsage.Where(row => state.Mounted(key, (int)row.Slot)?.Id == target.Id).Sum(row => row.TotalGrams);
               double? grams = AskConsumedGrams(d, target, suggestion); if (grams is null) return;
               state = FilamentInventory.RecordConsumption(FilamentInventoryPath, target.Id, grams.Value);
           }));

@@ -124,7 +124,7 @@ public sealed class ColorCleanupPipeline
         CancellationToken ct = default)
     {
         // Colours must be below 8 because totals has exactly eight slots.
-        if (source.Length != mesh.Faces.Length || source.Any(c => c >= 8) ||
+        if (source.Length != mesh.Faces.Length || source.Any(c => c >= Palette.Size) ||
             !float.IsFinite(size) || size <= 0 || mode is < 0 or > 4)
             throw new ArgumentException("Ungültige Farboptimierungsparameter.");
         var colors = (byte[])source.Clone();

@@ -22,7 +22,7 @@ public static class FacePainting
     public static byte[]? Paint(Mesh mesh, byte[] colors, Vector3 point, float radius, byte slot)
     {
         // Only slots 0 to 7 are accepted.
-        if (radius <= 0 || slot >= 8) throw new ArgumentException("Ungültiger Pinsel.");
+        if (radius <= 0 || slot >= Palette.Size) throw new ArgumentException("Ungültiger Pinsel.");
         byte[] result = (byte[])colors.Clone();
         int changed = 0;
         float r2 = radius * radius;

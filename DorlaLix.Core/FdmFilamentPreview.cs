@@ -345,7 +345,7 @@ public static class FdmFilamentPreview
         // Every face needs exactly one slot in 0..7.
         foreach (var o in objects)
         {
-            if (o.Slots.Length != o.Mesh.Faces.Length || o.Slots.Any(s => s >= 8))
+            if (o.Slots.Length != o.Mesh.Faces.Length || o.Slots.Any(s => s >= Palette.Size))
                 throw new InvalidDataException("Ungültige Filamentzuordnung im Modell.");
             foreach (byte s in o.Slots)
                 faceCounts[s]++;

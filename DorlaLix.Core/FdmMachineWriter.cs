@@ -234,10 +234,9 @@ public static class FdmMachineWriter
     /// </summary>
     public static double CommandSpeed(FdmJob job, int layer, FdmPath path, int segment)
     {
-        FdmPath actual = path;
-        double s = Math.Min(actual.SegmentSpeeds![segment], FdmFlowCalibration.SpeedLimit(job, layer, actual.Kind));
-        if (layer == 0 || actual.Width > 0) s = Math.Min(s, 45);
-        if (actual.Kind == FdmPathKind.Support) s = Math.Min(s, 60);
+        double s = Math.Min(path.SegmentSpeeds![segment], FdmFlowCalibration.SpeedLimit(job, layer, path.Kind));
+        if (layer == 0 || path.Width > 0) s = Math.Min(s, 45);
+        if (path.Kind == FdmPathKind.Support) s = Math.Min(s, 60);
         return s;
     }
 

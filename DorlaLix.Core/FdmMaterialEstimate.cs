@@ -44,9 +44,9 @@ public sealed record FdmMaterialEstimate(
             {
                 ct.ThrowIfCancellationRequested();
                 if (p.Kind != FdmPathKind.TowerPurge) continue;
-                int slots = p.Slot;
+                int slot = p.Slot;
                 // Tower-purge paths whose slot lies outside 0–7 add nothing.
-                if (slots < 0 || slots >= 8) continue;
+                if (slot < 0 || slot >= 8) continue;
                 double length = 0;
                 for (int i = 1; i < p.Points.Length; i++) length += Vector2.Distance(p.Points[i - 1], p.Points[i]);
                 double v = FdmSliceJob.Extrusion(length, layer.Height, job.Settings, p.Width) *

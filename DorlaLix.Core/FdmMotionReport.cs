@@ -24,7 +24,7 @@ public static class FdmMotionStatistics{
  /// <summary>Beschleunigungsprofil (Dreieck/Trapez) bei mm/s².</summary>
  public static double MoveSeconds(double mm,double speed,double acceleration){if(mm<=0)return 0;double full=speed*speed/acceleration;return mm<=full?2*Math.Sqrt(mm/acceleration):2*speed/acceleration+(mm-full)/speed;}
  public static FdmJob Apply(FdmJob job,CancellationToken ct=default){
-  var settings=job.Settings;var machine=settings.Feed=="ACE";
+  var settings=job.Settings;var ace=settings.Feed=="ACE";
   // All per-kind arrays are indexed by the FdmPathKind value, so this assumes the enum values run
   // from 0 up without gaps.
   var layers=new FdmLayerMotion[job.Layers.Length];var kinds=Enum.GetValues<FdmPathKind>().Length;var length=new double[kinds];var volumes=new double[kinds];var time=new double[kinds];var counts=new long[kinds];var shortPaths=new long[kinds];
@@ -64,7 +64,7 @@ public static class FdmMotionStatistics{
      if(!settings.VaseMode)layerExtra+=Math.Max(0,FdmKinematicTiming.PathSeconds(job,k,path,ct)-seconds);
      // A change is counted only for that Feed value, when both slots lie in 0..7 and differ. A
      // first path or one with an out-of-range slot never counts as a change.
-     bool multiChange=machine&&lastSlot>=0&&lastSlot<8&&path.Slot>=0&&path.Slot<8&&lastSlot!=path.Slot;
+     bool multiChange=ace&&lastSlot>=0&&lastSlot<8&&path.Slot>=0&&path.Slot<8&&lastSlot!=path.Slot;
      // A slot change adds two 2 mm Z moves and a retraction if retraction is enabled. It also
      // suppresses the normal hop and ordered retraction below.
      if(multiChange){changes++;Z(2,ref z,ref layerExtra);Z(2,ref z,ref layerExtra);if(settings.RetractLengthTenths>0)Retract(ref retract,ref layerExtra);}
@@ -73,7 +73,7 @@ public static class FdmMotionStatistics{
       if(hop>1e-6){
        // A retraction is planned only for a non-change travel at least RetractMinTravel long with
        // retraction enabled. On the multi-slot machine the slot must also be unchanged and valid.
-       bool ordered=(!machine||lastSlot>=0&&lastSlot<8&&path.Slot==lastSlot)&&!multiChange&&settings.RetractLengthTenths>0&&hop>=settings.RetractMinTravel;
+       bool ordered=(!ace||lastSlot>=0&&lastSlot<8&&path.Slot==lastSlot)&&!multiChange&&settings.RetractLengthTenths>0&&hop>=settings.RetractMinTravel;
        // The command count adds 1 for the travel, 2 for retract/unretract and 2 more on the first
        // layer when there is no change.
        travels.Add(new(previous,path.Points[0],ordered,multiChange,lastLayer!=k));motionCommands+=1+(ordered?2:0)+(k==0&&!multiChange?2:0);

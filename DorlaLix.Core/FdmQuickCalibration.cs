@@ -49,23 +49,23 @@ public static class FdmQuickCalibration
             || recipe.Height > profile.Height)
             throw new InvalidOperationException("Schnelltest außerhalb des Bauraums.");
         // The loop centerline is inset by half a nozzle width so the extruded wall stays inside
-        // the bounds; for example, nozzle 0.4 and min.X 10 give e = 10.2.
+        // the bounds; for example, nozzle 0.4 and min.X 10 give west = 10.2.
         double wall = settings.Nozzle * 0.5;
-        float e = min.X + (float)wall;
-        float w = max.X - (float)wall;
-        float s = min.Y + (float)wall;
-        float n = max.Y - (float)wall;
+        float west = min.X + (float)wall;
+        float east = max.X - (float)wall;
+        float south = min.Y + (float)wall;
+        float north = max.Y - (float)wall;
         int count = recipe.Values().Length * recipe.LayersPerStage;
         var layers = new FdmLayer[count];
         // An ordinary closed outer wall. No extra loop, raster, skin,
         // floor, top or bridge layer is emitted.
-        double perimeter = 2d * ((double)w - e + n - s);
+        double perimeter = 2d * ((double)east - west + north - south);
         for (int i = 0; i < count; i++)
         {
             ct.ThrowIfCancellationRequested();
             layers[i] = new FdmLayer((i + 1) * recipe.Layer, recipe.Layer,
             [
-                new FdmPath([new(e, s), new(w, s), new(w, n), new(e, n), new(e, s)],
+                new FdmPath([new(west, south), new(east, south), new(east, north), new(west, north), new(west, south)],
                     FdmPathKind.Outer, -1)
             ]);
             // Integer percent, so the last layer always reports exactly 100.

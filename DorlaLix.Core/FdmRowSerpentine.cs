@@ -65,15 +65,15 @@ public static class FdmRowSerpentine {
         Array.Fill(prevOf, -1);
         var turns = 0; double added = 0;
 
-        foreach (var (k, ends) in bins) {
-            if (!bins.TryGetValue(k + 1, out var thisEnd)) continue;
-            // Even lines join at their hi ends and odd lines at their lo ends, so a chain
+        foreach (var (k, lineRows) in bins) {
+            if (!bins.TryGetValue(k + 1, out var nextLineRows)) continue;
+            // Even lines join at their hi lineRows and odd lines at their lo lineRows, so a chain
             // alternates sides; the output loop relies on the same parity.
             bool atHigh = (k & 1) == 0;
 
             Vector2 EndOf(int i) => atHigh ? hi[i] : lo[i];
-            var self = ends.Select(i => new RowEnd(i, Across(EndOf(i)))).OrderBy(e => e.Position).ToArray();
-            var other = thisEnd.Select(i => new RowEnd(i, Across(EndOf(i)))).OrderBy(e => e.Position).ToArray();
+            var self = lineRows.Select(i => new RowEnd(i, Across(EndOf(i)))).OrderBy(e => e.Position).ToArray();
+            var other = nextLineRows.Select(i => new RowEnd(i, Across(EndOf(i)))).OrderBy(e => e.Position).ToArray();
             int start = 0; float maxShift = (float)(spacing * maxShiftMultiplier);
             foreach (var a in self) {
                 ct.ThrowIfCancellationRequested();

@@ -229,12 +229,12 @@ public static class FdmSpeedPlanner
             if (i > 0 && i + 1 < n - 1 && l <= window && fixedLimits[i] < segmentLimit * segmentLimit && fixedLimits[i + 1] < segmentLimit * segmentLimit)
                 midLimit = Math.Min(midLimit, Math.Sqrt(Math.Max(fixedLimits[i], fixedLimits[i + 1])));
             // Ramping from v0 up and down to v1 over l peaks at vm² = a·l + (v0² + v1²)/2, capped
-            // by midLimit; junction is ramp time, half ramp distance. Example: v0 = v1 = 0, l = 1
+            // by midLimit. Example: v0 = v1 = 0, l = 1
             // mm, a = 2000 gives vm ≈ 44.7 mm/s, about 0.045 s of ramps and no cruise.
-            double maxM = Math.Sqrt(Math.Min(midLimit * midLimit, accel * l + (v[i] + v[i + 1]) * .5)); double junction = (2 * maxM - v0 - v1) / accel; double half = (2 * maxM * maxM - v[i] - v[i + 1]) / (2 * accel);
+            double maxM = Math.Sqrt(Math.Min(midLimit * midLimit, accel * l + (v[i] + v[i + 1]) * .5)); double rampSeconds = (2 * maxM - v0 - v1) / accel; double rampDistance = (2 * maxM * maxM - v[i] - v[i + 1]) / (2 * accel);
             // The stored feed is the cap, not the peak, while the time includes ramps; skipped
             // zero-length segments keep 0 for both.
-            speed[i] = (float)Math.Max(1e-6, midLimit); time[i] = (float)(Math.Max(0, junction) + Math.Max(0, l - half) / maxM);
+            speed[i] = (float)Math.Max(1e-6, midLimit); time[i] = (float)(Math.Max(0, rampSeconds) + Math.Max(0, l - rampDistance) / maxM);
         }
         return p with { SegmentSpeeds = speed, SegmentSeconds = time };
     }
@@ -343,7 +343,7 @@ public static class FdmSupportAudit
             var lower = SupportSegments(layers[i - 1].Paths.Where(p => p.Kind == FdmPathKind.Support
                 || (s.Supports == "Automatisch" && p.Kind is FdmPathKind.Outer or FdmPathKind.Inner or FdmPathKind.Infill or FdmPathKind.Bottom or FdmPathKind.Top or FdmPathKind.Skin or FdmPathKind.Bridge))).Take(250001).ToArray();
             if (lower.Length > 250000) return $"Schicht {i + 1}: Stützprüfung überschreitet das Auflagerbudget.";
-            var points = new System.Collections.Generic.List<LayerSegment>();
+            var pieces = new System.Collections.Generic.List<LayerSegment>();
             foreach (var segment in lower)
             {
                 ct.ThrowIfCancellationRequested();
@@ -351,10 +351,10 @@ public static class FdmSupportAudit
                 // ceil(6.25) = 7 pieces.
                 int steps = Math.Max(1, (int)Math.Ceiling(Vector2.Distance(segment.A, segment.B) / (nozzle * 4)));
                 // Checked before adding, so the piece total never exceeds 500,000.
-                if (steps > 500_000 - points.Count) return $"Schicht {i + 1}: Stützprüfung überschreitet das Rasterbudget.";
-                for (int step = 0; step < steps; step++) points.Add(new(Vector2.Lerp(segment.A, segment.B, (float)step / steps), Vector2.Lerp(segment.A, segment.B, (float)(step + 1) / steps)));
+                if (steps > 500_000 - pieces.Count) return $"Schicht {i + 1}: Stützprüfung überschreitet das Rasterbudget.";
+                for (int step = 0; step < steps; step++) pieces.Add(new(Vector2.Lerp(segment.A, segment.B, (float)step / steps), Vector2.Lerp(segment.A, segment.B, (float)(step + 1) / steps)));
             }
-            var backing = new TreeSupportFoundation.Backing(points, nozzle, s.HollowMode ? 0.52f : 0.43f);
+            var backing = new TreeSupportFoundation.Backing(pieces, nozzle, s.HollowMode ? 0.52f : 0.43f);
             // A segment fails only when neither Covers nor AllowsChord accepts it.
             foreach (var path in supportSegments) { ct.ThrowIfCancellationRequested(); if (!backing.Covers([path], ct) && !backing.AllowsChord(path, ct)) return $"Schicht {i + 1}: Stützbahn ohne ausreichendes Auflager. Modell anders ausrichten oder Stützform ändern."; }
         }

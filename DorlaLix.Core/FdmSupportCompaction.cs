@@ -24,9 +24,9 @@ public static partial class FdmSupportCompaction
                 const int Max = 128;
                 while (j < src.Length && j - i < Max && src[j - 1].B != src[i].A && src[j - 1].B == src[j].A) j++;
                 var run = src.AsSpan(i, j - i);
-                var cSpan = run.Length >= 12 && run[^1].B == run[0].A ? Circle(run, nozzle) : null;
-                if (cSpan != null) {
-                    dst.AddRange(cSpan);
+                var circleRing = run.Length >= 12 && run[^1].B == run[0].A ? Circle(run, nozzle) : null;
+                if (circleRing != null) {
+                    dst.AddRange(circleRing);
                 } else {
                     for (int k = i; k < j; k++) dst.Add(src[k]);
                 }

@@ -187,8 +187,8 @@ internal static class FdmHollowSupports
                     {
                         // The overhang radius is clamped to at most 0.95 nozzle: nozzle 0.4, layer
                         // 0.2 and 45° give min(0.38, 0.4) = 0.38.
-                        float end = (float)Math.Min(s.Nozzle * .95, Math.Max(s.Nozzle * .72, s.Layer / Math.Tan(s.SupportOverhangAngle * Math.PI / 180) + s.Nozzle * .5));
-                        bool candidateCovered = (!actual.IsFree(layer - 1, foot, end) && !actual.Exhausted) || Contact(foot, reach);
+                        float overhangRadius = (float)Math.Min(s.Nozzle * .95, Math.Max(s.Nozzle * .72, s.Layer / Math.Tan(s.SupportOverhangAngle * Math.PI / 180) + s.Nozzle * .5));
+                        bool candidateCovered = (!actual.IsFree(layer - 1, foot, overhangRadius) && !actual.Exhausted) || Contact(foot, reach);
                         if (!candidateCovered)
                         {
                             // The full MaxBridge applies here, unlike the half used in
@@ -306,13 +306,13 @@ internal static class FdmHollowBridgeRecovery
                         {
                             // Steps outward 0.45 nozzle at a time; it returns -1 if the path gets
                             // blocked or max is passed before an end lands on backing.
-                            float w = nozzle * .45f;
-                            while (w <= max)
+                            float along = nozzle * .45f;
+                            while (along <= max)
                             {
-                                var end = q + v * (sign * w);
+                                var end = q + v * (sign * along);
                                 if (!Tested(new(q, end))) return -1;
-                                if (backing.Contains(end)) return w;
-                                w += nozzle * .45f;
+                                if (backing.Contains(end)) return along;
+                                along += nozzle * .45f;
                             }
                             return -1;
                         }
@@ -332,7 +332,7 @@ internal static class FdmHollowBridgeRecovery
         // Prüft die echte Kontaktbewegung: Schneiden sich die beiden Extrusionssegmente, kollidieren sie.
         // Kommen sie sich näher als die Düsenbreite, ist der freie Abstand zu klein und kollidiert ebenfalls (statt fälschlich „frei").
         bool MovementCrosses(LayerSegment a, LayerSegment b)
-            => Crosses(a.A, a.B, b.A) * Crosses(a.A, a.B, b.B) < 0 && Crosses(b.A, b.B, a.A) * Crosses(b.A, b.B, a.B) < 0
+            => Cross(a.A, a.B, b.A) * Cross(a.A, a.B, b.B) < 0 && Cross(b.A, b.B, a.A) * Cross(b.A, b.B, a.B) < 0
                || Math.Min(Math.Min(DSq(a.A, b), DSq(a.B, b)), Math.Min(DSq(b.A, a), DSq(b.B, a))) < nozzle * nozzle;
         // Tessellierung in Stücke von höchstens vier Düsenbreiten.
         IEnumerable<LayerSegment> Fragments(LayerSegment e)
@@ -350,5 +350,5 @@ internal static class FdmHollowBridgeRecovery
     /// Two-dimensional cross product: positive when c lies left of a→b, negative right, zero when
     /// collinear.
     /// </summary>
-    static float Crosses(Vector2 a, Vector2 b, Vector2 c) => (b.X - a.X) * (c.Y - a.Y) - (b.Y - a.Y) * (c.X - a.X);
+    static float Cross(Vector2 a, Vector2 b, Vector2 c) => (b.X - a.X) * (c.Y - a.Y) - (b.Y - a.Y) * (c.X - a.X);
 }

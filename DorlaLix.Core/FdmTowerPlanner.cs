@@ -217,9 +217,9 @@ public static class FdmTowerPlanner
                 {
                     // Example: the matrix gives 60 mm³ and the writer supports the profile, so
                     // Volume is 41 and Requested is 60; otherwise both are 60.
-                    var stockpiled = matrix!.Get(source, slot); requested += stockpiled;
-                    var firmware = FdmMachineWriter.Supports(profile) ? Math.Min(KobraPrimeVolumeMm3, stockpiled) : stockpiled;
-                    list.Add(new(p, slot, firmware, stockpiled)); volume[z] += firmware; touched = z;
+                    var requestedVolume = matrix!.Get(source, slot); requested += requestedVolume;
+                    var cappedVolume = FdmMachineWriter.Supports(profile) ? Math.Min(KobraPrimeVolumeMm3, requestedVolume) : requestedVolume;
+                    list.Add(new(p, slot, cappedVolume, requestedVolume)); volume[z] += cappedVolume; touched = z;
                 }
                 source = slot;
             }
@@ -253,7 +253,7 @@ public static class FdmTowerPlanner
         }
 
         var sections = Enumerable.Repeat(full, topZ + 1).ToArray();
-        var packedShelf = 0.0;
+        var taperSaving = 0.0;
         var shrunk = false;
         // Tapering needs ACE feed and adaptive mode, plus either compact or at least three layers.
         if (ace && adaptive && (compact || topZ >= 2))
@@ -272,13 +272,13 @@ public static class FdmTowerPlanner
                 ct.ThrowIfCancellationRequested();
                 if (compact || z >= 2)
                 {
-                    // measuredLayer is the height from this layer's base to the top layer. In
+                    // heightToTop is the height from this layer's base to the top layer. In
                     // compact mode the side must be at least max(8, height/8) mm, expressed in
                     // widths and kept between 6 and maxStep; for example, 120 mm at 0.4 gives 15
                     // mm, or 38 steps.
-                    var measuredLayer = job.Layers[topZ].Z - (z == 0 ? 0 : job.Layers[z - 1].Z);
+                    var heightToTop = job.Layers[topZ].Z - (z == 0 ? 0 : job.Layers[z - 1].Z);
                     var minSteps = compact
-                        ? Math.Min(maxStep, Math.Max(6, (int)Math.Ceiling(Math.Max(8.0, measuredLayer / 8.0) / w)))
+                        ? Math.Min(maxStep, Math.Max(6, (int)Math.Ceiling(Math.Max(8.0, heightToTop / 8.0) / w)))
                         : 6;
                     var stepLow = minSteps; var stepHigh = maxStep;
                     // Binary search for the smallest step count whose capacity meets the
@@ -298,13 +298,13 @@ public static class FdmTowerPlanner
                 var section = sections[z];
                 // Adds the volume a full solid layer would use beyond this section's; a positive
                 // total means tapering saves material.
-                packedShelf += (full.ShellLength + requiredCapacity[z] - section.ShellLength - section.Capacity) * cross;
+                taperSaving += (full.ShellLength + requiredCapacity[z] - section.ShellLength - section.Capacity) * cross;
                 shrunk |= section.Side < s - 1e-7;
             }
             // Without compact, the taper is kept only if it saves more than 1e-5 mm³; otherwise
             // every layer goes back to full size.
-            shrunk &= compact || packedShelf > 1e-5;
-            if (!shrunk) { Array.Fill(sections, full); packedShelf = 0; }
+            shrunk &= compact || taperSaving > 1e-5;
+            if (!shrunk) { Array.Fill(sections, full); taperSaving = 0; }
         }
 
         // Layers above topZ stay as they were.
@@ -411,10 +411,10 @@ public static class FdmTowerPlanner
                 // With sparse or compact the whole section is filled; otherwise filling stops at
                 // the target capacity.
                 var fill = sparseRequested || compact ? section.Capacity : targetCapacity;
-                var direct_volume = Math.Min(tape.Remaining, Math.Max(0, fill - used));
-                if (direct_volume > 1e-6)
+                var fillLength = Math.Min(tape.Remaining, Math.Max(0, fill - used));
+                if (fillLength > 1e-6)
                 {
-                    var points = tape.Take(direct_volume);
+                    var points = tape.Take(fillLength);
                     if (points.Length >= 2) thisLayerTower.Add(Structural(points, layerTower, bridgeNext));
                 }
             }
@@ -486,14 +486,14 @@ public static class FdmTowerPlanner
     private static SparseTailPlan SparseTail(Section section, double used, double required, double w, int ribWidths)
     {
         var raster = section.Raster;
-        var top = 0.0; var edge = 0;
+        var rasterLength = 0.0; var edge = 0;
         if (required > 0.0000001)
             for (var i = 1; i < raster.Length; i++)
             {
-                top += Vector2.Distance(raster[i - 1], raster[i]);
+                rasterLength += Vector2.Distance(raster[i - 1], raster[i]);
                 // Stopping only at odd indices ends the dense part at the end of a full pass; edge
                 // is the first point after it.
-                if ((i & 1) == 1 && top >= required - 0.0000001) { edge = i + 1; break; }
+                if ((i & 1) == 1 && rasterLength >= required - 0.0000001) { edge = i + 1; break; }
                 if (i == raster.Length - 1) edge = raster.Length;
             }
         // No ribs are made if required is never reached or fewer than two further rows remain.
@@ -516,7 +516,7 @@ public static class FdmTowerPlanner
             ribs.Add(new Vector2(x, bottom ? high : low));
             ribs.Add(new Vector2(x, bottom ? low : high));
         }
-        return new SparseTailPlan(Math.Max(used, top), ribs.ToArray());
+        return new SparseTailPlan(Math.Max(used, rasterLength), ribs.ToArray());
     }
     private static FdmPath Structural(Vector2[] points, int slot, bool bridge) => new(points, FdmPathKind.Tower, slot)
     {

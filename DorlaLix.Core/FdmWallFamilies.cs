@@ -50,7 +50,7 @@ internal static class FdmWallFamilies
         // fi halves paths while walking; union keeps the lower index as root.
         int ci(double x) => (int)Math.Floor(x / cell); int fi(int k) { while (roots[k] != k) { roots[k] = roots[roots[k]]; k = roots[k]; } return k; }
         void union(int a, int b) { a = fi(a); b = fi(b); if (a != b) roots[Math.Max(a, b)] = Math.Min(a, b); }
-        bool Enum(Edge e, double expand, Func<(int, int), bool> action)
+        bool ForEachCell(Edge e, double expand, Func<(int, int), bool> action)
         {
             int i0 = ci(Math.Min(e.A.X, e.B.X) - expand), i1 = ci(Math.Max(e.A.X, e.B.X) + expand);
             int j0 = ci(Math.Min(e.A.Y, e.B.Y) - expand), j1 = ci(Math.Max(e.A.Y, e.B.Y) + expand);
@@ -69,10 +69,10 @@ internal static class FdmWallFamilies
                 // A 3.0-long segment with 1.2 cells becomes n = 3 pieces of 1.0, keeping each
                 // piece's cell box small.
                 var a = pts[k - 1]; var b = pts[k]; if (a == b) continue; int n = Math.Max(1, (int)Math.Ceiling(Vector2.Distance(a, b) / cell));
-                for (int m = 0; m < n; m++) { if (--budget < 0) return input; var e = new Edge(Vector2.Lerp(a, b, (float)m / n), Vector2.Lerp(a, b, (float)(m + 1) / n), i); if (!Enum(e, reach, key => { if (!grid.TryGetValue(key, out var bucket)) return true; foreach (var o in bucket) { if (--budget < 0) return false; if (fi(i) != fi(o.Path) && Near(e, o, lim)) union(i, o.Path); } return true; })) return input; segs.Add(e); }
+                for (int m = 0; m < n; m++) { if (--budget < 0) return input; var e = new Edge(Vector2.Lerp(a, b, (float)m / n), Vector2.Lerp(a, b, (float)(m + 1) / n), i); if (!ForEachCell(e, reach, key => { if (!grid.TryGetValue(key, out var bucket)) return true; foreach (var o in bucket) { if (--budget < 0) return false; if (fi(i) != fi(o.Path) && Near(e, o, lim)) union(i, o.Path); } return true; })) return input; segs.Add(e); }
             }
             // Inserting after the query keeps a path from matching its own pieces.
-            foreach (var e in segs) if (!Enum(e, 0, key => { if (!grid.TryGetValue(key, out var bucket)) grid[key] = bucket = []; bucket.Add(e); return true; })) return input;
+            foreach (var e in segs) if (!ForEachCell(e, 0, key => { if (!grid.TryGetValue(key, out var bucket)) grid[key] = bucket = []; bucket.Add(e); return true; })) return input;
         }
         var groups = Enumerable.Range(0, input.Length).GroupBy(fi).Select(g => g.Select(i => input[i]).ToArray()).ToArray();
         return FdmLocalRoute.OrderGroups(input, groups, start, end, s, layerIndex, ct);

@@ -54,8 +54,8 @@ public sealed record FilamentInventory(FilamentSpool[] Spools, FilamentMount[] M
  /// that slot of this printer, or PLA (1.24 g/cm³) without one; without an estimate every row is 0 g.
  /// </summary>
  public FilamentUsage[] ComputeUsage(string printer,uint[] colors,FdmMaterialEstimate? estimate)=>Enumerable.Range(0,Math.Min(colors.Length,DirectSlot)).Append(DirectSlot).Select(slot=>{var d=Mounted(printer,slot)?.Density??1.24;var v=estimate is not null&&slot<estimate.Slots.Length?estimate.Slots[slot]:default;
-   return new FilamentUsage((uint)slot,FilamentVolume.Grams(v.ModelMm3,d),FilamentVolume.Grams(v.InfillMm3,d),FilamentVolume.Grams(v.SupportMm3,d),FilamentVolume.Grams(v.TowerMm3,d),FilamentVolume.Grams(estimate?.Purge?.Volume(slot)??0,d),slot<8?estimate?.Purge?.Changes[slot]??0:0);}).ToArray();
+   return new FilamentUsage((uint)slot,FilamentVolume.Grams(v.ModelMm3,d),FilamentVolume.Grams(v.InfillMm3,d),FilamentVolume.Grams(v.SupportMm3,d),FilamentVolume.Grams(v.TowerMm3,d),FilamentVolume.Grams(estimate?.Purge?.Volume(slot)??0,d),slot<DirectSlot?estimate?.Purge?.Changes[slot]??0:0);}).ToArray();
 }
 
-/// <summary>Planned use of one slot (Spool is the slot number) in grams; ColorChangeLayers counts the changes to it.</summary>
-public sealed record FilamentUsage(uint Spool,double ModelGrams,double InfillGrams,double SupportGrams,double TowerGrams,double PurgeGrams,int ColorChangeLayers){public double TotalGrams=>ModelGrams+InfillGrams+SupportGrams+TowerGrams+PurgeGrams;}
+/// <summary>Planned use of one slot in grams; ColorChanges counts the changes to it.</summary>
+public sealed record FilamentUsage(uint Slot,double ModelGrams,double InfillGrams,double SupportGrams,double TowerGrams,double PurgeGrams,int ColorChanges){public double TotalGrams=>ModelGrams+InfillGrams+SupportGrams+TowerGrams+PurgeGrams;}

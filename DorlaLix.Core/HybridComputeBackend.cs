@@ -39,7 +39,7 @@ Context? context;Accelerator? accelerator;
 /// <summary>
 /// Normals kernel compiled during Initialize; TryGpu treats null as no usable GPU.
 /// </summary>
-Action<Index1D,ArrayView<float>,ArrayView<int>,ArrayView<float>>? kernel;
+Action<Index1D,ArrayView<float>,ArrayView<int>,ArrayView<float>>? normalsKernel;
 Action<Index1D,ArrayView<float>,ArrayView<float>,ArrayView<int>,float,ArrayView<float>,ArrayView<float>,float>? brushKernel;
 Action<Index1D,ArrayView<float>,ArrayView<int>,ArrayView<int>,double,ArrayView<float>>? indexedSliceKernel;
 Action<Index1D,ArrayView<float>,ArrayView<int>,ArrayView<int>,float,float,float,int,float,ArrayView<float>>? rowDistanceKernel;
@@ -93,7 +93,7 @@ void Initialize()
         {
             candidate=device.CreateAccelerator(context);
             var loaded=candidate.LoadAutoGroupedStreamKernel<Index1D,ArrayView<float>,ArrayView<int>,ArrayView<float>>(NormalsKernel);
-            accelerator=candidate;kernel=loaded;
+            accelerator=candidate;normalsKernel=loaded;
             return;
         }
         catch(Exception ex){Diagnostic=ex.Message;candidate?.Dispose();}
@@ -118,7 +118,7 @@ Vector3[]? TryGpu(Mesh mesh,CancellationToken ct)
         try
         {
             Initialize();
-            if(accelerator==null||kernel==null)return null;
+            if(accelerator==null||normalsKernel==null)return null;
             // Flattens vertices to xyz triples and faces to index triples, the layout
             // NormalsKernel reads. checked turns a length beyond int range into an exception,
             // which the catch below routes to the CPU.
@@ -132,7 +132,7 @@ Vector3[]? TryGpu(Mesh mesh,CancellationToken ct)
             using var output=accelerator.Allocate1D<float>(faces.Length);
             // Launches one thread per face; Synchronize waits for completion before the results
             // are read back.
-            kernel(mesh.Faces.Length,v.View,f.View,output.View);accelerator.Synchronize();ct.ThrowIfCancellationRequested();
+            normalsKernel(mesh.Faces.Length,v.View,f.View,output.View);accelerator.Synchronize();ct.ThrowIfCancellationRequested();
             var raw=output.GetAsArray1D();
             var normals=new Vector3[mesh.Faces.Length];
             for(int i=0;i<normals.Length;i++)
@@ -151,7 +151,7 @@ Vector3[]? TryGpu(Mesh mesh,CancellationToken ct)
         {
             // Drops the accelerator and the cached kernels so later calls use the CPU; Initialize
             // will not recreate them because initialized stays true.
-            Diagnostic=ex.Message;kernel=null;brushKernel=null;
+            Diagnostic=ex.Message;normalsKernel=null;brushKernel=null;
             try{accelerator?.Dispose();}catch{}
             accelerator=null;
             return null;

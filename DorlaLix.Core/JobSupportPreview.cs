@@ -547,11 +547,11 @@ static class JobSupportPreview
     {
         unresolved = 0;
         int cells = w * h;
-        float edge = (float)s.Nozzle;
-        float edgeHalf = edge * 0.5f;
+        float nozzle = (float)s.Nozzle;
+        float halfNozzle = nozzle * 0.5f;
         // Half of a pillar segment's length: at least half a nozzle, else 0.27 cells, e.g.
         // max(0.2, 0.324) = 0.324 for nozzle 0.4 and step 1.2.
-        float pad = Math.Max(edge * 0.5f, step * 0.27f);
+        float pad = Math.Max(nozzle * 0.5f, step * 0.27f);
         // Pillars stop two layers below the contact they serve, leaving a gap under the part.
         const int contactGapLayers = 2;
         int total = 0;
@@ -576,10 +576,10 @@ static class JobSupportPreview
             ySegments[c] = new LayerSegment(new Vector2(x, y - pad), new Vector2(x, y + pad));
             // An orientation is usable only if its segment stays at least half a nozzle inside the
             // bed; bed sizes are measured from 0.
-            xFree[c] = x - pad >= edgeHalf && x + pad + edgeHalf <= bedWidth
-                && y >= edgeHalf && y + edgeHalf <= bedDepth;
-            yFree[c] = y - pad >= edgeHalf && y + pad + edgeHalf <= bedDepth
-                && x >= edgeHalf && x + edgeHalf <= bedWidth;
+            xFree[c] = x - pad >= halfNozzle && x + pad + halfNozzle <= bedWidth
+                && y >= halfNozzle && y + halfNozzle <= bedDepth;
+            yFree[c] = y - pad >= halfNozzle && y + pad + halfNozzle <= bedDepth
+                && x >= halfNozzle && x + halfNozzle <= bedWidth;
         }
         var preview = new SupportContourClearance(layers, s.Nozzle, ct);
         for (int target = 0; target < layers.Count - contactGapLayers; target++)
@@ -591,8 +591,8 @@ static class JobSupportPreview
             foreach (int c in pillars)
             {
                 if (target > targets[c]) continue;
-                if (xFree[c]) xFree[c] = preview.IsSegmentFree(target, xSegments[c], edgeHalf);
-                if (yFree[c]) yFree[c] = preview.IsSegmentFree(target, ySegments[c], edgeHalf);
+                if (xFree[c]) xFree[c] = preview.IsSegmentFree(target, xSegments[c], halfNozzle);
+                if (yFree[c]) yFree[c] = preview.IsSegmentFree(target, ySegments[c], halfNozzle);
                 // An exhausted clearance budget makes the collision results unreliable, so the
                 // whole column plan is abandoned.
                 if (preview.Exhausted) return null;

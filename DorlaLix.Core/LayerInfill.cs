@@ -83,15 +83,15 @@ public static class LayerInfill
         double nozzle = settings.Nozzle;
         // Builds one loop more than the wall count so the extra innermost loop can serve as the
         // infill boundary. A caller-supplied prepared result is used instead when given.
-        LayerWallResult f = prepared ?? LayerWalls.Build(lines, nozzle, settings.WallLoops + 1, ct, null, nozzle * 0.25);
-        if (f == null) return null;
+        LayerWallResult walls = prepared ?? LayerWalls.Build(lines, nozzle, settings.WallLoops + 1, ct, null, nozzle * 0.25);
+        if (walls == null) return null;
         // Any wall warning except one starting with the prefix checked here makes the boundary
         // untrustworthy.
-        if (f.Warning != null && !f.Warning.StartsWith("Abstandsbasierte"))
+        if (walls.Warning != null && !walls.Warning.StartsWith("Abstandsbasierte"))
             return Skip("Infill ausgelassen: Innenkontur nicht sicher versetzbar.");
         // Keeps only the loop whose Index equals WallLoops, the extra innermost one. It is turned
         // into closed segments by wrapping the last point back to the first.
-        var edges = f.Paths.Where(p => p.Index == settings.WallLoops).
+        var edges = walls.Paths.Where(p => p.Index == settings.WallLoops).
             SelectMany(p => p.Points.Select((a, i) => new LayerSegment(a, p.Points[(i + 1) % p.Points.Length]))).ToArray();
         if (edges.Length == 0) return Skip();
         var masks = new List<LayerSegment[]> { edges };
@@ -189,15 +189,15 @@ public static class LayerInfill
         {
             // Hexagon circumradius, never below one nozzle width.
             double radius = Math.Max(nozzle, 2 * nozzle / (Math.Sqrt(3) * density));
-            double vx = Math.Sqrt(3) * radius, vy = 1.5 * radius;
-            // vy is the column spacing and vx the row spacing. Index ranges are padded by 2 cells
+            double rowSpacing = Math.Sqrt(3) * radius, columnSpacing = 1.5 * radius;
+            // Index ranges are padded by 2 cells
             // so hexagons overlapping the box edge are included.
-            double i0 = Math.Floor(minX / vy) - 2, i1 = Math.Ceiling(maxX / vy) + 2, j0 = Math.Floor(minY / vx) - 2, j1 = Math.Ceiling(maxY / vx) + 2;
+            double i0 = Math.Floor(minX / columnSpacing) - 2, i1 = Math.Ceiling(maxX / columnSpacing) + 2, j0 = Math.Floor(minY / rowSpacing) - 2, j1 = Math.Ceiling(maxY / rowSpacing) + 2;
             for (double cx = i0; cx <= i1 && !failed && !ct.IsCancellationRequested; cx++)
                 for (double j = j0; j <= j1 && !failed && !ct.IsCancellationRequested; j++)
                 {
                     // Odd columns shift by half a row, forming the hexagonal tiling.
-                    double x = cx * vy, y = (j + (((long)cx & 1) == 0 ? 0 : 0.5)) * vx;
+                    double x = cx * columnSpacing, y = (j + (((long)cx & 1) == 0 ? 0 : 0.5)) * rowSpacing;
                     // Only the three edges between angles 0 and π are drawn; the other three
                     // coincide with edges drawn by neighbouring cells.
                     for (int k = 0; k < 3; k++)

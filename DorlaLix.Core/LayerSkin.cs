@@ -238,13 +238,13 @@ public static class LayerSkin
                 // Each span is split at every keep and deckel edge inside it. A piece is
                 // classified by its midpoint, and pieces covered on both sides stay infill and are
                 // dropped.
-                foreach (var z in spans)
+                foreach (var span in spans)
                 {
-                    var cuts = new System.Collections.Generic.List<double> { z.A, z.B };
+                    var cuts = new System.Collections.Generic.List<double> { span.A, span.B };
                     foreach (var inner in keep.Concat(deckel))
                     {
-                        if (inner.A > z.A && inner.A < z.B) cuts.Add(inner.A);
-                        if (inner.B > z.A && inner.B < z.B) cuts.Add(inner.B);
+                        if (inner.A > span.A && inner.A < span.B) cuts.Add(inner.A);
+                        if (inner.B > span.A && inner.B < span.B) cuts.Add(inner.B);
                     }
                     cuts.Sort();
                     for (int j = 1; j < cuts.Count; j++)
@@ -260,8 +260,8 @@ public static class LayerSkin
                         // ends lie on the skin boundary.
                         var path = new SkinPath(Pt(cuts[j - 1]), Pt(cuts[j]), top, bottom)
                         {
-                            WallA = top && Math.Abs(cuts[j - 1] - z.A) < 1e-6,
-                            WallB = top && Math.Abs(cuts[j] - z.B) < 1e-6
+                            WallA = top && Math.Abs(cuts[j - 1] - span.A) < 1e-6,
+                            WallB = top && Math.Abs(cuts[j] - span.B) < 1e-6
                         };
                         // Adjacent pieces that share an exact endpoint and the same classification
                         // merge, which undoes cuts that changed nothing.

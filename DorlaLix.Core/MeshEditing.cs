@@ -19,8 +19,6 @@ public static class MeshEditing
     {
         if (!float.IsFinite(scale.X) || !float.IsFinite(scale.Y) || !float.IsFinite(scale.Z) || scale.X <= 0 || scale.Y <= 0 || scale.Z <= 0)
             throw new ArgumentException("Skalierung muss positiv sein.");
-        var (lower, upper) = mesh.Bounds();
-        var center = (lower + upper) / 2;
         float Radians(float value) => value * (MathF.PI / 180);
         var rotation = new Vector3(
             Radians(degrees.X),
@@ -58,9 +56,9 @@ public static class MeshEditing
         {
             // Input order decides which mesh gets space first. One failure throws, and no partial
             // result is returned.
-            var slot = BedPlacement.TryPlace(source, profile, placed.Select(item => item.Bounds()).ToArray(), 3f) ??
+            var placedMesh = BedPlacement.TryPlace(source, profile, placed.Select(item => item.Bounds()).ToArray(), 3f) ??
                 throw new InvalidOperationException("Nicht genügend Platz. Die Anordnung wurde nicht geändert.");
-            placed.Add(slot);
+            placed.Add(placedMesh);
         }
         return placed.ToArray();
     }

@@ -105,7 +105,7 @@ public static class MeshTopologyRepair
         // Keyed by the sorted vertex triple, so faces on the same three points collect in one list
         // whatever their winding. Positive records whether the original winding is an even
         // permutation of the sorted order.
-        var directedEdges = new Dictionary<(int A, int B, int C), List<(Face F, byte Slot, bool Positive)>>();
+        var facesByCorners = new Dictionary<(int A, int B, int C), List<(Face F, byte Slot, bool Positive)>>();
         for (int i = 0; i < m.Faces.Length; i++)
         {
             var f = m.Faces[i];
@@ -123,11 +123,11 @@ public static class MeshTopologyRepair
             if (a > b) { (a, b) = (b, a); positive = !positive; }
             var key = (a, b, c);
             byte slot = colors[i];
-            if (!directedEdges.TryGetValue(key, out var list)) directedEdges[key] = list = new();
+            if (!facesByCorners.TryGetValue(key, out var list)) facesByCorners[key] = list = new();
             list.Add((original, slot, positive));
         }
         // Coincident faces of one colour cancel by orientation; colour conflicts stay visible as blockers.
-        foreach (var list in directedEdges.Values)
+        foreach (var list in facesByCorners.Values)
         {
             // Copies with different colours are all kept, so their edges still count as multiple
             // and block a closed result.

@@ -20,7 +20,7 @@ public static class ModelLoader
     /// Caps the total number of Visit calls in one 3MF import, so a file that references the same
     /// objects over and over still fails instead of expanding without end.
     /// </summary>
-    private const int Limit=5_000_000;
+    private const int MaxVisits=5_000_000;
     /// <summary>
     /// Applied to the summed declared entry lengths, to each XML part read, and as the XmlReader
     /// character cap.
@@ -335,7 +335,7 @@ public static class ModelLoader
         {
             ct.ThrowIfCancellationRequested();
             var key=(part.Path,id);
-            if(++visits>Limit||stack.Count>=30||!stack.Add(key))throw new InvalidDataException("Zyklische oder zu komplexe 3MF-Komponenten.");
+            if(++visits>MaxVisits||stack.Count>=30||!stack.Add(key))throw new InvalidDataException("Zyklische oder zu komplexe 3MF-Komponenten.");
             try{
             if(!part.Objects.TryGetValue(id,out var obj))throw new InvalidDataException($"3MF-Objekt {id} fehlt in {part.Path}.");
             // A per-part setting for (top, id) wins over the slot passed down, which in turn wins
@@ -352,7 +352,7 @@ public static class ModelLoader
                 System.Numerics.Vector3 Vertex(string attr,XElement face)=>System.Numerics.Vector3.Transform(vertices[(int)face.Attribute(attr)!],matrix)*part.Scale;
                 foreach(var face in mesh.Element(ns+"triangles")!.Elements(ns+"triangle")){
                     ct.ThrowIfCancellationRequested();
-                    var x=Vertex("v1",face);var rawY=Vertex("v2",face);var rawZ=Vertex("v3",face);
+                    var corner1=Vertex("v1",face);var corner2=Vertex("v2",face);var corner3=Vertex("v3",face);
                     var standard=ReadFaceColor(part.Root,obj,face);
                     var paint=face.Attributes().FirstOrDefault(a=>a.Name.LocalName=="paint_color")?.Value;
                     void Add(System.Numerics.Vector3 a,System.Numerics.Vector3 c1,System.Numerics.Vector3 c2,
@@ -360,8 +360,8 @@ public static class ModelLoader
                     // Painted faces start from the inherited slot, or slot 0. An unpainted face
                     // keeps its standard colour when it has one, because a null slot makes At
                     // return it; otherwise Base supplies the object's slot.
-                    if(!string.IsNullOrEmpty(paint))PaintedTriangles(paint,x,rawY,rawZ,defaultSlot??0,Add);
-                    else Add(x,rawY,rawZ,standard==null?slicer.Base(defaultSlot):null);
+                    if(!string.IsNullOrEmpty(paint))PaintedTriangles(paint,corner1,corner2,corner3,defaultSlot??0,Add);
+                    else Add(corner1,corner2,corner3,standard==null?slicer.Base(defaultSlot):null);
                 }
             }else if(obj.Element(ns+"components")is{} co){
                 foreach(var c in co.Elements(ns+"component"))Expand(part,c,matrix,top,defaultSlot);

@@ -36,66 +36,66 @@ internal static class ModelSupportColumns
                 }
             }
         }
-        int[] progressCells = [.. Enumerable.Range(0, cellCount).Where(i => targets[i] >= 0)];
-        LayerSegment[,] candidates = new LayerSegment[progressCells.Length, 2];
-        int[,] placements = new int[progressCells.Length, 2];
-        List<Span>[,] spans = new List<Span>[progressCells.Length, 2];
-        int[,] counts = new int[progressCells.Length, 2];
-        for (int progress = 0; progress < progressCells.Length; progress++)
+        int[] contactCells = [.. Enumerable.Range(0, cellCount).Where(i => targets[i] >= 0)];
+        LayerSegment[,] candidates = new LayerSegment[contactCells.Length, 2];
+        int[,] placements = new int[contactCells.Length, 2];
+        List<Span>[,] spans = new List<Span>[contactCells.Length, 2];
+        int[,] counts = new int[contactCells.Length, 2];
+        for (int entry = 0; entry < contactCells.Length; entry++)
         {
-            int cell = progressCells[progress];
+            int cell = contactCells[entry];
             // Column is cell % w and row is cell / w; with w = 10, cell 23 centres at (x0 +
             // 3.5·step, y0 + 2.5·step).
             Vector2 centre = new(x0 + (cell % w + 0.5f) * step, y0 + (cell / w + 0.5f) * step);
-            candidates[progress, 0] = new LayerSegment(centre - new Vector2(length, 0), centre + new Vector2(length, 0));
-            candidates[progress, 1] = new LayerSegment(centre - new Vector2(0, length), centre + new Vector2(0, length));
-            for (int axis = 0; axis < 2; axis++) { placements[progress, axis] = -1; spans[progress, axis] = []; }
+            candidates[entry, 0] = new LayerSegment(centre - new Vector2(length, 0), centre + new Vector2(length, 0));
+            candidates[entry, 1] = new LayerSegment(centre - new Vector2(0, length), centre + new Vector2(0, length));
+            for (int axis = 0; axis < 2; axis++) { placements[entry, axis] = -1; spans[entry, axis] = []; }
         }
         var clearance = new SupportContourClearance(layers, s.Nozzle, ct, !hollow);
         for (int layer = 0; layer < layers.Count - 2; layer++)
         {
             ct.ThrowIfCancellationRequested();
-            for (int progress = 0; progress < progressCells.Length; progress++)
+            for (int entry = 0; entry < contactCells.Length; entry++)
             {
-                int cell = progressCells[progress];
+                int cell = contactCells[entry];
                 // No support is needed above a cell's highest contact.
                 if (layer > targets[cell]) continue;
                 for (int axis = 0; axis < 2; axis++)
                 {
-                    LayerSegment center = candidates[progress, axis];
+                    LayerSegment candidate = candidates[entry, axis];
                     // Both ends must stay half a nozzle inside every bed edge; hollow prints test
                     // clearance at a full nozzle width.
-                    bool free = center.A.X >= half && center.A.Y >= half && center.B.X + half <= bedWidth
-                        && center.B.Y + half <= bedDepth && clearance.IsSegmentFree(layer, center, hollow ? half * 2 : half);
+                    bool free = candidate.A.X >= half && candidate.A.Y >= half && candidate.B.X + half <= bedWidth
+                        && candidate.B.Y + half <= bedDepth && clearance.IsSegmentFree(layer, candidate, hollow ? half * 2 : half);
                     // Once clearance reports exhaustion, the plan is abandoned.
                     if (clearance.Exhausted) return null;
                     // A blocked layer breaks the run, so a new run must again start on the bed or
                     // on backed material.
-                    if (!free) { placements[progress, axis] = -1; continue; }
-                    if (placements[progress, axis] < 0 && (layer == 0 || backed(layer - 1, center))) placements[progress, axis] = layer;
-                    int first = placements[progress, axis];
+                    if (!free) { placements[entry, axis] = -1; continue; }
+                    if (placements[entry, axis] < 0 && (layer == 0 || backed(layer - 1, candidate))) placements[entry, axis] = layer;
+                    int first = placements[entry, axis];
                     // A contact reached by an active run extends the last span when the start
                     // matches, so one span runs from its base to its highest reached contact.
                     if (first >= 0 && contacts[layer + 2][cell])
                     {
-                        var contactSpans = spans[progress, axis];
+                        var contactSpans = spans[entry, axis];
                         if (contactSpans.Count > 0 && contactSpans[^1].First == first) contactSpans[^1] = new(first, layer);
                         else contactSpans.Add(new(first, layer));
-                        counts[progress, axis]++;
+                        counts[entry, axis]++;
                     }
                 }
             }
         }
         List<LayerSegment>[] columns = [.. Enumerable.Range(0, layers.Count).Select(_ => new List<LayerSegment>())];
         int resolved = 0;
-        for (int progress = 0; progress < progressCells.Length; progress++)
+        for (int entry = 0; entry < contactCells.Length; entry++)
         {
             ct.ThrowIfCancellationRequested();
             // Ties keep the X candidate.
-            int axis = counts[progress, 1] > counts[progress, 0] ? 1 : 0;
-            resolved += counts[progress, axis];
-            foreach (Span span in spans[progress, axis])
-                for (int layer = span.First; layer <= span.Last; layer++) columns[layer].Add(candidates[progress, axis]);
+            int axis = counts[entry, 1] > counts[entry, 0] ? 1 : 0;
+            resolved += counts[entry, axis];
+            foreach (Span span in spans[entry, axis])
+                for (int layer = span.First; layer <= span.Last; layer++) columns[layer].Add(candidates[entry, axis]);
         }
         // Counts contacts the chosen axis missed, plus every set cell of contacts[1], which the
         // loops above never inspect.

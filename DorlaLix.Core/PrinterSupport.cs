@@ -99,13 +99,13 @@ public static class PrinterMonitorEstimates
                     : "geschätzt aus Bahnplan · ohne Startzeit";
 
             // Experimenteller ACE-Zuschlag (Testwert).
-            double acsMinutes = plan.RemainingAceSeconds(s.CurrentLayer) / 60.0;
+            double aceMinutes = plan.RemainingAceSeconds(s.CurrentLayer) / 60.0;
             // The surcharge is added after speed scaling, so it is not affected by the speed
             // percent.
-            if (acsMinutes > 0)
+            if (aceMinutes > 0)
             {
                 // The surcharge is added to the motion time, so the label has to mention it too.
-                minutes += acsMinutes;
+                minutes += aceMinutes;
                 source += " · ACE-Zuschlag (Testwert)";
             }
 
@@ -146,8 +146,8 @@ public static class PrinterNativeGcodePlan
             using var zip = ZipFile.OpenRead(path);
             ZipArchiveEntry gcode = zip.GetEntry("Metadata/plate_1.gcode")
                 ?? throw new InvalidDataException("Keine native Druckdatei im 3MF.");
-            using var insp = new StreamReader(gcode.Open());
-            return Read(insp, printerFilename);
+            using var gcodeReader = new StreamReader(gcode.Open());
+            return Read(gcodeReader, printerFilename);
         }
         using var reader = new StreamReader(path);
         return Read(reader, printerFilename);

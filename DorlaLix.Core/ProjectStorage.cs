@@ -385,12 +385,11 @@ public static class ProjectStorage
     }).ToArray();
     // Without a printer, the first default profile's name is used; the import note is set when
     // colours were approximated or missing.
-    var project = new WorkspaceProject(printer ?? Profiles.Defaults[0].Name, mapping.Palette, objs)
+    return new WorkspaceProject(printer ?? Profiles.Defaults[0].Name, mapping.Palette, objs)
     {
       ImportNote = mapping.Approximated || imported.Any(p => p.MissingSourceColors)
         ? "Einige Quellfarben fehlen oder wurden auf die acht Filamentfarben angenähert."
         : null
     };
-    return project;
   }
 }

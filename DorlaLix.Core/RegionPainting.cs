@@ -20,7 +20,7 @@ public static class RegionPainting
         // compared with the face it was reached from.
         if (hitFace < 0 || hitFace >= mesh.Faces.Length)
             throw new ArgumentException("Keine gültige angeklickte Fläche.");
-        if (colors.Length != mesh.Faces.Length || slot >= 8 || !float.IsFinite(angle)
+        if (colors.Length != mesh.Faces.Length || slot >= Palette.Size || !float.IsFinite(angle)
             || angle is < 0f or > 90f || !float.IsFinite(radius) || radius < 0f)
             throw new ArgumentException("Ungültige Flächenauswahl.");
         var topology = PaintTopology.For(mesh);

@@ -53,8 +53,8 @@ public static class ResinIslands
                 ids[index] = id;
                 parent.Add(id);
                 size.Add(span.End - span.Start);
-                var inside = false;
-                for (var ny = Math.Max(0, y - 1); ny <= Math.Min(current.Height - 1, y + 1) && !inside; ny++)
+                var touches = false;
+                for (var ny = Math.Max(0, y - 1); ny <= Math.Min(current.Height - 1, y + 1) && !touches; ny++)
                 {
                     var source = previous.Rows[ny];
                     var left = 0;
@@ -69,9 +69,9 @@ public static class ResinIslands
                         var mid = (left + right) / 2;
                         if (source[mid].End < span.Start) left = mid + 1; else right = mid;
                     }
-                    inside = left < source.Length && source[left].Start <= span.End;
+                    touches = left < source.Length && source[left].Start <= span.End;
                 }
-                contact.Add(inside);
+                contact.Add(touches);
             }
 
             if (y > 0)

@@ -137,10 +137,10 @@ public static class ResinSliceEngine
             // top. For example, with a 0.05 mm layer, top 0.12 and model layer 2, the cut is (0.10
             // + 0.12) / 2 = 0.11 mm.
             double cut = ((i - offset) * settings.Layer + Math.Min((i - offset + 1) * settings.Layer, top)) * 0.5;
-            var cached = ResinRasterizer.TryRasterize(sweeps.Select(m => m.Intersect(cut, ct)), profile, ct);
-            var mask = cached.Mask;
+            var raster = ResinRasterizer.TryRasterize(sweeps.Select(m => m.Intersect(cut, ct)), profile, ct);
+            var mask = raster.Mask;
             if (mask is null)
-                return FailPreparation($"Schicht {i + 1}: {cached.Error}", cached.ModelIndex, cached.NeedsRepair);
+                return FailPreparation($"Schicht {i + 1}: {raster.Error}", raster.ModelIndex, raster.NeedsRepair);
             // Sums the row lengths of every model mask and caps the total at 6,000,000, which
             // bounds the memory held in the model array.
             modelBudget += mask.Rows.Sum(row => (long)row.Length);
@@ -238,10 +238,10 @@ public static class ResinSliceEngine
                 for (int i = 0; i < total; i++)
                 {
                     ct.ThrowIfCancellationRequested();
-                    double top0 = (i + 1) * settings.Layer;
+                    double layerTop = (i + 1) * settings.Layer;
                     // Cuts through the middle of absolute layer i, clamped to the model top. It is
                     // used only when there are no prepared masks.
-                    double cut = (i * settings.Layer + Math.Min(top0, top)) * 0.5;
+                    double cut = (i * settings.Layer + Math.Min(layerTop, top)) * 0.5;
                     ResinRasterMask mask;
                     if (prepared != null)
                     {
@@ -249,10 +249,10 @@ public static class ResinSliceEngine
                     }
                     else
                     {
-                        var cached = ResinRasterizer.TryRasterize(sweeps.Select(m => m.Intersect(cut, ct)), profile, ct);
-                        var rasterized = cached.Mask;
+                        var raster = ResinRasterizer.TryRasterize(sweeps.Select(m => m.Intersect(cut, ct)), profile, ct);
+                        var rasterized = raster.Mask;
                         if (rasterized is null)
-                            return FailSlice($"Schicht {i + 1} (Z {top0:F3} mm): {cached.Error}", cached.ModelIndex, cached.NeedsRepair);
+                            return FailSlice($"Schicht {i + 1} (Z {layerTop:F3} mm): {raster.Error}", raster.ModelIndex, raster.NeedsRepair);
                         mask = rasterized;
                     }
 
@@ -261,11 +261,11 @@ public static class ResinSliceEngine
                     // first layer always counts zero. Islands are analysed only when some pixels
                     // are unsupported, and otherwise default to zero.
                     long unsupported = previous == null ? 0 : ResinRasterizer.Unsupported(mask, previous, ct);
-                    double seconds0 = i < settings.BottomLayers ? settings.BottomExposureSeconds : settings.ExposureSeconds;
+                    double exposure = i < settings.BottomLayers ? settings.BottomExposureSeconds : settings.ExposureSeconds;
                     var islands = previous != null && unsupported > 0
                         ? ResinIslands.Analyze(mask, previous, ct)
                         : default;
-                    layers[i] = new ResinLayerInfo(i + 1, top0, seconds0, pixels, unsupported)
+                    layers[i] = new ResinLayerInfo(i + 1, layerTop, exposure, pixels, unsupported)
                     {
                         IslandCount = islands.Count, IslandPixels = islands.Pixels,
                     };
@@ -275,7 +275,7 @@ public static class ResinSliceEngine
                     // Lift and retract speeds are per minute, hence the factor of 60. For example,
                     // 5 mm at 60 per minute takes 5 s each way, which is added to the exposure and
                     // wait times.
-                    seconds += seconds0 + 60 * settings.LiftDistance / settings.LiftSpeed
+                    seconds += exposure + 60 * settings.LiftDistance / settings.LiftSpeed
                         + 60 * settings.LiftDistance / settings.RetractSpeed + settings.WaitBeforeExposure;
                     using (var pngBuffer = new MemoryStream())
                     {
@@ -315,12 +315,12 @@ public static class ResinSliceEngine
                         + (settings.SupportsEnabled
                             ? "Restbereiche nach automatischer Stützung."
                             : "Automatische Stützen sind aus."));
-                const int process = 1;
+                const int manifestVersion = 1;
                 // The manifest carries a copy of the profile with ResinNetwork replaced by an
                 // empty connection on port 80, so the profile's own connection settings never
                 // reach manifest.json.
-                var process_profile = profile with { ResinNetwork = new ResinConnection("", 80, false) };
-                manifest = new ResinSliceManifest(process, process_profile, settings, layers, resinMl, seconds, [.. warnings])
+                var manifestProfile = profile with { ResinNetwork = new ResinConnection("", 80, false) };
+                manifest = new ResinSliceManifest(manifestVersion, manifestProfile, settings, layers, resinMl, seconds, [.. warnings])
                 {
                     GeneratedSupports = supports,
                     HollowPixelsRemoved = hollowRemoved,

@@ -31,7 +31,7 @@ public class FilamentTests
             var purge = FdmPurgeEstimate.Calculate(new FdmColorPlan(null!, 2, 2, transitions, transitions, 0, 0), matrix);
             var usage = FilamentInventory.Load(path).ComputeUsage(Printer, new uint[8], new FdmMaterialEstimate(slots, default, purge));
             Assert.Equal(9, usage.Length);
-            Assert.Equal((0.8, 0.2, 2), (usage[2].TotalGrams, usage[2].PurgeGrams, usage[2].ColorChangeLayers));
+            Assert.Equal((0.8, 0.2, 2), (usage[2].TotalGrams, usage[2].PurgeGrams, usage[2].ColorChanges));
             Assert.Equal(1.24, usage[0].TotalGrams, 9);
 
             FilamentInventory.RecordConsumption(path, red.Id, 400);
