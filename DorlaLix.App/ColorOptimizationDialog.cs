@@ -127,10 +127,10 @@ namespace DorlaLix.App
 
         private void RefreshActivity()
         {
-            bool running = this.running || autoPending;
-            busyBanner.Visibility = running ? Visibility.Visible : Visibility.Hidden;
-            busyProgress.IsIndeterminate = running;
-            operations.IsEnabled = reset.IsEnabled = !running && !closingRequested;
+            bool active = this.running || autoPending;
+            busyBanner.Visibility = active ? Visibility.Visible : Visibility.Hidden;
+            busyProgress.IsIndeterminate = active;
+            operations.IsEnabled = reset.IsEnabled = !active && !closingRequested;
             size.IsEnabled = details.IsEnabled = !closingRequested && (!this.running || automatic.IsChecked == true);
             automatic.IsEnabled = !closingRequested;
             apply.IsEnabled = !running && !closingRequested && !working.SequenceEqual(originalColors);

@@ -196,7 +196,7 @@ internal sealed class CreatorVertexDialog : Window
         if (ydd is not null)
         {
             Btn(exports, "YDD speichern …", () => _ = SaveYdd());
-            Btn(exports, "Als STL-Netz übernehmen", Prepare);
+            Btn(exports, "Als STL-Netz übernehmen", AcceptVisibleMesh);
         }
         else Btn(exports, "Netz übernehmen", CommitReplacement);
         Btn(exports, "Schließen", Close);
@@ -613,7 +613,7 @@ internal sealed class CreatorVertexDialog : Window
         try { File.WriteAllBytes(temporary, bytes); File.Move(temporary, path, overwrite: true); }
         finally { if (File.Exists(temporary)) File.Delete(temporary); }
     }
-    void Prepare()
+    void AcceptVisibleMesh()
     {
         // Setting DialogResult to true closes the window without the discard prompt, which checks
         // DialogResult first.

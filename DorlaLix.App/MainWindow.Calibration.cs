@@ -190,12 +190,12 @@ namespace DorlaLix.App
                 // Kinds 4, 5 and 6 always run with a zero step; the same assignment is repeated in
                 // ValuesChanged and on OK.
                 if (type.SelectedIndex is 4 or 5 or 6) step.Text = "0";
-                var few = (int.TryParse(layers.Text, out var current) ? current : 33 * 10 + 3) / 10 * 10;
-                layers.Text = (value + few - 1).ToString(CultureInfo.InvariantCulture);
+                var roundedLayers = (int.TryParse(layers.Text, out var current) ? current : 33 * 10 + 3) / 10 * 10;
+                layers.Text = (value + roundedLayers - 1).ToString(CultureInfo.InvariantCulture);
                 updating = false;
             };
             // When the box is unchecked, the kind's base is 46, 8000, 163 or 333 and the tens part
-            // is at least 10. For kind 0 with 109 layers: few = 100, so the count becomes 333 +
+            // is at least 10. For kind 0 with 109 layers: roundedLayers = 100, so the count becomes 333 +
             // 100 − 1 = 432.
             detailed.Unchecked += (_, _) =>
             {
@@ -205,9 +205,9 @@ namespace DorlaLix.App
                     : type.SelectedIndex == 5 ? 8000
                     : type.SelectedIndex == 6 ? 16 * 10 + 3
                     : 33 * 10 + 3;
-                var few = int.TryParse(layers.Text, out var current) ? current : value;
-                few = Math.Max(10, few / 10 * 10);
-                layers.Text = (value + few - 1).ToString(CultureInfo.InvariantCulture);
+                var roundedLayers = int.TryParse(layers.Text, out var current) ? current : value;
+                roundedLayers = Math.Max(10, roundedLayers / 10 * 10);
+                layers.Text = (value + roundedLayers - 1).ToString(CultureInfo.InvariantCulture);
                 updating = false;
             };
             // Only recipe kinds have material-dependent ranges. CalibrationModels.Range supplies
@@ -236,15 +236,15 @@ namespace DorlaLix.App
                 // box unchecked.
                 if (sender == layers && int.TryParse(layers.Text, out var requested))
                 {
-                    var few = Math.Max(10, requested / 10 * 10);
+                    var roundedLayers = Math.Max(10, requested / 10 * 10);
                     var value = type.SelectedIndex == 4 ? 46
                         : type.SelectedIndex == 5 ? 8000
                         : type.SelectedIndex == 6 ? 16 * 10 + 3
                         : 33 * 10 + 3;
                     // A detailed tower given a count that is not a multiple of ten falls back to
                     // the kind's base value, for example 333 for kind 0.
-                    if (detailed.IsChecked == true && requested > few) layers.Text = value.ToString();
-                    else if (requested >= 30 || requested > few)
+                    if (detailed.IsChecked == true && requested > roundedLayers) layers.Text = value.ToString();
+                    else if (requested >= 30 || requested > roundedLayers)
                     {
                         detailed.IsChecked = true;
                         value = type.SelectedIndex == 4 ? 1
@@ -252,12 +252,12 @@ namespace DorlaLix.App
                             : type.SelectedIndex == 6 ? 2
                             : 100;
                         if (type.SelectedIndex is 4 or 5 or 6) step.Text = "0";
-                        layers.Text = (value + few - 1).ToString();
+                        layers.Text = (value + roundedLayers - 1).ToString();
                     }
                     else
                     {
                         detailed.IsChecked = false;
-                        layers.Text = few.ToString();
+                        layers.Text = roundedLayers.ToString();
                     }
                 }
                 if (type.SelectedIndex is 4 or 5 or 6) step.Text = "0";
@@ -273,7 +273,7 @@ namespace DorlaLix.App
                     values.Add((float)Math.Round(current, 3));
                 // For n towers the travel is (n − 1) × 60 + 20 mm, 680 mm for 50 → 600 by 50. The
                 // height per tower is the layer count × 0.2, so 10 layers give 2 mm.
-                hint.Text = $"{values.Count} Türme × 60 mm Breite × jeweils {layers.Text} Schichten. Verfahrweg: {(values.Count - 1) * 60 + 20} mm. Z-Stufentabelle mit {(double.TryParse(layers.Text, out var count) ? count * .2 : 0):0.#} mm je Turm. Ein 100-Schnittpunkt-Test braucht kein Borter.";
+                hint.Text = $"{values.Count} Türme × 60 mm Breite × jeweils {layers.Text} Schichten. Verfahrweg: {(values.Count - 1) * 60 + 20} mm. Z-Stufentabelle mit {(double.TryParse(layers.Text, out var count) ? count * FdmCalibrationRecipe.DialogLayer : 0):0.#} mm je Turm. Ein 100-Schnittpunkt-Test braucht kein Borter.";
                 updating = false;
             }
             start.TextChanged += ValuesChanged;

@@ -208,14 +208,14 @@ private bool EditPurgeMatrix(Window owner, string key, uint[] colors)
     for(int c=0;c<8;++c) grid.ColumnDefinitions.Add(new ColumnDefinition{Width=new GridLength(86)});
     for(int r=0;r<9;++r) grid.RowDefinitions.Add(new RowDefinition{Height=GridLength.Auto});
     root.Children.Add(new ScrollViewer{Content=grid,HorizontalScrollBarVisibility=ScrollBarVisibility.Auto,VerticalScrollBarVisibility=ScrollBarVisibility.Auto});
-    void Header(UIElement e,int col,int row){Grid.SetColumn(e,col);Grid.SetRow(e,row);grid.Children.Add(e);}
-    Header(new TextBlock{Text="Von ↓ / Nach →",VerticalAlignment=VerticalAlignment.Center},0,0);
+    void Place(UIElement e,int col,int row){Grid.SetColumn(e,col);Grid.SetRow(e,row);grid.Children.Add(e);}
+    Place(new TextBlock{Text="Von ↓ / Nach →",VerticalAlignment=VerticalAlignment.Center},0,0);
     // The editor holds the dialog's state; its handlers reduce, undo, reset and save the cells.
-    var editor=new PurgeMatrixEditor{grid=grid,colors=colors,wasCustom=wasCustom,defaults=defaults,undoMinimal=undoMinimal,minimal=minimal,error=errorText,existing=existing,key=key,d=dialog};
+    var editor=new PurgeMatrixEditor{grid=grid,colors=colors,wasCustom=wasCustom,defaults=defaults,undoMinimal=undoMinimal,minimal=minimal,error=errorText,existing=existing,key=key,dialog=dialog};
     for(int i=0;i<8;++i)
     {
-        Header(editor.SlotLabel(i,false),0,i+1);
-        Header(editor.SlotLabel(i,true),i+1,0);
+        Place(editor.SlotLabel(i,false),0,i+1);
+        Place(editor.SlotLabel(i,true),i+1,0);
     }
     var cells=new TextBox[64];
     for(int from=0;from<8;++from)for(int to=0;to<8;++to)
@@ -223,13 +223,13 @@ private bool EditPurgeMatrix(Window owner, string key, uint[] colors)
         // Row-major index. For example, from slot 2 to slot 5 gives 2*8+5 = 21. The diagonal gets
         // a dash instead of a text box.
         int index=from*8+to;
-        if(from==to){Header(new TextBlock{Text="—",HorizontalAlignment=System.Windows.HorizontalAlignment.Center,VerticalAlignment=VerticalAlignment.Center},from+1,to+1);continue;}
+        if(from==to){Place(new TextBlock{Text="—",HorizontalAlignment=System.Windows.HorizontalAlignment.Center,VerticalAlignment=VerticalAlignment.Center},from+1,to+1);continue;}
         var cell=new TextBox{Text=before.VolumeMm3[index].ToString("0.##",CultureInfo.CurrentCulture),Margin=new Thickness(3),MinHeight=24,HorizontalContentAlignment=System.Windows.HorizontalAlignment.Right,ToolTip=$"{SlotName(from)} → {SlotName(to)}; Vorschlag: {defaults.VolumeMm3[index]:0.##} mm³"};
         MarkCustomValue(cell,wasCustom[index]);
         cells[index]=cell;
         // Each edit recolours the cell: custom, unreadable or away from the suggestion.
         cell.TextChanged+=new PurgeCell{cell=cell,index=index,editor=editor}.CellChanged;
-        Header(cell,to+1,from+1);
+        Place(cell,to+1,from+1);
     }
     editor.cells=cells;
     minimal.Click+=editor.Minimal;

@@ -122,7 +122,7 @@ public partial class MainWindow : Window
                 DorlaLix.Core.FdmPurgeMatrix.Save(MainWindow.PurgeMatrixPath, [.. rows]);
                 // The dialog result is set only after the save call returns. A thrown exception
                 // skips this line and shows its message in the error text instead.
-                d.DialogResult = true;
+                dialog.DialogResult = true;
             }
             catch (Exception ex) { error.Text = ex.Message; }
         }
@@ -162,7 +162,7 @@ public partial class MainWindow : Window
         public MainWindow owner = null!;
         public ResinSliceFailure? failure;
         public string? error;
-        public Window d = null!;
+        public Window dialog = null!;
 
         /// <summary>
         /// Cancellation is only requested here. The dialog stays open until StartSlicing finishes
@@ -233,7 +233,7 @@ public partial class MainWindow : Window
                 // released on every path, including failures.
                 done = true;
                 owner.busy = false;
-                d.Close();
+                dialog.Close();
             }
         }
         internal ResinSliceResult Build()
@@ -304,7 +304,7 @@ public partial class MainWindow : Window
     {
         public MainWindow owner = null!;
         public Mesh[] meshes = null!;
-        public PrinterProfile p = null!;
+        public PrinterProfile profile = null!;
         public ResinPrintSettings settings = null!;
     }
 
@@ -321,7 +321,7 @@ public partial class MainWindow : Window
             var progress = new Progress<int>(n =>
                 plan.owner.Status.Text = $"Resin-Druckansicht · {Math.Min(100, n * 2)} %");
             ResinPreparationResult result = await Task.Run(() =>
-                ResinSliceEngine.TryPlan(plan.meshes, plan.p, plan.settings, progress, default));
+                ResinSliceEngine.TryPlan(plan.meshes, plan.profile, plan.settings, progress, default));
             // On failure, planned stays as it was and only the status text reports the failure
             // message.
             if (result.Layout is null)
@@ -338,7 +338,7 @@ public partial class MainWindow : Window
         public Point3D eye;
         public Vector3D right;
         public Vector3D up;
-        public Vector3D f;
+        public Vector3D forward;
         public Vector3[] corners = null!;
         public double near;
         public double width;
@@ -347,14 +347,14 @@ public partial class MainWindow : Window
         public MainWindow owner = null!;
 
         /// <summary>
-        /// Converts a world point into camera space: x along right, y along up, z along f, each
+        /// Converts a world point into camera space: x along right, y along up, z along forward, each
         /// measured from the eye. z is the depth used for perspective.
         /// </summary>
         internal Point3D Project(Vector3 p)
         {
             Vector3D offset = new Point3D(p.X, p.Y, p.Z) - eye;
             return new Point3D(Vector3D.DotProduct(offset, right), Vector3D.DotProduct(offset, up),
-                Vector3D.DotProduct(offset, f));
+                Vector3D.DotProduct(offset, forward));
         }
 
         internal void Draw()

@@ -116,7 +116,7 @@ public partial class MainWindow : Window
         bool showInfill = JobShowInfill?.IsChecked != false, showSupports = JobShowSupports?.IsChecked != false;
         // Typing the list as IEnumerable makes Reverse the LINQ copy rather than List's in-place
         // void Reverse.
-        var transparentOrder = selectedParts as IEnumerable<FdmViewPart> ?? selectedParts;
+        IEnumerable<FdmViewPart> transparentOrder = selectedParts;
         // WPF blends transparent models in draw order. When the camera looks upward, the layers
         // are reversed so the farther ones draw first.
         if (camera.LookDirection.Z > 0) transparentOrder = transparentOrder.Reverse();

@@ -53,7 +53,7 @@ public partial class MainWindow
     }
 
     /// <summary>
-    /// Per-path state that FdmAddRing takes by ref so every ring goes into the same mesh g. ring
+    /// Per-path state that FdmAddRing takes by ref so every ring goes into the same mesh. ring
     /// holds (h, v) profile offsets, which are scaled by rx sideways and rz vertically; zMid is the
     /// height used when the path has no PointZ.
     /// </summary>
@@ -68,7 +68,7 @@ public partial class MainWindow
         public bool endJoin;
         public Vector2 endIn;
         public Vector2 endOut;
-        public MeshGeometry3D g;
+        public MeshGeometry3D mesh;
         public (Color Color, int Category) key;
         public (double, double)[] ring;
         public double rx;
@@ -203,16 +203,16 @@ public partial class MainWindow
         var point = a.points[j];
         var side = FdmJoinDirection(job, layer, path, j, a);
         var normal = SafeNormalize(side);
-        int start = a.g.Positions.Count;
+        int start = a.mesh.Positions.Count;
         foreach (var (h, v) in a.ring)
         {
-            a.g.Positions.Add(new Point3D(point.X + side.X * a.rx * h, point.Y + side.Y * a.rx * h,
+            a.mesh.Positions.Add(new Point3D(point.X + side.X * a.rx * h, point.Y + side.Y * a.rx * h,
                 (path.PointZ is not null ? path.PointZ[j] - a.rz : a.zMid) + a.rz * v));
             // The normal divides by rx and rz where the position multiplies by them, which gives
             // the normal of a profile stretched by those factors.
             var n = new Vector3D(normal.X * h / a.rx, normal.Y * h / a.rx, v / a.rz);
             n.Normalize();
-            a.g.Normals.Add(n);
+            a.mesh.Normals.Add(n);
         }
         return start;
     }

@@ -166,9 +166,9 @@ public partial class MainWindow : Window
         for (int i = 0; i < points.Count; i++)
         {
             Point point = points[i];
-            Point point2 = points[(i + 1) % points.Count];
+            Point next = points[(i + 1) % points.Count];
             double sideCurrent = side(point);
-            double sideNext = side(point2);
+            double sideNext = side(next);
             bool currentInside = sideCurrent >= 0.0;
             bool nextInside = sideNext >= 0.0;
             if (currentInside)
@@ -179,7 +179,7 @@ public partial class MainWindow : Window
             {
                 // t = sc/(sc−sn); e.g. sides 2 and -1 give t = 2/3. The denominator is never zero,
                 // because one side is ≥ 0 and the other < 0.
-                list.Add(point + (point2 - point) * (sideCurrent / (sideCurrent - sideNext)));
+                list.Add(point + (next - point) * (sideCurrent / (sideCurrent - sideNext)));
             }
         }
         return list;

@@ -129,12 +129,6 @@ public partial class MainWindow
 
         public Vector3 offset;
 
-        /// <summary>
-        /// The offset function is created on first use and stored here, so every part of one import
-        /// shares the same instance.
-        /// </summary>
-        public Func<Vector3, Vector3> shiftVertex;
-
         internal IReadOnlyList<ImportedModel> Load()
         {
             // Loads without a cancellation option, so an import cannot be stopped once it has
@@ -156,16 +150,10 @@ public partial class MainWindow
         internal Mesh ShiftedMesh()
         {
             Vector3[] vertices = this.part.Mesh.Vertices;
-            Func<Vector3, Vector3> selector;
-            if ((selector = this.load.shiftVertex) == null)
-            {
-                // Shifts every vertex by the import offset: an offset of (10, 0, 0) moves (1, 2,
-                // 3) to (11, 2, 3).
-                selector = (this.load.shiftVertex = ((Vector3 v) => v + this.load.offset));
-            }
-            // Only the vertices are replaced; the face array is passed on as it is, so face
-            // indices stay valid.
-            return new Mesh(vertices.Select(selector).ToArray(), this.part.Mesh.Faces);
+            // Shifts every vertex by the import offset: an offset of (10, 0, 0) moves (1, 2, 3) to
+            // (11, 2, 3). Only the vertices are replaced; the face array is passed on as it is, so
+            // face indices stay valid.
+            return new Mesh(vertices.Select(v => v + this.load.offset).ToArray(), this.part.Mesh.Faces);
         }
 
         public ImportPartShift()
@@ -178,8 +166,6 @@ public partial class MainWindow
         public MainWindow owner;
 
         public SceneObject o;
-
-        public Func<byte, int, bool> changedFaceFilter;
 
         internal async Task RunAsync()
         {
@@ -207,14 +193,9 @@ public partial class MainWindow
             {
                 return;
             }
-            Func<byte, int, bool> changedFace;
-            if ((changedFace = this.changedFaceFilter) == null)
-            {
-                changedFace = (this.changedFaceFilter = this.FaceChanged);
-            }
             // Counts faces whose new colour differs from the old one at the same index: [1, 2, 2]
             // against [1, 1, 2] gives 1.
-            int changed = result.Where(changedFace).Count();
+            int changed = result.Where(FaceChanged).Count();
             await owner.ReplaceSelected(o.Mesh, result, null);
             owner.Status.Text = $"Farboptimierung: {changed:N0} Dreiecke geändert · Rückgängig verfügbar.";
         }
@@ -266,16 +247,9 @@ public partial class MainWindow
 
         public SceneObject o;
 
-        public Func<Mesh, byte[], Task<Model3D>> previewBuilder;
-
         internal async Task RunAsync()
         {
-            Func<Mesh, byte[], Task<Model3D>> buildPreview;
-            if ((buildPreview = this.previewBuilder) == null)
-            {
-                buildPreview = (this.previewBuilder = this.BuildPreviewAsync);
-            }
-            RepairPreviewDialog dialog = new RepairPreviewDialog(owner, owner.camera, o.Mesh, o.Colors, buildPreview, o.OriginalVisual);
+            RepairPreviewDialog dialog = new RepairPreviewDialog(owner, owner.camera, o.Mesh, o.Colors, BuildPreviewAsync, o.OriginalVisual);
             if (!DialogLayoutStore.ShowDialog(dialog, true).GetValueOrDefault() || dialog.Result == null)
             {
                 return;
@@ -304,16 +278,9 @@ public partial class MainWindow
 
         public MainWindow owner;
 
-        public Func<(Mesh m, byte[] c)> refiner;
-
         internal async Task RunAsync()
         {
-            Func<(Mesh m, byte[] c)> refine;
-            if ((refine = this.refiner) == null)
-            {
-                refine = (this.refiner = this.Refine);
-            }
-            (Mesh m, byte[] c) refined = await Task.Run(refine);
+            (Mesh m, byte[] c) refined = await Task.Run(Refine);
             // Getting the same mesh instance back means nothing was refined, so nothing is
             // replaced.
             if (ReferenceEquals(refined.m, o.Mesh))
@@ -347,16 +314,9 @@ public partial class MainWindow
 
         public MainWindow owner;
 
-        public Func<(Mesh m, byte[] c)> painter;
-
         internal async Task RunAsync()
         {
-            Func<(Mesh m, byte[] c)> paintPlane;
-            if ((paintPlane = this.painter) == null)
-            {
-                paintPlane = (this.painter = this.Paint);
-            }
-            (Mesh m, byte[] c) painted = await Task.Run(paintPlane);
+            (Mesh m, byte[] c) painted = await Task.Run(Paint);
             // Getting the same mesh instance back means the band already had the chosen colour.
             if (ReferenceEquals(painted.m, o.Mesh))
             {

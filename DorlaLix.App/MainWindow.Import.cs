@@ -100,7 +100,7 @@ namespace DorlaLix.App
             }
             // With the ACE feed the label shows the slot count for several slots, or AceName of
             // the single slot; otherwise it shows the direct spool.
-            string backend = useAce ? multi ? $"{slots.Length} ACE-Fächer" : NativeLanPrintClient.AceName(slots[0]) : "Direkte Spule";
+            string feedLabel = useAce ? multi ? $"{slots.Length} ACE-Fächer" : NativeLanPrintClient.AceName(slots[0]) : "Direkte Spule";
             var dialog = new Window
             {
                 Owner = this,
@@ -113,7 +113,7 @@ namespace DorlaLix.App
             var content = new System.Windows.Controls.StackPanel { Margin = new Thickness(16) };
             content.Children.Add(new System.Windows.Controls.TextBlock
             {
-                Text = $"{Profile.Name} · {ip}\n{(multi ? "Mehrfarbig" : "Einfarbig")} · {backend} · PLA · {job.Layers.Length} Schichten\nDüse {job.Settings.Nozzle:0.##} mm · Bett {job.Settings.BedTemp} °C",
+                Text = $"{Profile.Name} · {ip}\n{(multi ? "Mehrfarbig" : "Einfarbig")} · {feedLabel} · PLA · {job.Layers.Length} Schichten\nDüse {job.Settings.Nozzle:0.##} mm · Bett {job.Settings.BedTemp} °C",
                 TextWrapping = TextWrapping.Wrap
             });
             var statusLabel = new System.Windows.Controls.TextBlock { Margin = new Thickness(0, 12, 0, 8), TextWrapping = TextWrapping.Wrap, Text = "Bereite Druckfreigabe vor …" };

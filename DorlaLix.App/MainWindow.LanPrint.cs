@@ -269,7 +269,7 @@ public partial class MainWindow {
                     foreach (var reported in confirm.reportedSlots) {
                         // Only indices 0 to 7 with a non-null colour are applied; all other
                         // reports are ignored.
-                        if (reported.Index >= 0 && reported.Index < 8 && reported.Color is uint reportedColor)
+                        if (reported.Index >= 0 && reported.Index < Palette.Size && reported.Color is uint reportedColor)
                             palette[reported.Index] = reportedColor;
                     }
                     var spoolIds = MountedSpoolIds(owner.FilamentPrinterKey);

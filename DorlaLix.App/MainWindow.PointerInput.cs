@@ -41,14 +41,14 @@ public partial class MainWindow : Window
    // Bounds of every other object; the original is skipped because its pieces replace it.
    var bounds=old.Objects.Where((_,i)=>i!=index).Select(o=>o.Mesh.Bounds()).ToList();
    var list=new List<ProjectObject>();
-   for(int to=0;to<parts.Length;to++)
+   for(int i=0;i<parts.Length;i++)
    {
-    var piece=parts[to];var mesh=piece.Mesh;
-    // Each placed piece's bounds are added to the list, so later pieces avoid earlier ones. With
+    var piece=parts[i];var mesh=piece.Mesh;
+    // Each placed piece's bounds are added i the list, so later pieces avoid earlier ones. With
     // two pieces, piece 2 must fit around the others and piece 1.
     if(place){mesh=BedPlacement.TryPlace(mesh,profile,bounds,3f)??throw new InvalidOperationException("Nicht genügend Platz für beide Schnittteile. Original bleibt erhalten.");bounds.Add(mesh.Bounds());}
     // Pieces are numbered from 1 and keep the original's orientation.
-    list.Add(new(item.Name+" – Teil "+(to+1),mesh,piece.Colors,item.Orientation));
+    list.Add(new(item.Name+" – Teil "+(i+1),mesh,piece.Colors,item.Orientation));
    }
    return list;
   });
@@ -181,10 +181,9 @@ if(pointerAction==PointerAction.Paint&&pointerObject!=null)StartLivePaint(pointe
  /// </summary>
  void View_Move(object s,MouseEventArgs e)
  {
-  var hp=e.GetPosition(View);
-  if(!fdmPreviewActive)UpdateBrushCursor(hp);
-  if(pointerAction==PointerAction.None)return;
   var p=e.GetPosition(View);
+  if(!fdmPreviewActive)UpdateBrushCursor(p);
+  if(pointerAction==PointerAction.None)return;
   double dx=p.X-last.X,dy=p.Y-last.Y;last=p;
   if(pointerAction==PointerAction.Middle)
   {

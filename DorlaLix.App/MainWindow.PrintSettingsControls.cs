@@ -76,7 +76,7 @@ public partial class MainWindow : Window
     private sealed partial class PrinterDialogContext
     {
         public MainWindow owner;
-        public Window d;
+        public Window dialog;
         public StackPanel fdmPanel;
         public StackPanel resinPanel;
         public TabItem resinPrepTab;
@@ -206,7 +206,7 @@ public partial class MainWindow : Window
 
         internal void MachineCodeButtonClick(object sender, RoutedEventArgs e)
         {
-            owner.EditMachineCode(d);
+            owner.EditMachineCode(dialog);
         }
 
         /// <summary>
@@ -323,17 +323,17 @@ public partial class MainWindow : Window
 
         internal void AddProfileClick(object sender, RoutedEventArgs e)
         {
-            owner.AddOrEditPrinter(d, false, SyncWithProfile);
+            owner.AddOrEditPrinter(dialog, false, SyncWithProfile);
         }
 
         internal void EditProfileClick(object sender, RoutedEventArgs e)
         {
-            owner.AddOrEditPrinter(d, true, SyncWithProfile);
+            owner.AddOrEditPrinter(dialog, true, SyncWithProfile);
         }
 
         internal void RemoveProfileClick(object sender, RoutedEventArgs e)
         {
-            owner.RemovePrinterProfile(d, SyncWithProfile);
+            owner.RemovePrinterProfile(dialog, SyncWithProfile);
         }
 
         /// <summary>
@@ -435,7 +435,7 @@ public partial class MainWindow : Window
             {
                 Content = text,
                 IsChecked = value,
-                Foreground = d.Foreground,
+                Foreground = dialog.Foreground,
                 Margin = new Thickness(0, 8, 0, 0)
             };
             panel.Children.Add(checkBox);

@@ -54,7 +54,7 @@ public partial class MainWindow:System.Windows.Window
     owner.ExitResinPreparation();
     // Snapshot of the stored FDM values. Every FDM control below takes its starting value from it.
     var current=settings=owner.ReadProcessSettings();
-    d=new()
+    dialog=new()
     {
       Title="Druckeinstellungen · DorlaLix",Owner=owner,WindowStartupLocation=WindowStartupLocation.CenterOwner,
       Width=560,Height=740
@@ -62,14 +62,14 @@ public partial class MainWindow:System.Windows.Window
     // The dialog asks for 740 px of height, but on a smaller work area MaxHeight caps it so that
     // the buttons stay on screen. The grip lets the user resize it.
     var workArea=SystemParameters.WorkArea;
-    d.MaxHeight=workArea.Height;
-    d.ResizeMode=ResizeMode.CanResizeWithGrip;
+    dialog.MaxHeight=workArea.Height;
+    dialog.ResizeMode=ResizeMode.CanResizeWithGrip;
     // Enthält Drucker-, Druck- und Modellvorbereitungsseiten.
-    d.Background=(WinBrush)owner.FindResource("PanelBrush");d.Foreground=(WinBrush)owner.FindResource("TextBrush");
+    dialog.Background=(WinBrush)owner.FindResource("PanelBrush");dialog.Foreground=(WinBrush)owner.FindResource("TextBrush");
     // The root DockPanel keeps its default LastChildFill, so the tab control added last fills the
     // space above the bottom-docked button row.
     var root=new DockPanel{Margin=new Thickness(14)};
-    d.Content=root;
+    dialog.Content=root;
     // LastChildFill is false so the right-docked action group is not stretched across the row.
     // Reset stays on the left and the two actions sit on the right.
     var buttons=new DockPanel{Margin=new Thickness(0,10,0,0),LastChildFill=false};DockPanel.SetDock(buttons,Dock.Bottom);root.Children.Add(buttons);
@@ -88,7 +88,7 @@ public partial class MainWindow:System.Windows.Window
     actions.Children.Add(ok);actions.Children.Add(cancel);
     // The dialog is a separate window and does not see this window's resources. Copying every
     // entry lets styles and brushes used by the generated controls resolve inside it.
-    foreach(System.Collections.DictionaryEntry r in owner.Resources)d.Resources[r.Key]=r.Value;
+    foreach(System.Collections.DictionaryEntry r in owner.Resources)dialog.Resources[r.Key]=r.Value;
     tabs=new TabControl();root.Children.Add(tabs);
     // Drucker-Auswahl gehört inhaltlich vor die Profilpflege statt in die Werkzeugleiste.
     var printerPage=new StackPanel{Margin=new Thickness(10)};
@@ -182,7 +182,7 @@ public partial class MainWindow:System.Windows.Window
     removeProfile.Click+=RemoveProfileClick;
     // Closing is refused while the window is busy; DialogLayoutStore keeps the dialog layout on
     // every close.
-    d.Closing+=DialogClosing;
+    dialog.Closing+=DialogClosing;
     // The 100 ms timer keeps the dialog's buttons in step with the window's busy state. It runs
     // only while the dialog is shown: started just before ShowDialog, stopped in the finally block.
     var busyPoll=new System.Windows.Threading.DispatcherTimer{Interval=TimeSpan.FromMilliseconds(100)};
@@ -254,7 +254,7 @@ public partial class MainWindow:System.Windows.Window
     // Lists eight ACE slots after the automatic entry. The unit number is i/4+1 and the bay is
     // i%4+1, so i=5 reads "ACE 2 · Fach 2 (Slot 6)". The hex code shows the lower 24 bits of the
     // palette colour.
-    for(int i=0;i<8;i++)
+    for(int i=0;i<Palette.Size;i++)
     {
       uint color=owner.palette[i];
       StackPanel item=new StackPanel{Orientation=Orientation.Horizontal};
@@ -482,7 +482,7 @@ public partial class MainWindow:System.Windows.Window
     try
     {
       busyPoll.Start();
-      DialogLayoutStore.ShowDialog(d,showPreparation==false);
+      DialogLayoutStore.ShowDialog(dialog,showPreparation==false);
     }
     finally
     {

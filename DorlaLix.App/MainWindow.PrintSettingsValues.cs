@@ -331,7 +331,7 @@ public partial class MainWindow : Window
                 // tab only the exposure values are reset, with no prompt.
                 if (tabs.SelectedItem == resinPrepTab)
                 {
-                    if (System.Windows.MessageBox.Show(d,
+                    if (System.Windows.MessageBox.Show(dialog,
                             "Nur die Modellvorbereitung auf Standardwerte zurücksetzen? Die Belichtung bleibt unverändert.",
                             "Optionen zurücksetzen", MessageBoxButton.YesNo, MessageBoxImage.Question, MessageBoxResult.No) != MessageBoxResult.Yes)
                         return;
@@ -344,7 +344,7 @@ public partial class MainWindow : Window
             }
             else
             {
-                if (System.Windows.MessageBox.Show(d,
+                if (System.Windows.MessageBox.Show(dialog,
                         "Alle FDM-Druckparameter auf die DorlaLix-Standardwerte zurücksetzen?\n\nDrucker, Netzwerk, ACE-Fachbelegung, Filamentbestände und Kalibriermessungen bleiben erhalten. Düse und Zuführung werden ebenfalls auf die Standardwerte gesetzt. Bitte vor Speichern mit der tatsächlich eingesetzten Hardware abgleichen.\n\nDie Änderung wird erst mit Speichern übernommen.",
                         "Optionen zurücksetzen", MessageBoxButton.YesNo, MessageBoxImage.Question, MessageBoxResult.No) != MessageBoxResult.Yes)
                     return;
@@ -400,17 +400,17 @@ public partial class MainWindow : Window
                     string? resinProblem = selected.ValidateFor(owner.Profile);
                     if (resinProblem is not null)
                     {
-                        System.Windows.MessageBox.Show(d, resinProblem, "Resin-Einstellungen");
+                        System.Windows.MessageBox.Show(dialog, resinProblem, "Resin-Einstellungen");
                         return;
                     }
 
                     owner.SaveResinSettings(selected);
                     owner.Status.Text = "Resin-Einstellungen gespeichert";
-                    d.DialogResult = true;
+                    dialog.DialogResult = true;
                 }
                 catch (Exception ex)
                 {
-                    System.Windows.MessageBox.Show(d, ex.Message, "Resin-Einstellungen");
+                    System.Windows.MessageBox.Show(dialog, ex.Message, "Resin-Einstellungen");
                 }
                 return;
             }
@@ -483,18 +483,18 @@ public partial class MainWindow : Window
             string? problem = settings.Validate();
             if (problem is not null)
             {
-                System.Windows.MessageBox.Show(d, problem, "Druckeinstellungen");
+                System.Windows.MessageBox.Show(dialog, problem, "Druckeinstellungen");
                 return;
             }
             try
             {
                 owner.SaveProcessSettings(settings);
                 owner.Status.Text = "Druckeinstellungen gespeichert";
-                d.DialogResult = true;
+                dialog.DialogResult = true;
             }
             catch (Exception ex)
             {
-                System.Windows.MessageBox.Show(d, ex.Message, "Speichern fehlgeschlagen");
+                System.Windows.MessageBox.Show(dialog, ex.Message, "Speichern fehlgeschlagen");
             }
         }
 
@@ -529,7 +529,7 @@ public partial class MainWindow : Window
     private sealed class UnsavedChangesPrompt
     {
         public UnsavedChoice choice;
-        public Window d;
+        public Window dialog;
         public WrapPanel row;
 
         /// <summary>
@@ -552,7 +552,7 @@ public partial class MainWindow : Window
             button.Click += (_, _) =>
             {
                 choice = value;
-                d.DialogResult = value != default(UnsavedChoice);
+                dialog.DialogResult = value != default(UnsavedChoice);
             };
             row.Children.Add(button);
         }
@@ -572,7 +572,7 @@ public partial class MainWindow : Window
         public TextBlock error;
         public PurgeOverride[] existing;
         public string key;
-        public Window d;
+        public Window dialog;
 
         /// <summary>
         /// Row and column are attached properties, so they can be set before the element joins the

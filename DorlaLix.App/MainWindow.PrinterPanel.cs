@@ -48,7 +48,7 @@ public partial class MainWindow : Window
         if (s.Feed != "ACE") return new[] { FilamentInventory.DirectSlot };
         var used = items.SelectMany(o => o.Colors).Select(c => (int)c).Distinct().OrderBy(c => c).ToList();
         if (s.Supports != "Aus" && s.SupportSlot >= 0 && !used.Contains(s.SupportSlot)) used.Add(s.SupportSlot);
-        return used.Where(c => c >= 0 && c < 8).ToArray();
+        return used.Where(c => c >= 0 && c < Palette.Size).ToArray();
     }
     /// <summary>
     /// A mounted spool is identified by id, name and material under "Rolle". Otherwise a trimmed
@@ -274,7 +274,7 @@ public partial class MainWindow : Window
                 if (slot.Color is { } color) colors[slot.Index] = color;
             Report($"ACE erkannt · {result.Count(x => x.Color != null)} von 8 Fächern mit Farbe");
             // Hex is built from the low 24 bits; for example, 0x00FF8000 shows as FF8000.
-            string msg = string.Join("\n", Enumerable.Range(0, 8).Select(i => $"Fach {i+1}: {MaterialCatalog.Name(colors[i])} · 0x{(colors[i]>>16)&255:X2}{(colors[i]>>8)&255:X2}{colors[i]&255:X2}"));
+            string msg = string.Join("\n", Enumerable.Range(0, Palette.Size).Select(i => $"Fach {i+1}: {MaterialCatalog.Name(colors[i])} · 0x{(colors[i]>>16)&255:X2}{(colors[i]>>8)&255:X2}{colors[i]&255:X2}"));
             if (result.Any(x => x.Color != null) && MessageBox.Show(this, $"{msg}\n\nGemeldete Farben übernehmen? Vorhandene Modellfarben werden entsprechend der Slot-Zuordnung angezeigt.", "ACE-Filamente", MessageBoxButton.YesNo) == MessageBoxResult.Yes)
             {
                 // The palette change is one undoable project edit.

@@ -150,11 +150,11 @@ public partial class MainWindow : Window
                         // Slots are kept only with an index from 0 to 7 and a color that is null
                         // or fits in 24 bits; the first slot wins for each index. For example,
                         // indexes 2, 2 and 9 leave just the first index-2 slot.
-                        cachedAce[printer.Ip] = [.. (saved.Slots ?? []).Where(s => s is not null && s.Index is >= 0 and < 8 && s.Color is null or <= 16777215u)
+                        cachedAce[printer.Ip] = [.. (saved.Slots ?? []).Where(s => s is not null && s.Index is >= 0 and < Palette.Size && s.Color is null or <= 16777215u)
                             .GroupBy(s => s.Index).Select(g => g.First())];
                         // A saved palette is accepted only with exactly eight entries, all fitting
                         // in 24 bits.
-                        if (saved.AcceptedPalette is { Length: 8 } palette && palette.All(c => c <= 16777215))
+                        if (saved.AcceptedPalette is { Length: Palette.Size } palette && palette.All(c => c <= 16777215))
                             acceptedPalettes[printer.Ip] = palette;
                     }
                 configuredProfiles = PrinterProfileCatalog.Merge(data.ConfiguredProfiles);

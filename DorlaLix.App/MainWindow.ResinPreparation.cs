@@ -179,7 +179,7 @@ public partial class MainWindow
             // bar on the UI thread. On success it stores the job, the layout it was sliced with and
             // the slice snapshot; a cancellation leaves both error and failure null, which is later
             // reported as an abort.
-            var slicing = new ResinSliceDialog { cancellation = cancellation, cancel = cancel, label = label, bar = bar, source = source, profile = profile, settings = settings, planned = plannedLayout, owner = this, d = dialog };
+            var slicing = new ResinSliceDialog { cancellation = cancellation, cancel = cancel, label = label, bar = bar, source = source, profile = profile, settings = settings, planned = plannedLayout, owner = this, dialog = dialog };
             slicing.progress = new Progress<int>(slicing.Report);
             cancel.Click += slicing.CancelClick;
             dialog.Closing += slicing.Closing;
@@ -352,7 +352,7 @@ public partial class MainWindow
             // Planning runs on the thread pool through ResinPreviewPlanning, which reports
             // progress and a failure in Status. planned stays null if RunEdit does not complete
             // it, and the method then stops. A new plan invalidates any sliced job.
-            var planning=new ResinPreviewPlanning{plan=new ResinPreviewPlan{owner=this,meshes=meshes,p=p,settings=settings}};
+            var planning=new ResinPreviewPlanning{plan=new ResinPreviewPlan{owner=this,meshes=meshes,profile=p,settings=settings}};
             await RunEdit(planning.PlanAsync);planned=planning.planned;
             if(planned==null)return;
             resinLayout=planned;ClearResinJob();

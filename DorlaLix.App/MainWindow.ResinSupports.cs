@@ -64,14 +64,14 @@ public partial class MainWindow : Window
     }
     private void ResinResizeSupport_Click(object sender, RoutedEventArgs e)
     {
-        if (busy || resinLayout == null || resinSelectedSupport is not { } victim) return;
+        if (busy || resinLayout == null || resinSelectedSupport is not { } selected) return;
         // The same 0.4–3 mm check guards every support handler. For example, "0,35" in a German
         // culture parses to 0.35 and is rejected before the layout is touched.
         if (!double.TryParse(ResinIndividualDiameter.Text, NumberStyles.Float, CultureInfo.CurrentCulture, out var diameter) || !double.IsFinite(diameter) || diameter is < .4 or > 3) { Status.Text = "Ungültiger Stützdurchmesser (0,4–3 mm)."; return; }
-        if (!resinLayout.TryResize(victim, diameter, out var reason)) { Status.Text = reason; return; }
+        if (!resinLayout.TryResize(selected, diameter, out var reason)) { Status.Text = reason; return; }
         // The selection is found again by X, Y and Top rather than by reference, so the resized
         // column must keep those three values; First throws if no column matches.
-        resinSelectedSupport = resinLayout.Columns.First(v => v.X == victim.X && v.Y == victim.Y && v.Top == victim.Top);
+        resinSelectedSupport = resinLayout.Columns.First(v => v.X == selected.X && v.Y == selected.Y && v.Top == selected.Top);
         ClearResinJob(); DrawResinPreparation(); UpdateResinSupportTools();
     }
     private void ResinResizeAllSupports_Click(object sender, RoutedEventArgs e)

@@ -76,7 +76,7 @@ public partial class MainWindow : Window
         {
             StreamGeometry geometry = new();
             Point? labelPosition = null;
-            double labelDepth = double.NegativeInfinity;
+            double labelReach = double.NegativeInfinity;
             using (StreamGeometryContext context = geometry.Open())
             {
                 bool figure = false;
@@ -107,12 +107,12 @@ public partial class MainWindow : Window
                     // screen direction for each axis, such as upper-left for X, because screen Y
                     // grows downward. Samples within 12 px of the view edge are excluded.
                     Vector tilt = axis switch { 0 => new(-1, -.6), 1 => new(1, -.7), _ => new(.4, 1) };
-                    double depth = Vector.Multiply(pa - centerPoint, tilt);
+                    double reach = Vector.Multiply(pa - centerPoint, tilt);
                     bool visible = pa.X >= 12 && pa.X < View.ActualWidth - 12
                         && pa.Y >= 12 && pa.Y < View.ActualHeight - 12;
-                    if (depth > labelDepth && visible)
+                    if (reach > labelReach && visible)
                     {
-                        labelDepth = depth;
+                        labelReach = reach;
                         labelPosition = pa;
                     }
                 }
@@ -348,7 +348,7 @@ public partial class MainWindow : Window
             const double inset = 0.35;
             // Bar thickness follows the bounds diagonal: 100 units gives 0.286, clamped to the
             // range 0.12–0.65.
-            double minR = Math.Clamp((max - min).Length() / 350, .12, .65);
+            double barThickness = Math.Clamp((max - min).Length() / 350, .12, .65);
             var bar = new MeshGeometry3D();
             // Adds one box of 8 corners and 12 triangles, with indices offset by the existing
             // position count so several boxes share one mesh.
@@ -366,11 +366,11 @@ public partial class MainWindow : Window
             // Four bars per direction cover the 12 box edges. Each bar is lengthened by its
             // thickness so the corners overlap and close.
             foreach (double y in new[] { y0, y1 }) foreach (double z in new[] { z0, z1 })
-                    Bar(x0, y, z, x1 - x0 + minR, minR, minR);
+                    Bar(x0, y, z, x1 - x0 + barThickness, barThickness, barThickness);
             foreach (double x in new[] { x0, x1 }) foreach (double z in new[] { z0, z1 })
-                    Bar(x, y0, z, minR, y1 - y0 + minR, minR);
+                    Bar(x, y0, z, barThickness, y1 - y0 + barThickness, barThickness);
             foreach (double x in new[] { x0, x1 }) foreach (double y in new[] { y0, y1 })
-                    Bar(x, y, z0, minR, minR, z1 - z0 + minR);
+                    Bar(x, y, z0, barThickness, barThickness, z1 - z0 + barThickness);
             // The primary selection is gold and other selected objects are orange.
             selectionOverlay.Children.Add(Shape(bar, o == SelectedObject ? Colors.Gold : Colors.Orange));
         }

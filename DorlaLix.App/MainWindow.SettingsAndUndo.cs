@@ -463,7 +463,7 @@ public partial class MainWindow
         var extension = Path.GetExtension(cleaned);
         if (extension.Equals(".stl", StringComparison.OrdinalIgnoreCase) ||
             extension.Equals(".3mf", StringComparison.OrdinalIgnoreCase) ||
-            extension.Equals(".msresin", StringComparison.OrdinalIgnoreCase))
+            extension.Equals(ProjectStorage.ResinExtension, StringComparison.OrdinalIgnoreCase))
             cleaned = Path.GetFileNameWithoutExtension(cleaned);
         return string.IsNullOrWhiteSpace(cleaned) ? "DorlaLix" : cleaned;
     }

@@ -81,7 +81,7 @@ public partial class MainWindow
         }
         // The plane is drawn first, so the contour lies on top of it. The local projector P is
         // handed on, so contour drawing uses the same camera snapshot as this call.
-        new CutScreenOutline{eye=eye,right=right,up=up,f=f,corners=corners,near=near,width=width,focal=focal,height=height,owner=this}.Draw();
+        new CutScreenOutline{eye=eye,right=right,up=up,forward=f,corners=corners,near=near,width=width,focal=focal,height=height,owner=this}.Draw();
         DrawCutContourScreen(P,eye,focal,near,width,height);
         cutScreen.Visibility=Visibility.Visible;
     }
@@ -366,8 +366,8 @@ public partial class MainWindow
         UpdateFilamentStockInfo();
         // Only the last adhesion warning is shown, skipping ones that say the first layer is kept
         // and preview notes that do not mention the bed edge.
-        string? diagnostics=fdmJob.Warnings.LastOrDefault(w=>w.StartsWith("Bodenhaftung:",StringComparison.Ordinal)&&!w.Contains("erste Schicht bleibt erhalten",StringComparison.Ordinal)&&(!w.Contains("Geometrische Vorschau")||w.Contains("Druckbettrand")));
-        if(diagnostics!=null)MessageBox.Show(this,diagnostics,"Bodenhaftung",MessageBoxButton.OK,MessageBoxImage.Warning);
+        string? adhesionWarning=fdmJob.Warnings.LastOrDefault(w=>w.StartsWith("Bodenhaftung:",StringComparison.Ordinal)&&!w.Contains("erste Schicht bleibt erhalten",StringComparison.Ordinal)&&(!w.Contains("Geometrische Vorschau")||w.Contains("Druckbettrand")));
+        if(adhesionWarning!=null)MessageBox.Show(this,adhesionWarning,"Bodenhaftung",MessageBoxButton.OK,MessageBoxImage.Warning);
         }finally{cancellation?.Dispose();}
     }
 }

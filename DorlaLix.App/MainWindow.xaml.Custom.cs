@@ -239,10 +239,10 @@ public partial class MainWindow
                 var startJoin = JoinEnd((path.Kind, points[0]), out var startIn, out var startOut);
                 var endJoin = JoinEnd((path.Kind, points[^1]), out var endIn, out var endOut);
                 var tube = new FdmTubeState { speedBands = speedBands, points = points, closed = closed, startJoin = startJoin, startIn = startIn, startOut = startOut,
-                    endJoin = endJoin, endIn = endIn, endOut = endOut, g = g, key = key, ring = ring, rx = rx, rz = rz, zMid = zCenter, sides = sides };
+                    endJoin = endJoin, endIn = endIn, endOut = endOut, mesh = g, key = key, ring = ring, rx = rx, rz = rz, zMid = zCenter, sides = sides };
                 // A full mesh is baked as it is and its key continues in a fresh one.
                 void SplitGeometry() { Bake(g, key); geometries[key] = g = new MeshGeometry3D(); }
-                int VertexRing(int i) { tube.g = g; tube.key = key; return FdmAddRing(job, k, path, i, ref tube); }
+                int VertexRing(int i) { tube.mesh = g; tube.key = key; return FdmAddRing(job, k, path, i, ref tube); }
                 // Space for two rings is reserved before the first ring is written.
                 if (g.Positions.Count + sides * 2 > maxGeometryVertices) SplitGeometry();
                 var previous = VertexRing(0);

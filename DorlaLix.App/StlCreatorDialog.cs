@@ -591,14 +591,14 @@ sealed class StlCreatorDialog : Window
             // Dragging must not rebuild the whole boolean construction while the mouse
             // moves. All other bodies remain their existing meshes; only a transformed
             // copy of the dragged body is displayed until mouse release.
-            for (int parent = 0; parent < blocks.Count; parent++)
+            for (int index = 0; index < blocks.Count; index++)
             {
                 // Cutting bodies are skipped like in the picker, except the dragged one, which
                 // needs a visual to transform.
-                var parentBlock = blocks[parent]; if (parentBlock.Cut && ghosts.IsChecked != true && parent != i) continue;
-                if (parentBlock.Validate() is not null) continue;
-                var item = Visual(StlCreator.Primitive(parentBlock), parentBlock.Cut ? Color.FromArgb(80, 185, 220, 245) : Rgb(parentBlock.Color));
-                if (parent == i) visual = item;
+                var block = blocks[index]; if (block.Cut && ghosts.IsChecked != true && index != i) continue;
+                if (block.Validate() is not null) continue;
+                var item = Visual(StlCreator.Primitive(block), block.Cut ? Color.FromArgb(80, 185, 220, 245) : Rgb(block.Color));
+                if (index == i) visual = item;
                 visuals.Add(item);
             }
         }
@@ -1416,7 +1416,7 @@ sealed class StlCreatorDialog : Window
         var ok = new Button { Content = "Reparatur berechnen", IsDefault = true }; ok.Click += (_, _) => options.DialogResult = true; panel.Children.Add(ok);
         if (DialogLayoutStore.ShowDialog(options, true) != true) { Rebuild(); return; }
         // The list index maps to 0.001, 0.01 or 0.05 mm, in the order the choices are shown.
-        float[] values = { .001f, .01f, .05f }; float tol = values[Math.Clamp(tolerance.SelectedIndex, 0, values.Length - 1)];
+        float[] tolerances = { .001f, .01f, .05f }; float tol = tolerances[Math.Clamp(tolerance.SelectedIndex, 0, tolerances.Length - 1)];
         repairing = true; IsEnabled = false; repair.IsEnabled = false; calculation?.Cancel(); revision++; result = null; resultColors = null; rawOutputAvailable = false; UpdateOutputButtons();
         status.Text = "Bitte warten – Geometrie wird analysiert und repariert …";
         using var source = new CancellationTokenSource();
