@@ -202,6 +202,85 @@ public static class NativeLanPrintClient
         return file;
     }
 
+    /// <summary>
+    /// The printer's MQTT broker after the LAN login, connected and subscribed to the printer's
+    /// public topics. Disposing it closes the connection and releases the client certificate.
+    /// </summary>
+    internal sealed class BrokerSession(TcpClient tcp, SslStream ssl, X509Certificate2 identity, string mode, string device) : IDisposable
+    {
+        public SslStream Ssl => ssl;
+        public string Mode => mode;
+        public string Device => device;
+        public string Prefix => Root + $"printer/public/{mode}/{device}/";
+
+        public void Dispose()
+        {
+            ssl.Dispose();
+            tcp.Dispose();
+            identity.Dispose();
+        }
+    }
+
+    /// <summary>
+    /// Logs in with the token from /info: a signed control request returns the broker details
+    /// AES-encrypted with the token's second half; the broker is reached over TLS with the
+    /// printer's client certificate and must be on the same address.
+    /// </summary>
+    internal static async Task<BrokerSession> OpenBroker(HttpClient client, string ip, JsonElement info, CancellationToken hc)
+    {
+        string token = S(info, "token");
+        if (token.Length < 32) throw new InvalidDataException("LAN-Token fehlt.");
+        string ts = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds().ToString();
+        string nonce = Convert.ToHexString(RandomNumberGenerator.GetBytes(3)).ToLowerInvariant();
+        string sign = Md5(Md5(token[..16]) + ts + nonce);
+        Uri ctrlUri = LocalUri(ip, S(info, "ctrlInfoUrl"));
+        JsonElement pr = await LanDiscovery.Request(client, ip,
+            ctrlUri.PathAndQuery + (ctrlUri.Query.Length > 0 ? "&" : "?") +
+            $"ts={ts}&nonce={nonce}&sign={sign}&did=DorlaLix-{Guid.NewGuid():N}",
+            HttpMethod.Post, hc);
+        if (S(pr, "code") != "200") throw new InvalidDataException("LAN-Anmeldung abgelehnt.");
+        JsonElement pd = Data(pr);
+        using Aes aes = Aes.Create();
+        aes.Key = Encoding.UTF8.GetBytes(token.Substring(16, 16));
+        aes.IV = Encoding.UTF8.GetBytes(S(pd, "token"));
+        using ICryptoTransform decrypt = aes.CreateDecryptor();
+        byte[] pi = Convert.FromBase64String(S(pd, "info"));
+        using JsonDocument decrypted = JsonDocument.Parse(decrypt.TransformFinalBlock(pi, 0, pi.Length));
+        JsonElement d = decrypted.RootElement;
+        Uri broker = new(S(d, "broker"));
+        if (broker.Scheme != "mqtts" || broker.Host != ip || broker.UserInfo != "" || broker.Fragment != "")
+            throw new InvalidDataException("MQTT-Ziel stimmt nicht mit Drucker überein.");
+        using X509Certificate2 certificate = X509Certificate2.CreateFromPem(S(d, "devicecrt"), S(d, "devicepk"));
+        X509Certificate2 identity = new(certificate.Export(X509ContentType.Pfx));
+        TcpClient tcp = new();
+        SslStream? ssl = null;
+        try
+        {
+            await tcp.ConnectAsync(ip, broker.Port > 0 ? broker.Port : 8883, hc);
+            ssl = new(tcp.GetStream(), false, static (object? _, X509Certificate? _, X509Chain? _, SslPolicyErrors _) => true);
+            await ssl.AuthenticateAsClientAsync(new SslClientAuthenticationOptions
+            {
+                TargetHost = ip,
+                ClientCertificates = [identity]
+            }, hc);
+
+            string mode = S(d, "modeId"), device = S(d, "deviceId");
+            if (mode.Length == 0 || device.Length == 0 || mode.IndexOfAny(['/', '#', '+']) >= 0 || device.IndexOfAny(['/', '#', '+']) >= 0)
+                throw new InvalidDataException("Gerätekennung ungültig.");
+            BrokerSession session = new(tcp, ssl, identity, mode, device);
+            await AceMqtt.Connect(ssl, S(d, "username"), S(d, "password"), hc);
+            await AceMqtt.Subscribe(ssl, session.Prefix + "#", hc);
+            return session;
+        }
+        catch
+        {
+            ssl?.Dispose();
+            tcp.Dispose();
+            identity.Dispose();
+            throw;
+        }
+    }
+
     static async Task<string> SendCore(string ip, string path, uint color, IReadOnlyList<AcePrintTarget> targets, bool leveling, IProgress<string> progress, CancellationToken ct)
     {
         if (!LanDiscovery.Private(ip) || !path.EndsWith(".gcode.3mf", StringComparison.OrdinalIgnoreCase))
@@ -226,45 +305,9 @@ public static class NativeLanPrintClient
         progress.Report("Druckerverbindung herstellen …");
         using HttpClient client = LanDiscovery.Client();
         JsonElement info = await LanDiscovery.Request(client, ip, "/info", HttpMethod.Get, hc);
-        string token = S(info, "token");
-        if (token.Length < 32) throw new InvalidDataException("LAN-Token fehlt.");
-        string ts = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds().ToString();
-        string nonce = Convert.ToHexString(RandomNumberGenerator.GetBytes(3)).ToLowerInvariant();
-        string sign = Md5(Md5(token[..16]) + ts + nonce);
-        Uri ctrlUri = LocalUri(ip, S(info, "ctrlInfoUrl"));
-        JsonElement pr = await LanDiscovery.Request(client, ip,
-            ctrlUri.PathAndQuery + (ctrlUri.Query.Length > 0 ? "&" : "?") +
-            $"ts={ts}&nonce={nonce}&sign={sign}&did=DorlaLix-{Guid.NewGuid():N}",
-            HttpMethod.Post, hc);
-        if (S(pr, "code") != "200") throw new InvalidDataException("LAN-Anmeldung abgelehnt.");
-        JsonElement pd = Data(pr);
-        using Aes aes = Aes.Create();
-        aes.Key = Encoding.UTF8.GetBytes(token.Substring(16, 16));
-        aes.IV = Encoding.UTF8.GetBytes(S(pd, "token"));
-        using ICryptoTransform decrypt = aes.CreateDecryptor();
-        byte[] pi = Convert.FromBase64String(S(pd, "info"));
-        using JsonDocument decrypted = JsonDocument.Parse(decrypt.TransformFinalBlock(pi, 0, pi.Length));
-        JsonElement d = decrypted.RootElement;
-        Uri broker = new(S(d, "broker"));
-        if (broker.Scheme != "mqtts" || broker.Host != ip || broker.UserInfo != "" || broker.Fragment != "")
-            throw new InvalidDataException("MQTT-Ziel stimmt nicht mit Drucker überein.");
-        using X509Certificate2 certificate = X509Certificate2.CreateFromPem(S(d, "devicecrt"), S(d, "devicepk"));
-        using X509Certificate2 identity = new(certificate.Export(X509ContentType.Pfx));
-        using TcpClient tcp = new();
-        await tcp.ConnectAsync(ip, broker.Port > 0 ? broker.Port : 8883, hc);
-        using SslStream ssl = new(tcp.GetStream(), false, static (object? _, X509Certificate? _, X509Chain? _, SslPolicyErrors _) => true);
-        await ssl.AuthenticateAsClientAsync(new SslClientAuthenticationOptions
-        {
-            TargetHost = ip,
-            ClientCertificates = [identity]
-        }, hc);
-
-        string mode = S(d, "modeId"), device = S(d, "deviceId");
-        if (mode.Length == 0 || device.Length == 0 || mode.IndexOfAny(['/', '#', '+']) >= 0 || device.IndexOfAny(['/', '#', '+']) >= 0)
-            throw new InvalidDataException("Gerätekennung ungültig.");
-        string prefix = Root + $"printer/public/{mode}/{device}/";
-        await AceMqtt.Connect(ssl, S(d, "username"), S(d, "password"), hc);
-        await AceMqtt.Subscribe(ssl, prefix + "#", hc);
+        using BrokerSession broker = await OpenBroker(client, ip, info, hc);
+        SslStream ssl = broker.Ssl;
+        string mode = broker.Mode, device = broker.Device, prefix = broker.Prefix;
         Channel<Report> replies = Channel.CreateBounded<Report>(new BoundedChannelOptions(128)
         { FullMode = BoundedChannelFullMode.DropOldest, SingleReader = true, SingleWriter = true });
 
