@@ -44,7 +44,7 @@ public partial class MainWindow : Window
    for(int i=0;i<parts.Length;i++)
    {
     var piece=parts[i];var mesh=piece.Mesh;
-    // Each placed piece's bounds are added i the list, so later pieces avoid earlier ones. With
+    // Each placed piece's bounds are added to the list, so later pieces avoid earlier ones. With
     // two pieces, piece 2 must fit around the others and piece 1.
     if(place){mesh=BedPlacement.TryPlace(mesh,profile,bounds,3f)??throw new InvalidOperationException("Nicht genügend Platz für beide Schnittteile. Original bleibt erhalten.");bounds.Add(mesh.Bounds());}
     // Pieces are numbered from 1 and keep the original's orientation.

@@ -67,7 +67,7 @@ public static class FdmRowSerpentine {
 
         foreach (var (k, lineRows) in bins) {
             if (!bins.TryGetValue(k + 1, out var nextLineRows)) continue;
-            // Even lines join at their hi lineRows and odd lines at their lo lineRows, so a chain
+            // Even lines join at their hi ends and odd lines at their lo ends, so a chain
             // alternates sides; the output loop relies on the same parity.
             bool atHigh = (k & 1) == 0;
 

@@ -229,8 +229,7 @@ public static class FdmSpeedPlanner
             if (i > 0 && i + 1 < n - 1 && l <= window && fixedLimits[i] < segmentLimit * segmentLimit && fixedLimits[i + 1] < segmentLimit * segmentLimit)
                 midLimit = Math.Min(midLimit, Math.Sqrt(Math.Max(fixedLimits[i], fixedLimits[i + 1])));
             // Ramping from v0 up and down to v1 over l peaks at vm² = a·l + (v0² + v1²)/2, capped
-            // by midLimit. Example: v0 = v1 = 0, l = 1
-            // mm, a = 2000 gives vm ≈ 44.7 mm/s, about 0.045 s of ramps and no cruise.
+            // by midLimit. Example: v0 = v1 = 0, l = 1 mm, a = 2000 gives vm ≈ 44.7 mm/s, about 0.045 s of ramps and no cruise.
             double maxM = Math.Sqrt(Math.Min(midLimit * midLimit, accel * l + (v[i] + v[i + 1]) * .5)); double rampSeconds = (2 * maxM - v0 - v1) / accel; double rampDistance = (2 * maxM * maxM - v[i] - v[i + 1]) / (2 * accel);
             // The stored feed is the cap, not the peak, while the time includes ramps; skipped
             // zero-length segments keep 0 for both.

@@ -190,8 +190,7 @@ public static class LayerInfill
             // Hexagon circumradius, never below one nozzle width.
             double radius = Math.Max(nozzle, 2 * nozzle / (Math.Sqrt(3) * density));
             double rowSpacing = Math.Sqrt(3) * radius, columnSpacing = 1.5 * radius;
-            // Index ranges are padded by 2 cells
-            // so hexagons overlapping the box edge are included.
+            // Index ranges are padded by 2 cells so hexagons overlapping the box edge are included.
             double i0 = Math.Floor(minX / columnSpacing) - 2, i1 = Math.Ceiling(maxX / columnSpacing) + 2, j0 = Math.Floor(minY / rowSpacing) - 2, j1 = Math.Ceiling(maxY / rowSpacing) + 2;
             for (double cx = i0; cx <= i1 && !failed && !ct.IsCancellationRequested; cx++)
                 for (double j = j0; j <= j1 && !failed && !ct.IsCancellationRequested; j++)
