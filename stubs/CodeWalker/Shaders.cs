@@ -93,13 +93,13 @@ namespace CodeWalker.Utils
         /// <summary>
         /// Parses a DDS file with the plain 124-byte header (no DX10 extension) holding the one
         /// uncompressed 32-bit ARGB level this project's caller writes into a Texture with size and
-        /// pixel bytes. The leading magic word is not checked (the caller writes "DDS " there); the
-        /// header size 124 and pixel-format size 32 are.
+        /// pixel bytes. The leading magic word "DDS ", the header size 124 and the pixel-format size
+        /// 32 are checked.
         /// </summary>
         public static Texture GetTexture(byte[] dds)
         {
             uint U(int o) => BinaryPrimitives.ReadUInt32LittleEndian(dds.AsSpan(o, 4));
-            if (dds == null || dds.Length < 128 || U(4) != 124 || U(76) != 32)
+            if (dds == null || dds.Length < 128 || U(0) != 0x20534444 || U(4) != 124 || U(76) != 32)
                 throw new InvalidDataException("Not a DDS file.");
             uint height = U(12), width = U(16), pfFlags = U(80);
             if (width == 0 || height == 0 || width > 16384 || height > 16384) throw new InvalidDataException("Unsupported DDS size.");
